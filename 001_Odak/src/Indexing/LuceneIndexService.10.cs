@@ -15,12 +15,7 @@ using Lucene.Net.Analysis.Miscellaneous;
 using Microsoft.Extensions.Logging;
 using Odak.Common;
 using Odak.Indexing.Sharding;
-using Odak.Utilities;
 using Odak.Models;
-using Odak.Services.Ocr;
-using Odak.Services.Parsing;
-using Odak.Services.Scanning;
-using Odak.Services.Storage;
 
 namespace Odak.Indexing;
 

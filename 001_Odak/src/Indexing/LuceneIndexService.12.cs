@@ -5,7 +5,6 @@ using Lucene.Net.Index;
 using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
-using Lucene.Net.Search.Spell;
 using Lucene.Net.Util;
 using System;
 using System.Collections.Concurrent;
@@ -20,7 +19,6 @@ using System.Windows;
 using Microsoft.Extensions.Logging;
 using Odak.Localization;
 using Odak.Models;
-using Odak.Utils;
 using Odak.Indexing.Extraction;
 
 namespace Odak.Indexing

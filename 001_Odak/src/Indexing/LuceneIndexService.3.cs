@@ -11,8 +11,6 @@ using Lucene.Net.Index;
 using Lucene.Net.Util;
 using Microsoft.Extensions.Logging;
 using Odak.Common;
-using Odak.Core;
-using Odak.Indexing.Database;
 using Odak.Indexing.Sharding;
 using Odak.Localization;
 using Odak.Models;

@@ -5,7 +5,6 @@ using Lucene.Net.Index;
 using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
-using Odak.Extraction;
 using Microsoft.Extensions.Logging;
 using Odak.Indexing.Sharding;
 using ILogger = Microsoft.Extensions.Logging.ILogger;

@@ -11,8 +11,6 @@ using Odak.Models;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Text;
-using Odak.FileSearch.Filters;
-using Odak.FileSearch.Services;
 using Odak.Localization;
 
 namespace Odak.Indexing;

@@ -11,7 +11,6 @@ using System.Net.Http.Headers;
 using RapidOcrNet;
 using UglyToad.PdfPig.Writer;
 using SkiaSharp;
-using Microsoft.Web.WebView2.Wpf;
 using System.IO;
 using System.Net.Http;
 using System.Windows.Documents;

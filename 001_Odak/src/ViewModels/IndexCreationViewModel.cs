@@ -11,7 +11,6 @@ using Odak.Indexing.Extraction;
 using Odak.Localization;
 using Odak.Models;
 using Odak.UI;
-using Odak.UI.Dialogs;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
