@@ -11,10 +11,11 @@ namespace Odak.Localization
     /// </summary>
     public sealed class Loc
     {
-        public static Loc Instance { get; } = new Loc();
-
         private static readonly Dictionary<string, string> Turkish = LoadTable("tr");
         private static readonly Dictionary<string, string> English = LoadTable("en");
+
+        // Declared after the tables: static fields initialise in text order, and the constructor reads Turkish.
+        public static Loc Instance { get; } = new Loc();
 
         private Dictionary<string, string> _active = Turkish;
 
