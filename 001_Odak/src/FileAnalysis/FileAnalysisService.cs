@@ -90,7 +90,8 @@ public sealed class FileAnalysisService
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = false,
-            IgnoreInaccessible = true,
+            // An unreadable folder throws, so the catch below counts it as inaccessible.
+            IgnoreInaccessible = false,
             AttributesToSkip = attributesMask,
             ReturnSpecialDirectories = false,
             // Reads metadata for all entries of one directory inside a single FindNextFile call,

@@ -502,7 +502,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
 
         string elapsed = TimeFormat.Short(_elapsed.Elapsed);
 
-        if (p.Phase == FileAnalysisScanPhase.Scan)
+        if (p.Phase == FileAnalysisPhase.Scan)
         {
             ProgressIndeterminate = true;
             ProgressText = Loc.F("FileAnalysis_ProgressScanFormat", N(p.FilesFound), FileAnalysisExportService.FormatSize(p.BytesFound));
