@@ -11,11 +11,14 @@ public sealed class IndexingJob
     public string IndexPath { get; init; } = string.Empty;
     public List<string> SourcePaths { get; init; } = new();
     public List<string> Extensions { get; init; } = new();
+    public List<string> ExcludedPaths { get; init; } = new();
     public OcrSettings OcrSettings { get; init; } = OcrSettings.CreateDefaultForIndex();
     public AsrSettings AsrSettings { get; init; } = AsrSettings.CreateDefaultForIndex();
 
     public IndexingJobKind Kind { get; init; }
     public bool IsAutomatic { get; init; }
+    /// <summary>A Create that continues an interrupted build instead of starting over.</summary>
+    public bool Resume { get; init; }
 
     public DateTime QueuedAt { get; } = DateTime.Now;
     public DateTime? StartedAt { get; internal set; }
