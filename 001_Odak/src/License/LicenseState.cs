@@ -10,6 +10,14 @@ public sealed class LicenseState
     /// </summary>
     public string Key { get; set; } = "";
 
+    /// <summary>Edizione concessa dal server: "pro" o "standart".</summary>
+    public string? Edition { get; set; }
+
+    /// <summary>
+    /// Componenti hardware (LicenseHardwareId.GenerateComponents) al momento dell'attivazione.
+    /// </summary>
+    public string HardwareId { get; set; } = "";
+
     /// <summary>
     /// Ultimo stato di revoca noto.
     /// </summary>
