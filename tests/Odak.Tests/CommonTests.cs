@@ -76,11 +76,13 @@ public class CommonTests : IDisposable
         first.Settings.Language = "en";
         first.Settings.Theme = AppTheme.Dark;
         first.Settings.ShowBackgroundIndexingNotice = false;
+        first.Settings.LastUsedAsrWindowSettings = new Odak.Models.AsrSettings { Language = "tr", MaxDurationMinutes = 10 };
         first.SaveSettings();
 
         var next = new UserSettingsService(_root);
         Assert.Equal("en", next.Settings.Language);
         Assert.Equal(AppTheme.Dark, next.Settings.Theme);
         Assert.False(next.Settings.ShowBackgroundIndexingNotice);
+        Assert.Equal(600, next.Settings.LastUsedAsrWindowSettings!.MaxDurationSeconds);
     }
 }
