@@ -19,6 +19,7 @@ public static class CrashGuard
     private static string? _folder;
     private static string? _quarantineFile;
     private static long _sequence;
+    private static bool _exitHooked;
 
     public static void Initialize(string appDataFolder, Action<string> log)
     {
@@ -33,6 +34,13 @@ public static class CrashGuard
                 _folder = folder;
                 _quarantineFile = quarantineFile;
                 _quarantined.Clear();
+                // A normal exit (also one that does not wait for indexing to stop) removes this
+                // process's markers; only a crash, which skips ProcessExit, leaves them behind.
+                if (!_exitHooked)
+                {
+                    _exitHooked = true;
+                    AppDomain.CurrentDomain.ProcessExit += (_, _) => RemoveOwnMarkers();
+                }
                 if (File.Exists(quarantineFile))
                 {
                     foreach (var line in File.ReadAllLines(quarantineFile))
@@ -90,6 +98,21 @@ public static class CrashGuard
             $"{Environment.ProcessId}_{Interlocked.Increment(ref _sequence)}{MarkerExtension}");
         await File.WriteAllTextAsync(marker, key, Encoding.UTF8, token).ConfigureAwait(false);
         return new Entry(marker);
+    }
+
+    private static void RemoveOwnMarkers()
+    {
+        try
+        {
+            string? folder;
+            lock (_sync) folder = _folder;
+            if (folder == null) return;
+            foreach (var marker in Directory.GetFiles(folder, $"{Environment.ProcessId}_*{MarkerExtension}"))
+            {
+                try { File.Delete(marker); } catch { }
+            }
+        }
+        catch { }
     }
 
     private static bool IsProcessAlive(string markerName)
