@@ -31,6 +31,42 @@ public class FoundationModelTests
     }
 
     [Fact]
+    public void ManifestRoundTripsThroughTheStoreAndNewerFormatsAreRefused()
+    {
+        var dir = Directory.CreateTempSubdirectory("odak-manifest-").FullName;
+        try
+        {
+            var manifest = new ShardManifest
+            {
+                AnalyzerVersion = 4,
+                SourcePaths = { @"C:\docs" },
+                ExcludedPaths = { @"C:\docs\tmp" },
+                Shards = ShardPlanner.BuildPlan(new[] { "a", "b", "c" }, 2),
+            };
+            manifest.FormatVersion = manifest.RequiredFormatVersion();
+            ShardManifestStore.Save(dir, manifest);
+
+            var loaded = ShardManifestStore.Load(dir);
+            Assert.Equal(4, loaded.FormatVersion);
+            Assert.Equal(manifest.IndexId, loaded.IndexId);
+            Assert.Equal(new[] { @"C:\docs\tmp" }, loaded.ExcludedPaths);
+            Assert.Equal(manifest.Shards.Select(s => (s.Id, s.StartKey, s.EndKey)), loaded.Shards.Select(s => (s.Id, s.StartKey, s.EndKey)));
+            Assert.False(ShardManifestStore.IsFromNewerVersion(dir));
+
+            // An older manifest without the newer fields still loads with usable defaults.
+            File.WriteAllText(ShardLayout.ManifestPath(dir), "{\"Shards\":[{\"Id\":1,\"StartKey\":\"\"}]}");
+            var old = ShardManifestStore.Load(dir);
+            Assert.Empty(old.ExcludedPaths);
+            Assert.False(string.IsNullOrEmpty(old.IndexId));
+
+            File.WriteAllText(ShardLayout.ManifestPath(dir), "{\"FormatVersion\":5,\"Shards\":[{\"Id\":1,\"StartKey\":\"\"}]}");
+            Assert.True(ShardManifestStore.IsFromNewerVersion(dir));
+            Assert.False(ShardManifestStore.TryLoad(dir, out _, out _));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public async Task RefusedActivationLeavesTheAppInTrial()
     {
         var (ok, message) = await LicenseKeyService.ActivateAsync("abcd-efgh-ijkl-mnop");
