@@ -49,7 +49,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private SearchResult? _selectedResult;
     private string _statusText = string.Empty;
     private string _previewText = string.Empty;
-    private bool _isSearching;
     private bool _isSuggestionOpen;
     private string? _selectedHistoryItem;
 
@@ -125,8 +124,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Önizleme metni; isabetler \u0001 … \u0002 arasında (TextToFlowDocumentHighlightConverter).</summary>
     public string PreviewText { get => _previewText; private set { _previewText = value; OnPropertyChanged(); } }
 
-    public bool IsSearching { get => _isSearching; private set { _isSearching = value; OnPropertyChanged(); } }
-
     public bool IsSuggestionOpen { get => _isSuggestionOpen; set { _isSuggestionOpen = value; OnPropertyChanged(); } }
 
     /// <summary>Geçmişten bir arama seçilince sorgu olarak yeniden çalıştırılır.</summary>
@@ -182,7 +179,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
         _highlightText = rewrite.HasStructure && !string.IsNullOrWhiteSpace(rewrite.HighlightText) ? rewrite.HighlightText : text;
         string description = rewrite.HasStructure ? rewrite.Description : string.Empty;
         StatusText = Loc.T("Main_Searching");
-        IsSearching = true;
 
         // The rest of the results arrive from another thread, possibly before the first batch is
         // shown; they wait in this list until then.
@@ -194,7 +190,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         try
         {
-            var progress = new Progress<SearchProgressInfo>(p => { if (!cts.IsCancellationRequested) StatusText = p.Stage; });
+            // Stage reports that arrive after the search has finished are dropped.
+            var progress = new Progress<SearchProgressInfo>(p => { if (!cts.IsCancellationRequested && pending != null) StatusText = p.Stage; });
             var response = await _indexService.SearchAsync(rewrite.Query, paths, MaxResults, MatchMode,
                 onMoreResults: batch => Application.Current?.Dispatcher.BeginInvoke(() =>
                 {
@@ -214,8 +211,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 ? response.ErrorMessage
                 : Loc.F("Main_ResultCountFormat", response.TotalHits) + (description.Length > 0 ? "  ·  " + description : string.Empty);
 
-            await _history.AddSearchAsync(text);
-            await LoadHistoryAsync();
+            _ = RecordHistoryAsync(text);
         }
         catch (Exception ex)
         {
@@ -223,10 +219,20 @@ public sealed class MainViewModel : INotifyPropertyChanged
             if (!cts.IsCancellationRequested)
                 StatusText = Loc.F("Main_SearchErrorFormat", ex.Message);
         }
-        finally
+    }
+
+    private async Task RecordHistoryAsync(string query)
+    {
+        try
         {
-            if (_searchCts == cts) IsSearching = false;
+            await _history.AddSearchAsync(query);
         }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Arama geçmişe yazılamadı.");
+            return;
+        }
+        await LoadHistoryAsync();
     }
 
     private async Task LoadHistoryAsync()
