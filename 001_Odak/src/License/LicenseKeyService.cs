@@ -8,9 +8,10 @@ namespace Odak.License;
 /// Attivazione della chiave di licenza e suo stato locale.
 /// The state (<see cref="LicenseState"/>) is kept in the app data folder and counts only while the
 /// server has not revoked it and it belongs to this machine (<see cref="LicenseHardwareId.Match"/>).
-/// Every start asks the licence server again (<see cref="VerifyInBackgroundAsync"/>); a refusal
-/// revokes the local state. With no usable licence <see cref="ActiveKey"/> and
-/// <see cref="ActiveEdition"/> are null and the app runs in Trial.
+/// The stored state counts only once the licence server has confirmed it in this run
+/// (<see cref="VerifyInBackgroundAsync"/>) or accepted an activation; a refusal revokes it. Until
+/// then, and with no usable licence, <see cref="ActiveKey"/> and <see cref="ActiveEdition"/> are
+/// null and the app runs in Trial.
 /// </summary>
 public static class LicenseKeyService
 {
@@ -52,23 +53,23 @@ public static class LicenseKeyService
             Log.Warning(ex, "Lisans durumu okunamadı.");
         }
 
-        var active = state != null && IsUsable(state) && LicenseHardwareId.Match(state.HardwareId);
         lock (_sync)
         {
             _state = state;
-            _active = active;
+            _active = false;
         }
     }
 
     /// <summary>
-    /// Asks the server whether the stored licence still stands. A refusal revokes it and raises
-    /// <see cref="LicenseChanged"/>; a server that can't be reached changes nothing.
+    /// Asks the server whether the stored licence still stands. Confirmation makes it active, a
+    /// refusal revokes it; either raises <see cref="LicenseChanged"/>. A server that can't be
+    /// reached changes nothing, so the app stays in Trial.
     /// </summary>
     public static Task VerifyInBackgroundAsync() => Task.Run(async () =>
     {
         LicenseState? state;
-        lock (_sync) state = _active ? _state : null;
-        if (state == null) return;
+        lock (_sync) state = _state;
+        if (state == null || !IsUsable(state) || !LicenseHardwareId.Match(state.HardwareId)) return;
 
         try
         {
@@ -78,18 +79,13 @@ public static class LicenseKeyService
                 // An activation in the meantime replaced the state; this answer is about the old one.
                 if (!ReferenceEquals(_state, state)) return;
                 state.LastCheckUtc = DateTime.UtcNow;
-                if (!reply.Accepted)
-                {
-                    state.Revoked = true;
-                    _active = false;
-                }
+                state.Revoked = !reply.Accepted;
+                _active = reply.Accepted;
                 Save(state);
             }
             if (!reply.Accepted)
-            {
                 Log.Warning("Lisans sunucusu lisansı doğrulamadı: {Message}", reply.Message);
-                LicenseChanged?.Invoke();
-            }
+            LicenseChanged?.Invoke();
         }
         catch (Exception ex)
         {
