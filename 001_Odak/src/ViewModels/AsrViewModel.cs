@@ -252,6 +252,10 @@ namespace Odak.ViewModels
 			{
 				_fullText = value;
 				OnPropertyChanged("FullText");
+				if (_resultSearchText.Length > 0)
+				{
+					RefreshHighlightedFullText();
+				}
 			}
 		}
 
@@ -324,8 +328,22 @@ namespace Odak.ViewModels
 					bool flag = MainViewModel.NormalizePreviewSearch(_resultSearchText) != MainViewModel.NormalizePreviewSearch(value);
 					_resultSearchText = value;
 					OnPropertyChanged("ResultSearchText");
+					if (flag)
+					{
+						RefreshHighlightedFullText();
+					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// The full text with each hit of the search text wrapped in \u0001 … \u0002, the marks the
+		/// highlight converter shows.
+		/// </summary>
+		private void RefreshHighlightedFullText()
+		{
+			string term = _resultSearchText.Trim();
+			HighlightedFullText = (term.Length == 0) ? _fullText : System.Text.RegularExpressions.Regex.Replace(_fullText, System.Text.RegularExpressions.Regex.Escape(term), (System.Text.RegularExpressions.Match m) => "\u0001" + m.Value + "\u0002", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 		}
 
 		public ICommand ClearResultSearchCommand { get; }
@@ -1202,6 +1220,9 @@ namespace Odak.ViewModels
 			{
 				StringBuilder stringBuilder = new StringBuilder();
 				int num = 1;
+				// Files follow one another on the subtitle timeline, so each file's times are
+				// shifted by the end of the files before it.
+				double offset = 0.0;
 				foreach (AsrMediaItemViewModel mediaItem in MediaItems)
 				{
 					foreach (AsrSegment segment in mediaItem.Segments)
@@ -1211,12 +1232,13 @@ namespace Odak.ViewModels
 							stringBuilder.AppendLine(num.ToString());
 							// Numbering runs across all files without resetting. Blank segments
 							// are skipped and use no number.
-							stringBuilder.AppendLine($"{SrtTime(segment.Start)} --> {SrtTime(segment.End)}");
+							stringBuilder.AppendLine($"{SrtTime(offset + segment.Start)} --> {SrtTime(offset + segment.End)}");
 							stringBuilder.AppendLine(segment.Text.Trim());
 							stringBuilder.AppendLine();
 							num++;
 						}
 					}
+					offset += mediaItem.Segments.Select((AsrSegment s) => s.End).DefaultIfEmpty(0.0).Max();
 				}
 				// Written without a byte order mark.
 				File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
@@ -1279,6 +1301,7 @@ namespace Odak.ViewModels
 			}
 			if (text != null)
 			{
+				_lastThumbPath = text;
 				try
 				{
 					BitmapImage bitmapImage = new BitmapImage();
