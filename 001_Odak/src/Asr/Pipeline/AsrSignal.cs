@@ -62,8 +62,8 @@ internal static class AsrSignal
 	/// <summary>
 	/// Cuts the samples into chunks of at most <see cref="ChunkMaxSeconds"/>: after
 	/// <see cref="ChunkMinSeconds"/> a chunk ends at the first pause, otherwise at its quietest
-	/// frame before the maximum. Speech is a frame above both <see cref="MinSpeechRms"/> and 2.5
-	/// times the recording's 20th-percentile level.
+	/// frame before the maximum. Speech is a frame above <see cref="MinSpeechRms"/> and the
+	/// recording's own noise level.
 	/// </summary>
 	public static List<AsrChunk> Split(float[] samples)
 	{
@@ -81,7 +81,9 @@ internal static class AsrSignal
 		}
 		var sorted = (float[])rms.Clone();
 		Array.Sort(sorted);
-		float threshold = Math.Max(MinSpeechRms, sorted[frames / 5] * 2.5f);
+		// 2.5 times the noise floor (10th percentile), but never above half the median level, so
+		// a recording with hardly any pause still reads as speech.
+		float threshold = Math.Max(MinSpeechRms, Math.Min(sorted[frames / 10] * 2.5f, sorted[frames / 2] * 0.5f));
 
 		int minFrames = (int)(ChunkMinSeconds / FrameSeconds), maxFrames = (int)(ChunkMaxSeconds / FrameSeconds);
 		int start = 0;
