@@ -223,8 +223,7 @@ namespace Odak.Asr
         private async Task<List<AsrSegment>> RunAsync(float[] samples, double offsetSeconds, AsrSettings settings, bool interim,
             Action<string> status, Action<double> progress, CancellationToken token)
         {
-            status?.Invoke(Loc.T("Asr_StatusLoadingModel"));
-            var engine = MainEngine(settings);
+            var engine = MainEngine(settings, status);
 
             // "auto" prefers the interface language, then the other of Turkish and English, and
             // lets chunks switch; a chosen language holds for the whole recording.
@@ -320,7 +319,7 @@ namespace Odak.Asr
             return result;
         }
 
-        private Engine MainEngine(AsrSettings settings)
+        private Engine MainEngine(AsrSettings settings, Action<string> status = null)
         {
             string path = ResolveModelPath(settings);
             lock (_sync)
@@ -334,6 +333,7 @@ namespace Odak.Asr
                 _kurmanji?.Dispose();
                 _kurmanji = null;
                 _kurmanjiMissing = false;
+                status?.Invoke(Loc.T("Asr_StatusLoadingModel"));
                 _engine = Load(path, settings.UseGpu);
                 return _engine;
             }
