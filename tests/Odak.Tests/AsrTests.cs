@@ -215,22 +215,26 @@ public class AsrTests
         Assert.Equal(0, AsrTextLanguage.CountWords(AsrTextCleaner.CleanText("(alkış) [BLANK_AUDIO]")));
     }
 
+    /// <summary>Two seconds of 44.1 kHz stereo: a 300 Hz tone, the right channel inverted at half level.</summary>
+    private static string StereoWav()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"asr_{Guid.NewGuid():N}.wav");
+        using var writer = new WaveFileWriter(path, new WaveFormat(44100, 16, 2));
+        for (int i = 0; i < 44100 * 2; i++)
+        {
+            float s = 0.4f * (float)Math.Sin(2 * Math.PI * 300 * i / 44100);
+            writer.WriteSample(s);
+            writer.WriteSample(-s * 0.5f);
+        }
+        return path;
+    }
+
     [Fact]
     public void Audio_DecodesWavTo16kMonoWithinTheLimit()
     {
-        string path = Path.Combine(Path.GetTempPath(), $"asr_{Guid.NewGuid():N}.wav");
+        string path = StereoWav();
         try
         {
-            using (var writer = new WaveFileWriter(path, new WaveFormat(44100, 16, 2)))
-            {
-                for (int i = 0; i < 44100 * 2; i++)
-                {
-                    float s = 0.4f * (float)Math.Sin(2 * Math.PI * 300 * i / 44100);
-                    writer.WriteSample(s);
-                    writer.WriteSample(-s * 0.5f);
-                }
-            }
-
             var all = AsrAudio.Decode(path, 0, 0, CancellationToken.None);
             var first = AsrAudio.Decode(path, 0, 1, CancellationToken.None);
 
@@ -238,6 +242,29 @@ public class AsrTests
             Assert.InRange(all.Length, 31900, 32100);
             Assert.Equal(Rate, first.Length);
             Assert.InRange(all.Max(), 0.08, 0.12);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task TranscribeRange_ReportsAMissingModelAndHonoursThePerFileTimeout()
+    {
+        string path = StereoWav();
+        string model = Path.Combine(Path.GetTempPath(), $"missing_{Guid.NewGuid():N}.bin");
+        var settings = new Odak.Models.AsrSettings { ModelPath = model };
+        try
+        {
+            var service = new AsrService();
+            var missing = await Assert.ThrowsAsync<FileNotFoundException>(() =>
+                service.TranscribeRangeAsync(path, settings, 0, 0, CancellationToken.None, null!, null!, TimeSpan.FromMinutes(1)));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                service.TranscribeRangeAsync(path, settings, 0, 0, CancellationToken.None, null!, null!, TimeSpan.FromTicks(1)));
+
+            Assert.Equal(model, missing.FileName);
+            Assert.False(File.Exists(model));
         }
         finally
         {
