@@ -53,7 +53,7 @@ namespace Odak.Asr
 
         private readonly object _sync = new();
         private WaveInEvent _waveIn;
-        private Channel<Utterance> _channel;
+        private readonly Channel<Utterance> _channel = Channel.CreateUnbounded<Utterance>(new UnboundedChannelOptions { SingleReader = true });
         private readonly List<float> _current = new();
         private bool _pushToTalk;
         private bool _inSpeech;
@@ -66,7 +66,6 @@ namespace Odak.Asr
         public ChannelReader<Utterance> Start(bool pushToTalk)
         {
             _pushToTalk = pushToTalk;
-            _channel = Channel.CreateUnbounded<Utterance>(new UnboundedChannelOptions { SingleReader = true });
             _waveIn = new WaveInEvent
             {
                 WaveFormat = new WaveFormat(SampleRate, 16, 1),
@@ -100,7 +99,7 @@ namespace Odak.Asr
             catch
             {
                 Flush();
-                _channel?.Writer.TryComplete();
+                _channel.Writer.TryComplete();
             }
         }
 
@@ -145,7 +144,7 @@ namespace Odak.Asr
                 else if (_sinceInterimMs >= InterimMilliseconds)
                 {
                     _sinceInterimMs = 0;
-                    _channel?.Writer.TryWrite(new Utterance { IsFinal = false, Samples = _current.ToArray() });
+                    _channel.Writer.TryWrite(new Utterance { IsFinal = false, Samples = _current.ToArray() });
                 }
             }
         }
@@ -163,7 +162,7 @@ namespace Odak.Asr
 
         private void Emit()
         {
-            _channel?.Writer.TryWrite(new Utterance { IsFinal = true, Samples = _current.ToArray() });
+            _channel.Writer.TryWrite(new Utterance { IsFinal = true, Samples = _current.ToArray() });
             _current.Clear();
             _inSpeech = false;
             _silentMs = 0;
@@ -180,7 +179,7 @@ namespace Odak.Asr
             {
             }
             _waveIn = null;
-            _channel?.Writer.TryComplete();
+            _channel.Writer.TryComplete();
         }
     }
 }
