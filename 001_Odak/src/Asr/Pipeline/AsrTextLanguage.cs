@@ -67,6 +67,11 @@ internal static class AsrTextLanguage
 			if (script is not null) scripts[script] = scripts.TryGetValue(script, out int n) ? n + 1 : 1;
 		}
 		if (letters == 0) return (null, 0);
+		// Japanese writes Han characters between its kana, so any kana makes the Han share Japanese.
+		if (scripts.TryGetValue("ja", out int kana) && scripts.Remove("zh", out int han))
+		{
+			scripts["ja"] = kana + han;
+		}
 		if (scripts.Count > 0)
 		{
 			var top = scripts.OrderByDescending(kv => kv.Value).First();
