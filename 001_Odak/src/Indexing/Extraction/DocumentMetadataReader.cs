@@ -1,5 +1,6 @@
 using CfbReader = DocSharp.Binary.StructuredStorage.Reader;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Compression;
 using System.Text;
 using System.Xml.Linq;
@@ -16,6 +17,13 @@ namespace Odak.Indexing.Extraction
     public static class DocumentMetadataReader
     {
         private const int MaxTextLength = 256;
+
+        static DocumentMetadataReader()
+        {
+            // The summary stream's code page (1252, 1254, ...) is decoded with Encoding.GetEncoding,
+            // which knows these only once the code pages provider is registered.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
 
         private static readonly HashSet<string> OpenXmlExtensions = new(StringComparer.OrdinalIgnoreCase)
         {
