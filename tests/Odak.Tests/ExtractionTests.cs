@@ -1,0 +1,192 @@
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using Odak.Indexing.Extraction;
+using Odak.Models;
+using PageSize = UglyToad.PdfPig.Content.PageSize;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using PdfPoint = UglyToad.PdfPig.Core.PdfPoint;
+
+namespace Odak.Tests;
+
+public sealed class ExtractionTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("odak-extract-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private static Task<(string Text, string? Type)> Extract(string path, string ext, OcrSettings? ocr = null)
+        => FileProcessor.ExtractTextWithTypeAsync(path, ext, ocr, null, 1, 1, CancellationToken.None);
+
+    private string MakeDocx(string name, string text)
+    {
+        var path = Path.Combine(_dir, name);
+        using (var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            main.Document = new Document(new Body(new Paragraph(new Run(new Text(text)))));
+        }
+        return path;
+    }
+
+    [Fact]
+    public async Task Docx_text_is_extracted_unless_content_indexing_is_off()
+    {
+        var path = MakeDocx("rapor.docx", "Müşteri sözleşmesi imzalandı");
+
+        var (text, type) = await Extract(path, ".docx");
+        Assert.Contains("Müşteri sözleşmesi imzalandı", text);
+        Assert.Null(type);
+
+        // "Metadata only" indexing: no content is read.
+        var (off, _) = await Extract(path, ".docx", new OcrSettings { IndexContent = false });
+        Assert.Equal(string.Empty, off);
+    }
+
+    [Fact]
+    public async Task Pdf_pages_are_separated_by_form_feeds()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        builder.AddPage(PageSize.A4).AddText("First page invoice", 12, new PdfPoint(40, 700), font);
+        builder.AddPage(PageSize.A4).AddText("Second page receipt", 12, new PdfPoint(40, 700), font);
+        var path = Path.Combine(_dir, "belge.pdf");
+        File.WriteAllBytes(path, builder.Build());
+
+        var (text, _) = await Extract(path, ".pdf");
+
+        var pages = text.Split('\f');
+        Assert.Equal(2, pages.Length);
+        Assert.Contains("invoice", pages[0]);
+        Assert.Contains("receipt", pages[1]);
+    }
+
+    [Fact]
+    public void Low_text_pages_send_a_pdf_to_ocr()
+    {
+        var full = new string('a', 400);
+        Assert.False(FileProcessor.TextHasLowTextPages(full + "\f" + full + "\f" + full, 30, 0.2, 300));
+        // One page in three is a scan without text.
+        Assert.True(FileProcessor.TextHasLowTextPages(full + "\f \f" + full, 30, 0.2, 300));
+    }
+
+    [Fact]
+    public async Task Xlsx_shared_strings_and_numbers_are_extracted()
+    {
+        var path = Path.Combine(_dir, "tablo.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Fatura");
+            ws.Cell(1, 1).Value = "Tedarikçi";
+            ws.Cell(1, 2).Value = 1234.5;
+            ws.Cell(2, 1).Value = "Kırtasiye";
+            wb.SaveAs(path);
+        }
+
+        var (text, _) = await Extract(path, ".xlsx");
+
+        Assert.Contains("Tedarikçi", text);
+        Assert.Contains("1234.5", text);
+        Assert.Contains("Kırtasiye", text);
+    }
+
+    [Fact]
+    public async Task Entries_of_nested_zips_are_read_through_their_virtual_path()
+    {
+        var innerBytes = new MemoryStream();
+        using (var inner = new ZipArchive(innerBytes, ZipArchiveMode.Create, leaveOpen: true))
+        using (var w = new StreamWriter(inner.CreateEntry("notlar/toplanti.txt").Open(), new UTF8Encoding(false)))
+            w.Write("Toplantı tutanağı");
+        var path = Path.Combine(_dir, "paket.zip");
+        using (var outer = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            using var s = outer.CreateEntry("ic.zip").Open();
+            s.Write(innerBytes.ToArray());
+        }
+
+        var (text, _) = await Extract(path + "||ic.zip||notlar/toplanti.txt", ".txt");
+        Assert.Equal("Toplantı tutanağı", text);
+
+        var (missing, _) = await Extract(path + "||ic.zip||yok.txt", ".txt");
+        Assert.Equal(string.Empty, missing);
+    }
+
+    [Fact]
+    public async Task Content_type_wins_over_a_wrong_or_recovered_extension()
+    {
+        // A recovered file keeps no extension of its own; its type comes from the content.
+        var docx = MakeDocx("x.docx", "kurtarıldı");
+        var recovered = Path.Combine(_dir, "f0001.file");
+        File.Move(docx, recovered);
+        Assert.True(FileProcessor.IsRecoveredExtension(".file"));
+        Assert.Equal(".docx", FileProcessor.DetectFileType(recovered));
+
+        // An RTF saved as .xls: the .xls reader fails, the content is read as RTF and reported so.
+        var rtf = Path.Combine(_dir, "liste.xls");
+        File.WriteAllText(rtf, @"{\rtf1\ansi\ansicpg1254{\fonttbl{\f0 Arial;}}\f0 Stok listesi\par ba\'f0lant\'fd}");
+        var (text, type) = await Extract(rtf, ".xls");
+        Assert.Equal(".rtf", type);
+        Assert.Contains("Stok listesi", text);
+        Assert.Contains("bağlantı", text);
+        Assert.DoesNotContain("Arial", text);
+    }
+
+    [Fact]
+    public void Legacy_office_authors_are_read_from_the_summary_stream()
+    {
+        var path = Path.Combine(_dir, "eski.doc");
+        using (var root = OpenMcdf.RootStorage.Create(path))
+        using (var stream = root.CreateStream("\u0005SummaryInformation"))
+        {
+            // "Şükrü Işık" in code page 1254 (Turkish), which .NET knows only through the code
+            // pages provider.
+            var author = new byte[] { 0xDE, 0xFC, (byte)'k', (byte)'r', 0xFC, (byte)' ', (byte)'I', 0xFE, 0xFD, (byte)'k', 0 };
+            stream.Write(SummaryInformation(1254, author, "Ayşe Yılmaz"));
+        }
+
+        var meta = DocumentMetadataReader.Read(path);
+
+        Assert.Equal("Şükrü Işık", meta.Author);
+        Assert.Equal("Ayşe Yılmaz", meta.LastAuthor);
+    }
+
+    /// <summary>
+    /// A property set stream with one section: code page (PID 1), author (PID 4) as an 8-bit
+    /// string in that code page and last author (PID 8) as UTF-16.
+    /// </summary>
+    private static byte[] SummaryInformation(int codePage, byte[] ansi, string lastAuthor)
+    {
+        var values = new MemoryStream();
+        var v = new BinaryWriter(values);
+        var offsets = new List<(int Pid, int Offset)>();
+        const int sectionHeader = 8 + 3 * 8;
+
+        offsets.Add((1, sectionHeader + (int)values.Length));
+        v.Write((ushort)0x0002); v.Write((ushort)0); v.Write((ushort)codePage); v.Write((ushort)0);
+
+        offsets.Add((4, sectionHeader + (int)values.Length));
+        v.Write(0x1E); v.Write(ansi.Length); v.Write(ansi); Pad(v);
+
+        offsets.Add((8, sectionHeader + (int)values.Length));
+        var wide = Encoding.Unicode.GetBytes(lastAuthor + "\0");
+        v.Write(0x1F); v.Write(wide.Length / 2); v.Write(wide); Pad(v);
+
+        var result = new MemoryStream();
+        var w = new BinaryWriter(result);
+        w.Write((ushort)0xFFFE); w.Write((ushort)0); w.Write(0x00020006); w.Write(new byte[16]); w.Write(1);
+        w.Write(new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9").ToByteArray()); w.Write(48);
+        w.Write(sectionHeader + (int)values.Length); w.Write(offsets.Count);
+        foreach (var (pid, offset) in offsets) { w.Write(pid); w.Write(offset); }
+        w.Write(values.ToArray());
+        return result.ToArray();
+
+        static void Pad(BinaryWriter bw)
+        {
+            while (bw.BaseStream.Length % 4 != 0) bw.Write((byte)0);
+        }
+    }
+}
