@@ -52,6 +52,8 @@ public static class FileProcessor
             [".xlsx"] = (s, _) => OpenXmlZipText.ReadExcel(s, MaxTextChars),
             [".xlsm"] = (s, _) => OpenXmlZipText.ReadExcel(s, MaxTextChars),
             [".xltx"] = (s, _) => OpenXmlZipText.ReadExcel(s, MaxTextChars),
+            [".doc"] = ReadWordBinary,
+            [".dot"] = ReadWordBinary,
             [".xls"] = ReadExcelBinary,
             [".xlsb"] = ReadExcelBinary,
             [".odt"] = ReadOdf,
@@ -167,6 +169,8 @@ public static class FileProcessor
     /// <summary>
     /// Metni çıkarır. İkinci değer, içerik uzantıdan başka bir türe çıktığında o türdür (yoksa
     /// null). İçerik indeksleme kapalıysa (<see cref="OcrSettings.IndexContent"/>) metin boş döner.
+    /// OCR here is the caller's (CreateDocumentCoreAsync); the progress and the file counts are
+    /// the caller's own and reading one file reports nothing of its own.
     /// </summary>
     public static Task<(string Text, string? Type)> ExtractTextWithTypeAsync(
         string path, string ext, OcrSettings? ocrSettings, IProgress<ProgressReportModel>? progress,
@@ -180,10 +184,6 @@ public static class FileProcessor
             token.ThrowIfCancellationRequested();
             using var stream = OpenSource(path);
             if (stream == null) return (string.Empty, (string?)null);
-            progress?.Report(new ProgressReportModel
-            {
-                Current = currentCount, Total = totalCount, CurrentFile = path, Message = GetDisplayName(path)
-            });
 
             string text = string.Empty;
             if (HasContentExtractor(ext))
@@ -220,13 +220,6 @@ public static class FileProcessor
     }
 
     #region Kaynak açma
-
-    private static string GetDisplayName(string path)
-    {
-        var idx = path.LastIndexOf(EntrySeparator, StringComparison.Ordinal);
-        var name = idx >= 0 ? path[(idx + EntrySeparator.Length)..] : path;
-        return Path.GetFileName(name.Replace('/', Path.DirectorySeparatorChar));
-    }
 
     /// <summary>
     /// A seekable stream over a file, or over an archive entry ("a.zip||dir/b.pdf", nested
@@ -489,6 +482,62 @@ public static class FileProcessor
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Word 97-2003 (.doc): the document's text through its piece table (the CLX in the table
+    /// stream), each piece either 8-bit (code page 1252) or UTF-16. Encrypted files give nothing.
+    /// </summary>
+    private static string ReadWordBinary(Stream stream, CancellationToken token)
+    {
+        using var root = OpenMcdf.RootStorage.Open(stream, OpenMcdf.StorageModeFlags.LeaveOpen);
+        var word = ReadAll(root.OpenStream("WordDocument"));
+        ushort flags = BitConverter.ToUInt16(word, 0x0A);
+        if ((flags & 0x0100) != 0) return string.Empty;
+        // fWhichTblStm chooses the table stream; fcClx/lcbClx point at the piece table in it.
+        var table = ReadAll(root.OpenStream((flags & 0x0200) != 0 ? "1Table" : "0Table"));
+        int fcClx = BitConverter.ToInt32(word, 0x01A2);
+        int lcbClx = BitConverter.ToInt32(word, 0x01A6);
+        int pos = fcClx, end = Math.Min(table.Length, fcClx + lcbClx);
+        // Property runs (0x01) come before the piece table (0x02).
+        while (pos < end && table[pos] == 0x01) pos += 3 + BitConverter.ToInt16(table, pos + 1);
+        if (pos + 5 > end || table[pos] != 0x02) return string.Empty;
+        int lcb = BitConverter.ToInt32(table, pos + 1);
+        int plc = pos + 5;
+        int pieces = (lcb - 4) / 12;
+        var cp1252 = Encoding.GetEncoding(1252);
+        var sb = new StringBuilder();
+        for (int i = 0; i < pieces && sb.Length < MaxTextChars; i++)
+        {
+            token.ThrowIfCancellationRequested();
+            int chars = BitConverter.ToInt32(table, plc + (i + 1) * 4) - BitConverter.ToInt32(table, plc + i * 4);
+            uint fc = BitConverter.ToUInt32(table, plc + (pieces + 1) * 4 + i * 8 + 2);
+            bool compressed = (fc & 0x40000000) != 0;
+            int offset = compressed ? (int)((fc & ~0x40000000u) / 2) : (int)fc;
+            int bytes = compressed ? chars : chars * 2;
+            if (chars <= 0 || offset < 0 || offset + bytes > word.Length) continue;
+            sb.Append(compressed ? cp1252.GetString(word, offset, bytes) : Encoding.Unicode.GetString(word, offset, bytes));
+        }
+        // Paragraph and cell marks become line breaks and tabs; field marks and other control
+        // characters are dropped.
+        var text = new StringBuilder(sb.Length);
+        foreach (var c in sb.ToString())
+        {
+            if (c == '\r' || c == '\v') text.Append('\n');
+            else if (c == '\a') text.Append('\t');
+            else if (c >= ' ' || c is '\t' or '\f') text.Append(c);
+        }
+        return text.ToString();
+    }
+
+    private static byte[] ReadAll(Stream stream)
+    {
+        using (stream)
+        {
+            var data = new byte[stream.Length];
+            ReadAtLeast(stream, data);
+            return data;
+        }
+    }
+
     /// <summary>OpenDocument: the text of content.xml, one line per paragraph or heading.</summary>
     private static string ReadOdf(Stream stream, CancellationToken token)
     {
@@ -496,7 +545,8 @@ public static class FileProcessor
         using var zip = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: true);
         var entry = zip.GetEntry("content.xml");
         if (entry == null) return string.Empty;
-        using var xml = XmlReader.Create(entry.Open(), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
+        using var es = entry.Open();
+        using var xml = XmlReader.Create(es, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore });
         var sb = new StringBuilder();
         while (xml.Read() && sb.Length < MaxTextChars)
         {
@@ -593,7 +643,7 @@ public static class FileProcessor
 
     private static string ReadMsg(Stream stream, CancellationToken token)
     {
-        using var message = new MsgReader.Outlook.Storage.Message(stream, FileAccess.Read);
+        using var message = new MsgReader.Outlook.Storage.Message(stream, FileAccess.Read, leaveStreamOpen: true);
         var sb = new StringBuilder();
         AppendLine(sb, message.Subject);
         AppendLine(sb, message.Sender?.DisplayName);
