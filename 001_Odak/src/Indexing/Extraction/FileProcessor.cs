@@ -176,23 +176,21 @@ public static class FileProcessor
         string path, string ext, OcrSettings? ocrSettings, IProgress<ProgressReportModel>? progress,
         int currentCount, int totalCount, CancellationToken token)
     {
-        if (ocrSettings != null && !ocrSettings.IndexContent)
-            return Task.FromResult((string.Empty, (string?)null));
         ext = (ext ?? string.Empty).ToLowerInvariant();
+        // Types without an extractor (media, images, archives) are not opened at all.
+        if ((ocrSettings != null && !ocrSettings.IndexContent) || !HasContentExtractor(ext))
+            return Task.FromResult((string.Empty, (string?)null));
         return Task.Run(() =>
         {
             token.ThrowIfCancellationRequested();
             using var stream = OpenSource(path);
             if (stream == null) return (string.Empty, (string?)null);
 
-            string text = string.Empty;
-            if (HasContentExtractor(ext))
-            {
-                try { text = ExtractFromStream(stream, ext, token); }
-                catch (OperationCanceledException) { throw; }
-                catch { text = string.Empty; }
-            }
-            if (text.Length > 0 || !HasContentExtractor(ext)) return (text, (string?)null);
+            string text;
+            try { text = ExtractFromStream(stream, ext, token); }
+            catch (OperationCanceledException) { throw; }
+            catch { text = string.Empty; }
+            if (text.Length > 0) return (text, (string?)null);
 
             // The extension's extractor found nothing: the content may be of another type (for
             // example an RTF or HTML saved as .doc/.xls).
