@@ -116,6 +116,47 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public async Task Iso_image_files_are_listed_and_read_by_key()
+    {
+        var content = Encoding.ASCII.GetBytes("disk image note");
+        var iso = new byte[21 * 2048];
+        void Record(int pos, int extent, int size, bool dir, string name)
+        {
+            var n = name == "." ? new byte[] { 0 } : name == ".." ? new byte[] { 1 } : Encoding.ASCII.GetBytes(name);
+            iso[pos] = (byte)(33 + n.Length + (n.Length % 2 == 0 ? 1 : 0));
+            BitConverter.GetBytes(extent).CopyTo(iso, pos + 2);
+            BitConverter.GetBytes(size).CopyTo(iso, pos + 10);
+            iso[pos + 18] = 124; iso[pos + 19] = 3; iso[pos + 20] = 15; iso[pos + 21] = 10;
+            iso[pos + 25] = (byte)(dir ? 2 : 0);
+            iso[pos + 32] = (byte)n.Length;
+            n.CopyTo(iso, pos + 33);
+        }
+        void Descriptor(int sector, byte type) { iso[sector * 2048] = type; Encoding.ASCII.GetBytes("CD001").CopyTo(iso, sector * 2048 + 1); }
+        Descriptor(16, 1);
+        Record(16 * 2048 + 156, 18, 2048, true, ".");
+        Descriptor(17, 255);
+        Record(18 * 2048, 18, 2048, true, ".");
+        Record(18 * 2048 + 34, 18, 2048, true, "..");
+        Record(18 * 2048 + 68, 19, 2048, true, "DOCS");
+        Record(19 * 2048, 19, 2048, true, ".");
+        Record(19 * 2048 + 34, 18, 2048, true, "..");
+        Record(19 * 2048 + 68, 20, content.Length, false, "NOTE.TXT;1");
+        content.CopyTo(iso, 20 * 2048);
+        var path = Path.Combine(_dir, "arsiv.iso");
+        File.WriteAllBytes(path, iso);
+
+        using (var image = new IsoImage(path))
+        {
+            var (key, size, date) = Assert.Single(image.EnumerateFiles());
+            Assert.Equal("DOCS/NOTE.TXT", key);
+            Assert.Equal(content.Length, size);
+            Assert.Equal(new DateTime(2024, 3, 15, 10, 0, 0), date);
+        }
+        var (text, _) = await Extract(path + "||DOCS/NOTE.TXT", ".txt");
+        Assert.Equal("disk image note", text);
+    }
+
+    [Fact]
     public async Task Content_type_wins_over_a_wrong_or_recovered_extension()
     {
         // A recovered file keeps no extension of its own; its type comes from the content.
