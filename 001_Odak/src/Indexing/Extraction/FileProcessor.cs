@@ -194,7 +194,9 @@ public static class FileProcessor
 
             // The extension's extractor found nothing: the content may be of another type (for
             // example an RTF or HTML saved as .doc/.xls).
-            var detected = DetectFromStream(stream);
+            string? detected;
+            try { detected = DetectFromStream(stream); }
+            catch { detected = null; }
             if (detected == null || detected == ext || !HasContentExtractor(detected))
                 return (text, (string?)null);
             try { return (ExtractFromStream(stream, detected, token), (string?)detected); }
