@@ -3,6 +3,7 @@ using System.IO;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Odak.Common;
+using Odak.Configuration;
 using Odak.Models;
 
 namespace Odak.Indexing;
@@ -13,8 +14,7 @@ namespace Odak.Indexing;
 /// </summary>
 public class IndexSettingsService
 {
-    private static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Odak", "indexes.json");
+    private static readonly string FilePath = Path.Combine(UserSettingsService.DefaultFolder, "indexes.json");
 
     private readonly ILogger<IndexSettingsService> _logger;
     private readonly object _saveLock = new();
@@ -41,7 +41,6 @@ public class IndexSettingsService
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 AtomicFile.WriteAllText(FilePath, JsonConvert.SerializeObject(Indexes.ToList(), Formatting.Indented));
             }
             catch (Exception ex)
