@@ -661,7 +661,7 @@ public static class FileProcessor
         if (!string.IsNullOrWhiteSpace(text)) sb.Append(text.Trim()).Append('\n');
     }
 
-    private static readonly Regex HtmlSkipRegex = new(@"<(script|style|head)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    private static readonly Regex HtmlSkipRegex = new(@"<(script|style)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex HtmlBreakRegex = new(@"<(br|/p|/div|/tr|/li|/h[1-6]|/title)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex HtmlTagRegex = new(@"<!--.*?-->|<[^>]*>", RegexOptions.Singleline | RegexOptions.Compiled);
 
@@ -680,7 +680,7 @@ public static class FileProcessor
         var skipWords = new HashSet<string>(StringComparer.Ordinal)
         {
             "fonttbl", "colortbl", "stylesheet", "info", "pict", "object", "themedata", "colorschememapping",
-            "datastore", "latentstyles", "listtable", "listoverridetable", "rsidtbl", "generator", "xmlnstbl", "header", "footer",
+            "datastore", "latentstyles", "listtable", "listoverridetable", "rsidtbl", "generator", "xmlnstbl",
         };
         var sb = new StringBuilder();
         var stack = new Stack<(bool Skip, int Uc)>();
