@@ -252,7 +252,7 @@ namespace Odak.Search
             return $"{FldDate}:[{start} TO {end}]";
         }
 
-        private static (DateTime, DateTime) CurrentPeriod(string unit, DateTime now)
+        private static (DateTime Start, DateTime End) CurrentPeriod(string unit, DateTime now)
         {
             if (unit == "hafta")
             {
@@ -264,7 +264,7 @@ namespace Odak.Search
             return (new DateTime(now.Year, 1, 1), now);
         }
 
-        private static (DateTime, DateTime) PreviousPeriod(string unit, DateTime now)
+        private static (DateTime Start, DateTime End) PreviousPeriod(string unit, DateTime now)
         {
             if (unit == "hafta")
             {

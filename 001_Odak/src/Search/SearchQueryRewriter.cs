@@ -44,31 +44,6 @@ public static partial class SearchQueryRewriter
     private static readonly Dictionary<string, int> TrTens = null!;
     private static readonly Dictionary<string, long> TrScales = null!;
 
-    /// <summary>
-    /// Fills the number-word tables used by the Turkish number parsing. The comparers are ordinal
-    /// and do not fold, so every dotless or ASCII spelling a user may type ("üç", "uç", "uc") must
-    /// be listed as its own key.
-    /// </summary>
-    static SearchQueryRewriter()
-    {
-        TrUnits = new(StringComparer.Ordinal)
-        {
-            ["sıfır"] = 0, ["bir"] = 1, ["iki"] = 2, ["üç"] = 3, ["uç"] = 3, ["uc"] = 3,
-            ["dört"] = 4, ["dort"] = 4, ["beş"] = 5, ["bes"] = 5, ["altı"] = 6, ["alti"] = 6,
-            ["yedi"] = 7, ["sekiz"] = 8, ["dokuz"] = 9
-        };
-        TrTens = new(StringComparer.Ordinal)
-        {
-            ["on"] = 10, ["yirmi"] = 20, ["otuz"] = 30, ["kırk"] = 40, ["kirk"] = 40,
-            ["elli"] = 50, ["altmış"] = 60, ["altmis"] = 60, ["yetmiş"] = 70, ["yetmis"] = 70,
-            ["seksen"] = 80, ["doksan"] = 90
-        };
-        TrScales = new(StringComparer.Ordinal)
-        {
-            ["yüz"] = 100, ["yuz"] = 100, ["bin"] = 1000
-        };
-    }
-
     private static readonly Dictionary<string, int> Months = new(StringComparer.Ordinal)
     {
         ["ocak"] = 1, ["şubat"] = 2, ["subat"] = 2, ["mart"] = 3, ["nisan"] = 4,
@@ -559,9 +534,13 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// FilenameAndOrConnectors is declared outside this file. Static initializers run in textual
-    /// order within one file, but the language does not define the order across files of a partial
-    /// class. This initializer therefore relies on that array already being set when it runs.
+    /// The one-word "and"/"or" connectors that may join names in a file-name phrase.
+    /// </summary>
+    private static readonly string[] FilenameAndOrConnectors = { "ve", "veya", "yada", "yahut", "veyahut", "ile", "and", "or" };
+
+    /// <summary>
+    /// FilenameAndOrConnectors is declared just above. Static initializers run in textual order
+    /// within one file, so that array is already set when this initializer runs.
     /// </summary>
     private static readonly Regex OrConnectorRegex = new(
         @"^(" + string.Join("|", FilenameAndOrConnectors) + @")[.,;:!?…]*$",
