@@ -37,7 +37,7 @@ namespace Odak.Search
             // The modification ticks give a changed file a new cache entry. Paths compare
             // case-insensitively.
             string key = item.Path + "|" + item.ModificationDate.Ticks.ToString();
-            if (_cache.TryGetValue(key, out DocumentMetadata? cached))
+            if (_cache.TryGetValue(key, out DocumentMetadata cached))
             {
                 Apply(item, cached);
                 return;
