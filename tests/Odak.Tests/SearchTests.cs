@@ -1,6 +1,7 @@
 using System.IO;
 using Microsoft.Data.Sqlite;
 using Odak.Localization;
+using Odak.Models;
 using Odak.Search;
 
 namespace Odak.Tests;
@@ -57,6 +58,23 @@ public class SearchTests
         Assert.False(result.HasStructure);
         Assert.Equal("Yıllık Bütçe Raporu", result.Query);
         Assert.Equal(string.Empty, result.Description);
+    }
+
+    [Fact]
+    public void CsvExport_QuotesAndGuardsFieldsAsItsCommentsSay()
+    {
+        var rows = new[]
+        {
+            new SearchResult { FileName = "=HYPERLINK(\"x\")", Extension = ".xlsx", Size = 1024, IndexName = " Arşiv", Path = @"C:\a;b\rapor.xlsx" },
+            new SearchResult { FileName = "not.txt", Extension = ".txt", Size = 0, IndexName = "", Path = "-c" }
+        };
+
+        string csv = new CsvExportService().ExportToCsv(rows);
+
+        string[] lines = csv.Split(Environment.NewLine);
+        Assert.Equal("\uFEFF" + Loc.T("Export_CsvHeader"), lines[0]);
+        Assert.Equal("\"'=HYPERLINK(\"\"x\"\")\";.xlsx;1024;\" Arşiv\";\"C:\\a;b\\rapor.xlsx\"", lines[1]);
+        Assert.Equal("not.txt;.txt;0;;'-c", lines[2]);
     }
 
     [Fact]
