@@ -323,7 +323,8 @@ public static partial class SearchQueryRewriter
     private const string RelationPattern = @"(önce\w*|once\w*|sonra\w*|beri|itibaren|bu\s+yana|kadar)";
 
     /// <summary>
-    /// A recent span with a unit, such as "son üç ay" or "geçen 10 günde"; a bare "son hafta" counts one.
+    /// A recent span with a unit, such as "son üç ay" or "geçen 10 günde"; a bare "son hafta"
+    /// counts one.
     /// </summary>
     private static readonly Regex CountRangeRegex = new(
         @"^(\d+)\s*[-–—]\s*(\d+)\s+" + UnitPattern + UnitSuffix + @"$",
