@@ -78,6 +78,33 @@ public class SearchTests
     }
 
     [Fact]
+    public async Task MetadataLoader_FillsAuthorsAndCreationDateOfTheRow()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "OdakSearchTests_" + Guid.NewGuid().ToString("N") + ".docx");
+        try
+        {
+            using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("docProps/core.xml").Open()))
+                writer.Write("<cp:coreProperties xmlns:cp=\"http://schemas.openxmlformats.org/package/2006/metadata/core-properties\" " +
+                    "xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:creator>Ayşe</dc:creator>" +
+                    "<cp:lastModifiedBy>Mehmet</cp:lastModifiedBy></cp:coreProperties>");
+            var row = new SearchResult { Path = path, ModificationDate = File.GetLastWriteTime(path) };
+
+            FileMetadataLoader.Request(row);
+            for (int i = 0; i < 100 && row.LastAuthor == null; i++)
+                await Task.Delay(50);
+
+            Assert.Equal("Ayşe", row.Author);
+            Assert.Equal("Mehmet", row.LastAuthor);
+            Assert.NotNull(row.CreationDate);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public async Task History_RecordsSearchesAndListsRecentDistinctOnesNewestFirst()
     {
         string folder = Path.Combine(Path.GetTempPath(), "OdakSearchTests_" + Guid.NewGuid().ToString("N"));
