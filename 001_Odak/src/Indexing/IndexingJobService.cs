@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
@@ -304,9 +305,9 @@ public sealed class IndexingJobService
             return UpdateAbortResult.NothingToAbort;
         }
 
-        // publishedOnly: true is passed here, while AbortUpdateEverywhereAsync passes false after
+        // dryRun: true is passed here, while AbortUpdateEverywhereAsync passes false after
         // waiting for the job to stop.
-        return lucene.AbortDistributedUpdate(indexPath, publishedOnly: true);
+        return lucene.AbortDistributedUpdate(indexPath, dryRun: true);
     }
 
     /// <summary>
@@ -330,11 +331,11 @@ public sealed class IndexingJobService
             return UpdateAbortResult.NothingToAbort;
         }
 
-        var result = await Task.Run(() => lucene.AbortDistributedUpdate(job.IndexPath, publishedOnly: false))
+        var result = await Task.Run(() => lucene.AbortDistributedUpdate(job.IndexPath, dryRun: false))
             .ConfigureAwait(false);
-        // The definition is resynced only for a partial abort; for other results the saved
-        // definition is left as it is.
-        if (result == UpdateAbortResult.PartiallyAborted)
+        // The definition is resynced only when the previous settings were restored; for other
+        // results the saved definition is left as it is.
+        if (result == UpdateAbortResult.Aborted)
         {
             await SyncTargetFromStoredAsync(job).ConfigureAwait(false);
         }
@@ -362,6 +363,7 @@ public sealed class IndexingJobService
                 // The state is set to Running under the lock, so Cancel sees Running and does not
                 // mark the job finished while it is starting.
                 job.State = IndexingJobState.Running;
+                job.StartedAt = DateTime.Now;
             }
 
             try
@@ -403,11 +405,11 @@ public sealed class IndexingJobService
                     {
                         var count = await Task.Run(() => _indexService.CreateIndex(job.IndexPath, job.SourcePaths, job.OcrSettings, job.AsrSettings, job.Extensions, job.Cts.Token, progress, resume: job.Resume, excludedPaths: job.ExcludedPaths)).ConfigureAwait(false);
                         job.ResultCount = count;
-                        job.State = IndexingJobState.Completed;
+                        job.State = IndexingJobState.Succeeded;
                         job.StatusMessage = Loc.F("IndexingJob_CreateCompletedFormat", count);
 
                         // CreateIndex can return normally after a cancel request, so the token is
-                        // checked after the call and overrides the Completed state set just above.
+                        // checked after the call and overrides the Succeeded state set just above.
                         if (job.Cts.IsCancellationRequested)
                         {
                             job.State = IndexingJobState.Canceled;
@@ -440,7 +442,7 @@ public sealed class IndexingJobService
                         }
                         else
                         {
-                            job.State = IndexingJobState.Completed;
+                            job.State = IndexingJobState.Succeeded;
                             job.StatusMessage = Loc.F("IndexingJob_UpdateCompletedFormat", result.Added.Count, result.Updated.Count, result.Deleted.Count);
                             LogJobCompleted(job);
                         }
@@ -455,6 +457,7 @@ public sealed class IndexingJobService
         catch (Exception ex)
         {
             job.State = IndexingJobState.Failed;
+            job.ErrorMessage = ex.Message;
             job.StatusMessage = Loc.F("IndexingJob_FailedFormat", ex.Message);
             AppLog.Error(ex, "İndekste başarısız: {IndexName} ({Kind})", job.IndexName, job.Kind);
         }
@@ -653,7 +656,7 @@ public sealed class IndexingJobService
             // throws, it counts as nothing to keep.
             hasManifest = ShardLayout.IsShardedIndex(job.IndexPath)
                           && (ShardLayout.FindPublishedParts(job.IndexPath).Count > 0
-                              || ShardLeaseManager.GetActiveLeases(job.IndexPath).Count > 0
+                              || ShardLeaseManager.GetActiveLeases(job.IndexPath, null).Count > 0
                               || LuceneIndexService.HasResumableWork(job.IndexPath));
         }
         catch { }

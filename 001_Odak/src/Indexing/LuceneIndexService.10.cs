@@ -21,7 +21,7 @@ namespace Odak.Indexing;
 
 public partial class LuceneIndexService : IIndexService, IDisposable
 {
-    private sealed class IndexingContext
+    private sealed partial class IndexingContext
     {
         public IndexWriter? Writer;
         public Analyzer? Analyzer;
@@ -36,7 +36,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
         /// <summary>
         /// Keys compare case-insensitively, matching Windows path semantics.
         /// </summary>
-        public readonly ConcurrentDictionary<string, (long ticks, long size)> SystemFiles = new(StringComparer.OrdinalIgnoreCase);
+        public readonly ConcurrentDictionary<string, (long ModifiedTicks, long Size)> SystemFiles = new(StringComparer.OrdinalIgnoreCase);
         public readonly ConcurrentDictionary<string, List<(string name, long ticks, long size)>> ArchiveCache = new(StringComparer.OrdinalIgnoreCase);
         public readonly ConcurrentBag<string> FailedScanPrefixes = new();
         public Dictionary<string, string>? CommitUserData;
@@ -69,7 +69,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
         public int SettingsRevision = 1;
         public readonly ConcurrentDictionary<string, long> PartialWork = new(StringComparer.OrdinalIgnoreCase);
 
-        public Dictionary<string, (long ticks, long size)>? KnownIndexState;
+        public Dictionary<string, (long ModifiedTicks, long Size)>? KnownIndexState;
         public Dictionary<string, List<(string name, long ticks, long size)>>? KnownArchiveEntries;
         public string? IndexPath;
         public bool CountPublishedParts;
@@ -518,7 +518,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
                 {
                     if (token.IsCancellationRequested || freq.Count >= pool || OverBudget()) break;
                     var doc = lease.Searcher.Doc(hit.Doc);
-                    CollectPhraseContinuations(analyzer, doc.Get("filename"), headTokens, prefix, culture, freq, token);
+                    CollectPhraseContinuations(analyzer, Path.GetFileName(doc.Get("path") ?? string.Empty), headTokens, prefix, culture, freq, token);
                     // Only documents with stored content are scanned past the filename. Windows
                     // around the last raw word keep the work bounded on large bodies.
                     if (doc.GetBinaryValue("content") is null) continue;

@@ -45,7 +45,7 @@ namespace Odak.Indexing
                 var existingStates = new Dictionary<int, Dictionary<string, (long ModifiedTicks, long Size)>>();
                 var scopePaths = new List<string>();
                 HashSet<int>? scopedPartIds = null;
-                Lucene.Net.Search.Filter? scopeFilter = null;
+                Func<string, bool>? scopeFilter = null;
                 if (scoped)
                 {
                     var canonical = (changeScope ?? [])
@@ -69,7 +69,7 @@ namespace Odak.Indexing
                         .OrderBy(p => p.Key).ToList();
                     var readStates = new ConcurrentDictionary<int, Dictionary<string, (long ModifiedTicks, long Size)>>();
                     var read = 0;
-                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ReadingIndexPartsFormat", 0, partsToRead.Count), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ReadingIndexPartsFormat", 0, partsToRead.Count), force: true);
                     // At most four parts are read at once. The shared counter is incremented
                     // atomically because progress is reported from the parallel bodies.
                     await Parallel.ForEachAsync(
@@ -77,7 +77,7 @@ namespace Odak.Indexing
                         {
                             readStates[part.Key] = await service.ReadPartStateAsync(indexPath, part.Value.Root, part.Key, scopeFilter, partReadToken).ConfigureAwait(false);
                             var readCount = Interlocked.Increment(ref read);
-                            ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ReadingIndexPartsFormat", readCount, partsToRead.Count), indeterminate: true);
+                            ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ReadingIndexPartsFormat", readCount, partsToRead.Count), force: true);
                         }).ConfigureAwait(false);
                     // States are merged in ascending part order, so when a path appears in more
                     // than one part, TryAdd keeps the state from the lowest part id.
@@ -100,7 +100,7 @@ namespace Odak.Indexing
 
                 if (fullScan)
                 {
-                    ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_ScanningFiles"), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_ScanningFiles"), force: true);
                     foreach (var root in roots)
                     {
                         token.ThrowIfCancellationRequested();
@@ -111,7 +111,7 @@ namespace Odak.Indexing
                 }
                 else if (scoped)
                 {
-                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ScanningChangesFormat", scopePaths.Count), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_ScanningChangesFormat", scopePaths.Count), force: true);
                     foreach (var scopePath in scopePaths)
                     {
                         token.ThrowIfCancellationRequested();
@@ -135,7 +135,7 @@ namespace Odak.Indexing
                     // the files that will be indexed.
                     ApplyTrialLimit(ctx, progress);
 
-                    ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_PreparingPlan"), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_PreparingPlan"), force: true);
 
                     // OCR/ASR açıkken parçalar daha küçük tutulur.
                     var ocrOn = ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex;
@@ -152,6 +152,7 @@ namespace Odak.Indexing
                         Extensions = extList,
                         OcrSettings = ocrSettings.Clone(),
                         AsrSettings = (asrSettings ?? new AsrSettings()).Clone(),
+                        ExcludedPaths = excludedPaths?.ToList() ?? new List<string>(),
                         CreatedWithVersion = typeof(App).Assembly.GetName().Version?.ToString(),
                         TargetShardSize = shardSize,
                         Shards = ShardPlanner.BuildPlan(ctx.SystemFiles.Keys, shardSize),
@@ -233,7 +234,7 @@ namespace Odak.Indexing
                 else if (!rebuild && isAutomatic && !service.CanParticipateInSharedIndex(indexPath))
                 {
                     service._logger.LogInformation("{Count} parça bekliyor; otomatik güncelleme kapalı olduğu için bu bilgisayar paylaşılan indeks işlemeye katılmıyor. {Path}", pending.Count, indexPath);
-                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsNotParticipatingFormat", pending.Count), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsNotParticipatingFormat", pending.Count), force: true);
                 }
                 else
                 {
@@ -264,7 +265,7 @@ namespace Odak.Indexing
                         ? manifest.CreatedAtUtc
                         : (manifest.RevisionStartedUtc ?? ctx.ShardPhaseStartUtc);
                     ctx.CountPublishedParts = true;
-                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsPendingFormat", pending.Count), indeterminate: true);
+                    ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsPendingFormat", pending.Count), force: true);
                     // Finished work directories are cleaned up before any new part is claimed.
                     CleanupFinishedWorkDirs(indexPath, manifest);
 
@@ -344,7 +345,7 @@ namespace Odak.Indexing
                                 // Each heartbeat re-reads the revision and cancels all part work
                                 // on this computer once the revision differs from the one this
                                 // loop started with.
-                                lease.BeforeBeat = _ =>
+                                lease.BeforeBeat = beat =>
                                 {
                                     if (TryReadRevision(indexPath, out var beatRevision, out _) && beatRevision != loopRevision)
                                         revisionCts.Cancel();
@@ -409,7 +410,7 @@ namespace Odak.Indexing
                             if (TryReadRevision(indexPath, out _, out var abortedRevision) && abortedRevision == loopRevision)
                             {
                                 service._logger.LogInformation("Güncelleme başka bir bilgisayardan iptal edildi, bu bilgisayardaki işlem durduruldu. {Path}", indexPath);
-                                ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_UpdateAbortedElsewhere"), indeterminate: true);
+                                ReportScanPhase(ctx, Odak.Localization.Loc.T("Lucene_UpdateAbortedElsewhere"), force: true);
                                 if (updateResult != null) { updateResult.AbortedElsewhere = true; }
                             }
                             else
@@ -420,7 +421,7 @@ namespace Odak.Indexing
                         if (elsewhere > 0)
                         {
                             service._logger.LogInformation("{Count} parça diğer bilgisayarlarda işleniyor. {Path}", elsewhere, indexPath);
-                            ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsElsewhereFormat", elsewhere), indeterminate: true);
+                            ReportScanPhase(ctx, Odak.Localization.Loc.F("Lucene_PartsElsewhereFormat", elsewhere), force: true);
                         }
                         service._logger.LogInformation("Bu bilgisayarda {Count} parça oluşturuldu. {Path}", built, indexPath);
                     }

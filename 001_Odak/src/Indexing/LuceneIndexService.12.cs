@@ -64,8 +64,8 @@ namespace Odak.Indexing
                 foreach (var kv in _ls.ctx.SystemFiles)
                     if (!oldIndexState.ContainsKey(kv.Key))
                         filesToAdd.Add(kv.Key);
-                    else if (kv.Value.Length != oldIndexState[kv.Key].Length
-                          || kv.Value.Ticks != oldIndexState[kv.Key].LastWriteTimeUtcTicks)
+                    else if (kv.Value.Size != oldIndexState[kv.Key].Size
+                          || kv.Value.ModifiedTicks != oldIndexState[kv.Key].ModifiedTicks)
                         updateList.Add(kv.Key);
 
                 // The set mirrors updateList so membership checks stay constant-time; both must be
@@ -83,7 +83,7 @@ namespace Odak.Indexing
                     if (kv.Key.Contains("||") || !oldIndexState.ContainsKey(kv.Key) || updateSet.Contains(kv.Key)) continue;
                     string curKeyOcr = kv.Key;
                     string extOcr = Path.GetExtension(curKeyOcr).ToLowerInvariant();
-                    long SizeOcr = kv.Value.Length;
+                    long SizeOcr = kv.Value.Size;
                     // OCR reprocessing applies only when OCR is currently allowed for this
                     // extension and size, and was previously off, excluded this extension, or used
                     // different parameters.
@@ -131,7 +131,7 @@ namespace Odak.Indexing
                     {
                         if (oldKey.Contains("||")) continue;
                         var st = oldIndexState[oldKey];
-                        var sig = $"{Path.GetFileName(oldKey)}|{st.Length}|{st.LastWriteTimeUtcTicks}";
+                        var sig = $"{Path.GetFileName(oldKey)}|{st.Size}|{st.ModifiedTicks}";
                         // A queue per signature lets several identical files pair one-to-one with
                         // new paths instead of all mapping to one old path.
                         if (!removeBySig.TryGetValue(sig, out var q)) removeBySig[sig] = q = new Queue<string>();
@@ -143,11 +143,11 @@ namespace Odak.Indexing
                         {
                             if (newKey.Contains("||")) continue;
                             var fi = _ls.ctx.SystemFiles[newKey];
-                            var sig = $"{Path.GetFileName(newKey)}|{fi.Length}|{fi.Ticks}";
+                            var sig = $"{Path.GetFileName(newKey)}|{fi.Size}|{fi.ModifiedTicks}";
                             if (removeBySig.TryGetValue(sig, out var q) && q.Count > 0)
                             {
                                 var oldKey = q.Dequeue();
-                                movedPairs.Add((oldKey, newKey, fi.Ticks, fi.Length));
+                                movedPairs.Add((oldKey, newKey, fi.ModifiedTicks, fi.Size));
                                 movedOldPaths.Add(oldKey);
                                 // The matched new path leaves filesToAdd so it is not parsed a
                                 // second time; the old path is excluded from plain deletion below.
@@ -205,7 +205,7 @@ namespace Odak.Indexing
                 if (_ls.ctx.TotalCount == 0)
                 {
                     using var d = OpenIndexDirectory(_ls.indexPath);
-                    using var a = new TurkishAnalyzer((LuceneVersion)MaxPhraseSuggestionDocs, true);
+                    using var a = new TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
                     using var w = new IndexWriter(d, BuildIndexWriterConfig(a));
                     _ls.Service.CommitWithMetadata(w, _ls.sourcePaths, _ls.extensionsToInclude, existingMetadata, _ls.ocrSettings, finalAnalyzer);
                     _ls.Service.InvalidateSearcherCache(_ls.indexPath);
@@ -215,7 +215,7 @@ namespace Odak.Indexing
                     if (movedPairs.Count > 0) _ls.Service._logger.LogInformation("Taşınma tespiti: {Count} dosya taşınmış/yeniden adlandırılmış görünüyor.", movedPairs.Count);
                     using (var d = OpenIndexDirectory(_ls.indexPath))
                     {
-                        _ls.ctx.Analyzer = new TurkishAnalyzer((LuceneVersion)MaxPhraseSuggestionDocs, true);
+                        _ls.ctx.Analyzer = new TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
                         var cfg = BuildIndexWriterConfig(_ls.ctx.Analyzer);
                         using var writer = _ls.ctx.Writer = new IndexWriter(d, cfg);
 
@@ -241,7 +241,7 @@ namespace Odak.Indexing
                                     // coverage is copied so the new document keeps the same OCR
                                     // flags.
                                     var doc = BuildLuceneDocument(m.newPath, Path.GetExtension(m.newPath), m.ticks, m.size, storedText);
-                                    mcov.ApplyTo(doc, writeStored: true, setOcrType: true);
+                                    mcov.ApplyTo(doc, true, true);
                                     _ls.ctx.Writer.AddDocument(doc);
                                     // The add comes before deleting the old path; both land in the
                                     // same commit, so a successful commit never shows the file as
@@ -272,7 +272,7 @@ namespace Odak.Indexing
                                     // Each returned path was counted with weight 1 during setup;
                                     // only the extra weight beyond that is added, so the work
                                     // total is not double counted.
-                                    long extra = _ls.ctx.SystemFiles.TryGetValue(path, out var fi0) ? _ls.Service.WorkWeight(path, fi0.Length, _ls.ocrSettings) - 1 : 0;
+                                    long extra = _ls.ctx.SystemFiles.TryGetValue(path, out var fi0) ? _ls.Service.WorkWeight(path, fi0.Size, _ls.ocrSettings) - 1 : 0;
                                     if (extra > 0) Interlocked.Add(ref _ls.ctx.WorkTotal, extra);
                                     updateList.Add(path);
                                 }
@@ -320,7 +320,7 @@ namespace Odak.Indexing
                                     catch { _archiveLock.Release(); throw; }
                                     var archivePath = archive.Key;
                                     var keys = archive.ToList();
-                                    tasks.Add(Task.Run(async () => { try { await _ls.Service.ProcessArchiveGroupAsync(archivePath, keys, _ls.ctx, _ls.token, updateKeySet).ConfigureAwait(false); } finally { sem.Release(); } }, CancellationToken.None));
+                                    tasks.Add(Task.Run(() => _ls.Service.UpdateArchiveGroupAsync(archivePath, keys, updateKeySet, _ls.ocrSettings, _ls.ctx, _ls.updateResult, sem, _ls.token), CancellationToken.None));
                                 }
                             }
                             finally

@@ -197,7 +197,7 @@ namespace Odak.Indexing
                 return " ";
             }).Trim();
 
-            using (var analyzer = new TurkishAnalyzer((LuceneVersion)MaxPhraseSuggestionDocs, false))
+            using (var analyzer = new TurkishAnalyzer(LuceneVersion.LUCENE_48, false))
             {
                 try
                 {
@@ -334,7 +334,7 @@ namespace Odak.Indexing
                                 {
                                     ReportStage("SearchStage_Folders", matchesDetail, 0.85);
                                 }
-                                var folders = searchFolders ? FindMatchingFolders(readers, nameQuery, maxResults) : new List<SearchResult>();
+                                var folders = searchFolders ? FindMatchingFolders(readers, folderQuery!, maxResults) : new List<SearchResult>();
                                 ReportStage("SearchStage_Loading", folders.Count > 0 ? Loc.F("SearchStage_FoldersFormat", folders.Count) : matchesDetail, 0.95);
                                 if (folders.Count > 0)
                                 {
@@ -377,7 +377,7 @@ namespace Odak.Indexing
                                     var bgSearcher = searcher;
                                     leases.Clear();
                                     multi = null;
-                                    Task.Run(() => DeliverRemainingResults(bgSearcher, bgMulti, bgLeases, order, folders, firstCount, ResolveIndex, onMoreResults, moreResultsToken));
+                                    Task.Run(() => StreamRemainingResults(bgSearcher, order, firstCount, ResolveIndex, onMoreResults, bgLeases, bgMulti, moreResultsToken, folders));
                                 }
                             }
                         }

@@ -60,8 +60,8 @@ namespace Odak.Indexing
                         // stop early once the set is empty.
                         if (path == null || !remaining.Remove(path)) continue;
 
-                        long? ticks = ReadStoredInt64(d, "modified_date");
-                        long? size = ReadStoredInt64(d, "size");
+                        long? ticks = ReadStoredInt64(d, "modified_date") ?? DocVmTicks(ar, "modified_date", doc);
+                        long? size = ReadStoredInt64(d, "size") ?? DocVmTicks(ar, "size", doc);
                         bool hasContent = d.GetBinaryValue("content") != null;
                         string content = hasContent ? ReadStoredContent(d) : string.Empty;
                         // Gövde tam değilse veya eski sarmasız (kırpılmış) formatsa taban satırları
@@ -76,7 +76,7 @@ namespace Odak.Indexing
                         {
                             Path = path,
                             Ext = d.Get("extension") ?? System.IO.Path.GetExtension(path),
-                            ActualExt = d.Get("actual_extension") ?? string.Empty,
+                            ActualExt = ReadBinaryDocValue(ar, "actual_extension", doc),
                             Ticks = ticks.Value,
                             Size = size.Value,
                             Content = content,
@@ -218,7 +218,7 @@ namespace Odak.Indexing
                 copy.Extensions = new List<string>();
                 copy.UseGpu = false;
                 copy.ModelPath = "";
-                copy.MaxDurationMinutes = 0;
+                copy.MaxDurationSeconds = 0;
                 return JsonConvert.SerializeObject(copy);
             }
 
@@ -238,7 +238,7 @@ namespace Odak.Indexing
 
         private static bool AsrLimitRaised(AsrSettings prev, AsrSettings cur)
             => prev != null && prev.IsEnabled && cur.IsEnabled && !AsrParamsChanged(prev, cur)
-               && EffectiveLimit(cur.MaxDurationMinutes) > EffectiveLimit(prev.MaxDurationMinutes);
+               && EffectiveLimit(cur.MaxDurationSeconds) > EffectiveLimit(prev.MaxDurationSeconds);
 
         /// <summary>Seçili uzantılar; boşsa veya desteklenenlerin tümünü kapsıyorsa "*".</summary>
         private static string NormalizeFeatureExtensions(List<string> selected, IEnumerable<string> supported)
@@ -462,7 +462,7 @@ namespace Odak.Indexing
                 // reported before other active leases.
                 if (Odak.Indexing.Sharding.ShardLeaseManager.IsLeaseActive(indexPath, "plan"))
                     return Loc.T("Lucene_RebuildingElsewhere");
-                var owners = Odak.Indexing.Sharding.ShardLeaseManager.GetActiveLeases(indexPath)
+                var owners = Odak.Indexing.Sharding.ShardLeaseManager.GetActiveLeases(indexPath, null)
                     .Where(l => l.Kind != "watch").ToList();
                 if (owners.Count > 0)
                     return Loc.F("Lucene_ProcessingElsewhereFormat",

@@ -139,7 +139,7 @@ namespace Odak.Indexing
             // rebuilt document gains no empty fields.
             if (HasValue(ar, "settings_rev", docId))
                 document.Add(new NumericDocValuesField("settings_rev", ar.GetNumericDocValues("settings_rev").Get(docId)));
-            var actualExtension = stored.Get("actual_extension");
+            var actualExtension = ReadBinaryDocValue(ar, "actual_extension", docId);
             if (!string.IsNullOrEmpty(actualExtension))
             {
                 document.Add(new StringField("actual_extension", actualExtension, Field.Store.NO));

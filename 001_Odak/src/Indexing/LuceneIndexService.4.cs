@@ -200,9 +200,9 @@ namespace Odak.Indexing
             ReportScanPhase(ctx, msg, true, currentDir);
         }
 
-        private Dictionary<string, (long, long)> GetIndexState(string indexPath, Dictionary<string, int>? revisions = null)
+        private Dictionary<string, (long ModifiedTicks, long Size)> GetIndexState(string indexPath, Dictionary<string, int>? revisions = null)
         {
-            var map = new Dictionary<string, (long, long)>(StringComparer.OrdinalIgnoreCase);
+            var map = new Dictionary<string, (long ModifiedTicks, long Size)>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 using var dir = OpenIndexDirectory(indexPath);

@@ -22,7 +22,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
             // Only a partial stored under this shard's id can be adopted; when none exists the
             // local work directory is left untouched.
             if (!found.TryGetValue(shardId, out (long Stamp, string Dir) p)) return;
-            string savedSig = Path.Combine(p.Dir, ResumeFileName);
+            string savedSig = Path.Combine(p.Dir, ShardLayout.ResumeFileName);
             // A partial built with a different resume signature is ignored, so work started under
             // other settings is never continued; comparison is ordinal and exact.
             if (!File.Exists(savedSig) ||

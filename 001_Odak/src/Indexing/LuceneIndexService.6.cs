@@ -284,7 +284,7 @@ namespace Odak.Indexing
                         }
 
                         if (ops.Reanalyze.Count > 0)
-                            ReanalyzeFromStored(partPath, shardCtx, ops.Reanalyze, token);
+                            ops.Updates.AddRange(ReanalyzeFromStored(partPath, shardCtx, ops.Reanalyze, token));
 
                         if (ops.Extends.Count > 0)
                         {

@@ -160,7 +160,7 @@ namespace Odak.Indexing
                 // given, so a scan with no known state always opens archives afresh.
                 if (reuseArchives) rangeCtx.KnownArchiveEntries = GroupArchiveEntries(known);
             }
-            ReportScanPhase(rangeCtx, Localization.Loc.F("Lucene_ScanningPartFormat", label), isCollecting: true);
+            ReportScanPhase(rangeCtx, Localization.Loc.F("Lucene_ScanningPartFormat", label), force: true);
 
             foreach (var root in roots)
             {
@@ -207,9 +207,9 @@ namespace Odak.Indexing
 
         public Task<int> IndexDirectoryAsync(IReadOnlyList<string> sourcePaths, string indexPath,
             IEnumerable<string> extensionsToInclude, IProgress<ProgressReportModel> progress, CancellationToken token,
-            OcrSettings ocrSettings, AsrSettings asrSettings) =>
+            OcrSettings ocrSettings, AsrSettings asrSettings, IReadOnlyList<string>? excludedPaths = null) =>
             ShardedIndexAsync(sourcePaths, indexPath, extensionsToInclude, progress, token, ocrSettings, asrSettings,
-                true, false, null, null);
+                true, false, null, null, excludedPaths);
 
         public async Task<UpdateResult> UpdateIndexAsync(
             IReadOnlyList<string> sourcePaths,
@@ -284,6 +284,23 @@ namespace Odak.Indexing
                 if (reanalyzeLegacy) ctx.SettingsRevision = 4;
                 // Commit data records the analyzer that is kept, not the target one.
                 ctx.CommitUserData = BuildCommitData(sourcePaths, extensionsToInclude, existingMetadata, ocrSettings, asrSettings, keepAnalyzer);
+
+                // A single index is updated through IndexingJob, which reads the stored state,
+                // rescans the roots and applies adds, updates, moves and deletions in one writer.
+                var job = new IndexingJob
+                {
+                    _ls = new UpdateLocals
+                    {
+                        Service = this, ctx = ctx, indexPath = indexPath, sourcePaths = sourcePaths,
+                        extensionsToInclude = extensionsToInclude.ToList(), ocrSettings = ocrSettings,
+                        previousOcr = previousOcr ?? existingMetadata?.OcrSettings, previousAsr = previousAsr ?? existingMetadata?.AsrSettings,
+                        updateResult = updateResult, progress = progress, token = token,
+                    },
+                    reanalyzeLegacy = reanalyzeLegacy, existingMetadata = existingMetadata, availableRoots = availableRoots,
+                    finalAnalyzer = finalAnalyzer, keepAnalyzer = keepAnalyzer,
+                };
+                await Task.Run(() => job.RunAsync(), token).ConfigureAwait(false);
+                return updateResult;
 
                 await Task.Run(async () =>
                 {
@@ -409,7 +426,7 @@ namespace Odak.Indexing
                             // once, so the new reader starts from nothing.
                             indexConfig.UseCompoundFile = true;
 
-                            using var writer = new IndexWriter(directory, indexConfig);
+                            var writer = new IndexWriter(directory, indexConfig);
                             writer.Commit();
                             ctx.Writer = writer;
                             reader = DirectoryReader.Open(directory);
@@ -464,11 +481,11 @@ namespace Odak.Indexing
                                     // so each required path asks for at most one archive repair.
                                     if (!requiredNow.Contains(path) || !ctx.ArchiveEntryKeys.Add(path))
                                         return;
-                                    ctx.Progress?.Report(new ProgressReportModel { CurrentItem = path });
+                                    ctx.Progress?.Report(new ProgressReportModel { CurrentFile = path });
                                     ctx.ArchiveRepairRequests?.Writer.TryWrite(path);
                                 }))
                                 {
-                                    bool isArchiveEntry = ctx.ArchiveCoreSet.Any(core => (p.StartsWith(core + "::", StringComparison.OrdinalIgnoreCase) || p.StartsWith(core + ":\\", StringComparison.OrdinalIgnoreCase)));
+                                    bool isArchiveEntry = ctx.ArchiveCoreSet.Any(core => (p.StartsWith(core + "||", StringComparison.OrdinalIgnoreCase) || p.StartsWith(core + ":\\", StringComparison.OrdinalIgnoreCase)));
                                     if (requiredNow.Contains(p) && isArchiveEntry && missingIndex.Add(p))
                                         missingRequired.Add(p);
                                 }
@@ -489,10 +506,9 @@ namespace Odak.Indexing
                                     token.ThrowIfCancellationRequested();
                                     ctx.Progress?.Report(new ProgressReportModel
                                     {
-                                        CurrentItem = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
-                                        Phase = Localization.Tr("Lucene_PhaseDeleting"),
-                                        Detail = Localization.Loc.F("Lucene_SpreadsheetDeletionDetailFormat", item.Key),
-                                        Processed = total,
+                                        CurrentFile = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
+                                        Message = Localization.Loc.T("Lucene_PhaseDeleting") + ": " + Localization.Loc.F("Lucene_SpreadsheetDeletionDetailFormat", item.Key),
+                                        Current = total,
                                         Total = total
                                     });
                                     try
@@ -512,9 +528,8 @@ namespace Odak.Indexing
                                             {
                                                 ctx.Progress?.Report(new ProgressReportModel
                                                 {
-                                                    CurrentItem = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
-                                                    Phase = Localization.Tr("Lucene_PhaseDeleting"),
-                                                    Detail = Localization.Loc.F("Lucene_DeferredCleanupChunksFormat", hits.TotalHits, item.Key)
+                                                    CurrentFile = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
+                                                    Message = Localization.Loc.T("Lucene_PhaseDeleting") + ": " + Localization.Loc.F("Lucene_DeferredCleanupChunksFormat", hits.TotalHits, item.Key)
                                                 });
                                             }
                                             // DeleteDocuments by term already removes every match,
@@ -546,8 +561,7 @@ namespace Odak.Indexing
                                 var sample = string.Join(", ", missingRequired.Take(5).Select(k => IWPath.GetFileName(k) ?? k));
                                 ctx.Progress?.Report(new ProgressReportModel
                                 {
-                                    Phase = Localization.Tr("Lucene_PhaseDone"),
-                                    Detail = Localization.Loc.F("Lucene_ReviewFilesFormat", missingRequired.Count, sample)
+                                    Message = Localization.Loc.T("Lucene_PhaseDone") + ": " + Localization.Loc.F("Lucene_ReviewFilesFormat", missingRequired.Count, sample)
                                 });
                                 _logger.LogWarning("İndeks eksik bırakılıyor: {Count} dosya uygun zaman orada eksik/güncelsizmiş indeks olarak kalmış: {Sample}", missingRequired.Count, sample);
                             }
@@ -561,16 +575,17 @@ namespace Odak.Indexing
                                 ctx.Writer.Commit();
                                 ctx.Writer.MaybeMerge();
                                 ctx.Writer.WaitForMerges();
-                                MergePolicy.OneMerge? merge;
-                                while ((merge = ctx.Writer.NextMerge()) != null) ctx.Writer.Merge(merge);
                             }
                         }
                     }
                     else
                     {
                         _logger.LogInformation("Değişiklik yok, işlem atlandı.");
-                        ctx.Progress?.Report(new ProgressReportModel { Phase = Localization.Tr("Lucene_PhaseNoChanges") });
+                        ctx.Progress?.Report(new ProgressReportModel { Message = Localization.Loc.T("Lucene_PhaseNoChanges") });
                     }
+                    // The writer opened on the rebuild path is closed before the directory it writes to.
+                    ctx.Writer?.Dispose();
+                    ctx.Writer = null;
                     _logger.LogInformation("Güncelleme TAMAMLANDI.");
                 }, token).ConfigureAwait(false);
             }
@@ -580,6 +595,7 @@ namespace Odak.Indexing
                 // matches, so another process's lock is never removed. EndOperation runs even if
                 // releasing the workers throws.
                 _activeCtx = null;
+                try { ctx.Writer?.Dispose(); } catch { }
                 ctx.Analyzer?.Dispose();
                 lockStream?.Close();
                 if (lockToken != null) TryDeleteOwnLockFile(indexPath, lockToken);

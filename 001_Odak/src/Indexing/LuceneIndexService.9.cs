@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Odak.Indexing;
 using Odak.Models;
 using System.Buffers;
+using System.IO;
 using System.Collections.Concurrent;
 using System.Text;
 using Odak.Localization;
@@ -209,8 +210,8 @@ public partial class LuceneIndexService : IIndexService, IDisposable
         Interlocked.Increment(ref _activeSearches);
         try
         {
-            return await SearchCoreAsync(query, paths, maxResults, mode, onMoreResults, moreResultsToken,
-                searchInContent, progress, searchFolderNames, true).ConfigureAwait(false);
+            return await Task.Run(() => SearchCore(query, paths, maxResults, mode, searchInContent, searchFolderNames,
+                progress, onMoreResults, moreResultsToken, true)).ConfigureAwait(false);
         }
         catch (StaleReaderException staleEx)
         {
@@ -220,8 +221,8 @@ public partial class LuceneIndexService : IIndexService, IDisposable
                 InvalidateSearcherCache(path);
             // The retry runs only once, and its last argument is false. A second stale-reader
             // failure propagates to the caller.
-            return await SearchCoreAsync(query, paths, maxResults, mode, onMoreResults, moreResultsToken,
-                searchInContent, progress, searchFolderNames, false).ConfigureAwait(false);
+            return await Task.Run(() => SearchCore(query, paths, maxResults, mode, searchInContent, searchFolderNames,
+                progress, onMoreResults, moreResultsToken, false)).ConfigureAwait(false);
         }
         finally
         {

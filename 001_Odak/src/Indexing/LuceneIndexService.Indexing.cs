@@ -114,13 +114,13 @@ namespace Odak.Indexing
                     // ActiveOcrCount is raised before any await and lowered in finally, so the
                     // count stays balanced even when OCR throws or is cancelled.
                     Interlocked.Increment(ref ctx.ActiveOcrCount);
-                    SetActivity(ctx, inAsr: false, path, Odak.Localization.Loc.T("Lucene_Preparing"), indeterminate: true);
+                    SetActivity(ctx, asr: false, path, Odak.Localization.Loc.T("Lucene_Preparing"), force: true);
 
-                    var singleFileProgress = new SyncProgress<string>(msg => SetActivity(ctx, inAsr: false, path, msg, indeterminate: false));
+                    var singleFileProgress = new SyncProgress<string>(msg => SetActivity(ctx, asr: false, path, msg, force: false));
 
                     var ocrJson = await _ocrService.RunOcrAsync(path, ocrSettings, singleFileProgress, token,
-                            onSkipped: () => featureFailed = true, typeExtension: typeExt,
-                            onProgress: (done, total) => { ocrPagesDone = done; ocrPagesTotal = total; })
+                            onFailure: () => featureFailed = true, extOverride: typeExt,
+                            onPageRange: (done, total) => { ocrPagesDone = done; ocrPagesTotal = total; })
                         .ConfigureAwait(false);
                     if (!string.IsNullOrEmpty(ocrJson))
                     {
@@ -149,7 +149,7 @@ namespace Odak.Indexing
                 finally
                 {
                     Interlocked.Decrement(ref ctx.ActiveOcrCount);
-                    ClearActivity(ctx, inAsr: false, path);
+                    ClearActivity(ctx, asr: false, path);
                 }
             }
 
@@ -189,9 +189,9 @@ namespace Odak.Indexing
             {
                 try
                 {
-                    SetActivity(ctx, inAsr: true, path, Odak.Localization.Loc.T("Lucene_Preparing"), indeterminate: true);
+                    SetActivity(ctx, asr: true, path, Odak.Localization.Loc.T("Lucene_Preparing"), force: true);
 
-                    var asrTextProgress = new SyncProgress<string>(s => SetActivity(ctx, inAsr: true, path, s, indeterminate: true));
+                    var asrTextProgress = new SyncProgress<string>(s => SetActivity(ctx, asr: true, path, s, force: true));
                     // Work units are only charged when a total has been set; otherwise progress is
                     // reported as a percentage alone.
                     long asrUnits = Interlocked.Read(in ctx.WorkTotal) > 0 ? AsrWorkUnits(typeExt, size) : 0;
@@ -199,7 +199,7 @@ namespace Odak.Indexing
                     {
                         double r = Math.Clamp(four, 0, 1);
                         int pct = (int)Math.Round(r * 100);
-                        SetActivity(ctx, inAsr: true, path, Odak.Localization.Loc.F("Lucene_AsrPercentFormat", pct), indeterminate: false);
+                        SetActivity(ctx, asr: true, path, Odak.Localization.Loc.F("Lucene_AsrPercentFormat", pct), force: false);
                         if (asrUnits > 0)
                         {
                             // PartialWork keeps the highest unit count reported per path, and only
@@ -261,7 +261,7 @@ namespace Odak.Indexing
                 }
                 finally
                 {
-                    ClearActivity(ctx, inAsr: true, path);
+                    ClearActivity(ctx, asr: true, path);
                 }
             }
 
@@ -560,8 +560,8 @@ namespace Odak.Indexing
                     if (path == null || !pending.Remove(path))
                         continue;
 
-                    var modified = ReadStoredInt64(doc, "modified_date");
-                    var size = ReadStoredInt64(doc, "size");
+                    var modified = ReadStoredInt64(doc, "modified_date") ?? DocVmTicks(ar, "modified_date", i);
+                    var size = ReadStoredInt64(doc, "size") ?? DocVmTicks(ar, "size", i);
                     bool hasContent = doc.GetBinaryValue("content") != null;
                     var content = hasContent ? ReadStoredContent(doc) : string.Empty;
                     // Same truncation test as in TryGetStoredContentForMove: a full-length head
@@ -581,7 +581,7 @@ namespace Odak.Indexing
 
                     // Kapsam meta verisi ve yeniden deneme sayacı korunur.
                     CopyCoverage(ar, i, newDoc, true, true);
-                    var retryStr = doc.Get("feature_retry");
+                    var retryStr = DocVmTicks(ar, "feature_retry", i)?.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     if (!string.IsNullOrEmpty(retryStr) && int.TryParse(retryStr, System.Globalization.NumberStyles.Integer,
                             System.Globalization.CultureInfo.InvariantCulture, out int retryVal) && retryVal > 0)
                     {

@@ -51,15 +51,15 @@ public partial class LuceneIndexService : IIndexService, IDisposable
             System.Threading.Tasks.Parallel.ForEach(parts.Values, new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, part => {
                 long partBytes = 0;
                 try {
-                    foreach (var f in new System.IO.DirectoryInfo(part.Dir).EnumerateFiles()) partBytes += f.Length;
-                    var writeTime = System.IO.Directory.GetLastWriteTime(part.Dir);
+                    foreach (var f in new System.IO.DirectoryInfo(part.Path).EnumerateFiles()) partBytes += f.Length;
+                    var writeTime = System.IO.Directory.GetLastWriteTime(part.Path);
                     // The newest folder write time of any part is used as the last update time,
                     // and a lock keeps the compare and set together as one step.
                     lock (lastLock) { if (lastUpdate == null || writeTime > lastUpdate) lastUpdate = writeTime; }
                 } catch { }
                 System.Threading.Interlocked.Add(ref indexBytes, partBytes);
 
-                using var fsDir = OpenIndexDirectory(part.Dir);
+                using var fsDir = OpenIndexDirectory(part.Path);
                 if (!DirectoryReader.IndexExists(fsDir)) return;
                 using var reader = DirectoryReader.Open(fsDir);
                 var refBuf = new BytesRef();
@@ -351,7 +351,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
                         throw new Odak.Indexing.IndexBusyException(Odak.Localization.Loc.T("Lucene_UpdatingElsewhere"));
                     current++;
                     progress?.Report(new Odak.Models.ProgressReportModel { Message = Odak.Localization.Loc.F("IndexSettings_ProgressPartFormat", current, parts.Count, Odak.Indexing.Sharding.ShardLayout.PartName(partId)), Current = current - 1, Total = parts.Count });
-                    var (deleted, stripped) = ReducePart(part.Dir, partId, rules, analyzer, commitData, token);
+                    var (deleted, stripped) = ReducePart(part.Path, partId, rules, analyzer, commitData, token);
                     result.DeletedRecords += deleted;
                     result.StrippedRecords += stripped;
                     result.PartsProcessed++;

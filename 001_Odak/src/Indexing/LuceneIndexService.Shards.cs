@@ -28,7 +28,7 @@ namespace Odak.Indexing
             string indexPath, IEnumerable<string> extensionsToInclude, IProgress<ProgressReportModel> progress,
             CancellationToken token, OcrSettings ocrSettings, AsrSettings asrSettings, bool rebuild,
             bool isAutomatic = false, UpdateResult updateResult = null,
-            IReadOnlyList<string> changeScope = null)
+            IReadOnlyList<string> changeScope = null, IReadOnlyList<string> excludedPaths = null)
         {
             List<string> sourceDelta = null;
             List<string> addedSources = null;
@@ -127,7 +127,7 @@ namespace Odak.Indexing
                 ArchiveExts = BuildArchiveExtSet(ocrSettings),
                 StartTime = DateTime.UtcNow,
                 IndexDirPrefix = ToDirPrefix(cleanIndexPath),
-                ExcludedPrefixes = BuildExcludedPrefixes(existingManifest?.ExcludedPaths),
+                ExcludedPrefixes = BuildExcludedPrefixes(existingManifest?.ExcludedPaths ?? excludedPaths),
                 IndexPath = indexPath
             };
             _activeCtx = ctx;
@@ -191,7 +191,7 @@ namespace Odak.Indexing
                                     partMoves = split.Moves;
                                     // Roots whose documents were relocated by the split are not
                                     // reported as removed, so their content is not dropped.
-                                    removedSources = sourceDelta.Where(p => !split.Relocated.Contains(p)).ToList();
+                                    removedSources = sourceDelta.Where(p => !split.Handled.Contains(p)).ToList();
                                 }
                                 StartDistributedUpdate(indexPath, existingManifest, previousOcr, previousAsr, extensionsChanged, removedSources, partMoves.Select(m => m.Source.Id).ToList(), reanalyzeExisting, sourceDelta != null);
                                 CompletePlannedMoves(indexPath, existingManifest, partMoves, ctx);
@@ -213,8 +213,17 @@ namespace Odak.Indexing
                 // Rebuilt unconditionally because the split branch may already have set it before
                 // the split.
                 ctx.CommitUserData = BuildCommitData(roots, extList, null, ocrSettings, null, 0);
-                await Task.Run(() => ShardedIndexCoreAsync(indexPath, roots, extList, rebuild, ctx,
-                    ocrSettings, asrSettings, updateResult, sourceDelta, addedSources, changeScope, token), token).ConfigureAwait(false);
+                // The plan, build and update body runs in xv, which takes these locals as its fields.
+                var run = new xv
+                {
+                    service = this, indexPath = indexPath, roots = roots, extList = extList, rebuild = rebuild, ctx = ctx,
+                    ocrSettings = ocrSettings, asrSettings = asrSettings, updateResult = updateResult, changeScope = changeScope,
+                    token = token, progress = progress, isAutomatic = isAutomatic, existingManifest = existingManifest,
+                    previousOcr = previousOcr, previousAsr = previousAsr, settingsChanged = settingsChanged,
+                    extensionsChanged = extensionsChanged, planLease = planLease, updateLease = updateLease,
+                    excludedPaths = excludedPaths,
+                };
+                await Task.Run(() => run.RunShardedUpdateAsync(), token).ConfigureAwait(false);
             }
             finally
             {
@@ -285,7 +294,7 @@ namespace Odak.Indexing
             var workDir = network
                 ? Path.Combine(App.TempFolderPath, "shards", manifest.IndexId, ShardLayout.PartName(shard.Id))
                 : finalDir + ".tmp";
-            var resumeFile = Path.Combine(workDir, ResumeFileName);
+            var resumeFile = Path.Combine(workDir, ShardLayout.ResumeFileName);
             // The signature ties a work directory to this index, part range, settings revision,
             // analyzer version, OCR/ASR content and extension set. A leftover directory from any
             // other plan is discarded below.
@@ -476,12 +485,12 @@ namespace Odak.Indexing
                 var localWorkRoot = Path.Combine(App.TempFolderPath, "shards", manifest.IndexId);
                 // Local work copies of a network index live under the temp folder, keyed by index
                 // id, so they are found even when the index share shows no partials.
-                if (Directory.Exists(localWorkRoot) && Directory.EnumerateFiles(localWorkRoot, ResumeFileName, SearchOption.AllDirectories).Any())
+                if (Directory.Exists(localWorkRoot) && Directory.EnumerateFiles(localWorkRoot, ShardLayout.ResumeFileName, SearchOption.AllDirectories).Any())
                     return true;
                 var parts = ShardLayout.PartsDir(indexPath);
                 return Directory.Exists(parts)
                     && Directory.EnumerateDirectories(parts, "*.tmp")
-                        .Any(d => File.Exists(Path.Combine(d, ResumeFileName)));
+                        .Any(d => File.Exists(Path.Combine(d, ShardLayout.ResumeFileName)));
             }
             catch { return false; }
         }
@@ -500,7 +509,7 @@ namespace Odak.Indexing
         {
             try
             {
-                var resume = Path.Combine(workDir, ResumeFileName);
+                var resume = Path.Combine(workDir, ShardLayout.ResumeFileName);
                 if (!File.Exists(resume) || !string.Equals(File.ReadAllText(resume), signature, StringComparison.Ordinal)) return -1;
                 var stampFile = Path.Combine(workDir, "odak.saved");
                 // A valid resume marker without a stamp file yields 0, which is still usable; -1

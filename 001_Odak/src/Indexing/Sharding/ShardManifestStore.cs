@@ -1,4 +1,6 @@
+using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Odak.Common;
 using Odak.Localization;
 using Odak.Models;

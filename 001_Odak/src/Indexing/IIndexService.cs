@@ -1,0 +1,20 @@
+using Odak.Models;
+
+namespace Odak.Indexing;
+
+/// <summary>İndeks oluşturma, güncelleme ve indeks bilgisi için servis arayüzü.</summary>
+public interface IIndexService
+{
+    StoredIndexMetadata? GetIndexMetadata(string indexPath);
+
+    Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
+        IEnumerable<string> extensions, CancellationToken token, IProgress<ProgressReportModel> progress,
+        bool resume = false, IReadOnlyList<string>? excludedPaths = null);
+
+    Task<UpdateResult> IncrementalUpdate(string indexPath, bool isAutomatic, CancellationToken token);
+
+    Task<IndexOverview> GetIndexOverviewAsync(string indexPath, CancellationToken token);
+
+    Task<IndexReductionResult> ApplyIndexReductionAsync(string indexPath, IndexReductionPlan plan,
+        IProgress<ProgressReportModel> progress, CancellationToken token);
+}
