@@ -260,11 +260,11 @@ public partial class LuceneIndexService
             .Where(l => l.Kind == "build").ToList();
         int total = manifest.Shards.Count;
         int completed = total - pending.Count;
-        int active = leases.Count(l => pending.Contains(l.ShardId));
+        int active = Math.Min(leases.Count, pending.Count);
         var stats = ShardStatsStore.ReadAll(indexPath).Where(s => s.Revision == manifest.SettingsRevision).ToList();
         TimeSpan? average = stats.Count > 0 ? TimeSpan.FromSeconds(stats.Average(s => s.DurationSeconds)) : null;
         // Active parts count with their reported work fraction; others as not started.
-        double activeDone = leases.Where(l => pending.Contains(l.ShardId)).Sum(l => l.WorkFraction > 0 ? Math.Min(1d, l.WorkFraction) : 0d);
+        double activeDone = Math.Min(active, leases.Sum(l => l.WorkFraction > 0 ? Math.Min(1d, l.WorkFraction) : 0d));
         double fraction = total > 0 ? Math.Clamp((completed + activeDone) / total, 0d, 1d) : 0d;
         int machines = leases.Select(l => l.NodeId.Length > 0 ? l.NodeId : l.Machine).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         TimeSpan? remaining = average.HasValue ? TimeSpan.FromSeconds(average.Value.TotalSeconds * Math.Max(0d, pending.Count - activeDone)) : null;
