@@ -148,6 +148,7 @@ namespace Odak.Indexing
                     {
                         FormatVersion = 3,
                         AnalyzerVersion = 4,
+                        SettingsRevision = 1,
                         SourcePaths = roots,
                         Extensions = extList,
                         OcrSettings = ocrSettings.Clone(),

@@ -218,7 +218,7 @@ namespace Odak.Indexing
                 copy.Extensions = new List<string>();
                 copy.UseGpu = false;
                 copy.ModelPath = "";
-                copy.MaxDurationSeconds = 0;
+                copy.MaxDurationMinutes = 0;
                 return JsonConvert.SerializeObject(copy);
             }
 
@@ -238,7 +238,7 @@ namespace Odak.Indexing
 
         private static bool AsrLimitRaised(AsrSettings prev, AsrSettings cur)
             => prev != null && prev.IsEnabled && cur.IsEnabled && !AsrParamsChanged(prev, cur)
-               && EffectiveLimit(cur.MaxDurationSeconds) > EffectiveLimit(prev.MaxDurationSeconds);
+               && EffectiveLimit(cur.MaxDurationMinutes) > EffectiveLimit(prev.MaxDurationMinutes);
 
         /// <summary>Seçili uzantılar; boşsa veya desteklenenlerin tümünü kapsıyorsa "*".</summary>
         private static string NormalizeFeatureExtensions(List<string> selected, IEnumerable<string> supported)

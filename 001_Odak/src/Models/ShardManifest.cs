@@ -26,6 +26,8 @@ public sealed class ShardManifest
 
     public int TargetShardSize { get; set; }
     public List<ShardRange> Shards { get; set; } = new();
+    /// <summary>Raised each time parts are split off for added folders.</summary>
+    public int PlanRevision { get; set; }
 
     // --- Ayar revizyonu (dağıtık güncelleme) ---
     public int SettingsRevision { get; set; }
