@@ -253,7 +253,7 @@ namespace Odak.Indexing
                     ctx.TotalCount = pending.Sum(s => buckets != null ? buckets[s.Id].Count : 0);
                     ctx.WorkOcr = ocrSettings;
                     Interlocked.Exchange(ref ctx.WorkDone, 0);
-                    ctx.WorkTotal = buckets == null ? 0 : pending.Sum(s => buckets[s.Id].Values.Sum(v => v.Size));
+                    ctx.WorkTotal = buckets == null ? 0 : pending.Sum(s => buckets[s.Id].Sum(f => service.WorkWeight(f.Key, f.Value.Size, ocrSettings)));
                     ctx.ShardsTotal = ordered.Count;
                     ctx.ShardsDone = ordered.Count - pending.Count;
                     ctx.ShardsDoneAtStart = ctx.ShardsDone;
