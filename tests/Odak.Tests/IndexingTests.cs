@@ -98,6 +98,7 @@ public sealed class IndexingTests : IDisposable
         Assert.Equal(new[] { "notlar.txt" }, await Find(svc, Idx, "elma sepeti", SearchMatchMode.Exact));
         Assert.Empty(await Find(svc, Idx, "elma ext:pdf"));
         Assert.Equal(new[] { "notlar.txt" }, await Find(svc, Idx, "elma ext:txt"));
+        Assert.Equal(new[] { "notlar.txt" }, await Find(svc, Idx, "(elma OR invoice) -fatura", SearchMatchMode.Exact));
 
         // A folder whose name matches comes after the file-name hits, marked as a folder.
         var folders = (await svc.SearchAsync("alt", new[] { Idx }, 100, SearchMatchMode.Exact)).Results.Where(r => r.IsFolder).ToList();

@@ -20,6 +20,10 @@ public partial class LuceneIndexService
     private static readonly Regex BooleanOperatorRegex =
         new(@"(^|\s)(AND|OR|NOT|&&|\|\|)(\s|$)|(^|\s)[+\-!][^\s]", RegexOptions.Compiled);
 
+    // Alan nitelikli terim (ör. path:rapor, size:[1 TO 5]); "C:\belgeler" gibi yollar alan sayılmaz.
+    private static readonly Regex FieldSyntaxRegex =
+        new(@"(^|[\s(+\-!])(filename|content_index|path|extension|actual_extension|size|modified_date):", RegexOptions.Compiled);
+
     /// <summary>Sorguda mantıksal işleç (AND, OR, NOT, +, -, !) var mı?</summary>
     private static bool HasBooleanOperator(string query)
         => !string.IsNullOrWhiteSpace(query) && BooleanOperatorRegex.IsMatch(query);
@@ -35,7 +39,7 @@ public partial class LuceneIndexService
         {
             var token = m.Value;
             if (sb.Length > 0) sb.Append(' ');
-            if (token is "AND" or "OR" or "NOT" or "&&" or "||" or "(" or ")" || token.Contains(':'))
+            if (token is "AND" or "OR" or "NOT" or "&&" or "||" or "(" or ")" || FieldSyntaxRegex.IsMatch(token))
             {
                 sb.Append(token);
                 continue;
@@ -73,7 +77,7 @@ public partial class LuceneIndexService
         if (!string.IsNullOrWhiteSpace(query))
         {
             string text;
-            if (mode == SearchMatchMode.Exact && (HasBooleanOperator(query) || query.Contains(':')))
+            if (mode == SearchMatchMode.Exact && (HasBooleanOperator(query) || FieldSyntaxRegex.IsMatch(query)))
             {
                 text = query;
             }
