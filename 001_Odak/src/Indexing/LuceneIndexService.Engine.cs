@@ -313,6 +313,15 @@ public partial class LuceneIndexService
         }
         catch (Exception ex) { _logger.LogDebug(ex, "Değişiklik damgası yazılamadı: {Path}", indexPath); }
         _shardSearchStates.TryRemove(indexPath, out _);
+        // This process's readers of the index are checked on their next use instead of after
+        // the freshness interval, so a search right after a change sees it.
+        var prefix = ToDirPrefix(indexPath);
+        lock (_cacheLock)
+        {
+            foreach (var (key, entry) in _indexCache)
+                if (key.Equals(indexPath, StringComparison.OrdinalIgnoreCase) || key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    entry.LastCheckedUtc = DateTime.MinValue;
+        }
     }
 
     private static string ReadChangeStamp(string indexPath)
