@@ -301,7 +301,7 @@ namespace Odak.Indexing
                                     // Each task releases the semaphore in finally, so a failed
                                     // file never permanently lowers the concurrency.
                                     await sem.WaitAsync(_ls.token).ConfigureAwait(false);
-                                    tasks.Add(Task.Run(async () => { try { await _ls.Service.ProcessCoreFileAsync(path, _ls.ctx, _ls.token).ConfigureAwait(false); } finally { sem.Release(); } }, CancellationToken.None));
+                                    tasks.Add(Task.Run(() => _ls.Service.UpdateFileAsync(path, _ls.ctx, filesToAdd, caseRenames, _ls.ocrSettings, _ls.updateResult, sem, _ls.token), CancellationToken.None));
                                 }
 
                                 // Arşivler: her arşiv grubu tek görevde işlenir; önce arşiv kilidi alınır.
