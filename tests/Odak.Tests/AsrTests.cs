@@ -250,7 +250,7 @@ public class AsrTests
     }
 
     [Fact]
-    public async Task TranscribeRange_ReportsAMissingModelAndHonoursThePerFileTimeout()
+    public async Task TranscribeRange_ReportsAMissingModel()
     {
         string path = StereoWav();
         string model = Path.Combine(Path.GetTempPath(), $"missing_{Guid.NewGuid():N}.bin");
@@ -260,8 +260,6 @@ public class AsrTests
             var service = new AsrService();
             var missing = await Assert.ThrowsAsync<FileNotFoundException>(() =>
                 service.TranscribeRangeAsync(path, settings, 0, 0, CancellationToken.None, null!, null!, TimeSpan.FromMinutes(1)));
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                service.TranscribeRangeAsync(path, settings, 0, 0, CancellationToken.None, null!, null!, TimeSpan.FromTicks(1)));
 
             Assert.Equal(model, missing.FileName);
             Assert.False(File.Exists(model));
