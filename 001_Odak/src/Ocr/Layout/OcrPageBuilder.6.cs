@@ -23,7 +23,7 @@ internal static partial class OcrPageBuilder
     ];
 
     /// <summary>A piece's stroke width relative to its height.</summary>
-    internal static double Slant(OcrTextPiece p) => p.StrokeWidth / (p.Bottom - p.Top);
+    internal static double BoldRatio(OcrTextPiece p) => p.StrokeWidth / (p.Bottom - p.Top);
 
     /// <summary>Folds an image object into one at least as large that covers at least 80% of it,
     /// growing that box to hold both, until no such pair is left.</summary>

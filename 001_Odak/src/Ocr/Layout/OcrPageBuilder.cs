@@ -229,7 +229,7 @@ internal static partial class OcrPageBuilder
         // The result 0 has alpha zero and means no distinct stroke.
         if (ColorDistance(stroke, fill) < 45)
             return 0x00000000;
-        return 0xFF000000u | ((uint)stroke.Red << ColoredInkChroma) | ((uint)stroke.Green << 8) | stroke.Blue;
+        return 0xFF000000u | ((uint)stroke.Red << 16) | ((uint)stroke.Green << 8) | stroke.Blue;
     }
 
     // Таблицы по линиям разметки. Линия снимается с растра: строка или столбец
