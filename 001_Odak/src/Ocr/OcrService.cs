@@ -143,7 +143,7 @@ namespace Odak.Ocr
                 if (ext == ".pdf")
                 {
                     pdfDoc = await FileProcessor.LoadPdfDocumentAsync(filePath).ConfigureAwait(false);
-                    if (pdfDoc == null) { _logger.LogWarning("RunOcrAsync: PDF açılamadı: {F}", filePath); return "[]"; }
+                    if (pdfDoc == null) { _logger.LogWarning("RunOcrAsync: PDF açılamadı: {F}", filePath); onFailure?.Invoke(); return "[]"; }
                     pageCount = (int)pdfDoc.PageCount;
                 }
                 else if (ext.StartsWith(".tif"))
