@@ -143,6 +143,35 @@ public class OcrTests
         Assert.Equal(0, dark);
     }
 
+    [Fact]
+    public void Build_WithoutRegions_FindsARuledTable()
+    {
+        using var bitmap = new SKBitmap(1000, 800, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        var lines = new List<TextBlock>();
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.White);
+            using var rule = new SKPaint { Color = SKColors.Black, StrokeWidth = 2 };
+            for (int i = 0; i <= 3; i++)
+            {
+                canvas.DrawLine(100, 100 + i * 80, 850, 100 + i * 80, rule);
+                canvas.DrawLine(100 + i * 250, 100, 100 + i * 250, 340, rule);
+            }
+            for (int r = 0; r < 3; r++)
+                for (int c = 0; c < 3; c++)
+                {
+                    var text = $"Hücre {r}{c}";
+                    lines.Add(Line(text, Draw(canvas, text, 130 + c * 250, 150 + r * 80, SKColors.Black)));
+                }
+        }
+
+        var layout = Build(new OcrResult { StrRes = string.Empty, TextBlocks = lines.ToArray() }, bitmap, new List<LayoutRegion>());
+
+        var table = Assert.Single(layout.Blocks, b => b.Kind == OcrBlockKind.Table);
+        Assert.Equal(3, table.Rows!.Count);
+        Assert.Equal(new[] { "Hücre 10", "Hücre 11", "Hücre 12" }, table.Rows[1]);
+    }
+
     // --- Text fixer ---
 
     [Fact]
