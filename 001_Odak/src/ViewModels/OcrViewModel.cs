@@ -155,6 +155,10 @@ namespace Odak.ViewModels
                 StatusMessage = Loc.T("Common_DropNoSupportedFiles");
                 return;
             }
+            // A file already in the list is not added a second time.
+            var known = new HashSet<string>(Pages.Select(p => p.SourceFilePath), StringComparer.OrdinalIgnoreCase);
+            files = files.Where(known.Add).ToList();
+            if (files.Count == 0) return;
 
             IsProcessing = true;
             _cts = new CancellationTokenSource();
