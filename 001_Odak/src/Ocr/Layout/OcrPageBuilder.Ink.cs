@@ -191,7 +191,8 @@ internal static partial class OcrPageBuilder
             for (int k = Math.Max(0, a - gapTol); k <= Math.Min((horizontal ? w : h) - 1, b + gapTol); k++)
                 for (int cc = lo; cc <= hi; cc++)
                     if (Ink(cc, k)) covered[horizontal ? cc * w + k : k * w + cc] = true;
-            float centre = (lo + hi + 1) / 2f;
+            // The stroke's middle line, not the extent at crossings, places it.
+            float centre = c + 0.5f;
             var from = horizontal ? new SKPoint(a, centre) : new SKPoint(centre, a);
             var to = horizontal ? new SKPoint(b + 1, centre) : new SKPoint(centre, b + 1);
             drawn.Add((from, to, width, new SKColor((uint)clr)));
