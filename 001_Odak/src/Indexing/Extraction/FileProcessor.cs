@@ -194,7 +194,9 @@ public static class FileProcessor
 
             // The extension's extractor found nothing: the content may be of another type (for
             // example an RTF or HTML saved as .doc/.xls).
-            var detected = DetectFromStream(stream);
+            string? detected;
+            try { detected = DetectFromStream(stream); }
+            catch { detected = null; }
             if (detected == null || detected == ext || !HasContentExtractor(detected))
                 return (text, (string?)null);
             try { return (ExtractFromStream(stream, detected, token), (string?)detected); }
@@ -659,7 +661,7 @@ public static class FileProcessor
         if (!string.IsNullOrWhiteSpace(text)) sb.Append(text.Trim()).Append('\n');
     }
 
-    private static readonly Regex HtmlSkipRegex = new(@"<(script|style|head)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    private static readonly Regex HtmlSkipRegex = new(@"<(script|style)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex HtmlBreakRegex = new(@"<(br|/p|/div|/tr|/li|/h[1-6]|/title)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex HtmlTagRegex = new(@"<!--.*?-->|<[^>]*>", RegexOptions.Singleline | RegexOptions.Compiled);
 
@@ -678,7 +680,7 @@ public static class FileProcessor
         var skipWords = new HashSet<string>(StringComparer.Ordinal)
         {
             "fonttbl", "colortbl", "stylesheet", "info", "pict", "object", "themedata", "colorschememapping",
-            "datastore", "latentstyles", "listtable", "listoverridetable", "rsidtbl", "generator", "xmlnstbl", "header", "footer",
+            "datastore", "latentstyles", "listtable", "listoverridetable", "rsidtbl", "generator", "xmlnstbl",
         };
         var sb = new StringBuilder();
         var stack = new Stack<(bool Skip, int Uc)>();
