@@ -202,8 +202,9 @@ public sealed class PageObjectLayer : Canvas
     {
         _selected = obj;
         UpdateSelectionMark();
-        Focusable = true;
         Selected?.Invoke(this);
+        // Keys reach the layer through its page editor (HandleKey), so the editor takes the focus.
+        FocusEditor?.Invoke();
     }
 
     private void Move(PageObject obj, double dx, double dy)
