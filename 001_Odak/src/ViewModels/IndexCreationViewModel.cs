@@ -67,12 +67,15 @@ namespace Odak.ViewModels
             return candidate;
         }
 
-        private bool IsIndexNameAvailable(string name)
+        private bool IsIndexNameAvailable(string name, bool folderTakesName = true)
         {
-            // A name is taken if any registered index uses it, compared case-insensitively, or if
-            // a folder of that name already exists under the target.
+            // A name is taken if any registered index uses it, compared case-insensitively. For the
+            // generated default name a folder of that name under the target takes it too; a typed
+            // name keeps its existing folder, about which the start step warns if it is not empty.
             if (_settingsService.Indexes.Any(i => string.Equals(i.Name, name, System.StringComparison.OrdinalIgnoreCase)))
                 return false;
+            if (!folderTakesName)
+                return true;
             try
             {
                 // Checks under IndexPath, or under IndexRoot while IndexPath is blank. That is why
@@ -95,14 +98,14 @@ namespace Odak.ViewModels
             requested = (requested ?? string.Empty).Trim();
             if (requested.Length == 0)
                 requested = Loc.T("IndexCreation_DefaultNameBase");
-            if (IsIndexNameAvailable(requested))
+            if (IsIndexNameAvailable(requested, folderTakesName: false))
                 return requested;
             // A clash is resolved by appending a number directly, with no separator: "Docs"
             // becomes "Docs1", "Docs2", and so on up to "Docs999".
             for (int i = 1; i < 1000; i++)
             {
                 var candidate = $"{requested}{i}";
-                if (IsIndexNameAvailable(candidate))
+                if (IsIndexNameAvailable(candidate, folderTakesName: false))
                     return candidate;
             }
             // If all 999 numbered names are taken, a second-resolution timestamp is appended

@@ -655,8 +655,9 @@ public sealed class IndexSettingsViewModel : INotifyPropertyChanged
 
         // Existing exclusions survive only if they lie strictly under a source that is still kept.
         // The trailing separator is trimmed and one separator added, so for a root "C:\Docs" only
-        // paths starting "C:\Docs\" match and a sibling "C:\Docs2" does not.
-        var excluded = ov.ExcludedPaths.Where(e => plan.SourcePaths.Any(r => e.StartsWith(Path.TrimEndingDirectorySeparator(r) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
+        // paths starting "C:\Docs\" match and a sibling "C:\Docs2" does not; a drive root "D:\"
+        // keeps its separator through TrimEndingDirectorySeparator, so it is trimmed off as well.
+        var excluded = ov.ExcludedPaths.Where(e => plan.SourcePaths.Any(r => e.StartsWith(Path.TrimEndingDirectorySeparator(r).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
         foreach (var removedNode in RemovedFolders())
         {
             // A removed root drops out of SourcePaths instead. Adding it as an exclusion would
