@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
 using Odak.Indexing;
@@ -71,11 +70,8 @@ public class IndexManagementViewModel : INotifyPropertyChanged
         var index = SelectedIndex;
         if (index == null) return;
 
-        var window = new IndexSettingsWindow(new IndexSettingsViewModel(_indexService, _settingsService, _jobService, index))
-        {
-            Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
-        };
-        window.ShowDialog();
+        IndexingJobWindows.ShowDetached(new IndexSettingsWindow(
+            new IndexSettingsViewModel(_indexService, _settingsService, _jobService, index)));
     }
 
     /// <summary>İndeksi yalnız listeden kaldırır; indeks klasörüne dokunulmaz.</summary>
