@@ -18,13 +18,6 @@ namespace Odak.Indexing.Extraction
     {
         private const int MaxTextLength = 256;
 
-        static DocumentMetadataReader()
-        {
-            // The summary stream's code page (1252, 1254, ...) is decoded with Encoding.GetEncoding,
-            // which knows these only once the code pages provider is registered.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
-
         private static readonly HashSet<string> OpenXmlExtensions = new(StringComparer.OrdinalIgnoreCase)
         {
             ".docx", ".docm", ".dotx", ".dotm",

@@ -31,11 +31,12 @@ public static class FileProcessor
 
     private const string EntrySeparator = "||";
 
-    static FileProcessor()
-    {
-        // Code pages 1252/1254 (legacy Office, .xls, Turkish text files) are not built into .NET.
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    }
+    /// <summary>
+    /// Code pages 1252/1254 (legacy Office, .xls, Turkish text files, the summary streams
+    /// DocumentMetadataReader decodes) are not built into .NET; registered once as the program loads.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RegisterCodePages() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     private static readonly Dictionary<string, Func<Stream, CancellationToken, string>> Extractors =
         new(StringComparer.OrdinalIgnoreCase)
@@ -277,7 +278,7 @@ public static class FileProcessor
     {
         stream.Position = 0;
         var head = new byte[64];
-        int n = ReadAtLeast(stream, head);
+        int n = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
         if (n < 4) return n > 0 && LooksLikeText(head.AsSpan(0, n)) ? ".txt" : null;
         var h = head.AsSpan(0, n);
 
@@ -322,7 +323,7 @@ public static class FileProcessor
         // No signature: text types are told apart by their first lines.
         stream.Position = 0;
         var sample = new byte[8192];
-        int m = ReadAtLeast(stream, sample);
+        int m = stream.ReadAtLeast(sample, sample.Length, throwOnEndOfStream: false);
         if (!LooksLikeText(sample.AsSpan(0, m))) return null;
         var start = Encoding.UTF8.GetString(sample, 0, m).TrimStart('\uFEFF', ' ', '\r', '\n', '\t');
         if (start.StartsWith("<!DOCTYPE html", StringComparison.OrdinalIgnoreCase) || start.StartsWith("<html", StringComparison.OrdinalIgnoreCase))
@@ -383,13 +384,6 @@ public static class FileProcessor
         return null;
     }
 
-    private static int ReadAtLeast(Stream stream, byte[] buffer)
-    {
-        int read = 0, n;
-        while (read < buffer.Length && (n = stream.Read(buffer, read, buffer.Length - read)) > 0) read += n;
-        return read;
-    }
-
     private static bool StartsWith(ReadOnlySpan<byte> data, string ascii)
     {
         if (data.Length < ascii.Length) return false;
@@ -403,7 +397,7 @@ public static class FileProcessor
         if (stream.Length < offset + ascii.Length) return false;
         stream.Position = offset;
         var buf = new byte[ascii.Length];
-        return ReadAtLeast(stream, buf) == buf.Length && StartsWith(buf, ascii);
+        return stream.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false) == buf.Length && StartsWith(buf, ascii);
     }
 
     /// <summary>Text has no NUL bytes and few control characters (UTF-16 with a BOM also counts).</summary>
@@ -533,7 +527,7 @@ public static class FileProcessor
         using (stream)
         {
             var data = new byte[stream.Length];
-            ReadAtLeast(stream, data);
+            stream.ReadAtLeast(data, data.Length, throwOnEndOfStream: false);
             return data;
         }
     }

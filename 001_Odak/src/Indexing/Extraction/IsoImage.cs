@@ -52,8 +52,7 @@ public sealed class IsoImage : IDisposable
         if (!_files.TryGetValue(key, out var file) || file.Size > maxBytes) return null;
         var data = new byte[file.Size];
         _stream.Position = file.Extent * SectorSize;
-        int read = 0, n;
-        while (read < data.Length && (n = _stream.Read(data, read, data.Length - read)) > 0) read += n;
+        int read = ReadFull(data);
         return new MemoryStream(data, 0, read, writable: false);
     }
 
@@ -173,10 +172,5 @@ public sealed class IsoImage : IDisposable
         }
     }
 
-    private int ReadFull(byte[] buffer)
-    {
-        int read = 0, n;
-        while (read < buffer.Length && (n = _stream.Read(buffer, read, buffer.Length - read)) > 0) read += n;
-        return read;
-    }
+    private int ReadFull(byte[] buffer) => _stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
 }
