@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using Odak.Asr.Pipeline;
 
 namespace Odak.Asr
 {
@@ -13,8 +14,6 @@ namespace Odak.Asr
     /// </summary>
     internal static class AsrAudio
     {
-        public const int SampleRate = 16000;
-
         private static WaveStream Open(string path)
         {
             if (string.Equals(Path.GetExtension(path), ".wav", StringComparison.OrdinalIgnoreCase))
@@ -48,14 +47,14 @@ namespace Odak.Asr
             {
                 source = new MonoMix(source);
             }
-            if (source.WaveFormat.SampleRate != SampleRate)
+            if (source.WaveFormat.SampleRate != AsrSignal.SampleRate)
             {
-                source = new WdlResamplingSampleProvider(source, SampleRate);
+                source = new WdlResamplingSampleProvider(source, AsrSignal.SampleRate);
             }
-            long limit = maxSeconds > 0 ? (long)maxSeconds * SampleRate : long.MaxValue;
-            var output = new float[Math.Min(limit, Math.Max(SampleRate, (long)(reader.TotalTime.TotalSeconds * SampleRate) + SampleRate))];
+            long limit = maxSeconds > 0 ? (long)maxSeconds * AsrSignal.SampleRate : long.MaxValue;
+            var output = new float[Math.Min(limit, Math.Max(AsrSignal.SampleRate, (long)(reader.TotalTime.TotalSeconds * AsrSignal.SampleRate) + AsrSignal.SampleRate))];
             long count = 0;
-            var buffer = new float[SampleRate];
+            var buffer = new float[AsrSignal.SampleRate];
             int read;
             while (count < limit && (read = source.Read(buffer, 0, (int)Math.Min(buffer.Length, limit - count))) > 0)
             {

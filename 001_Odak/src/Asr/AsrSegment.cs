@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Odak.Common;
 
 namespace Odak.Asr
 {
@@ -14,14 +15,8 @@ namespace Odak.Asr
         public double Start { get; set; }
         public double End { get; set; }
 
-        public string StartTimestamp => Timestamp(Start);
-        public string EndTimestamp => Timestamp(End);
-
-        private static string Timestamp(double seconds)
-        {
-            var t = TimeSpan.FromSeconds(Math.Max(0, seconds));
-            return t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes:00}:{t.Seconds:00}";
-        }
+        public string StartTimestamp => TimeFormat.Short(TimeSpan.FromSeconds(Start));
+        public string EndTimestamp => TimeFormat.Short(TimeSpan.FromSeconds(End));
     }
 
     /// <summary>Result of <see cref="AsrService.TranscribeRangeAsync"/>: the segments and the media's whole length in seconds.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Channels;
 using NAudio.Wave;
+using Odak.Asr.Pipeline;
 
 namespace Odak.Asr
 {
@@ -19,7 +20,6 @@ namespace Odak.Asr
             public float[] Samples { get; init; } = Array.Empty<float>();
         }
 
-        private const int SampleRate = 16000;
         private const int BufferMilliseconds = 100;
 
         /// <summary>A block this loud (RMS) is speech.</summary>
@@ -68,7 +68,7 @@ namespace Odak.Asr
             _pushToTalk = pushToTalk;
             _waveIn = new WaveInEvent
             {
-                WaveFormat = new WaveFormat(SampleRate, 16, 1),
+                WaveFormat = new WaveFormat(AsrSignal.SampleRate, 16, 1),
                 BufferMilliseconds = BufferMilliseconds,
             };
             _waveIn.DataAvailable += (_, e) =>
@@ -113,7 +113,7 @@ namespace Odak.Asr
                 energy += s * s;
             }
             float rms = block.Length > 0 ? (float)Math.Sqrt(energy / block.Length) : 0;
-            int ms = block.Length * 1000 / SampleRate;
+            int ms = block.Length * 1000 / AsrSignal.SampleRate;
             // The meter shows RMS scaled so normal speech fills most of it.
             LevelChanged?.Invoke(Math.Min(1f, rms * 5));
 
@@ -137,7 +137,7 @@ namespace Odak.Asr
                 _silentMs = speech ? 0 : _silentMs + ms;
                 _sinceInterimMs += ms;
 
-                if (!_pushToTalk && (_silentMs >= PauseMilliseconds || _current.Count >= MaxUtteranceMilliseconds * (SampleRate / 1000)))
+                if (!_pushToTalk && (_silentMs >= PauseMilliseconds || _current.Count >= MaxUtteranceMilliseconds * (AsrSignal.SampleRate / 1000)))
                 {
                     Emit();
                 }

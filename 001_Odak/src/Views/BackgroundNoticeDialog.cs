@@ -66,23 +66,7 @@ public static class BackgroundNoticeDialog
         contentPanel.Children.Add(dontShowAgainCheckBox);
         contentPanel.Children.Add(okButton);
 
-        Window win = new()
-        {
-            Title = Loc.T("BackgroundNotice_WindowTitle"),
-            Content = contentPanel,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-        };
-        // A hidden window cannot own a dialog, so the owner is only set when it is visible;
-        // otherwise the window just centres on the screen.
-        if (owner != null && owner.IsVisible)
-        {
-            win.Owner = owner;
-        }
-        win.SetResourceReference(Control.BackgroundProperty, "WindowBackgroundColor");
+        Window win = DialogWindow.Create(owner, Loc.T("BackgroundNotice_WindowTitle"), contentPanel, 420);
         okButton.Click += (_, _) => win.DialogResult = true;
 
         win.ShowDialog();

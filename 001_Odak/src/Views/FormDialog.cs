@@ -37,22 +37,7 @@ public sealed class FormDialog
         contentPanel.Children.Add(_fields);
         contentPanel.Children.Add(buttons);
 
-        _window = new Window
-        {
-            Title = title,
-            Content = contentPanel,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-        };
-        // A hidden window cannot own a dialog, so the owner is only set when it is visible.
-        if (owner != null && owner.IsVisible)
-        {
-            _window.Owner = owner;
-        }
-        _window.SetResourceReference(Control.BackgroundProperty, "WindowBackgroundColor");
+        _window = DialogWindow.Create(owner, title, contentPanel, 420);
         okButton.Click += (_, _) => _window.DialogResult = true;
     }
 

@@ -59,22 +59,8 @@ public sealed class ProgressDialog
         contentPanel.Children.Add(figures);
         contentPanel.Children.Add(cancelButton);
 
-        _window = new Window
-        {
-            Title = title,
-            Content = contentPanel,
-            DataContext = dataContext,
-            Width = 440,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-        };
-        if (owner != null && owner.IsVisible)
-        {
-            _window.Owner = owner;
-        }
-        _window.SetResourceReference(Control.BackgroundProperty, "WindowBackgroundColor");
+        _window = DialogWindow.Create(owner, title, contentPanel, 440);
+        _window.DataContext = dataContext;
         // Closing by the title bar while the work runs counts as cancel; the window stays until
         // the caller closes it when the work has stopped.
         _window.Closing += (_, e) =>
