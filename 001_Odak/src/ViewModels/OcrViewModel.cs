@@ -229,7 +229,7 @@ namespace Odak.ViewModels
                         for (int i = 0; i < (int)pdf.PageCount; i++)
                         {
                             var png = await FileProcessor.RenderPdfPageToPngAsync(pdf, i, dpi);
-                            if (png != null) added.Add(AddPage(Decode(png), path, i));
+                            if (png != null && OcrFlowBuilder.LoadBitmap(png) is { } image) added.Add(AddPage(image, path, i));
                         }
                     }
                     finally
@@ -284,17 +284,6 @@ namespace Odak.ViewModels
             var lines = await _ocrService.ProcessBitmapSourceAsync(image, _settings, token);
             item.PageText = string.Join(Environment.NewLine, lines.Select(l => l.Text));
             return new OcrEditorPage(item.PageNumber, null!, item.PageText, item.SourceFileName, item.SourceIsLandscape);
-        }
-
-        private static BitmapSource Decode(byte[] png)
-        {
-            var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = new MemoryStream(png);
-            bmp.EndInit();
-            bmp.Freeze();
-            return bmp;
         }
 
         // --- Save / export ---

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Odak.Models;
 
@@ -61,7 +59,7 @@ public sealed class PageObjectLayer : Canvas
         if (_selected != null && !_page.Objects.Contains(_selected)) _selected = null;
         foreach (var obj in _page.Objects)
         {
-            var source = Decode(obj.Png);
+            var source = OcrFlowBuilder.LoadBitmap(obj.Png);
             if (source == null) continue;
             var image = new Image
             {
@@ -253,24 +251,5 @@ public sealed class PageObjectLayer : Canvas
         SetLeft(_selectionMark, rotated.X - 2);
         SetTop(_selectionMark, rotated.Y - 2);
         _selectionMark.Visibility = Visibility.Visible;
-    }
-
-    private static BitmapSource? Decode(byte[] png)
-    {
-        if (png == null || png.Length == 0) return null;
-        try
-        {
-            var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = new MemoryStream(png);
-            bmp.EndInit();
-            bmp.Freeze();
-            return bmp;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
     }
 }
