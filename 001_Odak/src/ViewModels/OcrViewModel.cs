@@ -229,7 +229,7 @@ namespace Odak.ViewModels
                         for (int i = 0; i < (int)pdf.PageCount; i++)
                         {
                             var png = await FileProcessor.RenderPdfPageToPngAsync(pdf, i, dpi);
-                            if (png != null && OcrFlowBuilder.LoadBitmap(png) is { } image) added.Add(AddPage(image, path, i));
+                            if (png != null) added.Add(AddPage(OcrFlowBuilder.LoadBitmap(png) ?? throw new InvalidDataException(path), path, i));
                         }
                     }
                     finally
