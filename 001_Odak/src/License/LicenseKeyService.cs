@@ -1,5 +1,6 @@
 using System.IO;
 using Newtonsoft.Json;
+using Odak.Configuration;
 using Serilog;
 
 namespace Odak.License;
@@ -15,9 +16,7 @@ namespace Odak.License;
 /// </summary>
 public static class LicenseKeyService
 {
-    // Same folder as App.AppDataFolderPath.
-    private static string StatePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Odak", "license.json");
+    private static string StatePath => Path.Combine(UserSettingsService.DefaultFolder, "license.json");
 
     private static readonly object _sync = new();
     private static LicenseState? _state;

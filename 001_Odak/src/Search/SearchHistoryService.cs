@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Odak.Configuration;
 
 namespace Odak.Search
 {
@@ -12,17 +13,13 @@ namespace Odak.Search
     /// </summary>
     public class SearchHistoryService
     {
-        /// <summary>The app data folder (the same as App.AppDataFolderPath).</summary>
-        public static readonly string DefaultFolder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Odak");
-
         private const string FileName = "arama_gecmisi.db";
         private readonly string _folder;
         private readonly string _connectionString;
 
         public SearchHistoryService(string? folder = null)
         {
-            _folder = folder ?? DefaultFolder;
+            _folder = folder ?? UserSettingsService.DefaultFolder;
             _connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(_folder, FileName) }.ToString();
         }
 
