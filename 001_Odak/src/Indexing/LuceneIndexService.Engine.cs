@@ -183,20 +183,14 @@ public partial class LuceneIndexService
     public double GetOverallWorkFraction()
     {
         var ctx = _activeCtx;
-        if (ctx == null) return -1d;
-        var total = Interlocked.Read(ref ctx.WorkTotal);
-        if (total <= 0) return -1d;
-        return Math.Clamp((double)Interlocked.Read(ref ctx.WorkDone) / total, 0d, 1d);
+        return ctx == null || Interlocked.Read(ref ctx.WorkTotal) <= 0 ? -1d : WorkFractionOrZero(ctx);
     }
 
     /// <summary>İşlenen parçanın ağırlıklı tamamlanma oranı; bilinmiyorsa -1.</summary>
     public double GetPartWorkFraction()
     {
         var part = _activeCtx?.CurrentShard;
-        if (part == null) return -1d;
-        var total = Interlocked.Read(ref part.WorkTotal);
-        if (total <= 0) return -1d;
-        return Math.Clamp((double)Interlocked.Read(ref part.WorkDone) / total, 0d, 1d);
+        return part == null || Interlocked.Read(ref part.WorkTotal) <= 0 ? -1d : WorkFractionOrZero(part);
     }
 
     /// <summary>Bu bilgisayarın oluşturduğu parça: numara, işlenen/toplam dosya, geçen süre ve kalan süre tahmini.</summary>

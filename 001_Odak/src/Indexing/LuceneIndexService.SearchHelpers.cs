@@ -188,16 +188,8 @@ public partial class LuceneIndexService
         ConcurrentDictionary<string, long> aggregated)
     {
         var prefix = prefixBytes.Utf8ToString();
-        foreach (var term in CollectPrefixCandidatesWithFreq(reader, fields, prefixBytes, prefix, token, 2000))
-            aggregated.AddOrUpdate(term.Key, term.Value, (_, v) => v + term.Value);
-    }
-
-    private static Dictionary<string, long> CollectPrefixCandidatesWithFreq(IndexReader reader, string[] fields, BytesRef prefixBytes,
-        string prefix, CancellationToken token, int maxScan)
-    {
-        var freq = new Dictionary<string, long>(StringComparer.Ordinal);
         var allFields = MultiFields.GetFields(reader);
-        if (allFields == null) return freq;
+        if (allFields == null) return;
         foreach (var field in fields)
         {
             var terms = allFields.GetTerms(field);
@@ -212,10 +204,10 @@ public partial class LuceneIndexService
                 if (t == null) break;
                 var s = t.Utf8ToString();
                 if (!s.StartsWith(prefix, StringComparison.Ordinal)) break;
-                freq[s] = freq.GetValueOrDefault(s) + te.DocFreq;
-            } while (++taken < maxScan && te.MoveNext());
+                long df = te.DocFreq;
+                aggregated.AddOrUpdate(s, df, (_, v) => v + df);
+            } while (++taken < 2000 && te.MoveNext());
         }
-        return freq;
     }
 
     /// <summary>
