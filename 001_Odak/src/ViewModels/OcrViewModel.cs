@@ -39,9 +39,12 @@ namespace Odak.ViewModels
         private readonly OcrService _ocrService;
         private readonly OcrSettings _settings = OcrSettings.CreateDefaultForOcr();
         private readonly Dictionary<OcrPageItemViewModel, OcrEditorPage> _results = new();
+        private readonly Action<string> _statusHandler;
         private CancellationTokenSource? _cts;
         private bool _isProcessing;
         private string _statusMessage = string.Empty;
+        /// <summary>The last page or file failure of the running recognition, which ends it instead of "Done".</summary>
+        private string? _failure;
         private string _resultSearchText = string.Empty;
         private string _editorText = string.Empty;
         private double _thumbnailWidth = 180;
@@ -69,6 +72,9 @@ namespace Odak.ViewModels
         public OcrViewModel(OcrService ocrService)
         {
             _ocrService = ocrService;
+            // The service reports from worker threads; the status is set on the UI thread.
+            _statusHandler = msg => Application.Current?.Dispatcher.InvokeAsync(() => StatusMessage = msg);
+            _ocrService.StatusReported += _statusHandler;
             ZoomInCommand = new RelayCommand(_ => ThumbnailWidth *= 1.25);
             ZoomOutCommand = new RelayCommand(_ => ThumbnailWidth /= 1.25);
             SavePdfCommand = new RelayCommand(p => SavePdf(p is PdfQuality q ? q : PdfQuality.Medium), _ => CanSave);
@@ -161,6 +167,7 @@ namespace Odak.ViewModels
             if (files.Count == 0) return;
 
             IsProcessing = true;
+            _failure = null;
             _cts = new CancellationTokenSource();
             var token = _cts.Token;
             try
@@ -185,7 +192,7 @@ namespace Odak.ViewModels
                     catch (Exception ex)
                     {
                         Serilog.Log.Warning(ex, "OCR: sayfa tanınamadı ({File} s.{Page})", item.SourceFileName, item.PageIndexInFile + 1);
-                        StatusMessage = Loc.F("Ocr_PageFailedFormat", item.PageNumber, ex.Message);
+                        StatusMessage = _failure = Loc.F("Ocr_PageFailedFormat", item.PageNumber, ex.Message);
                     }
                 }
 
@@ -193,7 +200,7 @@ namespace Odak.ViewModels
                     .Where(_results.ContainsKey)
                     .Select(p => _results[p] with { PageNumber = p.PageNumber })
                     .ToList());
-                StatusMessage = Loc.T("Common_Done");
+                StatusMessage = _failure ?? Loc.T("Common_Done");
             }
             catch (OperationCanceledException)
             {
@@ -221,7 +228,7 @@ namespace Odak.ViewModels
                     var pdf = await FileProcessor.LoadPdfDocumentAsync(path);
                     if (pdf == null)
                     {
-                        StatusMessage = Loc.F("Ocr_LoadFailedFormat", name);
+                        StatusMessage = _failure = Loc.F("Ocr_LoadFailedFormat", name);
                         return added;
                     }
                     try
@@ -252,7 +259,7 @@ namespace Odak.ViewModels
             catch (Exception ex)
             {
                 Serilog.Log.Warning(ex, "OCR: dosya açılamadı {File}", path);
-                StatusMessage = Loc.F("Ocr_LoadFailedFormat", name);
+                StatusMessage = _failure = Loc.F("Ocr_LoadFailedFormat", name);
             }
             return added;
         }
@@ -347,6 +354,8 @@ namespace Odak.ViewModels
         public void Cleanup()
         {
             try { _cts?.Cancel(); } catch (ObjectDisposedException) { }
+            // The service outlives this view model, so the handler must be removed here.
+            _ocrService.StatusReported -= _statusHandler;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
