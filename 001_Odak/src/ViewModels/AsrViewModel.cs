@@ -342,8 +342,7 @@ namespace Odak.ViewModels
 		/// </summary>
 		private void RefreshHighlightedFullText()
 		{
-			string term = _resultSearchText.Trim();
-			HighlightedFullText = (term.Length == 0) ? _fullText : System.Text.RegularExpressions.Regex.Replace(_fullText, System.Text.RegularExpressions.Regex.Escape(term), (System.Text.RegularExpressions.Match m) => "\u0001" + m.Value + "\u0002", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+			HighlightedFullText = MainViewModel.MarkHits(_fullText, _resultSearchText);
 		}
 
 		public ICommand ClearResultSearchCommand { get; }

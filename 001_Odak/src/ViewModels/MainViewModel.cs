@@ -305,7 +305,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Aranan kelimeleri metinde \u0001 … \u0002 ile işaretler (büyük/küçük harf duyarsız).</summary>
-    private static string MarkHits(string content, string search)
+    public static string MarkHits(string content, string search)
     {
         var terms = NormalizePreviewSearch(search)
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)

@@ -197,10 +197,7 @@ namespace Odak.Views
 
         private void DropButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not Button b || b.ContextMenu == null) return;
-            b.ContextMenu.PlacementTarget = b;
-            b.ContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
-            b.ContextMenu.IsOpen = true;
+            if (sender is Button b) DropMenu.Open(b);
         }
 
         private void AsrWindow_Closed(object sender, EventArgs e)
