@@ -1219,9 +1219,6 @@ namespace Odak.ViewModels
 			{
 				StringBuilder stringBuilder = new StringBuilder();
 				int num = 1;
-				// Files follow one another on the subtitle timeline, so each file's times are
-				// shifted by the end of the files before it.
-				double offset = 0.0;
 				foreach (AsrMediaItemViewModel mediaItem in MediaItems)
 				{
 					foreach (AsrSegment segment in mediaItem.Segments)
@@ -1231,13 +1228,12 @@ namespace Odak.ViewModels
 							stringBuilder.AppendLine(num.ToString());
 							// Numbering runs across all files without resetting. Blank segments
 							// are skipped and use no number.
-							stringBuilder.AppendLine($"{SrtTime(offset + segment.Start)} --> {SrtTime(offset + segment.End)}");
+							stringBuilder.AppendLine($"{SrtTime(segment.Start)} --> {SrtTime(segment.End)}");
 							stringBuilder.AppendLine(segment.Text.Trim());
 							stringBuilder.AppendLine();
 							num++;
 						}
 					}
-					offset += mediaItem.Segments.Select((AsrSegment s) => s.End).DefaultIfEmpty(0.0).Max();
 				}
 				// Written without a byte order mark.
 				File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
