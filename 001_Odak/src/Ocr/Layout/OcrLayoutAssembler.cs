@@ -155,7 +155,7 @@ public static class OcrLayoutAssembler
                     {
                         // 版心内的大片文字是误检的图像区域，文字照常排版
                         orphans.AddRange(segs);
-                        if (string.Equals(region.Label, "chart", StringComparison.OrdinalIgnoreCase))
+                        if (region.Label == "chart")
                             continue;
                     }
                     else
