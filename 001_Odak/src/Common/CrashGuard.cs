@@ -17,7 +17,6 @@ public static class CrashGuard
     private static readonly object _sync = new();
     private static readonly HashSet<string> _quarantined = new(StringComparer.OrdinalIgnoreCase);
     private static string? _folder;
-    private static string? _quarantineFile;
     private static long _sequence;
     private static bool _exitHooked;
 
@@ -32,7 +31,6 @@ public static class CrashGuard
             lock (_sync)
             {
                 _folder = folder;
-                _quarantineFile = quarantineFile;
                 _quarantined.Clear();
                 // A normal exit (also one that does not wait for indexing to stop) removes this
                 // process's markers; only a crash, which skips ProcessExit, leaves them behind.
