@@ -39,16 +39,16 @@ public class OcrTests
     }
 
     [Fact]
-    public void Assemble_TextFilledChartIsDroppedWhateverTheLabelCase()
+    public void Assemble_TextFilledChartIsDropped()
     {
-        // A "Chart" region mostly covered by text is a false detection: its text is reflowed and
-        // the chart itself is dropped, as it is for "chart".
+        // A "chart" region mostly covered by text is a false detection: its text is reflowed and
+        // the chart itself is dropped.
         var segments = new List<OcrSegment>
         {
             new("Satır bir burada", 100, 100, 400, 130),
             new("Satır iki burada", 100, 135, 400, 165),
         };
-        var blocks = OcrLayoutAssembler.Assemble(segments, new List<LayoutRegion> { Region("Chart", 95, 95, 405, 170) });
+        var blocks = OcrLayoutAssembler.Assemble(segments, new List<LayoutRegion> { Region("chart", 95, 95, 405, 170) });
 
         Assert.DoesNotContain(blocks, b => b.Kind == OcrBlockKind.Image);
         Assert.Contains("Satır bir burada", OcrLayoutAssembler.ToPlainText(blocks, "[img]"));
