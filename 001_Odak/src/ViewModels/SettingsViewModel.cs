@@ -27,7 +27,6 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     private bool _enableVerboseLogging;
     private bool _autoUpdateEnabled;
     private bool _showBackgroundIndexingNotice;
-    private string _updateServerUrl;
 
     public SettingsViewModel(UserSettingsService settingsService, ThemeService themeService)
     {
@@ -40,7 +39,6 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         _enableVerboseLogging = _settings.EnableVerboseLogging;
         _autoUpdateEnabled = _settings.AutoUpdateEnabled;
         _showBackgroundIndexingNotice = _settings.ShowBackgroundIndexingNotice;
-        _updateServerUrl = _settings.UpdateServerUrl;
 
         _savedColumns = _settings.ResultColumns?.ToList();
         var shown = ResultColumnChoice.FromKeys(_savedColumns);
@@ -69,7 +67,6 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     public bool EnableVerboseLogging { get => _enableVerboseLogging; set { _enableVerboseLogging = value; OnPropertyChanged(); } }
     public bool AutoUpdateEnabled { get => _autoUpdateEnabled; set { _autoUpdateEnabled = value; OnPropertyChanged(); } }
     public bool ShowBackgroundIndexingNotice { get => _showBackgroundIndexingNotice; set { _showBackgroundIndexingNotice = value; OnPropertyChanged(); } }
-    public string UpdateServerUrl { get => _updateServerUrl; set { _updateServerUrl = value?.Trim() ?? ""; OnPropertyChanged(); } }
 
     /// <summary>Deneme sürümünde otomatik güncelleme kapalıdır; seçenek pasif, not görünür.</summary>
     public bool AutoUpdateUiEnabled => App.AutoUpdateUiEnabled;
@@ -124,7 +121,6 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         _settings.EnableVerboseLogging = EnableVerboseLogging;
         _settings.AutoUpdateEnabled = AutoUpdateEnabled;
         _settings.ShowBackgroundIndexingNotice = ShowBackgroundIndexingNotice;
-        _settings.UpdateServerUrl = UpdateServerUrl;
         // The columns are already in the settings through the preview; saving keeps them.
         _previewed = false;
         _settingsService.SaveSettings();
