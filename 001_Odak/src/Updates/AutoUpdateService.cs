@@ -72,6 +72,12 @@ public sealed class AutoUpdateService
             var manifest = await _updateService.CheckForUpdateAsync(current, token).ConfigureAwait(false);
             if (manifest == null)
                 return false;
+            // Reddedilen bir güncelleme yeniden indirilip uygulanmaz (güncelleyici klasörü yalnızca başarıda siler).
+            if (_updateService.HasStagingFolder(manifest))
+            {
+                Log.Information("Güncelleme {Version} için hazırlık klasörü zaten var; atlanıyor.", manifest.Version);
+                return false;
+            }
 
             using var me = System.Diagnostics.Process.GetCurrentProcess();
             var staging = await _updateService.DownloadAsync(manifest,

@@ -52,20 +52,34 @@ public class UpdateService
     {
         var baseUrl = _settingsService.Settings.UpdateServerUrl;
         var staging = Path.Combine(StagingRoot, manifest.Version + "_" + DateTime.UtcNow.Ticks);
+        var edition = ToUpdaterEdition(appEdition);
+        var ops = manifest.Common.Concat(edition == "standard" ? manifest.Standard : manifest.Pro)
+            .Where(o => o.Action == "ADD" || o.Action == "CHANGE").ToList();
+
+        // Güncelleyicideki gibi: klasörünün dışına çıkan bir sürüm adı ya da kayıt, hiçbir şey
+        // yazılmadan bütün güncellemeyi reddettirir.
+        var invalid = ops.FirstOrDefault(o => !IsInside(staging, StagedPath(staging, o.Path)));
+        if (!IsInside(StagingRoot, staging) || invalid != null)
+            throw new InvalidDataException("Güvenlik: geçersiz güncelleme kaydı: " + (invalid?.Path ?? manifest.Version));
         Directory.CreateDirectory(staging);
 
         await DownloadFileAsync(baseUrl, "manifest.json", staging, token).ConfigureAwait(false);
         await DownloadFileAsync(baseUrl, "manifest.sig", staging, token).ConfigureAwait(false);
 
-        var edition = ToUpdaterEdition(appEdition);
-        var ops = manifest.Common.Concat(edition == "standard" ? manifest.Standard : manifest.Pro);
-        foreach (var op in ops.Where(o => o.Action == "ADD" || o.Action == "CHANGE"))
+        foreach (var op in ops)
             await DownloadFileAsync(baseUrl, op.Path, staging, token).ConfigureAwait(false);
 
         var plan = new { Pid = pid, Edition = edition, Language = language };
         File.WriteAllText(Path.Combine(staging, "apply.json"), JsonConvert.SerializeObject(plan));
         return staging;
     }
+
+    /// <summary>
+    /// Bu sürümün bir hazırlık klasörü varsa true. Güncelleyici klasörü yalnızca başarıda siler;
+    /// kalan klasör reddedilmiş ya da yarım kalmış bir denemedir.
+    /// </summary>
+    public bool HasStagingFolder(UpdateManifest manifest) =>
+        Directory.Exists(StagingRoot) && Directory.EnumerateDirectories(StagingRoot, manifest.Version + "_*").Any();
 
     /// <summary>Güncelleyici Standart sürümü "standard" diye tanır; uygulama "standart" der.</summary>
     public static string ToUpdaterEdition(string appEdition) =>
@@ -99,12 +113,23 @@ public class UpdateService
     private static async Task DownloadFileAsync(string baseUrl, string relativePath, string staging, CancellationToken token)
     {
         var rel = relativePath.Replace('\\', '/');
-        var target = Path.Combine(staging, rel.Replace('/', Path.DirectorySeparatorChar));
+        var target = StagedPath(staging, rel);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         using var response = await s_http.GetAsync(FileUrl(baseUrl, rel), token).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         await using var file = File.Create(target);
         await response.Content.CopyToAsync(file, token).ConfigureAwait(false);
+    }
+
+    private static string StagedPath(string staging, string relativePath) =>
+        Path.Combine(staging, relativePath.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
+
+    /// <summary>OdakUpdater'daki kural (Program.IsInside): tam yol kökün altında mı.</summary>
+    private static bool IsInside(string root, string target)
+    {
+        // The trailing separator keeps a sibling such as C:\App2 from counting as inside C:\App.
+        string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(target).StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string FileUrl(string baseUrl, string relativePath) =>
