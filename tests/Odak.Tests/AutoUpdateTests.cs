@@ -1,12 +1,15 @@
 using System.IO;
+using Microsoft.Extensions.Logging.Abstractions;
 using Odak.Configuration;
+using Odak.Indexing;
+using Odak.Models;
 using Odak.Updates;
 
 namespace Odak.Tests;
 
 /// <summary>
-/// Automatic update below its timer and the licence check (both go through App): UpdateService
-/// refusing a manifest that would write outside its staging folder.
+/// Automatic update below its timer and the licence check (both go through App): the round's
+/// index jobs, and UpdateService refusing a manifest that would write outside its staging folder.
 /// </summary>
 public sealed class AutoUpdateTests : IDisposable
 {
@@ -16,6 +19,29 @@ public sealed class AutoUpdateTests : IDisposable
 
     private UpdateService NewUpdateService(UserSettingsService settings) =>
         new(settings) { StagingRoot = Path.Combine(_root, "staging", "root") };
+
+    [Fact]
+    public void A_round_queues_an_automatic_update_for_each_index_with_auto_update_on()
+    {
+        var settings = new UserSettingsService(Path.Combine(_root, "settings"));
+        var indexes = new IndexSettingsService(NullLogger<IndexSettingsService>.Instance);
+        indexes.Indexes.Clear();
+        var on = new IndexDefinition { Name = "on", IndexPath = Path.Combine(_root, "on"), SourcePaths = { Path.Combine(_root, "docs") }, Extensions = { ".pdf" } };
+        on.OcrSettings.IsEnabled = true;
+        var off = new IndexDefinition { Name = "off", IndexPath = Path.Combine(_root, "off"), AutoUpdate = false };
+        indexes.AddIndex(on);
+        indexes.AddIndex(off);
+        var jobs = new IndexingJobService(new IndexingTests.FailingIndexService(), indexes, NullLogger<IndexingJobService>.Instance);
+
+        new AutoUpdateService(NewUpdateService(settings), settings, jobs, indexes).EnqueueIndexUpdates();
+
+        var job = Assert.Single(jobs.Jobs);
+        Assert.Equal((IndexingJobKind.Update, true, "on", on.IndexPath), (job.Kind, job.IsAutomatic, job.IndexName, job.IndexPath));
+        Assert.Same(on, job.TargetIndex);
+        Assert.Equal(on.SourcePaths, job.SourcePaths);
+        Assert.Equal(new[] { ".pdf" }, job.Extensions);
+        Assert.True(job.OcrSettings.IsEnabled);
+    }
 
     [Theory]
     [InlineData("2.0", "..\\..\\x.dll")]

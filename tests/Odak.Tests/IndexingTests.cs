@@ -225,7 +225,7 @@ public sealed class IndexingTests : IDisposable
         Assert.False(ShardLeaseManager.HasAvailablePart(Idx));
     }
 
-    private sealed class FailingIndexService : IIndexService
+    internal sealed class FailingIndexService : IIndexService
     {
         public StoredIndexMetadata? GetIndexMetadata(string indexPath) => null;
         public Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,

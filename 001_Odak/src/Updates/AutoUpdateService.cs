@@ -1,6 +1,7 @@
 using System.Windows;
 using Odak.Configuration;
 using Odak.Indexing;
+using Odak.Models;
 using Serilog;
 
 namespace Odak.Updates;
@@ -8,7 +9,8 @@ namespace Odak.Updates;
 /// <summary>
 /// Otomatik güncelleme: açık ve lisansın izin verdiği sürece (UserSettings.AutoUpdateEnabled,
 /// App.CurrentLimits.AutoUpdateAllowed) belirli aralıklarla yeni sürüm arar; bulursa indirir,
-/// güncelleyiciyi başlatır ve uygulamayı kapatır. İndeksleme sürerken beklenir.
+/// güncelleyiciyi başlatır ve uygulamayı kapatır. İndeksleme sürerken beklenir. Aynı turda
+/// otomatik güncellemesi açık her indeks için kuyruğa otomatik bir güncelleme işi ekler.
 /// </summary>
 public sealed class AutoUpdateService
 {
@@ -18,13 +20,16 @@ public sealed class AutoUpdateService
     private readonly UpdateService _updateService;
     private readonly UserSettingsService _settingsService;
     private readonly IndexingJobService _jobService;
+    private readonly IndexSettingsService _indexSettings;
     private CancellationTokenSource? _cts;
 
-    public AutoUpdateService(UpdateService updateService, UserSettingsService settingsService, IndexingJobService jobService)
+    public AutoUpdateService(UpdateService updateService, UserSettingsService settingsService, IndexingJobService jobService,
+        IndexSettingsService indexSettings)
     {
         _updateService = updateService;
         _settingsService = settingsService;
         _jobService = jobService;
+        _indexSettings = indexSettings;
     }
 
     public void Start()
@@ -50,19 +55,46 @@ public sealed class AutoUpdateService
             await Task.Delay(FirstCheckDelay, token).ConfigureAwait(false);
             while (!token.IsCancellationRequested)
             {
-                if (await TryUpdateAsync(token).ConfigureAwait(false))
-                    return;
+                if (_settingsService.Settings.AutoUpdateEnabled && App.CurrentLimits.AutoUpdateAllowed)
+                {
+                    if (await TryUpdateAsync(token).ConfigureAwait(false))
+                        return;
+                    // İndeks listesi arayüz iş parçacığında değişir; işler de orada eklenir.
+                    try { await Application.Current.Dispatcher.InvokeAsync(EnqueueIndexUpdates); }
+                    catch (Exception ex) { Log.Warning(ex, "Otomatik indeks güncellemeleri kuyruğa eklenemedi."); }
+                }
                 await Task.Delay(CheckInterval, token).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
     }
 
+    /// <summary>
+    /// Otomatik güncellemesi açık her indeks için, güncelleme penceresinin kurduğu gibi bir
+    /// otomatik güncelleme işi kuyruğa ekler; gerisini iş servisi yapar.
+    /// </summary>
+    internal void EnqueueIndexUpdates()
+    {
+        foreach (var index in _indexSettings.Indexes.Where(i => i.AutoUpdate).ToList())
+        {
+            _jobService.Enqueue(new IndexingJob
+            {
+                Kind = IndexingJobKind.Update,
+                IsAutomatic = true,
+                IndexName = index.Name,
+                IndexPath = index.IndexPath,
+                SourcePaths = index.SourcePaths.ToList(),
+                Extensions = index.Extensions.ToList(),
+                OcrSettings = index.OcrSettings.Clone(),
+                AsrSettings = index.AsrSettings.Clone(),
+                TargetIndex = index
+            });
+        }
+    }
+
     /// <summary>Güncelleyici başlatıldıysa (uygulama kapanıyor) true döner.</summary>
     private async Task<bool> TryUpdateAsync(CancellationToken token)
     {
-        if (!_settingsService.Settings.AutoUpdateEnabled || !App.CurrentLimits.AutoUpdateAllowed)
-            return false;
         if (_jobService.HasPendingWork || App.IsIndexingOperationRunning)
             return false;
 
