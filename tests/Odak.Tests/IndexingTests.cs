@@ -225,32 +225,80 @@ public sealed class IndexingTests : IDisposable
         Assert.False(ShardLeaseManager.HasAvailablePart(Idx));
     }
 
-    private sealed class FailingIndexService : IIndexService
+    /// <summary>Creation fails as busy; an update hands the job it was given to <see cref="Updated"/>.</summary>
+    private sealed class StubIndexService : IIndexService
     {
+        public readonly TaskCompletionSource<IndexingJob> Updated = new();
         public StoredIndexMetadata? GetIndexMetadata(string indexPath) => null;
         public Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
             IEnumerable<string> extensions, CancellationToken token, IProgress<ProgressReportModel> progress, bool resume = false,
             IReadOnlyList<string>? excludedPaths = null) => throw new IndexBusyException("meşgul");
-        public Task<UpdateResult> IncrementalUpdate(string indexPath, bool isAutomatic, CancellationToken token) => throw new NotSupportedException();
+        public Task<UpdateResult> IncrementalUpdate(IndexingJob job, CancellationToken token, IProgress<ProgressReportModel>? progress)
+        {
+            Updated.TrySetResult(job);
+            return Task.FromResult(new UpdateResult());
+        }
         public Task<IndexOverview> GetIndexOverviewAsync(string indexPath, CancellationToken token) => throw new NotSupportedException();
         public Task<IndexReductionResult> ApplyIndexReductionAsync(string indexPath, IndexReductionPlan plan, IProgress<ProgressReportModel> progress, CancellationToken token) => throw new NotSupportedException();
+    }
+
+    private static IndexingJobService NewJobService(IIndexService index) =>
+        new(index, new IndexSettingsService(NullLogger<IndexSettingsService>.Instance), NullLogger<IndexingJobService>.Instance);
+
+    private static async Task<IndexingJob> FinishedAsync(IndexingJobService jobs)
+    {
+        var finished = new TaskCompletionSource<IndexingJob>();
+        jobs.JobFinished += j => finished.TrySetResult(j);
+        return await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
     public async Task A_failed_job_records_its_start_and_error_for_the_window()
     {
-        var jobs = new IndexingJobService(new FailingIndexService(), new IndexSettingsService(NullLogger<IndexSettingsService>.Instance),
-            NullLogger<IndexingJobService>.Instance);
-        var finished = new TaskCompletionSource<IndexingJob>();
-        jobs.JobFinished += j => finished.TrySetResult(j);
+        var jobs = NewJobService(new StubIndexService());
+        var finished = FinishedAsync(jobs);
 
         var job = jobs.Enqueue(new IndexingJob { Kind = IndexingJobKind.Create, IndexName = "a", IndexPath = Idx });
         Assert.Same(job, jobs.Enqueue(new IndexingJob { Kind = IndexingJobKind.Create, IndexName = "b", IndexPath = Idx + Path.DirectorySeparatorChar, IsAutomatic = true }));
 
-        var done = await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var done = await finished;
         Assert.Equal(IndexingJobState.Failed, done.State);
         Assert.Equal("meşgul", done.ErrorMessage);
         Assert.NotNull(done.StartedAt);
         Assert.False(jobs.HasPendingWork);
+    }
+
+    /// <summary>
+    /// The engine's update names App past the edition check, and the job service's save after it
+    /// names WPF, so the user's settings are followed to the engine's door and the newer-build
+    /// refusal through the real engine.
+    /// </summary>
+    [Fact]
+    public async Task An_update_reaches_the_engine_with_the_windows_extensions_and_a_newer_builds_index_fails_it()
+    {
+        var stub = new StubIndexService();
+        var stored = new IndexDefinition { IndexPath = Idx, Extensions = new() { ".txt" } };
+        NewJobService(stub).Enqueue(new IndexingJob { Kind = IndexingJobKind.Update, IndexName = "a", IndexPath = Idx, Extensions = new() { ".txt", ".pdf" }, TargetIndex = stored });
+        Assert.Equal(new[] { ".txt", ".pdf" }, (await stub.Updated.Task.WaitAsync(TimeSpan.FromSeconds(10))).Extensions);
+
+        ShardManifestStore.Save(Idx, new ShardManifest { AnalyzerVersion = 5, SourcePaths = new() { Src }, Shards = ShardPlanner.BuildPlan(new[] { Path.Combine(Src, "a.txt") }, 10) });
+        var jobs = NewJobService(NewService());
+        var finished = FinishedAsync(jobs);
+        jobs.Enqueue(new IndexingJob { Kind = IndexingJobKind.Update, IndexName = "a", IndexPath = Idx, TargetIndex = stored });
+        var done = await finished;
+        Assert.Equal(IndexingJobState.Failed, done.State);
+        Assert.Equal(Odak.Localization.Loc.T("Shard_NewerVersion"), done.ErrorMessage);
+    }
+
+    /// <summary>The job service's Canceled branch cleans up through the UI dispatcher (WPF), so the engine's return is tested.</summary>
+    [Fact]
+    public async Task A_cancelled_creation_returns_instead_of_throwing()
+    {
+        MakeSourceFiles();
+        var svc = new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!,
+            new Odak.Ocr.OcrService(NullLogger<Odak.Ocr.OcrService>.Instance), new Odak.Asr.AsrService());
+        var count = await svc.CreateIndex(Idx, new[] { Src }, new OcrSettings(), new AsrSettings(), new[] { ".txt" },
+            new CancellationToken(true), new Progress<ProgressReportModel>());
+        Assert.Equal(0, count);
     }
 }

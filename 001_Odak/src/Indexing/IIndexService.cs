@@ -11,7 +11,8 @@ public interface IIndexService
         IEnumerable<string> extensions, CancellationToken token, IProgress<ProgressReportModel> progress,
         bool resume = false, IReadOnlyList<string>? excludedPaths = null);
 
-    Task<UpdateResult> IncrementalUpdate(string indexPath, bool isAutomatic, CancellationToken token);
+    /// <summary>Kullanıcının işi kendi ayarlarıyla, otomatik iş indeksin saklı ayarlarıyla güncellenir.</summary>
+    Task<UpdateResult> IncrementalUpdate(IndexingJob job, CancellationToken token, IProgress<ProgressReportModel>? progress);
 
     Task<IndexOverview> GetIndexOverviewAsync(string indexPath, CancellationToken token);
 

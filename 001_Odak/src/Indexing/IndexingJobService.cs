@@ -426,11 +426,7 @@ public sealed class IndexingJobService
 
                 case IndexingJobKind.Update:
                     {
-                        // Only the Lucene service takes the progress reporter; other services run
-                        // without progress updates.
-                        var result = _indexService is LuceneIndexService lucene
-                            ? await Task.Run(() => lucene.IncrementalUpdate(job.IndexPath, job.IsAutomatic, job.Cts.Token, progress)).ConfigureAwait(false)
-                            : await Task.Run(() => _indexService.IncrementalUpdate(job.IndexPath, job.IsAutomatic, job.Cts.Token)).ConfigureAwait(false);
+                        var result = await Task.Run(() => _indexService.IncrementalUpdate(job, job.Cts.Token, progress)).ConfigureAwait(false);
 
                         job.UpdateResult = result;
                         job.ResultCount = result.ItemCount;

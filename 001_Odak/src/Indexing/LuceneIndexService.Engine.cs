@@ -76,37 +76,57 @@ public partial class LuceneIndexService
     // GİRİŞ NOKTALARI
     // ============================================================================
 
-    /// <summary>Yeni indeks oluşturur (parçalı). Yarım kalmış bir oluşturma <paramref name="resume"/> ile kaldığı yerden sürer.</summary>
-    public Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
+    /// <summary>Yeni indeks oluşturur (parçalı). Yarım kalmış bir oluşturma <paramref name="resume"/> ile kaldığı yerden sürer.
+    /// İptal edilirse döner; yarım klasörü iş servisi temizler.</summary>
+    public async Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
         IEnumerable<string> extensions, CancellationToken token, IProgress<ProgressReportModel> progress,
         bool resume = false, IReadOnlyList<string>? excludedPaths = null)
     {
-        if (resume && ShardLayout.IsShardedIndex(indexPath))
-            return ShardedIndexAsync(sourcePaths, indexPath, extensions, progress, token, ocrSettings, asrSettings, false);
-        return IndexDirectoryAsync(sourcePaths, indexPath, extensions, progress, token, ocrSettings, asrSettings, excludedPaths);
-    }
-
-    public Task<UpdateResult> IncrementalUpdate(string indexPath, bool isAutomatic, CancellationToken token)
-        => IncrementalUpdate(indexPath, isAutomatic, token, null);
-
-    /// <summary>İndeksi kendi saklı kaynakları, uzantıları ve OCR/ASR ayarlarıyla günceller.
-    /// İptal edilirse o ana kadarki değişiklikler korunur ve sonuç iptal olarak döner.</summary>
-    public async Task<UpdateResult> IncrementalUpdate(string indexPath, bool isAutomatic, CancellationToken token, IProgress<ProgressReportModel>? progress)
-    {
-        var meta = GetIndexMetadata(indexPath)
-            ?? throw new IOException(Loc.F("Lucene_IndexUnreachableFormat", indexPath));
         try
         {
-            return await UpdateIndexAsync(meta.SourcePaths, indexPath, meta.Extensions,
+            if (resume && ShardLayout.IsShardedIndex(indexPath))
+            {
+                ThrowIfEditionBlocks(indexPath, null);
+                return await ShardedIndexAsync(sourcePaths, indexPath, extensions, progress, token, ocrSettings, asrSettings, false).ConfigureAwait(false);
+            }
+            return await IndexDirectoryAsync(sourcePaths, indexPath, extensions, progress, token, ocrSettings, asrSettings, excludedPaths).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            _logger.LogInformation("Oluşturma iptal edildi: {Path}", indexPath);
+            return 0;
+        }
+    }
+
+    /// <summary>İndeksi günceller: kullanıcının işi kendi kaynakları, uzantıları, OCR/ASR ayarları ve değişiklik kapsamıyla,
+    /// otomatik iş indeksin saklı ayarlarıyla çalışır. İptal edilirse o ana kadarki değişiklikler korunur ve sonuç iptal olarak döner.</summary>
+    public async Task<UpdateResult> IncrementalUpdate(Models.IndexingJob job, CancellationToken token, IProgress<ProgressReportModel>? progress)
+    {
+        var indexPath = job.IndexPath;
+        ThrowIfEditionBlocks(indexPath, job.TargetIndex);
+        var meta = GetIndexMetadata(indexPath)
+            ?? throw new IOException(Loc.F("Lucene_IndexUnreachableFormat", indexPath));
+        var stored = job.IsAutomatic;
+        try
+        {
+            return await UpdateIndexAsync(stored ? meta.SourcePaths : job.SourcePaths, indexPath, stored ? meta.Extensions : job.Extensions,
                 progress ?? new SyncProgress<ProgressReportModel>(_ => { }), token,
-                meta.OcrSettings ?? new OcrSettings(), meta.AsrSettings ?? new AsrSettings(),
-                lowPriority: isAutomatic).ConfigureAwait(false);
+                stored ? meta.OcrSettings ?? new OcrSettings() : job.OcrSettings, stored ? meta.AsrSettings ?? new AsrSettings() : job.AsrSettings,
+                lowPriority: job.IsAutomatic, changeScope: job.ChangeScope).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             _logger.LogInformation("Güncelleme iptal edildi, kaydedilen değişiklikler korundu: {Path}", indexPath);
             return new UpdateResult { Cancelled = true };
         }
+    }
+
+    /// <summary>Var olan indeks daha yeni bir sürümle yazıldıysa ya da bu sürümde/lisansta olmayan bir özellik gerektiriyorsa
+    /// işi o iletiyle durdurur.</summary>
+    private void ThrowIfEditionBlocks(string indexPath, IndexDefinition? definition)
+    {
+        if (EditionGuard.IsCreatedByNewerVersion(this, indexPath)) throw new IndexNewerVersionException();
+        if (EditionGuard.GetMissingFeature(this, definition, indexPath) is { } feature) throw new IndexFeatureUnavailableException(feature);
     }
 
     /// <summary>Süren indeksleme bitene kadar en çok <paramref name="timeout"/> bekler; durduysa true.</summary>
