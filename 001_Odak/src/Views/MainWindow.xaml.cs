@@ -23,6 +23,7 @@ namespace Odak.Views
         private static readonly string[] MetadataColumns = { "CreationDate", "Author", "LastAuthor" };
 
         private readonly UserSettings _settings;
+        private readonly IndexingJobService _jobService;
         private System.Windows.Forms.NotifyIcon? _trayIcon;
         private bool _loadsMetadata;
 
@@ -35,10 +36,15 @@ namespace Odak.Views
             _settings = Services.GetRequiredService<UserSettingsService>().Settings;
             _settings.PropertyChanged += OnSettingsChanged;
             BuildColumns();
+            _jobService = Services.GetRequiredService<IndexingJobService>();
+            _jobService.JobChanged += OnJobChanged;
+            _jobService.JobFinished += OnJobFinished;
 
             Closed += (_, _) =>
             {
                 _settings.PropertyChanged -= OnSettingsChanged;
+                _jobService.JobChanged -= OnJobChanged;
+                _jobService.JobFinished -= OnJobFinished;
                 _trayIcon?.Dispose();
                 _trayIcon = null;
                 Application.Current.Shutdown();
@@ -84,6 +90,30 @@ namespace Odak.Views
             catch { }
             return System.Drawing.SystemIcons.Application;
         }
+
+        // ---- İndeksleme işleri ----
+
+        /// <summary>İşin indeksine, iş sürerken ne yapıldığını yazar (indeks ayarları penceresi okur).</summary>
+        private void OnJobChanged(IndexingJob job) => Dispatcher.InvokeAsync(() =>
+        {
+            var index = Vm?.Indexes.FirstOrDefault(i => IndexingJobService.SamePath(i.IndexPath, job.IndexPath));
+            if (index != null)
+                index.ActiveJobStatus = job.IsFinished ? null
+                    : Loc.T(job.Kind == IndexingJobKind.Create ? "IndexManagement_JobCreatingVerb" : "IndexManagement_JobUpdatingVerb");
+        });
+
+        /// <summary>Sonu kendi penceresinde gösterilmeyen kullanıcı işinin sonucu tepside balonla, değilse iletiyle bildirilir.</summary>
+        private void OnJobFinished(IndexingJob job) => Dispatcher.InvokeAsync(() =>
+        {
+            if (job.CompletionShownInWindow || job.IsAutomatic) return;
+            var failed = job.State == IndexingJobState.Failed;
+            if (_trayIcon?.Visible == true)
+                _trayIcon.ShowBalloonTip(5000, job.IndexName, job.StatusMessage,
+                    failed ? System.Windows.Forms.ToolTipIcon.Error : System.Windows.Forms.ToolTipIcon.Info);
+            else
+                ThemedMessageBox.Show(this, job.StatusMessage, job.IndexName, MessageBoxButton.OK,
+                    failed ? MessageBoxImage.Error : MessageBoxImage.Information);
+        });
 
         // ---- Sonuç sütunları (UserSettings.ResultColumns; görünüm ayarları canlı önizler) ----
 
