@@ -32,6 +32,23 @@ public class IndexManagementViewModel : INotifyPropertyChanged
         UpdateIndexCommand = new RelayCommand(_ => OpenUpdate(), _ => SelectedIndex != null);
         IndexSettingsCommand = new RelayCommand(_ => OpenSettings(), _ => SelectedIndex != null);
         RemoveIndexCommand = new RelayCommand(_ => RemoveSelected(), _ => SelectedIndex != null);
+        LoadCreationDates();
+    }
+
+    /// <summary>
+    /// Oluşturma tarihi indeksin saklı meta verisinden okunur; paylaşılan indeks ağ üzerinde
+    /// olabileceğinden arka planda. Okunamayan indeksin tarihi olduğu gibi kalır.
+    /// </summary>
+    private void LoadCreationDates()
+    {
+        foreach (var index in Indexes.ToList())
+        {
+            _ = Task.Run(() =>
+            {
+                if (_indexService.GetIndexMetadata(index.IndexPath)?.CreationDate is { } created)
+                    index.CreationDate = created;
+            });
+        }
     }
 
     /// <summary>Servisin listesi; eklenen ve kaldırılan indeksler pencerede hemen görünür.</summary>
