@@ -31,7 +31,7 @@ public sealed class AutoUpdateTests : IDisposable
         var off = new IndexDefinition { Name = "off", IndexPath = Path.Combine(_root, "off"), AutoUpdate = false };
         indexes.AddIndex(on);
         indexes.AddIndex(off);
-        var jobs = new IndexingJobService(new IndexingTests.FailingIndexService(), indexes, NullLogger<IndexingJobService>.Instance);
+        var jobs = new IndexingJobService(new IndexingTests.StubIndexService(), indexes, NullLogger<IndexingJobService>.Instance);
 
         new AutoUpdateService(NewUpdateService(settings), settings, jobs, indexes).EnqueueIndexUpdates();
 
