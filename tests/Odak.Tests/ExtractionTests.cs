@@ -1,9 +1,16 @@
+using System.Collections;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Lucene.Net.Index;
+using Lucene.Net.Util;
+using Microsoft.Extensions.Logging.Abstractions;
+using Odak.Common;
+using Odak.Indexing;
 using Odak.Indexing.Extraction;
 using Odak.Models;
 using PageSize = UglyToad.PdfPig.Content.PageSize;
@@ -13,6 +20,11 @@ using PdfPoint = UglyToad.PdfPig.Core.PdfPoint;
 
 namespace Odak.Tests;
 
+/// <summary>CrashGuard's quarantine is process-wide, so these run apart from the parallel tests.</summary>
+[CollectionDefinition(nameof(CrashGuard), DisableParallelization = true)]
+public class CrashGuardCollection { }
+
+[Collection(nameof(CrashGuard))]
 public sealed class ExtractionTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("odak-extract-").FullName;
@@ -21,6 +33,16 @@ public sealed class ExtractionTests : IDisposable
 
     private static Task<(string Text, string? Type)> Extract(string path, string ext, OcrSettings? ocr = null)
         => FileProcessor.ExtractTextWithTypeAsync(path, ext, ocr, null, 1, 1, CancellationToken.None);
+
+    /// <summary>The engine's scan and part update run below App; their context types are private.</summary>
+    private static readonly LuceneIndexService Engine = new(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
+
+    private static object NewPrivate(string type) => Activator.CreateInstance(typeof(LuceneIndexService).GetNestedType(type, BindingFlags.NonPublic)!, true)!;
+
+    private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name)!.GetValue(o)!;
+
+    private static object? Call(string method, params object?[] args)
+        => typeof(LuceneIndexService).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Engine, args);
 
     private string MakeDocx(string name, string text)
     {
@@ -154,6 +176,38 @@ public sealed class ExtractionTests : IDisposable
         }
         var (text, _) = await Extract(path + "||DOCS/NOTE.TXT", ".txt");
         Assert.Equal("disk image note", text);
+    }
+
+    [Fact]
+    public async Task Archive_entries_of_a_part_update_pass_the_crash_guard_and_a_changed_one_counts_as_updated()
+    {
+        var zip = Path.Combine(_dir, "paket.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            foreach (var name in new[] { "eski.txt", "yeni.txt" })
+                using (var w = new StreamWriter(archive.CreateEntry(name).Open())) w.Write("gizli hazine");
+        string changed = zip + "||eski.txt", added = zip + "||yeni.txt";
+        // Both entries once killed the process, so only their names are indexed (which also keeps
+        // this run off the OCR/ASR checks that name App).
+        Directory.CreateDirectory(Path.Combine(_dir, "crashguard"));
+        File.WriteAllLines(Path.Combine(_dir, "crashguard", "quarantine.txt"), new[] { CrashGuard.MakeKey(changed, 1, 12), CrashGuard.MakeKey(added, 1, 12) });
+        CrashGuard.Initialize(_dir, _ => { });
+
+        var ops = NewPrivate("ShardOps");
+        Field<List<string>>(ops, "Updates").Add(changed);
+        Field<HashSet<string>>(ops, "Adds").Add(added);
+        var parent = NewPrivate("IndexingContext");
+        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+        parent.GetType().GetField("Analyzer")!.SetValue(parent, analyzer);
+        var files = new Dictionary<string, (long, long)> { [changed] = (1, 12), [added] = (1, 12) };
+        var result = new UpdateResult();
+        var part = Path.Combine(_dir, "part");
+        await (Task)Call("UpdateShardAsync", part, 1, ops, files, 1, 1, parent, new OcrSettings(), result, CancellationToken.None)!;
+
+        Assert.Equal(new[] { changed }, result.Updated);
+        Assert.Equal(new[] { added }, result.Added);
+        using var reader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(part));
+        Assert.Equal(2, reader.NumDocs);
+        Assert.All(Enumerable.Range(0, reader.MaxDoc), i => Assert.Equal(string.Empty, reader.Document(i).Get("content_index")));
     }
 
     [Fact]

@@ -387,7 +387,7 @@ namespace Odak.Indexing
                     {
                         try
                         {
-                            try { await ApplyArchiveChangesAsync(ctx, archivePath, keys, ocrSettings, updateResult, token, caseRenames).ConfigureAwait(false); }
+                            try { await ApplyArchiveChangesAsync(ctx, archivePath, keys, updateSet, ocrSettings, updateResult, token, caseRenames).ConfigureAwait(false); }
                             catch (Exception ex) { _logger.LogDebug(ex, "Archive failed: {Path}", archivePath); }
                         }
                         finally { sem.Release(); _archiveLock.Release(); }

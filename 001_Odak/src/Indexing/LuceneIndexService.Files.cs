@@ -7,7 +7,6 @@ using Lucene.Net.Util;
 using Microsoft.Extensions.Logging;
 using Odak.Indexing.Extraction;
 using Odak.Models;
-using SharpCompress.Archives;
 
 namespace Odak.Indexing;
 
@@ -93,106 +92,34 @@ public partial class LuceneIndexService
         => ProcessArchiveGroupAsync(archivePath, keys, _ => false, ctx.WorkOcr ?? new OcrSettings(), ctx, token, null, true);
 
     /// <summary>
-    /// Bir arşivin girdilerini tek açılışta işler: girdiler geçici klasöre çıkarılıp metinleri
-    /// okunur, doküman arşiv||girdi yoluyla yazılır. ISO görüntülerinin girdileri doğrudan işlenir.
+    /// Bir arşivin girdilerini işler: her girdi arşiv||girdi yoluyla dosyalarla aynı yoldan
+    /// (CreateDocumentAsync, çökme koruması) geçer; FileProcessor girdiyi arşivden açar.
     /// </summary>
     private async Task ProcessArchiveGroupAsync(string archivePath, List<string> keys, Func<string, bool> isUpdate,
         OcrSettings ocrSettings, IndexingContext ctx, CancellationToken token, Action<string, bool>? onDone, bool replace)
     {
         var writer = ctx.Writer;
         if (writer == null) return;
-        var wanted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var key in keys)
         {
-            var sep = key.IndexOf("||", StringComparison.Ordinal);
-            if (sep >= 0) wanted[key.Substring(sep + 2)] = key;
-        }
-
-        async Task WriteAsync(string key, string? extractedFrom)
-        {
+            token.ThrowIfCancellationRequested();
             var (ticks, size) = ctx.SystemFiles.TryGetValue(key, out var f) ? f : (0L, 0L);
-            var ext = Path.GetExtension(key).ToLowerInvariant();
-            Document? doc;
-            if (extractedFrom != null)
+            try
             {
-                string content = string.Empty;
-                string? actualExt = null;
-                if (size < SkipFileSizeBytes)
-                {
-                    (content, actualExt) = await FileProcessor.ExtractTextWithTypeAsync(extractedFrom, ext, ocrSettings, ctx.Progress,
-                        Volatile.Read(ref ctx.FileCount), ctx.TotalCount, token).ConfigureAwait(false);
-                }
-                doc = BuildLuceneDocument(key, ext, ticks, size, string.IsNullOrWhiteSpace(content) ? string.Empty : content);
-                doc.Add(new NumericDocValuesField("settings_rev", (ctx.Parent ?? ctx).SettingsRevision));
-                if (!string.IsNullOrEmpty(actualExt) && !string.Equals(actualExt, ext, StringComparison.OrdinalIgnoreCase))
-                {
-                    doc.Add(new StringField("actual_extension", actualExt, Field.Store.NO));
-                    doc.Add(new BinaryDocValuesField("actual_extension", new BytesRef(actualExt)));
-                }
-            }
-            else
-            {
-                doc = await CreateDocumentAsync(key, ext, () => new DateTime(ticks, DateTimeKind.Utc), size, ocrSettings, token,
+                var doc = await CreateDocumentAsync(key, Path.GetExtension(key), () => new DateTime(ticks, DateTimeKind.Utc), size, ocrSettings, token,
                     ctx.Progress, Volatile.Read(ref ctx.FileCount), ctx.TotalCount, ctx).ConfigureAwait(false);
+                if (doc != null)
+                {
+                    if (replace) writer.UpdateDocument(new Term("path_exact", key), doc);
+                    else writer.AddDocument(doc);
+                    onDone?.Invoke(key, isUpdate(key));
+                }
             }
-            if (doc != null)
-            {
-                if (replace) writer.UpdateDocument(new Term("path_exact", key), doc);
-                else writer.AddDocument(doc);
-                onDone?.Invoke(key, isUpdate(key));
-            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex) { _logger.LogDebug(ex, "Arşiv girdisi indekslenemedi: {Archive} {Key}", archivePath, key); }
+            // Entries that could not be read still count as done, so progress reaches its end.
             CompleteItem(ctx, key, size);
         }
-
-        if (IsoImage.IsIsoPath(archivePath))
-        {
-            foreach (var key in keys)
-            {
-                token.ThrowIfCancellationRequested();
-                try { await WriteAsync(key, null).ConfigureAwait(false); }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception ex) { _logger.LogDebug(ex, "Arşiv girdisi indekslenemedi: {Key}", key); }
-            }
-            return;
-        }
-
-        var tempDir = Path.Combine(Odak.Common.TempFileCleanup.ArchiveTempFolder, Guid.NewGuid().ToString("N"));
-        var done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        try
-        {
-            Directory.CreateDirectory(tempDir);
-            using var archive = ArchiveFactory.OpenArchive(archivePath);
-            int n = 0;
-            foreach (var entry in archive.Entries)
-            {
-                token.ThrowIfCancellationRequested();
-                if (entry.IsDirectory || entry.Key == null || !wanted.TryGetValue(entry.Key, out var key)) continue;
-                var tempFile = Path.Combine(tempDir, (n++).ToString(System.Globalization.CultureInfo.InvariantCulture) + Path.GetExtension(entry.Key));
-                try
-                {
-                    using (var input = entry.OpenEntryStream())
-                    using (var output = File.Create(tempFile))
-                        await input.CopyToAsync(output, token).ConfigureAwait(false);
-                    await WriteAsync(key, tempFile).ConfigureAwait(false);
-                    done.Add(key);
-                }
-                catch (OperationCanceledException) { throw; }
-                catch (Exception ex) { _logger.LogDebug(ex, "Arşiv girdisi indekslenemedi: {Key}", key); }
-                finally { try { File.Delete(tempFile); } catch { } }
-            }
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Arşiv açılamadı: {Path}", archivePath);
-        }
-        finally
-        {
-            try { Directory.Delete(tempDir, true); } catch { }
-        }
-        // Entries that could not be read still count as done, so progress reaches its end.
-        foreach (var key in keys.Where(k => !done.Contains(k)))
-            CompleteItem(ctx, key, ctx.SystemFiles.TryGetValue(key, out var f) ? f.Size : 0);
     }
 
     /// <summary>Parça güncellemesinde bir dosyayı ekler ya da günceller.</summary>
@@ -218,12 +145,12 @@ public partial class LuceneIndexService
     }
 
     /// <summary>Parça güncellemesinde bir arşivin değişen girdilerini işler.</summary>
-    private Task ApplyArchiveChangesAsync(IndexingContext ctx, string archivePath, List<string> keys, OcrSettings ocrSettings,
-        UpdateResult? updateResult, CancellationToken token, IReadOnlyDictionary<string, string>? caseRenames)
+    private Task ApplyArchiveChangesAsync(IndexingContext ctx, string archivePath, List<string> keys, HashSet<string> updateSet,
+        OcrSettings ocrSettings, UpdateResult? updateResult, CancellationToken token, IReadOnlyDictionary<string, string>? caseRenames)
     {
         if (caseRenames != null && ctx.Writer != null)
             foreach (var key in keys) DeleteOldCasing(ctx.Writer, key, caseRenames);
-        return ProcessArchiveGroupAsync(archivePath, keys, k => ctx.KnownIndexState?.ContainsKey(k) == true, ocrSettings, ctx, token,
+        return ProcessArchiveGroupAsync(archivePath, keys, updateSet.Contains, ocrSettings, ctx, token,
             (k, isUpd) =>
             {
                 if (updateResult == null) return;
