@@ -176,6 +176,17 @@ public sealed class ExtractionTests : IDisposable
         }
         var (text, _) = await Extract(path + "||DOCS/NOTE.TXT", ".txt");
         Assert.Equal("disk image note", text);
+
+        // A recovered ".file" holding the image: the scan lists its entries by its content, and they are read.
+        var recovered = Path.Combine(_dir, "f0002.file");
+        File.Copy(path, recovered);
+        var ctx = NewPrivate("IndexingContext");
+        ctx.GetType().GetField("ExtHashSet")!.SetValue(ctx, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".file", ".txt" });
+        ctx.GetType().GetField("ArchiveExts")!.SetValue(ctx, new HashSet<string>(FileProcessor.ArchiveContentExtensions));
+        Call("ScanItem", recovered, ctx, CancellationToken.None);
+        Call("ScanPendingArchives", ctx, CancellationToken.None);
+        Assert.True(Field<IDictionary>(ctx, "SystemFiles").Contains(recovered + "||DOCS/NOTE.TXT"));
+        Assert.Equal("disk image note", (await Extract(recovered + "||DOCS/NOTE.TXT", ".txt")).Text);
     }
 
     [Fact]

@@ -466,7 +466,7 @@ namespace Odak.Indexing
                 if (!ctx.ArchiveCache.ContainsKey(archivePath))
                 {
                     var entries = new List<(string, long, long)>();
-                    if (IsoImage.IsIsoPath(archivePath))
+                    if (FileProcessor.IsIsoImage(archivePath))
                     {
                         ScanIsoEntries(archivePath, archiveFi, entries, ctx, token);
                     }

@@ -220,6 +220,12 @@ public static class FileProcessor
         }
     }
 
+    /// <summary>
+    /// An ISO image by its extension or, for a recovered extension (".file"), by its content.
+    /// </summary>
+    public static bool IsIsoImage(string path)
+        => IsoImage.IsIsoPath(path) || (IsRecoveredExtension(Path.GetExtension(path)) && DetectFileType(path) == ".iso");
+
     #region Kaynak açma
 
     /// <summary>
@@ -245,11 +251,14 @@ public static class FileProcessor
 
     private static MemoryStream? OpenEntry(Stream container, string containerName, string key)
     {
-        if (IsoImage.IsIsoPath(containerName))
+        if (IsoImage.IsIsoPath(containerName)
+            || (IsRecoveredExtension(Path.GetExtension(containerName)) && DetectFromStream(container) == ".iso"))
         {
             using var iso = new IsoImage(container, leaveOpen: true);
             return iso.OpenFile(key, MaxEntryBytes);
         }
+        // The detection above may have read from the container.
+        container.Position = 0;
         using var archive = ArchiveFactory.OpenArchive(container);
         var entry = archive.Entries.FirstOrDefault(e => !e.IsDirectory && string.Equals(e.Key, key, StringComparison.Ordinal))
                     ?? archive.Entries.FirstOrDefault(e => !e.IsDirectory && string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
