@@ -114,6 +114,10 @@ public sealed class ExtractionTests : IDisposable
         Assert.Contains("Tedarikçi", text);
         Assert.Contains("1234.5", text);
         Assert.Contains("Kırtasiye", text);
+
+        // A macro-enabled template goes through the same OpenXML reader.
+        File.Copy(path, Path.Combine(_dir, "tablo.xltm"));
+        Assert.Contains("Tedarikçi", (await Extract(Path.Combine(_dir, "tablo.xltm"), ".xltm")).Text);
     }
 
     [Fact]
