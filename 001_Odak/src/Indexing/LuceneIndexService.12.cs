@@ -188,7 +188,7 @@ namespace Odak.Indexing
                 }
 
                 // Yeniden çözümleme modunda eski kayıtlar saklanan içerikten yeniden çözümlenir.
-                var deniramisIsmi = reanalyzeLegacy ? oldIndexState.Keys.Where(k => !filesToAdd.Contains(k) && !updateSet.Contains(k) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
+                var deniramisIsmi = reanalyzeLegacy ? oldIndexState.Keys.Where(k => NeedsRevisionUpgrade(k, _ls.ctx, filesToAdd, updateSet, docRevisions) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
 
                 // Archive entries count individually here, although they are later processed per
                 // archive group.

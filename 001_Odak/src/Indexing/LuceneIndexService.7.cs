@@ -611,7 +611,7 @@ namespace Odak.Indexing
         }
 
         private static string FolderCatalogKey(IEnumerable<DirectoryReader> readers) =>
-            string.Join("|", readers.Select(r => $"{RuntimeHelpers.GetHashCode(r)}:{r.Version}"));
+            string.Join("|", readers.Select(PartReaderKey));
 
         private List<SearchResult> FindMatchingFolders(List<(string Path, SearcherLease Lease)> readers, Query nameQuery, int limit)
         {

@@ -189,7 +189,9 @@ public partial class LuceneIndexService
         if (item.Plan.Ocr)
         {
             bool failed = false;
-            int start = cov.HasOcr ? cov.OcrDone : 0;
+            // A record without OCR coverage keeps its earlier OCR pages unwrapped after '\u000B'.
+            int ocrAt = body.LastIndexOf('\u000B');
+            int start = cov.HasOcr ? cov.OcrDone : ocrAt >= 0 ? CountPages(body.Substring(ocrAt + 1)) : 0;
             int done = start, total = cov.OcrTotal;
             Interlocked.Increment(ref ctx.ActiveOcrCount);
             try
