@@ -37,7 +37,12 @@ public sealed class ExtractionTests : IDisposable
     /// <summary>The engine's scan and part update run below App; their context types are private.</summary>
     private static readonly LuceneIndexService Engine = new(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
 
-    private static object NewPrivate(string type) => Activator.CreateInstance(typeof(LuceneIndexService).GetNestedType(type, BindingFlags.NonPublic)!, true)!;
+    private static object NewPrivate(string type, params (string Field, object Value)[] fields)
+    {
+        var o = Activator.CreateInstance(typeof(LuceneIndexService).GetNestedType(type, BindingFlags.NonPublic)!, true)!;
+        foreach (var (name, value) in fields) o.GetType().GetField(name)!.SetValue(o, value);
+        return o;
+    }
 
     private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name)!.GetValue(o)!;
 
@@ -184,9 +189,8 @@ public sealed class ExtractionTests : IDisposable
         // A recovered ".file" holding the image: the scan lists its entries by its content, and they are read.
         var recovered = Path.Combine(_dir, "f0002.file");
         File.Copy(path, recovered);
-        var ctx = NewPrivate("IndexingContext");
-        ctx.GetType().GetField("ExtHashSet")!.SetValue(ctx, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".file", ".txt" });
-        ctx.GetType().GetField("ArchiveExts")!.SetValue(ctx, new HashSet<string>(FileProcessor.ArchiveContentExtensions));
+        var ctx = NewPrivate("IndexingContext", ("ExtHashSet", new HashSet<string> { ".file", ".txt" }),
+            ("ArchiveExts", new HashSet<string>(FileProcessor.ArchiveContentExtensions)));
         Call("ScanItem", recovered, ctx, CancellationToken.None);
         Call("ScanPendingArchives", ctx, CancellationToken.None);
         Assert.True(Field<IDictionary>(ctx, "SystemFiles").Contains(recovered + "||DOCS/NOTE.TXT"));
@@ -210,9 +214,8 @@ public sealed class ExtractionTests : IDisposable
         var ops = NewPrivate("ShardOps");
         Field<List<string>>(ops, "Updates").Add(changed);
         Field<HashSet<string>>(ops, "Adds").Add(added);
-        var parent = NewPrivate("IndexingContext");
         using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
-        parent.GetType().GetField("Analyzer")!.SetValue(parent, analyzer);
+        var parent = NewPrivate("IndexingContext", ("Analyzer", analyzer));
         var files = new Dictionary<string, (long, long)> { [changed] = (1, 12), [added] = (1, 12) };
         var result = new UpdateResult();
         var part = Path.Combine(_dir, "part");
