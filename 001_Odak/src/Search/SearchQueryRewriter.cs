@@ -18,8 +18,8 @@ public static partial class SearchQueryRewriter
 
     private static readonly StringComparer KeyCmp = StringComparer.Ordinal;
     /// <summary>
-    /// Field names are compared case-insensitively here, with no other folding, unlike the word
-    /// tables, which the static constructor builds on KeyCmp, which folds Turkish letters too.
+    /// Field names are compared case-insensitively here, unlike the word tables below, which are
+    /// all ordinal.
     /// </summary>
     private static readonly HashSet<string> KnownFields = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -92,8 +92,8 @@ public static partial class SearchQueryRewriter
     };
 
     /// <summary>
-    /// The document formats. The static constructor sets them as a fixed list of office and text
-    /// formats with the Turkish ".udf" and ".eyp", so they do not follow CategoryLabels.
+    /// Depends on the order of CategoryLabels: entries 0 and 1 must stay Word and PowerPoint, or
+    /// this set changes silently.
     /// </summary>
     private static readonly string[] DocumentExtensions =
         CategoryLabels[0].Keys.Concat(CategoryLabels[1].Keys).ToArray();
@@ -287,8 +287,8 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled);
 
     /// <summary>
-    /// Formats whose own name is a type word, such as "zip" or "mp3". The static constructor sets
-    /// them and adds each one to ExtensionMap.
+    /// Day-first Turkish order: "3.4.2024" is 3 April. The month-first alternative is not among
+    /// these formats.
     /// </summary>
     private static readonly string[] DirectFormats = new[]
     {
@@ -323,8 +323,7 @@ public static partial class SearchQueryRewriter
     private const string RelationPattern = @"(önce\w*|once\w*|sonra\w*|beri|itibaren|bu\s+yana|kadar)";
 
     /// <summary>
-    /// A recent span with a unit, such as "son üç ay" or "geçen 10 günde"; a bare "son hafta"
-    /// counts one.
+    /// Numeric ranges with a unit, such as "3-5 gün" or "2 – 4 haftadır". Both ends must be digits.
     /// </summary>
     private static readonly Regex CountRangeRegex = new(
         @"^(\d+)\s*[-–—]\s*(\d+)\s+" + UnitPattern + UnitSuffix + @"$",
@@ -351,8 +350,8 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// Two ISO dates joined by a dash or a connector with spaces around it. For example,
-    /// "2024-01-01 - 2024-02-01" gives three groups for each date.
+    /// Two ISO dates joined by a dash or a Turkish connector. For example, "2024-01-01'den
+    /// 2024-02-01" captures both dates.
     /// </summary>
     private static readonly Regex IsoRangeRegex = new(
         @"^(\d{4}-\d{2}-\d{2})\s*(?:-|–|—|'dan|'den|'ye|'ya|da|de|ta|te|itibaren)?\s*(\d{4}-\d{2}-\d{2})$",
@@ -383,8 +382,8 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// A day number before a Turkish month with an optional year, such as "5 mart 2023" or "15
-    /// nisanda".
+    /// A day number before a Turkish month with an optional year, such as "5 mart 2023" or "5'i
+    /// martta".
     /// </summary>
     private static readonly Regex DayMonthRegex = new(
         @"^(\d{1,2})(?:'(?:i|nin)?)?\s*(" + MonthPattern + @")" + UnitSuffix +
@@ -424,8 +423,8 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// A quarter by its ordinal, such as "ilk çeyrek" or "2. çeyrek", with an optional year or
-    /// "geçen yıl"/"bu yıl" before it.
+    /// Quarters 1 to 4 only, written with a period or an ordinal ending, such as "2. çeyrek 2023".
+    /// The year is optional.
     /// </summary>
     private static readonly Regex QuarterRegex = new(
         @"^([1-4])\s*(?:\.|inci|nci|uncu|üncü|ıncı|ünci|unci)\s+çeyrek(?:\s+(\d{4}))?$",
@@ -493,15 +492,15 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// A drive path such as "c:\proje", with an optional "içinde" or "klasöründe" after it. The
-    /// path stops at the first whitespace or quote.
+    /// Finds absolute or network paths ending in an Office or PDF extension. The match is lazy and
+    /// stops at a quote, so a quoted path yields just the path.
     /// </summary>
     private static readonly Regex FullPathRegex = new(
         @"(?:[A-Za-z]:(?:\\|/)[^'""]*?\.(docx?|xlsx?|pptx?|pdf))|(?:(?:\\\\|/|~/)[^'""]*?\.(docx?|xlsx?|pptx?|pdf))",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// A drive letter such as "d:", "d: disk" or "d sürücüsünde".
+    /// Matches only a bare drive root such as "C:\" or "d:/". Anything after the separator fails.
     /// </summary>
     private static readonly Regex DriveRegex = new(
         @"^[A-Za-z]:(?:\\|/)$", RegexOptions.Compiled);
@@ -526,7 +525,9 @@ public static partial class SearchQueryRewriter
         };
 
     /// <summary>
-    /// A word that is wholly a locative ending, such as "da", "nden" or "taki".
+    /// The lazy quantifier takes the fewest of up to eight trailing words, joined by "ve", "and", a
+    /// comma or a slash, before an optional locative or genitive ending. For example, "Masaüstü ve
+    /// İndirilenler'de" keeps both names and drops "'de".
     /// </summary>
     private static readonly Regex LocativeTailRegex = new(
         @"((?:\p{L}+['’]?(?:\s+ve\s+|\s+and\s+|\s*[,/]\s*)?){1,8}?)['’]?(?:da|de|ta|te|dan|den|tan|ten|daki|deki|taki|teki|lik|lık|luk|lük|in|ın|un|ün|nin|nın|nun|nün)?$",
@@ -546,7 +547,8 @@ public static partial class SearchQueryRewriter
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// Words that ask for an exact match, such as "tam olarak" or "exact match".
+    /// The closing quote must be the same character as the opening one, so an apostrophe inside
+    /// double quotes does not end the phrase.
     /// </summary>
     private static readonly Regex ExactPhraseRegex = new(
         @"([""'])((?:.|\n)*?)\1",
@@ -558,7 +560,7 @@ public static partial class SearchQueryRewriter
 
     private const string SizeUnitPattern = @"(kb|mb|gb|tb|kilobytes?|megabytes?|gigabytes?|terabytes?|kilobayt|megabayt|gigabayt|terabayt)";
     /// <summary>
-    /// A bare size with its unit, such as "5 mb" or "1,5 gb".
+    /// A size with a comparison sign after it, such as "10 mb &gt;" or "2 gigabayt &lt;=".
     /// </summary>
     private static readonly Regex SizeRegex = new(
         @"^(" + NumPattern + @")\s+" + SizeUnitPattern + @"\s*(>=|<=|>|<|=)$",
@@ -643,16 +645,16 @@ public static partial class SearchQueryRewriter
     };
 
     /// <summary>
-    /// A literal file name with one of the known extensions. So "rapor.docx" matches, while ".pdf"
-    /// and "*.pdf" do not.
+    /// A literal file name: a leading letter, at most 64 name characters, and a 1 to 3 letter
+    /// extension. So "rapor_1.pdf" matches but "rapor.docx" does not.
     /// </summary>
     private static readonly Regex FileNameLiteralRegex = new(
         @"^\p{L}[\p{L}\p{N}_-]{0,63}\.[a-zA-Z]{1,3}$",
         RegexOptions.Compiled);
 
     /// <summary>
-    /// A token with "@", or with two letters or digits joined by "-", "/", ".", "_", ":" or "\",
-    /// such as "v1.2" or "a-b".
+    /// Dotted, underscored or hyphenated names with an extension, such as "my_notes.txt". The final
+    /// lookahead rejects a match that is followed by another dot.
     /// </summary>
     private static readonly Regex CompoundTokenRegex = new(
         @"\b[a-zA-Z]+(?:[._-][a-zA-Z]+)+\.[a-zA-Z0-9]\w{0,11}\b(?!\.)",
@@ -791,9 +793,9 @@ public static partial class SearchQueryRewriter
     }
 
     /// <summary>
-    /// The category is matched through KeyCmp against the CategoryLabels keys, which are the map
-    /// words. A key in no category gets the fallback label instead. The fallback lists the
-    /// extensions in upper case without dots, so [".pdf", ".xps"] gives "PDF, XPS".
+    /// The category is matched by ordinal comparison against the CategoryLabels keys, which all
+    /// start with a dot. A key without the dot gets the fallback label instead. The fallback lists
+    /// the extensions in upper case without dots, so [".pdf", ".xps"] gives "PDF, XPS".
     /// </summary>
     private static string ExtensionLabel(string key, string[] exts)
     {
@@ -852,9 +854,9 @@ public static partial class SearchQueryRewriter
         string folded = Fold(core);
         var m = VerbNoiseRegex.Match(folded);
         if (!m.Success) return false;
-        // The regex is anchored only at the end, so the match is an ending of the word. A
+        // The regex is anchored only at the start, so the match is a prefix of the word. A
         // six-letter hit counts only when the matched part contains "yor". From seven letters up,
-        // any match counts, so "gönderilen" is dropped through its "ilen" ending.
+        // any match counts, so "kullanici" is dropped through its "kullan" prefix.
         return core.Length >= 7 || m.Value.Contains("yor", StringComparison.Ordinal);
     }
 
@@ -864,9 +866,9 @@ public static partial class SearchQueryRewriter
         // "gelen|giden evrak" is a document category — do not strip
         if ((core == "gelen" || core == "giden") && nextTok != null
             && Fold(nextTok).StartsWith("evrak", StringComparison.Ordinal)) return false;
-        // StopWords is checked against the raw token through KeyCmp, which folds case and Turkish
-        // letters. The file-noun and verb checks also strip the apostrophe first, so a suffix
-        // after an apostrophe does not stop them.
+        // StopWords is checked against the raw token, so only exact lowercase entries match there.
+        // The file-noun and verb checks fold and strip the apostrophe first, so their case and
+        // spelling rules are looser.
         return StopWords.Contains(tok) || IsFileNounNoise(tok) || IsVerbNoise(tok);
     }
 }
