@@ -24,6 +24,33 @@ public partial class LuceneIndexService
     private static readonly Regex FieldSyntaxRegex =
         new(@"(^|[\s(+\-!])(filename|content_index|path|extension|actual_extension|size|modified_date):", RegexOptions.Compiled);
 
+    // Her modda bütün olarak ayrıştırıcıya giden yan tümce: alan nitelikli terim (değeri aralık,
+    // ifade, parantezli grup ya da kelime; "-ext:pdf" dışlama dahil), aralık, güçlendirilmiş ifade
+    // ("…"^4) ya da kendi ~ işaretini taşıyan kelime.
+    private static readonly Regex WholeClauseRegex = new(
+        @"(?<![^\s(])[+\-!]?(?:(?:filename|content_index|path|extension|actual_extension|size|modified_date|ext):(?:[\[{][^\]}]*[\]}]|""[^""]*""(?:[\^~][\d.]+)?|\([^()]*\)|[^\s()""]+)|[\[{][^\]}]*[\]}]|""[^""]*""[\^~][\d.]+|[^\s()""\[\]{}]+~[\d.]*)(?![^\s)])",
+        RegexOptions.Compiled);
+
+    // Dışlanan uzantı ("-ext:pdf"); ExtFilterRegex yalnız istenen uzantıları okur.
+    private static readonly Regex ExcludedExtRegex =
+        new(@"(?<!\S)-ext:\.?([A-Za-z0-9]{1,10})(?!\S)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// Sorgunun belirteçleri (QueryTokenRegex); WholeClauseRegex'e uyan yan tümce tek belirteç olarak
+    /// gelir (Whole), çünkü QueryTokenRegex bir aralığı üç belirtece böler.
+    /// </summary>
+    private static IEnumerable<(string Token, bool Whole)> QueryTokens(string query)
+    {
+        int at = 0;
+        foreach (Match clause in WholeClauseRegex.Matches(query))
+        {
+            foreach (Match m in QueryTokenRegex.Matches(query[at..clause.Index])) yield return (m.Value, false);
+            yield return (clause.Value, true);
+            at = clause.Index + clause.Length;
+        }
+        foreach (Match m in QueryTokenRegex.Matches(query[at..])) yield return (m.Value, false);
+    }
+
     /// <summary>Sorguda mantıksal işleç (AND, OR, NOT, +, -, !) var mı?</summary>
     private static bool HasBooleanOperator(string query)
         => !string.IsNullOrWhiteSpace(query) && BooleanOperatorRegex.IsMatch(query);
@@ -35,11 +62,10 @@ public partial class LuceneIndexService
     private static string BuildOperatorQuery(string query)
     {
         var sb = new StringBuilder();
-        foreach (Match m in QueryTokenRegex.Matches(query))
+        foreach (var (token, whole) in QueryTokens(query))
         {
-            var token = m.Value;
             if (sb.Length > 0) sb.Append(' ');
-            if (token is "AND" or "OR" or "NOT" or "&&" or "||" or "(" or ")" || FieldSyntaxRegex.IsMatch(token))
+            if (whole || token is "AND" or "OR" or "NOT" or "&&" or "||" or "(" or ")" || FieldSyntaxRegex.IsMatch(token))
             {
                 sb.Append(token);
                 continue;
@@ -66,13 +92,21 @@ public partial class LuceneIndexService
 
     /// <summary>
     /// Aramanın Lucene sorgusu. Kesin modda kelimeler olduğu gibi, esnek modda önek olarak,
-    /// bulanık modda yakın yazımlarla aranır; tüm kelimeler eşleşmelidir. <paramref name="folders"/>
-    /// klasör kataloğu içindir (yalnız ad). Uzantı süzgeçleri ayrıca zorunlu koşul olarak eklenir.
+    /// bulanık modda yakın yazımlarla aranır; tüm kelimeler eşleşmelidir. Alan nitelikli terim,
+    /// aralık ve güçlendirilmiş ifade her modda olduğu gibi kalır. <paramref name="folders"/>
+    /// klasör kataloğu içindir (yalnız ad). Uzantı süzgeçleri ayrıca zorunlu koşul, dışlanan
+    /// uzantılar ("-ext:pdf") yasak koşul olarak eklenir.
     /// </summary>
     private static Query BuildMainQuery(string query, List<string> extFilters, SearchMatchMode mode, Analyzer analyzer, bool includeContent, bool folders)
     {
         var fields = folders || !includeContent ? new[] { "filename" } : new[] { "filename", "content_index", "path" };
         var parser = new TurkishQueryParser(LuceneVersion.LUCENE_48, fields, analyzer);
+        var excluded = new List<string>();
+        query = ExcludedExtRegex.Replace(query ?? string.Empty, m =>
+        {
+            excluded.Add("." + m.Groups[1].Value.ToLowerInvariant());
+            return " ";
+        });
         Query? main = null;
         if (!string.IsNullOrWhiteSpace(query))
         {
@@ -84,9 +118,16 @@ public partial class LuceneIndexService
             else
             {
                 var clauses = new List<string>();
-                foreach (Match m in QueryTokenRegex.Matches(query))
+                var boosts = new List<string>();
+                foreach (var (token, whole) in QueryTokens(query))
                 {
-                    var token = m.Value;
+                    // Güçlendirilmiş ifade sıralamayı belirler ("a b"^4 OR (a AND b)); işleçler bu
+                    // modlarda okunmadığından isteğe bağlı kalır, kelimeler yine zorunludur.
+                    if (whole)
+                    {
+                        (token.StartsWith('"') ? boosts : clauses).Add(token);
+                        continue;
+                    }
                     if (token is "(" or ")" or "AND" or "OR" or "NOT" or "&&" or "||") continue;
                     if (token.StartsWith('"'))
                     {
@@ -104,13 +145,23 @@ public partial class LuceneIndexService
                     clauses.Add(BuildWordClause(term, includeContent && !folders, includeContent && !folders));
                 }
                 text = string.Join(" AND ", clauses);
+                if (boosts.Count > 0)
+                {
+                    var boosted = new BooleanQuery();
+                    if (text.Length > 0) boosted.Add(parser.Parse(text), Occur.MUST);
+                    foreach (var phrase in boosts) boosted.Add(parser.Parse(phrase), Occur.SHOULD);
+                    main = boosted;
+                }
             }
-            if (text.Length > 0) main = parser.Parse(text);
+            if (main == null && text.Length > 0) main = parser.Parse(text);
         }
+        // Yalnız yasak koşullu sorgu hiçbir belgeyi bulmaz; yasaklanmayan her belge eşleşsin.
+        if (main is BooleanQuery only && only.Clauses.Count > 0 && only.Clauses.All(c => c.IsProhibited))
+            only.Add(new MatchAllDocsQuery(), Occur.MUST);
 
-        if (extFilters == null || extFilters.Count == 0) return main ?? new BooleanQuery();
+        if ((extFilters == null || extFilters.Count == 0) && excluded.Count == 0) return main ?? new BooleanQuery();
         var extQuery = new BooleanQuery();
-        foreach (var ext in extFilters)
+        foreach (var ext in extFilters ?? new List<string>())
         {
             extQuery.Add(new TermQuery(new Term("extension", ext)), Occur.SHOULD);
             extQuery.Add(new TermQuery(new Term("actual_extension", ext)), Occur.SHOULD);
@@ -118,7 +169,12 @@ public partial class LuceneIndexService
         var combined = new BooleanQuery();
         // With only an extension filter every document of those types matches.
         combined.Add(main ?? new MatchAllDocsQuery(), Occur.MUST);
-        combined.Add(extQuery, Occur.MUST);
+        if (extQuery.Clauses.Count > 0) combined.Add(extQuery, Occur.MUST);
+        foreach (var ext in excluded)
+        {
+            combined.Add(new TermQuery(new Term("extension", ext)), Occur.MUST_NOT);
+            combined.Add(new TermQuery(new Term("actual_extension", ext)), Occur.MUST_NOT);
+        }
         return combined;
     }
 
