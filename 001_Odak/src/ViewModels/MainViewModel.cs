@@ -13,6 +13,7 @@ using Odak.Configuration;
 using Odak.Indexing;
 using Odak.Localization;
 using Odak.Models;
+using Odak.Preview;
 using Odak.Search;
 using Odak.UI;
 using Odak.Updates;
@@ -185,7 +186,17 @@ public sealed class MainViewModel : INotifyPropertyChanged
         List<SearchResult>? pending = new();
         void AddResults(IEnumerable<SearchResult> batch)
         {
-            foreach (var r in batch) Results.Add(r);
+            foreach (var r in batch)
+            {
+                // The type column shows the shell's type name, as file analysis does; a failed
+                // lookup leaves the extension.
+                if (!r.IsFolder)
+                {
+                    try { r.FileType = ShellIconHelper.GetFileTypeName(r.Extension); }
+                    catch { r.FileType = r.Extension; }
+                }
+                Results.Add(r);
+            }
         }
 
         try
