@@ -1,15 +1,100 @@
 using System.IO;
+using System.Reflection;
+using Lucene.Net.Index;
+using Lucene.Net.Util;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Logging.Abstractions;
+using Odak.Indexing;
+using Odak.Indexing.Sharding;
 using Odak.Localization;
 using Odak.Models;
 using Odak.Search;
+using LuceneDocument = Lucene.Net.Documents.Document;
 
 namespace Odak.Tests;
 
-public class SearchTests
+public sealed class SearchTests : IDisposable
 {
+    private readonly string _idx = Path.Combine(Directory.CreateTempSubdirectory("odak-search-").FullName, "idx");
+
+    public void Dispose() { try { Directory.Delete(Path.GetDirectoryName(_idx)!, true); } catch { } }
+
     private static string AfterYear(int year) =>
         $"modified_date:[{new DateTime(year + 1, 1, 1).ToUniversalTime().Ticks} TO *]";
+
+    /// <summary>
+    /// One part written with the engine's own document builder: notlar.txt (two days old, "kırmızı
+    /// elma sepeti") in C:\src, elmalar.pdf (2 MB, seven years old, "elma ağacı") in C:\docs and
+    /// butce.docx (from 2021, "yıllık bütçe raporu") in D:\arsiv.
+    /// </summary>
+    private void BuildIndex()
+    {
+        var now = DateTime.UtcNow;
+        var files = new (string Path, DateTime Modified, long Size, string Text)[]
+        {
+            (@"C:\src\notlar.txt", now.AddDays(-2), 500, "kırmızı elma sepeti"),
+            (@"C:\docs\elmalar.pdf", now.AddYears(-7), 2_000_000, "elma ağacı"),
+            (@"D:\arsiv\butce.docx", new DateTime(2021, 6, 1, 0, 0, 0, DateTimeKind.Utc), 3_000, "yıllık bütçe raporu"),
+        };
+        var build = typeof(LuceneIndexService).GetMethod("BuildLuceneDocument", BindingFlags.NonPublic | BindingFlags.Static)!;
+        ShardManifestStore.Save(_idx, new ShardManifest
+        {
+            SourcePaths = new() { @"C:\", @"D:\" },
+            Extensions = new() { ".txt", ".pdf", ".docx" },
+            Shards = ShardPlanner.BuildPlan(files.Select(f => f.Path).ToList(), 100),
+        });
+        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+        using var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(_idx, 1, 1));
+        using var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
+        foreach (var f in files)
+            writer.AddDocument((LuceneDocument)build.Invoke(null, new object[] { f.Path, Path.GetExtension(f.Path), f.Modified.Ticks, f.Size, f.Text })!);
+    }
+
+    /// <summary>The names of the files the rewritten query finds, as MainViewModel.SearchAsync searches.</summary>
+    private async Task<string> Find(string query, SearchMatchMode mode)
+    {
+        var response = await new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!)
+            .SearchAsync(SearchQueryRewriter.Rewrite(query).Query, new[] { _idx }, 100, mode);
+        Assert.Null(response.ErrorMessage);
+        return string.Join(" ", response.Results.Select(r => r.Path[(r.Path.LastIndexOf('\\') + 1)..]).Order());
+    }
+
+    [Fact]
+    public async Task DateAndSizePhrases_FindTheirFileInEveryMatchMode()
+    {
+        BuildIndex();
+        foreach (var mode in Enum.GetValues<SearchMatchMode>())
+        {
+            Assert.Equal("notlar.txt", await Find("son 7 günde değiştirilen", mode));
+            Assert.Equal("elmalar.pdf", await Find("elma 1 mb'dan büyük", mode));
+            // The range and the boosted phrase stay whole beside the operators of the content clause.
+            Assert.Equal("butce.docx", await Find("2020 yılından sonra yıllık bütçe içeren", mode));
+        }
+    }
+
+    [Theory]
+    [InlineData("pdf hariç elma", "elma without pdf", "elma -ext:pdf", "Ai_ExcludedFormat", "PDF", "notlar.txt")]
+    [InlineData("elma içermeyen", "excluding elma", "-content_index:elma", "Ai_ExcludedFormat", "elma", "butce.docx")]
+    [InlineData("notlar adlı dosya", "files named notlar", "filename:notlar", "Ai_InFileNameFormat", "notlar", "notlar.txt")]
+    [InlineData("elma ile başlayan", "files starting with elma", "filename:elma*", "Ai_InFileNameFormat", "elma*", "elmalar.pdf")]
+    [InlineData("lar ile biten", "files ending with lar", "filename:*lar", "Ai_InFileNameFormat", "*lar", "elmalar.pdf notlar.txt")]
+    [InlineData("tam olarak elma sepeti", "exact elma sepeti", "\"elma sepeti\"", "Ai_InContentFormat", "\"elma sepeti\"", "notlar.txt")]
+    [InlineData("yazım hatalı elmo", "elmo misspelled", "elmo~", "Ai_InContentFormat", "elmo~", "elmalar.pdf notlar.txt")]
+    [InlineData(@"c:\src içinde elma", @"elma files in c:\src", "elma path:\"c src\"", "Ai_LocationFormat", @"c:\src", "notlar.txt")]
+    [InlineData("d sürücüsünde bütçe", "bütçe on d drive", "bütçe path:d", "Ai_LocationFormat", "D:", "butce.docx")]
+    public async Task RewriterFamily_GivesItsClauseAndFindsItsFilesInEveryMode(string turkish, string english, string lucene,
+        string format, string shown, string found)
+    {
+        BuildIndex();
+        foreach (string query in new[] { turkish, english })
+        {
+            var result = SearchQueryRewriter.Rewrite(query);
+            Assert.Equal(lucene, result.Query);
+            Assert.Equal(Loc.F(format, shown), result.Description);
+            foreach (var mode in Enum.GetValues<SearchMatchMode>())
+                Assert.Equal(found, await Find(query, mode));
+        }
+    }
 
     [Fact]
     public void Rewrite_TurkishQuery_GivesDateSizeContentAndTypeClauses()
