@@ -97,6 +97,17 @@ public sealed class SearchTests : IDisposable
     }
 
     [Fact]
+    public async Task Suggestions_ForATypedNameOrWord_ComeFromTheIndexTermsShortestFirst()
+    {
+        BuildIndex();
+        var service = new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
+
+        // A last part with a non-letter is looked up among the raw terms, a word among the words.
+        Assert.Equal("notlar.txt", string.Join("|", await service.SuggestTermsAsync("notlar.t", new[] { _idx }, 10, 10, CancellationToken.None)));
+        Assert.Equal("elma|elmalar|elmalar.pdf", string.Join("|", await service.SuggestTermsAsync("elm", new[] { _idx }, 10, 10, CancellationToken.None)));
+    }
+
+    [Fact]
     public void Rewrite_TurkishQuery_GivesDateSizeContentAndTypeClauses()
     {
         var result = SearchQueryRewriter.Rewrite("2023 yılından sonra 5 mb'dan büyük PDF dosyaları yıllık bütçe içeren");

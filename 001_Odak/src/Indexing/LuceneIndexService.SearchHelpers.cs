@@ -274,27 +274,27 @@ public partial class LuceneIndexService
     {
         var last = FoldTr(rawLast.Trim().TrimEnd(RawTrailingTrim).Trim(RawWordStops));
         if (last.Length < 2) return new List<string>();
-        var aggregated = new ConcurrentDictionary<string, long>(StringComparer.Ordinal);
         var budget = System.Diagnostics.Stopwatch.StartNew();
-        var prefixBytes = new BytesRef(last);
-        foreach (var part in indexPaths.SelectMany(GetPartsForSearch))
+        var leases = new List<SearcherLease>();
+        try
         {
-            if (token.IsCancellationRequested || budget.Elapsed > RawSuggestBudget) break;
-            try
+            foreach (var part in indexPaths.SelectMany(GetPartsForSearch))
             {
-                using var lease = AcquireSearcher(part);
-                AddPrefixFrequencies(lease.Reader, new[] { "content_index", "filename", "path" }, prefixBytes, token, aggregated);
+                if (token.IsCancellationRequested || budget.Elapsed > RawSuggestBudget) break;
+                try { leases.Add(AcquireSearcher(part)); }
+                catch (Exception ex) { _logger.LogDebug(ex, "SuggestRawTokens hata. Index: {Path}", part); }
             }
-            catch (Exception ex) { _logger.LogDebug(ex, "SuggestRawTokens hata. Index: {Path}", part); }
+            // One reader over the parts adds a term's document frequencies across them.
+            using var all = new MultiReader(leases.Select(l => (IndexReader)l.Reader).ToArray(), false);
+            return CollectPrefixCandidates(all, new[] { "content_index", "filename", "path" }, new BytesRef(last), last, token, 2000)
+                .Where(k => k.Length > last.Length || k == last)
+                .Take(maxTotal)
+                .ToList();
         }
-        return aggregated
-            .Where(kv => kv.Key.Length > last.Length || kv.Key == last)
-            .OrderBy(kv => kv.Key.Length)
-            .ThenByDescending(kv => kv.Value)
-            .ThenBy(kv => kv.Key, StringComparer.Ordinal)
-            .Take(maxTotal)
-            .Select(kv => kv.Key)
-            .ToList();
+        finally
+        {
+            foreach (var lease in leases) lease.Dispose();
+        }
     }
 
     /// <summary>Önceki kelimelerin ardından önekle başlayan devamlar: hem ifadeyi hem öneki içeren dokümanlardan toplanır.</summary>
