@@ -1,4 +1,3 @@
-using System.Reflection;
 using Odak.Models;
 using Odak.Ocr;
 using Odak.Ocr.Editor;
@@ -91,13 +90,6 @@ public class OcrTests
         return new SKRect(x + bounds.Left - 3, y + bounds.Top - 3, x + bounds.Right + 3, y + bounds.Bottom + 3);
     }
 
-    private static OcrPageLayout Build(OcrResult result, SKBitmap bitmap, List<LayoutRegion> regions)
-    {
-        var builder = typeof(OcrLayoutAssembler).Assembly.GetType("Odak.Ocr.Layout.OcrPageBuilder", true)!;
-        var build = builder.GetMethod("Build", BindingFlags.Public | BindingFlags.Static)!;
-        return (OcrPageLayout)build.Invoke(null, new object[] { result, bitmap, regions })!;
-    }
-
     [Fact]
     public void Build_WithoutRegions_ReadsTextColoursShapesAndErasesTheText()
     {
@@ -118,7 +110,7 @@ public class OcrTests
             TextBlocks = new[] { Line("Hello world sample", black), Line("Warning in red ink", red), Line("Inside the box", inside) }
         };
 
-        var layout = Build(result, bitmap, new List<LayoutRegion>());
+        var layout = OcrPageBuilder.Build(result, bitmap, new List<LayoutRegion>());
 
         Assert.Equal(1000, layout.Width);
         Assert.Equal(800, layout.Height);
@@ -165,7 +157,7 @@ public class OcrTests
                 }
         }
 
-        var layout = Build(new OcrResult { StrRes = string.Empty, TextBlocks = lines.ToArray() }, bitmap, new List<LayoutRegion>());
+        var layout = OcrPageBuilder.Build(new OcrResult { StrRes = string.Empty, TextBlocks = lines.ToArray() }, bitmap, new List<LayoutRegion>());
 
         var table = Assert.Single(layout.Blocks, b => b.Kind == OcrBlockKind.Table);
         Assert.Equal(3, table.Rows!.Count);
