@@ -99,8 +99,7 @@ internal static class AsrTextLanguage
 		return (best, bestScore);
 	}
 
-	private static bool IsSpacelessScript(char ch) =>
-		(ch >= '\u4E00' && ch <= '\u9FFF') || (ch >= '\u3040' && ch <= '\u30FF') || (ch >= '\u3400' && ch <= '\u4DBF');
+	private static bool IsSpacelessScript(char ch) => ScriptLanguage(ch) is "ja" or "zh";
 
 	private static string ScriptLanguage(char ch) => ch switch
 	{
