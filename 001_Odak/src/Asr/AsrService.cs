@@ -194,11 +194,7 @@ namespace Odak.Asr
             }
             try
             {
-                _engine?.Dispose();
-                _engine = null;
-                _kurmanji?.Dispose();
-                _kurmanji = null;
-                _kurmanjiMissing = false;
+                UnloadEngines();
             }
             finally
             {
@@ -328,15 +324,21 @@ namespace Odak.Asr
                 {
                     return _engine;
                 }
-                _engine?.Dispose();
-                _engine = null;
-                _kurmanji?.Dispose();
-                _kurmanji = null;
-                _kurmanjiMissing = false;
+                UnloadEngines();
                 status?.Invoke(Loc.T("Asr_StatusLoadingModel"));
                 _engine = Load(path, settings.UseGpu);
                 return _engine;
             }
+        }
+
+        /// <summary>Frees the main and Kurmancî models; the next call loads them again.</summary>
+        private void UnloadEngines()
+        {
+            _engine?.Dispose();
+            _engine = null;
+            _kurmanji?.Dispose();
+            _kurmanji = null;
+            _kurmanjiMissing = false;
         }
 
         /// <summary>The Kurmancî model beside the main one, or null when it is not installed.</summary>
