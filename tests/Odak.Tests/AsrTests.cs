@@ -6,7 +6,7 @@ namespace Odak.Tests;
 
 public class AsrTests
 {
-    private const int Rate = 16000;
+    private const int Rate = AsrSignal.SampleRate;
 
     /// <summary>
     /// Stands in for the Whisper model: the tone's frequency says the language (its zero
