@@ -107,34 +107,24 @@ public sealed class SearchTests : IDisposable
         Assert.Equal("elma|elmalar|elmalar.pdf", string.Join("|", await service.SuggestTermsAsync("elm", new[] { _idx }, 10, 10, CancellationToken.None)));
     }
 
-    [Fact]
-    public void Rewrite_TurkishQuery_GivesDateSizeContentAndTypeClauses()
+    [Theory]
+    [InlineData("2023 yılından sonra 5 mb'dan büyük PDF dosyaları yıllık bütçe içeren", "(\"yıllık bütçe\"^4 OR (yıllık AND bütçe))",
+        "2023 yılından sonra", "5 mb'dan büyük", "yıllık, bütçe", "yıllık bütçe")]
+    [InlineData("pdf files larger than 5 mb modified after 2023 containing budget", "budget",
+        "after 2023", "larger than 5 mb", "budget", "budget")]
+    public void Rewrite_TurkishOrEnglishQuery_GivesDateSizeContentAndTypeClauses(string query, string content,
+        string date, string size, string shown, string highlight)
     {
-        var result = SearchQueryRewriter.Rewrite("2023 yılından sonra 5 mb'dan büyük PDF dosyaları yıllık bütçe içeren");
+        var result = SearchQueryRewriter.Rewrite(query);
 
         Assert.True(result.HasStructure);
-        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] (\"yıllık bütçe\"^4 OR (yıllık AND bütçe)) ext:pdf", result.Query);
+        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] " + content + " ext:pdf", result.Query);
         Assert.Equal(string.Join("; ",
-            Loc.F("Ai_DateFormat", "2023 yılından sonra"),
-            Loc.F("Ai_SizeFormat", "5 mb'dan büyük"),
-            Loc.F("Ai_InContentFormat", "yıllık, bütçe"),
+            Loc.F("Ai_DateFormat", date),
+            Loc.F("Ai_SizeFormat", size),
+            Loc.F("Ai_InContentFormat", shown),
             Loc.F("Ai_TypeFormat", "PDF")), result.Description);
-        Assert.Equal("yıllık bütçe", result.HighlightText);
-    }
-
-    [Fact]
-    public void Rewrite_EnglishQuery_GivesDateSizeContentAndTypeClauses()
-    {
-        var result = SearchQueryRewriter.Rewrite("pdf files larger than 5 mb modified after 2023 containing budget");
-
-        Assert.True(result.HasStructure);
-        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] budget ext:pdf", result.Query);
-        Assert.Equal(string.Join("; ",
-            Loc.F("Ai_DateFormat", "after 2023"),
-            Loc.F("Ai_SizeFormat", "larger than 5 mb"),
-            Loc.F("Ai_InContentFormat", "budget"),
-            Loc.F("Ai_TypeFormat", "PDF")), result.Description);
-        Assert.Equal("budget", result.HighlightText);
+        Assert.Equal(highlight, result.HighlightText);
     }
 
     [Fact]
