@@ -179,8 +179,7 @@ public partial class LuceneIndexService
         public void Dispose()
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
-            try { _entry.Reader.DecRef(); } catch { }
-            _entry.Shared.Release();
+            ReleaseRef(_entry);
         }
     }
 
