@@ -352,15 +352,15 @@ namespace Odak.Indexing
 
         private static FeatureCoverage ReadCoverage(AtomicReader ar, int docId)
         {
-            long? ocrDone = ReadNumericDocValue(ar, "ocr_pages_done", docId);
-            long? asrDone = ReadNumericDocValue(ar, "asr_secs_done", docId);
+            long? ocrDone = DocVmTicks(ar, "ocr_pages_done", docId);
+            long? asrDone = DocVmTicks(ar, "asr_secs_done", docId);
             // Done counts are read as nullable so that "never recorded" stays distinct from zero;
             // missing totals read as 0.
             return new FeatureCoverage(
                 ocrDone.HasValue, (int)ocrDone.GetValueOrDefault(),
-                (int)ReadNumericDocValue(ar, "ocr_pages_total", docId).GetValueOrDefault(),
+                (int)DocVmTicks(ar, "ocr_pages_total", docId).GetValueOrDefault(),
                 asrDone.HasValue, (int)asrDone.GetValueOrDefault(),
-                (int)ReadNumericDocValue(ar, "asr_secs_total", docId).GetValueOrDefault());
+                (int)DocVmTicks(ar, "asr_secs_total", docId).GetValueOrDefault());
         }
 
         private static void CopyCoverage(AtomicReader ar, int docId, Document target, bool ocr = true, bool asr = true)

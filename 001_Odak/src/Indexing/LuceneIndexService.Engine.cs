@@ -422,8 +422,6 @@ public partial class LuceneIndexService
         }, token);
     }
 
-    private static long? ReadNumericDocValue(AtomicReader ar, string field, int docId) => DocVmTicks(ar, field, docId);
-
     // ============================================================================
     // ÖZELLİK (OCR/ASR) KURALLARI
     // ============================================================================
