@@ -31,10 +31,21 @@ public sealed class IndexingTests : IDisposable
 
     public void Dispose() { try { Directory.Delete(_root, true); } catch { } }
 
-    private static LuceneIndexService NewService() => new(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
+    internal static LuceneIndexService NewService() => new(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
 
     private static readonly MethodInfo BuildDocument = typeof(LuceneIndexService)
         .GetMethod("BuildLuceneDocument", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    /// <summary>Saves the manifest and writes its part 1 as published, with the engine's own document builder.</summary>
+    internal static void WritePart(string idx, ShardManifest manifest, IEnumerable<(string Key, string Ext, long Ticks, long Size, string Text)> files)
+    {
+        ShardManifestStore.Save(idx, manifest);
+        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+        using var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(idx, 1, 1));
+        using var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
+        foreach (var f in files)
+            writer.AddDocument((LuceneDocument)BuildDocument.Invoke(null, new object[] { f.Key, f.Ext, f.Ticks, f.Size, f.Text })!);
+    }
 
     /// <summary>A text file, a .docx, a one-page PDF and a zip with a text entry.</summary>
     private void MakeSourceFiles()
@@ -59,24 +70,20 @@ public sealed class IndexingTests : IDisposable
         MakeSourceFiles();
         var keys = Directory.EnumerateFiles(Src, "*", SearchOption.AllDirectories).Where(p => !p.EndsWith(".zip")).ToList();
         keys.Add(Path.Combine(Src, "arsiv.zip") + "||ic.txt");
-        var manifest = new ShardManifest
-        {
-            SourcePaths = new List<string> { Src },
-            Extensions = new List<string> { ".txt", ".docx", ".pdf", ".zip" },
-            Shards = ShardPlanner.BuildPlan(keys, 100),
-        };
-        ShardManifestStore.Save(Idx, manifest);
-        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
-        using var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(Idx, 1, 1));
-        using var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
+        var files = new List<(string, string, long, long, string)>();
         foreach (var key in keys)
         {
             var file = new FileInfo(key.Split("||")[0]);
             var ext = Path.GetExtension(key).ToLowerInvariant();
             var (text, _) = await FileProcessor.ExtractTextWithTypeAsync(key, ext, new OcrSettings(), null, 1, 1, CancellationToken.None);
-            writer.AddDocument((LuceneDocument)BuildDocument.Invoke(null, new object[] { key, ext, file.LastWriteTimeUtc.Ticks, file.Length, text })!);
+            files.Add((key, ext, file.LastWriteTimeUtc.Ticks, file.Length, text));
         }
-        writer.Commit();
+        WritePart(Idx, new ShardManifest
+        {
+            SourcePaths = new List<string> { Src },
+            Extensions = new List<string> { ".txt", ".docx", ".pdf", ".zip" },
+            Shards = ShardPlanner.BuildPlan(keys, 100),
+        }, files);
     }
 
     private static async Task<List<string>> Find(LuceneIndexService svc, string idx, string query, SearchMatchMode mode = SearchMatchMode.Flexible)
@@ -114,14 +121,8 @@ public sealed class IndexingTests : IDisposable
     {
         Directory.CreateDirectory(Src);
         var keys = Enumerable.Range(0, 230).Select(i => Path.Combine(Src, $"belge{i:D3}.txt")).ToList();
-        ShardManifestStore.Save(Idx, new ShardManifest { SourcePaths = new() { Src }, Extensions = new() { ".txt" }, Shards = ShardPlanner.BuildPlan(keys, 1000) });
-        using (var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true))
-        using (var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(Idx, 1, 1)))
-        using (var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer)))
-        {
-            foreach (var key in keys)
-                writer.AddDocument((LuceneDocument)BuildDocument.Invoke(null, new object[] { key, ".txt", 1L, 1L, "ortak kelime" })!);
-        }
+        WritePart(Idx, new ShardManifest { SourcePaths = new() { Src }, Extensions = new() { ".txt" }, Shards = ShardPlanner.BuildPlan(keys, 1000) },
+            keys.Select(key => (key, ".txt", 1L, 1L, "ortak kelime")));
 
         var more = new TaskCompletionSource<int>();
         var response = await NewService().SearchAsync("ortak", new[] { Idx }, 1000, SearchMatchMode.Exact,

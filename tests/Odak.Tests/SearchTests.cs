@@ -1,15 +1,10 @@
 using System.IO;
-using System.Reflection;
-using Lucene.Net.Index;
-using Lucene.Net.Util;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 using Odak.Indexing;
 using Odak.Indexing.Sharding;
 using Odak.Localization;
 using Odak.Models;
 using Odak.Search;
-using LuceneDocument = Lucene.Net.Documents.Document;
 
 namespace Odak.Tests;
 
@@ -36,24 +31,18 @@ public sealed class SearchTests : IDisposable
             (@"C:\docs\elmalar.pdf", now.AddYears(-7), 2_000_000, "elma ağacı"),
             (@"D:\arsiv\butce.docx", new DateTime(2021, 6, 1, 0, 0, 0, DateTimeKind.Utc), 3_000, "yıllık bütçe raporu"),
         };
-        var build = typeof(LuceneIndexService).GetMethod("BuildLuceneDocument", BindingFlags.NonPublic | BindingFlags.Static)!;
-        ShardManifestStore.Save(_idx, new ShardManifest
+        IndexingTests.WritePart(_idx, new ShardManifest
         {
             SourcePaths = new() { @"C:\", @"D:\" },
             Extensions = new() { ".txt", ".pdf", ".docx" },
             Shards = ShardPlanner.BuildPlan(files.Select(f => f.Path).ToList(), 100),
-        });
-        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
-        using var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(_idx, 1, 1));
-        using var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
-        foreach (var f in files)
-            writer.AddDocument((LuceneDocument)build.Invoke(null, new object[] { f.Path, Path.GetExtension(f.Path), f.Modified.Ticks, f.Size, f.Text })!);
+        }, files.Select(f => (f.Path, Path.GetExtension(f.Path), f.Modified.Ticks, f.Size, f.Text)));
     }
 
     /// <summary>The names of the files the rewritten query finds, as MainViewModel.SearchAsync searches.</summary>
     private async Task<string> Find(string query, SearchMatchMode mode)
     {
-        var response = await new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!)
+        var response = await IndexingTests.NewService()
             .SearchAsync(SearchQueryRewriter.Rewrite(query).Query, new[] { _idx }, 100, mode);
         Assert.Null(response.ErrorMessage);
         return string.Join(" ", response.Results.Select(r => r.Path[(r.Path.LastIndexOf('\\') + 1)..]).Order());
@@ -100,7 +89,7 @@ public sealed class SearchTests : IDisposable
     public async Task Suggestions_ForATypedNameOrWord_ComeFromTheIndexTermsShortestFirst()
     {
         BuildIndex();
-        var service = new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
+        var service = IndexingTests.NewService();
 
         // A last part with a non-letter is looked up among the raw terms, a word among the words.
         Assert.Equal("notlar.txt", string.Join("|", await service.SuggestTermsAsync("notlar.t", new[] { _idx }, 10, 10, CancellationToken.None)));
