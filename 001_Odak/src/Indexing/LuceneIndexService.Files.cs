@@ -440,7 +440,6 @@ public partial class LuceneIndexService
     {
         ctx.Writer ??= new IndexWriter(((DirectoryReader)reader).Directory, BuildIndexWriterConfig(ctx.Analyzer!));
         ctx.TotalCount = ctx.ToAdd.Count;
-        var ocr = ctx.WorkOcr ?? new OcrSettings();
         try
         {
             foreach (var path in ctx.ToAdd.Where(p => !p.Contains("||")))
@@ -453,7 +452,7 @@ public partial class LuceneIndexService
             foreach (var group in ctx.ToAdd.Where(p => p.Contains("||")).GroupBy(Sharding.ShardPlanner.KeyOf, StringComparer.OrdinalIgnoreCase))
             {
                 token.ThrowIfCancellationRequested();
-                await ProcessArchiveGroupAsync(group.Key, group.ToList(), _ => false, ocr, ctx, token, null, true).ConfigureAwait(false);
+                await ProcessArchiveTask(group.Key, group.ToList(), ctx, token).ConfigureAwait(false);
                 ctx.ExistingPaths.Add(group.Key);
             }
             return true;
