@@ -1,15 +1,10 @@
 using System.IO;
-using System.Reflection;
-using Lucene.Net.Index;
-using Lucene.Net.Util;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 using Odak.Indexing;
 using Odak.Indexing.Sharding;
 using Odak.Localization;
 using Odak.Models;
 using Odak.Search;
-using LuceneDocument = Lucene.Net.Documents.Document;
 
 namespace Odak.Tests;
 
@@ -36,24 +31,18 @@ public sealed class SearchTests : IDisposable
             (@"C:\docs\elmalar.pdf", now.AddYears(-7), 2_000_000, "elma ağacı"),
             (@"D:\arsiv\butce.docx", new DateTime(2021, 6, 1, 0, 0, 0, DateTimeKind.Utc), 3_000, "yıllık bütçe raporu"),
         };
-        var build = typeof(LuceneIndexService).GetMethod("BuildLuceneDocument", BindingFlags.NonPublic | BindingFlags.Static)!;
-        ShardManifestStore.Save(_idx, new ShardManifest
+        IndexingTests.WritePart(_idx, new ShardManifest
         {
             SourcePaths = new() { @"C:\", @"D:\" },
             Extensions = new() { ".txt", ".pdf", ".docx" },
             Shards = ShardPlanner.BuildPlan(files.Select(f => f.Path).ToList(), 100),
-        });
-        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
-        using var dir = Lucene.Net.Store.FSDirectory.Open(ShardLayout.PartVersionDir(_idx, 1, 1));
-        using var writer = new IndexWriter(dir, new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
-        foreach (var f in files)
-            writer.AddDocument((LuceneDocument)build.Invoke(null, new object[] { f.Path, Path.GetExtension(f.Path), f.Modified.Ticks, f.Size, f.Text })!);
+        }, files.Select(f => (f.Path, Path.GetExtension(f.Path), f.Modified.Ticks, f.Size, f.Text)));
     }
 
     /// <summary>The names of the files the rewritten query finds, as MainViewModel.SearchAsync searches.</summary>
     private async Task<string> Find(string query, SearchMatchMode mode)
     {
-        var response = await new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!)
+        var response = await IndexingTests.NewService()
             .SearchAsync(SearchQueryRewriter.Rewrite(query).Query, new[] { _idx }, 100, mode);
         Assert.Null(response.ErrorMessage);
         return string.Join(" ", response.Results.Select(r => r.Path[(r.Path.LastIndexOf('\\') + 1)..]).Order());
@@ -100,41 +89,31 @@ public sealed class SearchTests : IDisposable
     public async Task Suggestions_ForATypedNameOrWord_ComeFromTheIndexTermsShortestFirst()
     {
         BuildIndex();
-        var service = new LuceneIndexService(NullLogger<LuceneIndexService>.Instance, null!, null!, null!);
+        var service = IndexingTests.NewService();
 
         // A last part with a non-letter is looked up among the raw terms, a word among the words.
         Assert.Equal("notlar.txt", string.Join("|", await service.SuggestTermsAsync("notlar.t", new[] { _idx }, 10, 10, CancellationToken.None)));
         Assert.Equal("elma|elmalar|elmalar.pdf", string.Join("|", await service.SuggestTermsAsync("elm", new[] { _idx }, 10, 10, CancellationToken.None)));
     }
 
-    [Fact]
-    public void Rewrite_TurkishQuery_GivesDateSizeContentAndTypeClauses()
+    [Theory]
+    [InlineData("2023 yılından sonra 5 mb'dan büyük PDF dosyaları yıllık bütçe içeren", "(\"yıllık bütçe\"^4 OR (yıllık AND bütçe))",
+        "2023 yılından sonra", "5 mb'dan büyük", "yıllık, bütçe", "yıllık bütçe")]
+    [InlineData("pdf files larger than 5 mb modified after 2023 containing budget", "budget",
+        "after 2023", "larger than 5 mb", "budget", "budget")]
+    public void Rewrite_TurkishOrEnglishQuery_GivesDateSizeContentAndTypeClauses(string query, string content,
+        string date, string size, string shown, string highlight)
     {
-        var result = SearchQueryRewriter.Rewrite("2023 yılından sonra 5 mb'dan büyük PDF dosyaları yıllık bütçe içeren");
+        var result = SearchQueryRewriter.Rewrite(query);
 
         Assert.True(result.HasStructure);
-        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] (\"yıllık bütçe\"^4 OR (yıllık AND bütçe)) ext:pdf", result.Query);
+        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] " + content + " ext:pdf", result.Query);
         Assert.Equal(string.Join("; ",
-            Loc.F("Ai_DateFormat", "2023 yılından sonra"),
-            Loc.F("Ai_SizeFormat", "5 mb'dan büyük"),
-            Loc.F("Ai_InContentFormat", "yıllık, bütçe"),
+            Loc.F("Ai_DateFormat", date),
+            Loc.F("Ai_SizeFormat", size),
+            Loc.F("Ai_InContentFormat", shown),
             Loc.F("Ai_TypeFormat", "PDF")), result.Description);
-        Assert.Equal("yıllık bütçe", result.HighlightText);
-    }
-
-    [Fact]
-    public void Rewrite_EnglishQuery_GivesDateSizeContentAndTypeClauses()
-    {
-        var result = SearchQueryRewriter.Rewrite("pdf files larger than 5 mb modified after 2023 containing budget");
-
-        Assert.True(result.HasStructure);
-        Assert.Equal(AfterYear(2023) + " size:[5242880 TO *] budget ext:pdf", result.Query);
-        Assert.Equal(string.Join("; ",
-            Loc.F("Ai_DateFormat", "after 2023"),
-            Loc.F("Ai_SizeFormat", "larger than 5 mb"),
-            Loc.F("Ai_InContentFormat", "budget"),
-            Loc.F("Ai_TypeFormat", "PDF")), result.Description);
-        Assert.Equal("budget", result.HighlightText);
+        Assert.Equal(highlight, result.HighlightText);
     }
 
     [Fact]
