@@ -72,10 +72,9 @@ public class FileAnalysisTests : IDisposable
     [Fact]
     public void ExportsHoldTheRows()
     {
-        var r = Analyze();
         Write("=cmd.txt", Bytes(77, 5));
         Write("x/=cmd.txt", Bytes(77, 5));
-        r = new FileAnalysisService().AnalyzeAsync(_root, true, true, null, CancellationToken.None).Result!;
+        var r = Analyze();
         string outDir = Directory.CreateTempSubdirectory("odak-fa-out-").FullName;
         try
         {
