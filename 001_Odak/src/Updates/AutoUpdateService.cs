@@ -111,11 +111,10 @@ public sealed class AutoUpdateService
                 return false;
             }
 
-            using var me = System.Diagnostics.Process.GetCurrentProcess();
             var staging = await _updateService.DownloadAsync(manifest,
                 App.IsStandardEdition ? "standart" : "pro",
                 _settingsService.Settings.Language,
-                me.Id, token).ConfigureAwait(false);
+                Environment.ProcessId, token).ConfigureAwait(false);
             Log.Information("Güncelleme {Version} indirildi: {Staging}", manifest.Version, staging);
 
             if (token.IsCancellationRequested || !_updateService.StartUpdater(staging))
