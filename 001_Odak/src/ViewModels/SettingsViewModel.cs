@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Input;
 using Odak.Common;
 using Odak.Configuration;
@@ -67,10 +66,6 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
     public bool EnableVerboseLogging { get => _enableVerboseLogging; set { _enableVerboseLogging = value; OnPropertyChanged(); } }
     public bool AutoUpdateEnabled { get => _autoUpdateEnabled; set { _autoUpdateEnabled = value; OnPropertyChanged(); } }
     public bool ShowBackgroundIndexingNotice { get => _showBackgroundIndexingNotice; set { _showBackgroundIndexingNotice = value; OnPropertyChanged(); } }
-
-    /// <summary>Deneme sürümünde otomatik güncelleme kapalıdır; seçenek pasif, not görünür.</summary>
-    public bool AutoUpdateUiEnabled => App.AutoUpdateUiEnabled;
-    public Visibility TrialAutoUpdateNoteVisibility => App.TrialAutoUpdateNoteVisibility;
 
     public ObservableCollection<ResultColumnChoice> ShownColumns { get; }
     public ObservableCollection<ResultColumnChoice> AvailableColumns { get; }
