@@ -215,6 +215,14 @@ namespace Odak.Views
             IndexingJobWindows.ShowDetached(create());
         }
 
+        /// <summary>Servislerden alınan pencereyi bu pencerenin iletişim kutusu olarak açar.</summary>
+        private void ShowModal<T>() where T : Window
+        {
+            var window = Services.GetRequiredService<T>();
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
         private void NewIndex_Click(object sender, RoutedEventArgs e) =>
             IndexingJobWindows.ShowDetached(Services.GetRequiredService<IndexCreationWindow>());
 
@@ -258,19 +266,9 @@ namespace Odak.Views
 
         private void FileAnalysis_Click(object sender, RoutedEventArgs e) => ShowSingle(() => new FileAnalysisWindow());
 
-        private void Settings_Click(object sender, RoutedEventArgs e)
-        {
-            var window = Services.GetRequiredService<SettingsWindow>();
-            window.Owner = this;
-            window.ShowDialog();
-        }
+        private void Settings_Click(object sender, RoutedEventArgs e) => ShowModal<SettingsWindow>();
 
-        private void ViewSettings_Click(object sender, RoutedEventArgs e)
-        {
-            var window = Services.GetRequiredService<ViewSettingsWindow>();
-            window.Owner = this;
-            window.ShowDialog();
-        }
+        private void ViewSettings_Click(object sender, RoutedEventArgs e) => ShowModal<ViewSettingsWindow>();
 
         private void Help_Click(object sender, RoutedEventArgs e) =>
             ShowSingle(() => Services.GetRequiredService<HelpWindow>());
@@ -278,11 +276,6 @@ namespace Odak.Views
         private void Subscription_Click(object sender, RoutedEventArgs e) =>
             new SubscriptionWindow { Owner = this }.ShowDialog();
 
-        private void About_Click(object sender, RoutedEventArgs e)
-        {
-            var window = Services.GetRequiredService<AboutWindow>();
-            window.Owner = this;
-            window.ShowDialog();
-        }
+        private void About_Click(object sender, RoutedEventArgs e) => ShowModal<AboutWindow>();
     }
 }
