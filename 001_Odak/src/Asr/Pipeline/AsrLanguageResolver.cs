@@ -97,6 +97,8 @@ internal sealed partial class AsrLanguageResolver
 
 	public AsrLanguagePlan Resolve(IReadOnlyList<AsrChunk> chunks, CancellationToken token)
 	{
+		// Samples cached by an earlier call that ended early belong to another chunk list.
+		_sampleCache.Clear();
 		if (chunks.Count == 0)
 		{
 			// With no chunks there is nothing to probe, so the first preferred language is
