@@ -123,6 +123,19 @@ public sealed class ExtractionTests : IDisposable
         // A macro-enabled template goes through the same OpenXML reader.
         File.Copy(path, Path.Combine(_dir, "tablo.xltm"));
         Assert.Contains("Tedarikçi", (await Extract(Path.Combine(_dir, "tablo.xltm"), ".xltm")).Text);
+
+        // An empty shared string written as <si/> still takes its index, so a cell's index finds
+        // the string after it.
+        const string ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var sheet = new MemoryStream();
+        using (var zip = new ZipArchive(sheet, ZipArchiveMode.Create, leaveOpen: true))
+            foreach (var (name, xml) in new[]
+                     {
+                         ("xl/sharedStrings.xml", $"<sst xmlns=\"{ns}\"><si/><si><t>Tedarikçi</t></si><si><t>Kırtasiye</t></si></sst>"),
+                         ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{ns}\"><sheetData><row><c t=\"s\"><v>1</v></c></row></sheetData></worksheet>"),
+                     })
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(xml);
+        Assert.Equal("Tedarikçi", OpenXmlZipText.ReadExcel(sheet, 1000).Trim());
     }
 
     [Fact]

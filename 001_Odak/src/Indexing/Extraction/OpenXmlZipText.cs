@@ -152,6 +152,7 @@ internal static class OpenXmlZipText
                         {
                             case "si":
                                 current.Clear();
+                                if (xml.IsEmptyElement) shared.Add(string.Empty);
                                 break;
                             case "rPh":
                                 if (!xml.IsEmptyElement) phoneticDepth++;
