@@ -54,7 +54,7 @@ namespace Odak.Indexing
                         token.ThrowIfCancellationRequested();
                         if (live != null && !live.Get(doc)) continue;
                         var d = ar.Document(doc);
-                        string path = d.Get("path_exact");
+                        string path = d.Get("path");
                         // Only paths still in the plan set match, and Remove takes each path out,
                         // so a second live document with the same path is skipped and the scan can
                         // stop early once the set is empty.
@@ -66,7 +66,9 @@ namespace Odak.Indexing
                         string content = hasContent ? ReadStoredContent(d) : string.Empty;
                         // Gövde tam değilse veya eski sarmasız (kırpılmış) formatsa taban satırları
                         // eksiksiz yeniden oluşturulamaz → bu dosyayı baştan işlet.
-                        bool bodyTruncated = hasContent && d.GetBinaryValue("content_rest") == null && content.Length >= SnippetStoredMaxBytes;
+                        bool bodyTruncated = hasContent && (d.GetBinaryValue("content_rest") == null
+                            ? content.Length >= SnippetStoredMaxBytes
+                            : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2);
                         // Without stored modification time and size the item cannot be checked
                         // against the file on disk, so it goes to full reprocessing instead of
                         // extension.
