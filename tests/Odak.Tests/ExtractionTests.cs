@@ -242,6 +242,23 @@ public sealed class ExtractionTests : IDisposable
     }
 
     [Fact]
+    public void Reanalysis_rebuilds_stored_documents_and_sends_one_with_a_cut_stored_text_to_its_file()
+    {
+        string small = Path.Combine(_dir, "a.txt"), large = Path.Combine(_dir, "b.txt");
+        // The large text is longer than the stored head and rest together, so its stored copy is cut.
+        IndexingTests.WritePart(_dir, new ShardManifest { Shards = Odak.Indexing.Sharding.ShardPlanner.BuildPlan(new[] { small, large }, 10) }, new[] { (small, ".txt", 1L, 12L, "gizli hazine"), (large, ".txt", 1L, 12L, new string('x', 5_000_000)) });
+        var part = Odak.Indexing.Sharding.ShardLayout.PartVersionDir(_dir, 1, 1);
+        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+        using var writer = new IndexWriter(Lucene.Net.Store.FSDirectory.Open(part), new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
+        var ctx = NewPrivate("IndexingContext", ("Writer", writer));
+
+        var needsSource = (List<string>)Call("ReanalyzeFromStored", part, ctx, new List<string> { small, large }, CancellationToken.None)!;
+
+        Assert.Equal(new[] { large }, needsSource);
+        Assert.Equal(1, Field<int>(ctx, "FileCount"));
+    }
+
+    [Fact]
     public async Task Content_type_wins_over_a_wrong_or_recovered_extension()
     {
         // A recovered file keeps no extension of its own; its type comes from the content.

@@ -355,7 +355,11 @@ namespace Odak.Indexing
                 // A head at full SnippetStoredMaxBytes length with no "content_rest" means the
                 // text was cut at storage time and cannot be rebuilt from the index, so the caller
                 // must go back to the file.
-                if (doc.GetBinaryValue("content_rest") == null && content.Length >= SnippetStoredMaxBytes)
+                // A stored rest at its full MaxContentRestChars length (less up to two chars for
+                // split surrogate pairs) means the tail was cut in the same way.
+                if (doc.GetBinaryValue("content_rest") == null
+                    ? content.Length >= SnippetStoredMaxBytes
+                    : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2)
                     return null;
 
                 var leaves = searcher.IndexReader.Leaves;
@@ -553,7 +557,7 @@ namespace Odak.Indexing
                         continue;
 
                     var doc = ar.Document(i);
-                    var path = doc.Get("path_exact");
+                    var path = doc.Get("path");
                     // Remove both checks membership and stops a second live document with the same
                     // path from being rebuilt twice; the loop above ends early once every
                     // requested path has been found.
@@ -565,9 +569,11 @@ namespace Odak.Indexing
                     bool hasContent = doc.GetBinaryValue("content") != null;
                     var content = hasContent ? ReadStoredContent(doc) : string.Empty;
                     // Same truncation test as in TryGetStoredContentForMove: a full-length head
-                    // with no rest means the stored text is incomplete and the document is re-read
-                    // from the source instead.
-                    bool truncated = hasContent && doc.GetBinaryValue("content_rest") == null && content.Length >= SnippetStoredMaxBytes;
+                    // with no rest, or a full-length rest, means the stored text is incomplete and
+                    // the document is re-read from the source instead.
+                    bool truncated = hasContent && (doc.GetBinaryValue("content_rest") == null
+                        ? content.Length >= SnippetStoredMaxBytes
+                        : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2);
 
                     if (modified == null || size == null || !hasContent || truncated)
                     {
