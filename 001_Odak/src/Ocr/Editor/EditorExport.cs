@@ -707,7 +707,7 @@ public static class EditorExport
                     new BottomMargin { Width = "0", Type = TableWidthUnitValues.Dxa },
                     new TableCellRightMargin { Width = 0, Type = TableWidthValues.Dxa }));
         // WPF shifts the table with its Margin, which OOXML has no equivalent for other than a tblInd.
-        if (t.Margin.Left > 0.5) props.AppendChild(new TableIndentation { Width = (int)Math.Round(t.Margin.Left * TwipsPerDip), Type = TableWidthUnitValues.Dxa });
+        if (t.Margin.Left > 0.5) props.TableIndentation = new TableIndentation { Width = (int)Math.Round(t.Margin.Left * TwipsPerDip), Type = TableWidthUnitValues.Dxa };
         var grid = new TableGrid();
         foreach (var width in widths) grid.AppendChild(new GridColumn { Width = ((int)Math.Round(width * TwipsPerDip)).ToString() });
         var table = new Table(props, grid);
@@ -787,13 +787,13 @@ public static class EditorExport
         var borders = cell.BorderThickness;
         // Borders default to black when the brush gives no colour.
         string color = BrushColor(cell.BorderBrush) is var c && c != 0 ? Hex(c) : "000000";
-        tcPr.AppendChild(new TableCellBorders(
+        tcPr.TableCellBorders = new TableCellBorders(
             Border<TopBorder>(borders.Top, color), Border<LeftBorder>(borders.Left, color),
-            Border<BottomBorder>(borders.Bottom, color), Border<RightBorder>(borders.Right, color)));
+            Border<BottomBorder>(borders.Bottom, color), Border<RightBorder>(borders.Right, color));
         uint bg = BrushColor(cell.Background);
         // White backgrounds are not written as shading.
         if (bg != 0 && (bg & 0xFFFFFF) != 0xFFFFFF)
-            tcPr.AppendChild(new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = Hex(bg) });
+            tcPr.Shading = new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = Hex(bg) };
         return tcPr;
     }
 
