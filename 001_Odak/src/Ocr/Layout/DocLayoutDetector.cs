@@ -180,11 +180,11 @@ public sealed class DocLayoutDetector : IDisposable
                 .ToList();
         }
         bool[] keep = Enumerable.Repeat(true, kept.Count).ToArray();
-        // Marking is not checked for the container, so a region already marked for removal can
-        // still remove regions it contains.
+        // A container already marked for removal is skipped, so it cannot remove regions it
+        // contains.
         for (int a = 0; a < kept.Count; a++)
         {
-            if (!LargeMergeLabels.Contains(kept[a].Label)) continue;
+            if (!keep[a] || !LargeMergeLabels.Contains(kept[a].Label)) continue;
             for (int b = 0; b < kept.Count; b++)
                 if (b != a && Containment(kept[b], kept[a]) >= 0.9f) keep[b] = false;
         }
@@ -266,7 +266,7 @@ public sealed class DocLayoutDetector : IDisposable
         {
             foreach (string part in rest.Trim('[', ']').Split(','))
             {
-                string t = part.Trim();
+                string t = part.Trim().Trim('\'', '"');
                 if (t.Length > 0) items.Add(t);
             }
             return items;
