@@ -136,6 +136,33 @@ public class OcrTests
     }
 
     [Fact]
+    public void Build_TurnsOnlyASlantedStampOnLevelTextIntoAnImage()
+    {
+        using var bitmap = new SKBitmap(1000, 800, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        var lines = new List<TextBlock>();
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.White);
+            for (int i = 0; i < 3; i++)
+                lines.Add(Line($"Düz satır {i}", Draw(canvas, $"Düz satır {i}", 100, 100 + i * 60, SKColors.Black)));
+        }
+        // A stamp line 300 long and 40 high, slanted by 30 degrees.
+        lines.Add(new TextBlock
+        {
+            Text = "ONAYLANDI",
+            BoxPoints = new[] { new SKPointI(500, 500), new SKPointI(760, 350), new SKPointI(780, 385), new SKPointI(520, 535) },
+            Chars = "ONAYLANDI".Select(c => c.ToString()).ToArray(),
+            CharScores = Enumerable.Repeat(0.98f, 9).ToArray(),
+        });
+
+        var layout = OcrPageBuilder.Build(new OcrResult { StrRes = string.Empty, TextBlocks = lines.ToArray() }, bitmap, new List<LayoutRegion>());
+
+        Assert.Single(layout.Blocks, b => b.Kind == OcrBlockKind.Image);
+        var text = OcrLayoutAssembler.ToPlainText(layout.Blocks, "[img]");
+        Assert.All(new[] { "Düz satır 0", "Düz satır 1", "Düz satır 2" }, line => Assert.Contains(line, text));
+    }
+
+    [Fact]
     public void Build_WithoutRegions_FindsARuledTable()
     {
         using var bitmap = new SKBitmap(1000, 800, SKColorType.Rgba8888, SKAlphaType.Unpremul);

@@ -354,11 +354,11 @@ internal static partial class OcrPageBuilder {
             float aspect = Math.Max(side0, side1) / Math.Max(1f, Math.Min(side0, side1));
             boxed.Add((angle, minX, minY, maxX, maxY, block.Text.Trim().Length, aspect));
         }
-        // Only clearly slanted, elongated lines of three or more characters set the dominant
+        // Only elongated lines of three or more characters, level or slanted, set the dominant
         // slant; with none, level text (0) is the reference.
-        List<float> angles = boxed.Where(b => Math.Abs(b.angle) >= 12f && b.chars >= 3 && b.aspect >= 2f)
+        List<float> angles = boxed.Where(b => b.chars >= 3 && b.aspect >= 2f)
             .Select(b => b.angle).OrderBy(a => a).ToList();
-        // This is the upper median of the slanted angles.
+        // This is the upper median of the line angles.
         float dominant = angles.Count > 0 ? angles[angles.Count / 2] : 0f;
         var stamps = new List<LayoutRegion>();
         foreach (var b in boxed) {
