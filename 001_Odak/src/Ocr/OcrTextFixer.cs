@@ -35,14 +35,15 @@ public static class OcrTextFixer
     /// Tesseract line accumulators join engine symbols with ' ', so numbering
     /// codes come out as "PU.6 .1." / "EK.1 .7." / "M.4.2.7. 7." — a period
     /// stranded with a space before the next number. When the previous chunk is
-    /// ALL-CAPS letters ending in '.' AND the next chunk is a number, it is one
-    /// spaced code. Requiring all-caps means tokens joined by punctuation (URL,
+    /// ALL-CAPS letters ending in '.' AND the next chunk is a number (or the
+    /// previous chunk ends in a number AND the next chunk is '.' plus a number),
+    /// it is one spaced code. Requiring all-caps means tokens joined by punctuation (URL,
     /// IP address, "section 10.5 then 10.6") are never touched, and an abbreviation
     /// followed by a numbered list stays separate because the mixed-case item
     /// words break the all-caps chain before the check runs.
     /// </summary>
     private static readonly Regex CodeSpaceRx = new(
-        @"(?<=(?:^|[\s(\[])[A-ZÇĞİÖŞÜ]{1,4}(?:\.\d+)*\.)\s+(?=\d+\.)",
+        @"(?<=(?:^|[\s(\[])[A-ZÇĞİÖŞÜ]{1,4}(?:\.\d+)*\.)\s+(?=\d+\.)|(?<=(?:^|[\s(\[])[A-ZÇĞİÖŞÜ]{1,4}(?:\.\d+)+)\s+(?=\.\d+\.)",
         RegexOptions.Compiled);
 
     public static List<OcrSegment> Fix(List<OcrSegment> segments)
