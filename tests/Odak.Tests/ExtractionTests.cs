@@ -123,6 +123,19 @@ public sealed class ExtractionTests : IDisposable
         // A macro-enabled template goes through the same OpenXML reader.
         File.Copy(path, Path.Combine(_dir, "tablo.xltm"));
         Assert.Contains("Tedarikçi", (await Extract(Path.Combine(_dir, "tablo.xltm"), ".xltm")).Text);
+
+        // An empty shared string written as <si/> still takes its index, so a cell's index finds
+        // the string after it.
+        const string ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var sheet = new MemoryStream();
+        using (var zip = new ZipArchive(sheet, ZipArchiveMode.Create, leaveOpen: true))
+            foreach (var (name, xml) in new[]
+                     {
+                         ("xl/sharedStrings.xml", $"<sst xmlns=\"{ns}\"><si/><si><t>Tedarikçi</t></si><si><t>Kırtasiye</t></si></sst>"),
+                         ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{ns}\"><sheetData><row><c t=\"s\"><v>1</v></c></row></sheetData></worksheet>"),
+                     })
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(xml);
+        Assert.Equal("Tedarikçi", OpenXmlZipText.ReadExcel(sheet, 1000).Trim());
     }
 
     [Fact]
@@ -226,6 +239,23 @@ public sealed class ExtractionTests : IDisposable
         using var reader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(part));
         Assert.Equal(2, reader.NumDocs);
         Assert.All(Enumerable.Range(0, reader.MaxDoc), i => Assert.Equal(string.Empty, reader.Document(i).Get("content_index")));
+    }
+
+    [Fact]
+    public void Reanalysis_rebuilds_stored_documents_and_sends_one_with_a_cut_stored_text_to_its_file()
+    {
+        string small = Path.Combine(_dir, "a.txt"), large = Path.Combine(_dir, "b.txt");
+        // The large text is longer than the stored head and rest together, so its stored copy is cut.
+        IndexingTests.WritePart(_dir, new ShardManifest { Shards = Odak.Indexing.Sharding.ShardPlanner.BuildPlan(new[] { small, large }, 10) }, new[] { (small, ".txt", 1L, 12L, "gizli hazine"), (large, ".txt", 1L, 12L, new string('x', 5_000_000)) });
+        var part = Odak.Indexing.Sharding.ShardLayout.PartVersionDir(_dir, 1, 1);
+        using var analyzer = new LuceneIndexService.TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+        using var writer = new IndexWriter(Lucene.Net.Store.FSDirectory.Open(part), new IndexWriterConfig(LuceneVersion.LUCENE_48, analyzer));
+        var ctx = NewPrivate("IndexingContext", ("Writer", writer));
+
+        var needsSource = (List<string>)Call("ReanalyzeFromStored", part, ctx, new List<string> { small, large }, CancellationToken.None)!;
+
+        Assert.Equal(new[] { large }, needsSource);
+        Assert.Equal(1, Field<int>(ctx, "FileCount"));
     }
 
     [Fact]
