@@ -19,9 +19,9 @@ public class ColorConverter : IValueConverter
             // number throws here.
             var factor = float.Parse(parameter?.ToString() ?? "0", CultureInfo.InvariantCulture);
 
-            float source = baseColor.R;
-            float target = baseColor.G;
-            float destination = baseColor.B;
+            float red = baseColor.R;
+            float green = baseColor.G;
+            float blue = baseColor.B;
 
             // Negative factors darken toward black: -0.25 scales each channel by 0.75, so 200
             // becomes 150.
@@ -29,20 +29,20 @@ public class ColorConverter : IValueConverter
             {
                 factor = 1 + factor;
 
-                source *= factor;
-                target *= factor;
-                destination *= factor;
+                red *= factor;
+                green *= factor;
+                blue *= factor;
             }
             else
             {
                 // Positive factors move each channel toward 255 by that fraction: with 0.5, 100
                 // becomes 177.5 and is truncated to 177.
-                source = ((255 - source) * factor) + source;
-                target = ((255 - target) * factor) + target;
-                destination = ((255 - destination) * factor) + destination;
+                red = ((255 - red) * factor) + red;
+                green = ((255 - green) * factor) + green;
+                blue = ((255 - blue) * factor) + blue;
             }
 
-            return new SolidColorBrush(Color.FromRgb((byte)source, (byte)target, (byte)destination));
+            return new SolidColorBrush(Color.FromRgb((byte)red, (byte)green, (byte)blue));
         }
 
         // Anything other than a SolidColorBrush passes through unchanged.
