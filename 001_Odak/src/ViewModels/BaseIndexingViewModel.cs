@@ -683,15 +683,15 @@ namespace Odak.ViewModels
 
             // The job-service fraction is used when known (>= 0); otherwise the service's own
             // shard fraction stands in.
-            var salt = overall >= 0d ? overall : shard.fraction;
-            var yuzde = IndexingJobService.ToPercent(salt);
+            var overallFraction = overall >= 0d ? overall : shard.fraction;
+            var yuzde = IndexingJobService.ToPercent(overallFraction);
             HasOverallInfo = true;
             OverallProgressValue = yuzde;
             OverallInfoText = Loc.F("BaseIndexing_UpdateOverallFormat",
                 Math.Min(shard.index, shard.count), shard.count, (double)current, (double)total, yuzde);
 
             var elapsedText = FormatDuration(shard.elapsed);
-            if (salt >= 1d)
+            if (overallFraction >= 1d)
             {
                 OverallEtaText = Loc.F("BaseIndexing_ClusterEtaFormat", elapsedText, FormatDuration(TimeSpan.Zero));
             }
@@ -700,8 +700,8 @@ namespace Odak.ViewModels
                 // A linear estimate needs some progress and some time so the first ticks do not
                 // give huge numbers; for example, 0.25 done after 600 s gives 600 * 0.75 / 0.25 =
                 // 1800 s remaining.
-                var estimate = salt > 0.001 && shard.elapsed.TotalSeconds > 5
-                    ? (double?)(shard.elapsed.TotalSeconds * (1d - salt) / salt) : null;
+                var estimate = overallFraction > 0.001 && shard.elapsed.TotalSeconds > 5
+                    ? (double?)(shard.elapsed.TotalSeconds * (1d - overallFraction) / overallFraction) : null;
                 // When estimate is null the smoother may still return a value or null; null shows
                 // the pending text with elapsed only.
                 var kalan = _overallEta.FromEstimate("update", estimate);
