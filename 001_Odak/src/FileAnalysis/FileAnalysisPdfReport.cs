@@ -90,7 +90,7 @@ namespace Odak.FileAnalysis
         // ve altbilgi bulunur.
         private sealed class Renderer : IDisposable
         {
-            private readonly FileAnalysisResult _r;
+            private readonly FileAnalysisResult _result;
             private readonly SKDocument _doc;
             private readonly int _totalPages;
             private SKCanvas _canvas;
@@ -107,9 +107,9 @@ namespace Odak.FileAnalysis
             private readonly SKPaint _fill = new() { IsAntialias = true, Style = SKPaintStyle.Fill };
             private readonly SKPaint _stroke = new() { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 0.6f };
 
-            public Renderer(FileAnalysisResult r, SKDocument doc, int totalPages)
+            public Renderer(FileAnalysisResult result, SKDocument doc, int totalPages)
             {
-                _r = r;
+                _result = result;
                 _doc = doc;
                 _totalPages = totalPages;
                 // Falls back from Segoe UI to Arial to the default face, so a typeface is always
@@ -181,12 +181,12 @@ namespace Odak.FileAnalysis
                 float headTop = Margin;
                 Rect(Margin, headTop, ContentW, 2.5f, Brand);
                 DrawText(Odak.Localization.Loc.T("FileAnalysis_ReportTitle"), Margin, headTop + 20, 12, true, Text);
-                DrawTextRight(Ellipsize(_r.RootFolder, 9f, false, ContentW * 0.6f), PageW - Margin, headTop + 20, 9, false, Gray);
+                DrawTextRight(Ellipsize(_result.RootFolder, 9f, false, ContentW * 0.6f), PageW - Margin, headTop + 20, 9, false, Gray);
 
                 // Alt ayırıcı + altbilgi (solda üretici ve tarih, sağda sayfa numarası).
                 float footTop = PageH - Margin - 18;
                 c.DrawLine(Margin, footTop, PageW - Margin, footTop, StrokePaint(Line));
-                DrawText($"{Odak.Localization.Loc.T("FileAnalysis_ReportGeneratedBy")} · {_r.AnalyzedAt:dd.MM.yyyy HH:mm}",
+                DrawText($"{Odak.Localization.Loc.T("FileAnalysis_ReportGeneratedBy")} · {_result.AnalyzedAt:dd.MM.yyyy HH:mm}",
                          Margin, footTop + 12, 8, false, Gray);
                 // The footer shows the total from the counting pass. Math.Max keeps "page N of M"
                 // from showing M below N if the drawing pass ever produces more pages.
@@ -217,14 +217,14 @@ namespace Odak.FileAnalysis
                 Ensure(60);
                 DrawText(Odak.Localization.Loc.T("FileAnalysis_ReportTitle"), Margin, _y + 18, 20, true, Text);
                 _y += 30;
-                DrawText(Ellipsize(_r.RootFolder, 10f, false, ContentW), Margin, _y + 10, 10, false, Gray);
+                DrawText(Ellipsize(_result.RootFolder, 10f, false, ContentW), Margin, _y + 10, 10, false, Gray);
                 _y += 22;
 
-                if (_r.LimitReached)
+                if (_result.LimitReached)
                 {
                     Ensure(26);
                     RoundRect(Margin, _y, ContentW, 22, SKColor.Parse("#FFF4E3"), Orange);
-                    DrawText(Odak.Localization.Loc.F("FileAnalysis_TrialBannerFormat", N(_r.FileLimit)),
+                    DrawText(Odak.Localization.Loc.F("FileAnalysis_TrialBannerFormat", N(_result.FileLimit)),
                              46, _y + 15, 9, true, Orange);
                     _y += 30;
                 }
@@ -235,16 +235,16 @@ namespace Odak.FileAnalysis
                 SectionTitle(Odak.Localization.Loc.T("FileAnalysis_ReportSummary"));
                 var cards = new[]
                 {
-                    (Label: Odak.Localization.Loc.T("FileAnalysis_TotalFiles"), Value: N(_r.TotalFiles), Sub: Size(_r.TotalBytes),
+                    (Label: Odak.Localization.Loc.T("FileAnalysis_TotalFiles"), Value: N(_result.TotalFiles), Sub: Size(_result.TotalBytes),
                      CatColors[FileAnalysisCategory.Document]),
-                    (Odak.Localization.Loc.T("FileAnalysis_FolderCount"), N(_r.FolderCount), "", CatColors[FileAnalysisCategory.Other]),
-                    (Odak.Localization.Loc.T("FileAnalysis_DuplicateGroups"), N(_r.DuplicateGroups.Count),
-                     Odak.Localization.Loc.F("FileAnalysis_DuplicateSummaryFormat", N(_r.DuplicateFileCount), N(_r.RedundantCopyCount)),
+                    (Odak.Localization.Loc.T("FileAnalysis_FolderCount"), N(_result.FolderCount), "", CatColors[FileAnalysisCategory.Other]),
+                    (Odak.Localization.Loc.T("FileAnalysis_DuplicateGroups"), N(_result.DuplicateGroups.Count),
+                     Odak.Localization.Loc.F("FileAnalysis_DuplicateSummaryFormat", N(_result.DuplicateFileCount), N(_result.RedundantCopyCount)),
                      Orange),
-                    (Odak.Localization.Loc.T("FileAnalysis_Reclaimable"), Size(_r.ReclaimableBytes),
-                     _r.TotalBytes > 0
+                    (Odak.Localization.Loc.T("FileAnalysis_Reclaimable"), Size(_result.ReclaimableBytes),
+                     _result.TotalBytes > 0
                          ? Odak.Localization.Loc.F("FileAnalysis_ReclaimablePercentFormat",
-                             (_r.ReclaimableBytes * 100.0 / _r.TotalBytes).ToString("0.#", Odak.Localization.Loc.Instance.Culture))
+                             (_result.ReclaimableBytes * 100.0 / _result.TotalBytes).ToString("0.#", Odak.Localization.Loc.Instance.Culture))
                          : "",
                      Brand)
                 };
@@ -269,20 +269,20 @@ namespace Odak.FileAnalysis
                 // Rapor damgaları.
                 var tokens = new List<(string Label, string Value)>
                 {
-                    (Odak.Localization.Loc.T("FileAnalysis_ExportDate"), _r.AnalyzedAt.ToString("dd.MM.yyyy HH:mm")),
-                    (Odak.Localization.Loc.T("FileAnalysis_ReportDuration"), Odak.Common.TimeFormat.Short(_r.Duration)),
-                    (Odak.Localization.Loc.T("FileAnalysis_ReportInaccessible"), N(_r.InaccessibleCount))
+                    (Odak.Localization.Loc.T("FileAnalysis_ExportDate"), _result.AnalyzedAt.ToString("dd.MM.yyyy HH:mm")),
+                    (Odak.Localization.Loc.T("FileAnalysis_ReportDuration"), Odak.Common.TimeFormat.Short(_result.Duration)),
+                    (Odak.Localization.Loc.T("FileAnalysis_ReportInaccessible"), N(_result.InaccessibleCount))
                 };
                 Ensure(18);
-                float fx = Margin;
+                float tokenX = Margin;
                 foreach (var (label, value) in tokens)
                 {
-                    DrawText(label + ":", fx, _y + 10, 9, false, Gray);
-                    float lw = Measure(label + ":", 9f, false) + 4;
-                    DrawText(value, fx + lw, _y + 10, 9, true, Text);
+                    DrawText(label + ":", tokenX, _y + 10, 9, false, Gray);
+                    float labelWidth = Measure(label + ":", 9f, false) + 4;
+                    DrawText(value, tokenX + labelWidth, _y + 10, 9, true, Text);
                     // The next token starts after the label, a 4 pt gap, the bold value, and 22 pt
                     // of spacing.
-                    fx += lw + Measure(value, 9f, true) + 22;
+                    tokenX += labelWidth + Measure(value, 9f, true) + 22;
                 }
                 _y += 22;
             }
@@ -298,7 +298,7 @@ namespace Odak.FileAnalysis
                 float x = Margin;
                 // Floored at 1 so an empty scan divides by 1 instead of zero; all segments are
                 // then skipped by the size check.
-                long total = Math.Max(1L, _r.TotalBytes);
+                long total = Math.Max(1L, _result.TotalBytes);
                 RoundRect(Margin, _y, ContentW, 14, SKColor.Parse("#EEF0F3"), null);
                 if (Drawing)
                 {
@@ -311,7 +311,7 @@ namespace Odak.FileAnalysis
                     }
                     foreach (var cat in Order)
                     {
-                        long size = _r.Categories[cat].Size;
+                        long size = _result.Categories[cat].Size;
                         if (size <= 0)
                         {
                             continue;
@@ -328,23 +328,23 @@ namespace Odak.FileAnalysis
                 _y += 26;
 
                 // Açıklama şeridi sığmayınca alt satıra geçer.
-                float direct = Margin;
+                float legendX = Margin;
                 foreach (var cat in Order)
                 {
-                    var stat = _r.Categories[cat];
+                    var stat = _result.Categories[cat];
                     string lbl = $"{FileAnalysisExportService.CategoryTitle(cat)}  %{stat.SharePercent.ToString("0.#", Odak.Localization.Loc.Instance.Culture)}  ({Size(stat.Size)})";
-                    float lw = 12 + Measure(lbl, 9f, false);
-                    // Wraps only when something is already on the row (direct > Margin), so a
+                    float entryWidth = 12 + Measure(lbl, 9f, false);
+                    // Wraps only when something is already on the row (legendX > Margin), so a
                     // label wider than the page stays on its own row rather than leaving an empty
                     // one.
-                    if (direct > Margin && direct + lw > PageW - Margin)
+                    if (legendX > Margin && legendX + entryWidth > PageW - Margin)
                     {
-                        direct = Margin;
+                        legendX = Margin;
                         _y += 15;
                     }
-                    Rect(direct, _y + 2, 8, 8, CatColors[cat]);
-                    DrawText(lbl, direct + 12, _y + 9.5f, 9, false, Text);
-                    direct += 12 + Measure(lbl, 9f, false) + 20;
+                    Rect(legendX, _y + 2, 8, 8, CatColors[cat]);
+                    DrawText(lbl, legendX + 12, _y + 9.5f, 9, false, Text);
+                    legendX += 12 + Measure(lbl, 9f, false) + 20;
                 }
                 _y += FooterH;
             }
@@ -368,7 +368,7 @@ namespace Odak.FileAnalysis
                 int row = 0;
                 foreach (var cat in Order)
                 {
-                    var stat = _r.Categories[cat];
+                    var stat = _result.Categories[cat];
                     TableRow(cols, new[]
                     {
                         FileAnalysisExportService.CategoryTitle(cat),
@@ -383,11 +383,11 @@ namespace Odak.FileAnalysis
                 TableRow(cols, new[]
                 {
                     Odak.Localization.Loc.T("FileAnalysis_TotalFiles"),
-                    N(_r.TotalFiles),
-                    Size(_r.TotalBytes),
+                    N(_result.TotalFiles),
+                    Size(_result.TotalBytes),
                     "%100",
-                    N(_r.RedundantCopyCount),
-                    Size(_r.ReclaimableBytes)
+                    N(_result.RedundantCopyCount),
+                    Size(_result.ReclaimableBytes)
                 }, false, null, bold: true);
                 _y += 14;
             }
@@ -408,10 +408,10 @@ namespace Odak.FileAnalysis
                 int row = 0;
                 foreach (var cat in Order)
                 {
-                    foreach (var stat in _r.Categories[cat].Extensions)
+                    foreach (var stat in _result.Categories[cat].Extensions)
                     {
                         // Sayfa değişirse tablo başlığı yeniden basılır.
-                        if (Ensure2(18))
+                        if (NewPageIfNeeded(18))
                         {
                             TableHeader(cols);
                         }
@@ -451,7 +451,7 @@ namespace Odak.FileAnalysis
 
                 // With no groups, a single message replaces the table, and no table header is
                 // drawn.
-                if (_r.DuplicateGroups.Count == 0)
+                if (_result.DuplicateGroups.Count == 0)
                 {
                     DrawText(Odak.Localization.Loc.T("FileAnalysis_ReportNoDuplicates"), Margin, _y + 12, 10, true, Text);
                     _y += 20;
@@ -469,11 +469,11 @@ namespace Odak.FileAnalysis
                 };
                 TableHeader(cols);
 
-                foreach (var g in _r.DuplicateGroups)
+                foreach (var g in _result.DuplicateGroups)
                 {
                     // 40 pt reserves the 20 pt group band plus room for at least one file row, so
                     // a group header is not left alone at the bottom of a page.
-                    if (Ensure2(40))
+                    if (NewPageIfNeeded(40))
                     {
                         TableHeader(cols);
                     }
@@ -500,7 +500,7 @@ namespace Odak.FileAnalysis
                         // line gives 16.5, three lines give 37.5. The page-break check uses this
                         // full height so a multi-line row is never split across pages.
                         float rowH = Math.Max(16, 6 + dirLines.Count * 10.5f);
-                        if (Ensure2(rowH))
+                        if (NewPageIfNeeded(rowH))
                         {
                             TableHeader(cols);
                         }
@@ -529,7 +529,7 @@ namespace Odak.FileAnalysis
                         cx += cols[4].Width * ContentW;
                         DrawText(f.Modified.ToString("dd.MM.yyyy HH:mm"), cx + 4, ty, 8, false, Text);
                         _y += rowH;
-                        Line_(Margin, _y, PageW - Margin, _y, Line);
+                        DrawLine(Margin, _y, PageW - Margin, _y, Line);
                     }
                     _y += 6;
                 }
@@ -539,7 +539,7 @@ namespace Odak.FileAnalysis
             /// Unlike Ensure, this never opens the first page and reports whether a break happened.
             /// Callers use the true result to reprint the table header at the top of the new page.
             /// </summary>
-            private bool Ensure2(float height)
+            private bool NewPageIfNeeded(float height)
             {
                 if (_y + height <= ContentBottom)
                 {
@@ -590,7 +590,7 @@ namespace Odak.FileAnalysis
             {
                 // Every row checks for room first. On a new page the header is drawn again, so
                 // tables read correctly across pages.
-                if (Ensure2(17))
+                if (NewPageIfNeeded(17))
                 {
                     TableHeader(cols);
                 }
@@ -629,7 +629,7 @@ namespace Odak.FileAnalysis
                     x += w;
                 }
                 _y += 17;
-                Line_(Margin, _y, PageW - Margin, _y, Line);
+                DrawLine(Margin, _y, PageW - Margin, _y, Line);
             }
 
             // ---- çizim yardımcıları ----
@@ -691,7 +691,7 @@ namespace Odak.FileAnalysis
                 }
             }
 
-            private void Line_(float x1, float y1, float x2, float y2, SKColor color)
+            private void DrawLine(float x1, float y1, float x2, float y2, SKColor color)
             {
                 if (!Drawing)
                 {
@@ -809,10 +809,10 @@ namespace Odak.FileAnalysis
                             }
                         }
                         // Satırın ikinci yarısında ters eğik çizgi varsa orada böl.
-                        int bk = text.LastIndexOf('\\', start + low - 1, low);
-                        if (bk > start + low / 2)
+                        int backslash = text.LastIndexOf('\\', start + low - 1, low);
+                        if (backslash > start + low / 2)
                         {
-                            low = bk - start + 1;
+                            low = backslash - start + 1;
                         }
                         remaining = low;
                     }
