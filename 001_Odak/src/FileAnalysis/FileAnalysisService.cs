@@ -341,15 +341,15 @@ public sealed class FileAnalysisService
                 currentPath = f.FullPath;
                 // Local to one file's iteration. onRead is called synchronously on the same
                 // thread, so no locking is needed.
-                long before = 0;
+                long bytesRead = 0;
                 string? h = TryHash(f.FullPath, f.Size, partialOnly: false, token, read =>
                 {
-                    before += read;
+                    bytesRead += read;
                     Interlocked.Add(ref doneWork, read);
                 });
                 // Settle the work total for this file so the bar doesn't stall
-                if ((h != null || !token.IsCancellationRequested) && before < f.Size)
-                    Interlocked.Add(ref doneWork, f.Size - before);
+                if ((h != null || !token.IsCancellationRequested) && bytesRead < f.Size)
+                    Interlocked.Add(ref doneWork, f.Size - bytesRead);
                 if (h != null) full[f] = h;
                 Interlocked.Increment(ref filesDone);
             });
