@@ -138,10 +138,10 @@ namespace Odak.ViewModels
 			{
 				// The fraction is truncated to a whole percent, so 0.999 shows as 99 until the
 				// final 100 is set after completion.
-				int num = (int)(f * 100.0);
-				ProgressValue = num;
-				ProgressText = $"%{num}";
-				ProgressPercentage = $"%{num}";
+				int percent = (int)(f * 100.0);
+				ProgressValue = percent;
+				ProgressText = $"%{percent}";
+				ProgressPercentage = $"%{percent}";
 				ElapsedTime = TimeFormat.Short(watch.Elapsed);
 				// Same guard as the batch timer: wait for 1% progress and 1.5 s. Remaining =
 				// elapsed × (1 − f) / f, so 20 s at f = 0.25 gives 60 s.
@@ -171,20 +171,20 @@ namespace Odak.ViewModels
 				{
 					ExplorerHelper.ShowInFolder(output);
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					Log.Warning(ex3, "Klasör açılamadı");
+					Log.Warning(ex, "Klasör açılamadı");
 				}
 			}
 			catch (OperationCanceledException)
 			{
 				StatusMessage = Loc.T("Common_OperationCanceled");
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				Log.Warning(ex4, "Medya dönüştürme hatası: {File}", source.FilePath);
-				StatusMessage = Loc.F("Media_ConvertFailedFormat", ex4.Message);
-				ThemedMessageBox.Show(Loc.F("Media_ConvertFailedFormat", ex4.Message), Loc.T("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
+				Log.Warning(ex, "Medya dönüştürme hatası: {File}", source.FilePath);
+				StatusMessage = Loc.F("Media_ConvertFailedFormat", ex.Message);
+				ThemedMessageBox.Show(Loc.F("Media_ConvertFailedFormat", ex.Message), Loc.T("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 			finally
 			{
@@ -325,10 +325,10 @@ namespace Odak.ViewModels
 				}
 				if (!(_resultSearchText == value))
 				{
-					bool flag = MainViewModel.NormalizePreviewSearch(_resultSearchText) != MainViewModel.NormalizePreviewSearch(value);
+					bool searchChanged = MainViewModel.NormalizePreviewSearch(_resultSearchText) != MainViewModel.NormalizePreviewSearch(value);
 					_resultSearchText = value;
 					OnPropertyChanged("ResultSearchText");
-					if (flag)
+					if (searchChanged)
 					{
 						RefreshHighlightedFullText();
 					}
@@ -673,15 +673,15 @@ namespace Odak.ViewModels
 			{
 				if (p is AsrMediaItemViewModel asrMediaItemViewModel)
 				{
-					bool flag = asrMediaItemViewModel == SelectedMediaItem;
-					int num = MediaItems.IndexOf(asrMediaItemViewModel);
+					bool wasSelected = asrMediaItemViewModel == SelectedMediaItem;
+					int index = MediaItems.IndexOf(asrMediaItemViewModel);
 					MediaItems.Remove(asrMediaItemViewModel);
 					_selectedFilePaths.RemoveAll((string x) => string.Equals(x, asrMediaItemViewModel.FilePath, StringComparison.OrdinalIgnoreCase));
-					if (flag)
+					if (wasSelected)
 					{
 						// When the selected item is removed, the selection moves to the item that
 						// took its index, or to the last item if it was at the end.
-						SelectedMediaItem = ((MediaItems.Count == 0) ? null : MediaItems[Math.Min(num, MediaItems.Count - 1)]);
+						SelectedMediaItem = ((MediaItems.Count == 0) ? null : MediaItems[Math.Min(index, MediaItems.Count - 1)]);
 					}
 					OnPropertyChanged("FileName");
 					OnPropertyChanged("HasFiles");
@@ -818,7 +818,7 @@ namespace Odak.ViewModels
 					return;
 				}
 			}
-			List<long> list = await Task.Run(() => newPaths.Select(delegate(string p)
+			List<long> sizes = await Task.Run(() => newPaths.Select(delegate(string p)
 			{
 				try
 				{
@@ -831,7 +831,7 @@ namespace Odak.ViewModels
 				}
 			}).ToList());
 			// An existing selection is kept. Only an empty selection jumps to the first item.
-			bool flag = SelectedMediaItem != null;
+			bool hadSelection = SelectedMediaItem != null;
 			for (int i = 0; i < newPaths.Count; i++)
 			{
 				_selectedFilePaths.Add(newPaths[i]);
@@ -839,11 +839,11 @@ namespace Odak.ViewModels
 				{
 					FilePath = newPaths[i],
 					FileName = Path.GetFileName(newPaths[i]),
-					FileSizeText = FormatSize(list[i]),
+					FileSizeText = FormatSize(sizes[i]),
 					StatusText = Loc.T("Asr_StatusWaiting")
 				});
 			}
-			if (!flag)
+			if (!hadSelection)
 			{
 				SelectedMediaItem = MediaItems.FirstOrDefault();
 			}
@@ -873,24 +873,24 @@ namespace Odak.ViewModels
 			StartProgressTimer();
 			try
 			{
-				bool flag = false;
+				bool durationWarningShown = false;
 				foreach (AsrMediaItemViewModel item in MediaItems.ToList())
 				{
 					// Every file's duration is probed in trial mode, but the warning box is shown
 					// once at most per run.
-					if (App.CurrentLimits.IsTrialMode && await _asrService.GetMediaDurationAsync(item.FilePath, ct) > 60.0 && !flag)
+					if (App.CurrentLimits.IsTrialMode && await _asrService.GetMediaDurationAsync(item.FilePath, ct) > 60.0 && !durationWarningShown)
 					{
-						flag = true;
+						durationWarningShown = true;
 						await Application.Current.Dispatcher.InvokeAsync(() => ThemedMessageBox.Show(Loc.F("Asr_TrialDurationWarningFormat", item.FileName), Loc.T("Asr_TrialDurationTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk));
 					}
 				}
 				int maxDur = AsrSettings.MaxDurationSeconds;
 				if (App.CurrentLimits.IsTrialMode)
 				{
-					int num = App.CurrentLimits.AsrMaxDurationSeconds;
+					int trialMaxSeconds = App.CurrentLimits.AsrMaxDurationSeconds;
 					// In trial mode, a setting of 0 (no limit) takes the trial cap. Otherwise the
 					// smaller of the two wins, e.g. 300 and 60 gives 60.
-					maxDur = ((maxDur == 0) ? num : Math.Min(maxDur, num));
+					maxDur = ((maxDur == 0) ? trialMaxSeconds : Math.Min(maxDur, trialMaxSeconds));
 				}
 				List<AsrMediaItemViewModel> items = MediaItems.ToList();
 				for (int i = 0; i < items.Count; i++)
@@ -927,10 +927,10 @@ namespace Odak.ViewModels
 						item.FullText = sb.ToString();
 						// Detected languages are listed by total spoken time, longest first, so
 						// the dominant language comes first.
-						List<string> list = segments.Where((AsrSegment s) => !string.IsNullOrEmpty(s.Language)).GroupBy((AsrSegment s) => s.Language).OrderByDescending((IGrouping<string, AsrSegment> g) => g.Sum((AsrSegment s) => s.End - s.Start))
+						List<string> languages = segments.Where((AsrSegment s) => !string.IsNullOrEmpty(s.Language)).GroupBy((AsrSegment s) => s.Language).OrderByDescending((IGrouping<string, AsrSegment> g) => g.Sum((AsrSegment s) => s.End - s.Start))
 							.Select((IGrouping<string, AsrSegment> g) => AsrLanguageOption.NameOf(g.Key))
 							.ToList();
-						item.StatusText = ((list.Count > 0) ? Loc.F("Asr_ItemDoneLangFormat", segments.Count, string.Join(", ", list)) : Loc.F("Asr_ItemDoneFormat", segments.Count));
+						item.StatusText = ((languages.Count > 0) ? Loc.F("Asr_ItemDoneLangFormat", segments.Count, string.Join(", ", languages)) : Loc.F("Asr_ItemDoneFormat", segments.Count));
 						string text = item.FullText;
 						if (_totalFiles > 1)
 						{
@@ -943,9 +943,9 @@ namespace Odak.ViewModels
 						{
 							this.EditorAppendRequested?.Invoke(text);
 						}
-						catch (Exception ex5)
+						catch (Exception ex)
 						{
-							Log.Error(ex5, "ASR: sonuç editöre eklenemedi. {File}", item.FilePath);
+							Log.Error(ex, "ASR: sonuç editöre eklenemedi. {File}", item.FilePath);
 						}
 					}
 					catch (OperationCanceledException)
@@ -955,11 +955,11 @@ namespace Odak.ViewModels
 						item.StatusText = Loc.T("Asr_ItemCanceled");
 						throw;
 					}
-					catch (Exception ex6)
+					catch (Exception ex)
 					{
-						Log.Error(ex6, "ASR: dosya işlenemedi. {File}", item.FilePath);
+						Log.Error(ex, "ASR: dosya işlenemedi. {File}", item.FilePath);
 						item.StatusText = Loc.T("Asr_ItemError");
-						StatusMessage = Loc.F("Asr_ItemErrorFormat", item.FileName, ex6.Message);
+						StatusMessage = Loc.F("Asr_ItemErrorFormat", item.FileName, ex.Message);
 					}
 					_completedFiles++;
 					_currentFileRatio = 0.0;
@@ -973,10 +973,10 @@ namespace Odak.ViewModels
 			{
 				StatusMessage = Loc.T("Asr_Canceled");
 			}
-			catch (Exception ex7)
+			catch (Exception ex)
 			{
-				Log.Error(ex7, "ASR: analiz durdu.");
-				StatusMessage = Loc.F("Asr_ErrorFormat", ex7.Message);
+				Log.Error(ex, "ASR: analiz durdu.");
+				StatusMessage = Loc.F("Asr_ErrorFormat", ex.Message);
 			}
 			finally
 			{
@@ -1038,27 +1038,27 @@ namespace Odak.ViewModels
 			}
 			// Overall fraction counts finished files plus the share of the current one. For
 			// example, 2 of 4 done with the current file at 0.5 gives (2 + 0.5) / 4 = 0.625.
-			double num = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
+			double fraction = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
 			// No estimate is shown before 1.5 s or 0.1%, because early ratios give wildly swinging
 			// figures.
-			if (num <= 0.001 || _progressStopwatch.Elapsed.TotalSeconds < 1.5)
+			if (fraction <= 0.001 || _progressStopwatch.Elapsed.TotalSeconds < 1.5)
 			{
 				RemainingTime = "--:--:--";
 				return;
 			}
 			// Remaining = elapsed / fraction − elapsed. For example, 50 s elapsed at 0.625 gives
 			// 80 − 50 = 30 s.
-			double num2 = _progressStopwatch.Elapsed.TotalSeconds / num - _progressStopwatch.Elapsed.TotalSeconds;
-			if (num2 < 0.0)
+			double remainingSeconds = _progressStopwatch.Elapsed.TotalSeconds / fraction - _progressStopwatch.Elapsed.TotalSeconds;
+			if (remainingSeconds < 0.0)
 			{
-				num2 = 0.0;
+				remainingSeconds = 0.0;
 			}
 			// Estimates over a day are treated as meaningless and shown as zero.
-			if (num2 > TimeSpan.FromDays(1.0).TotalSeconds)
+			if (remainingSeconds > TimeSpan.FromDays(1.0).TotalSeconds)
 			{
-				num2 = 0.0;
+				remainingSeconds = 0.0;
 			}
-			RemainingTime = FormatDuration(TimeSpan.FromSeconds(num2));
+			RemainingTime = FormatDuration(TimeSpan.FromSeconds(remainingSeconds));
 		}
 
 		private static string FormatDuration(TimeSpan ts)
@@ -1073,16 +1073,16 @@ namespace Odak.ViewModels
 				ProgressValue = 0;
 				return;
 			}
-			double num = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
-			if (num < 0.0)
+			double fraction = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
+			if (fraction < 0.0)
 			{
-				num = 0.0;
+				fraction = 0.0;
 			}
-			if (num > 1.0)
+			if (fraction > 1.0)
 			{
-				num = 1.0;
+				fraction = 1.0;
 			}
-			ProgressValue = (int)(num * 100.0);
+			ProgressValue = (int)(fraction * 100.0);
 			ProgressText = $"%{ProgressValue}";
 			ProgressPercentage = $"%{ProgressValue}";
 			ProgressCounterText = $"{_completedFiles}/{_totalFiles}";
@@ -1119,8 +1119,8 @@ namespace Odak.ViewModels
 				Filter = Loc.T("Asr_SaveAsWordFilter"),
 				FileName = $"ASR_Sonuc_{DateTime.Now:yyyyMMdd_HHmm}.docx"
 			};
-			bool? flag = saveFileDialog.ShowDialog();
-			if (!flag.HasValue || !flag.GetValueOrDefault())
+			bool? dialogResult = saveFileDialog.ShowDialog();
+			if (!dialogResult.HasValue || !dialogResult.GetValueOrDefault())
 			{
 				return;
 			}
@@ -1132,10 +1132,10 @@ namespace Odak.ViewModels
 				DocumentFormat.OpenXml.Wordprocessing.Body body = mainDocumentPart.Document.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Body());
 				mainDocumentPart.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>().Styles = new DocumentFormat.OpenXml.Wordprocessing.Styles();
 				mainDocumentPart.AddNewPart<DocumentFormat.OpenXml.Packaging.DocumentSettingsPart>().Settings = new DocumentFormat.OpenXml.Wordprocessing.Settings();
-				string[] array = FullText.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+				string[] lines = FullText.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 				DocumentFormat.OpenXml.Wordprocessing.Paragraph paragraph = null;
-				int num = 0;
-				string[] array2 = array;
+				int linesInParagraph = 0;
+				string[] array2 = lines;
 				foreach (string line in array2)
 				{
 					// Header lines become their own bold paragraph. FontSize is in half-points (26
@@ -1177,10 +1177,10 @@ namespace Odak.ViewModels
 					// Text lines are joined with line breaks inside one paragraph, and a new
 					// paragraph starts every 500 lines to keep any single paragraph from growing
 					// without bound.
-					if (paragraph == null || num >= 500)
+					if (paragraph == null || linesInParagraph >= 500)
 					{
 						paragraph = body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
-						num = 0;
+						linesInParagraph = 0;
 					}
 					else
 					{
@@ -1193,7 +1193,7 @@ namespace Odak.ViewModels
 					{
 						Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve
 					});
-					num++;
+					linesInParagraph++;
 				}
 				ThemedMessageBox.Show(Loc.T("Asr_SaveSuccess"), Loc.T("Asr_SaveSuccessTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 			}
@@ -1218,20 +1218,20 @@ namespace Odak.ViewModels
 			try
 			{
 				StringBuilder stringBuilder = new StringBuilder();
-				int num = 1;
+				int cueNumber = 1;
 				foreach (AsrMediaItemViewModel mediaItem in MediaItems)
 				{
 					foreach (AsrSegment segment in mediaItem.Segments)
 					{
 						if (!string.IsNullOrWhiteSpace(segment.Text))
 						{
-							stringBuilder.AppendLine(num.ToString());
+							stringBuilder.AppendLine(cueNumber.ToString());
 							// Numbering runs across all files without resetting. Blank segments
 							// are skipped and use no number.
 							stringBuilder.AppendLine($"{SrtTime(segment.Start)} --> {SrtTime(segment.End)}");
 							stringBuilder.AppendLine(segment.Text.Trim());
 							stringBuilder.AppendLine();
-							num++;
+							cueNumber++;
 						}
 					}
 				}
@@ -1259,8 +1259,8 @@ namespace Odak.ViewModels
 
 		private static bool IsAudioFile(string path)
 		{
-			string item = (Path.GetExtension(path)?.ToLowerInvariant() ?? "");
-			return Array.IndexOf(_audioExts, item) >= 0;
+			string extension = (Path.GetExtension(path)?.ToLowerInvariant() ?? "");
+			return Array.IndexOf(_audioExts, extension) >= 0;
 		}
 
 		private async Task RefreshPreviewAsync(AsrMediaItemViewModel item)
@@ -1277,16 +1277,16 @@ namespace Odak.ViewModels
 				PreviewIsAudio = true;
 				return;
 			}
-			string text = await _asrService.ExtractPreviewFrameAsync(item.FilePath);
+			string framePath = await _asrService.ExtractPreviewFrameAsync(item.FilePath);
 			// The selection changed while the frame was being extracted. The stale frame file is
 			// deleted and never shown, so a slow extraction cannot overwrite a newer preview.
 			if (item != SelectedMediaItem)
 			{
 				try
 				{
-					if (text != null && File.Exists(text))
+					if (framePath != null && File.Exists(framePath))
 					{
-						File.Delete(text);
+						File.Delete(framePath);
 					}
 				}
 				catch
@@ -1294,9 +1294,9 @@ namespace Odak.ViewModels
 				}
 				return;
 			}
-			if (text != null)
+			if (framePath != null)
 			{
-				_lastThumbPath = text;
+				_lastThumbPath = framePath;
 				try
 				{
 					BitmapImage bitmapImage = new BitmapImage();
@@ -1306,7 +1306,7 @@ namespace Odak.ViewModels
 					// frame.
 					bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
 					bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-					bitmapImage.UriSource = new Uri(text);
+					bitmapImage.UriSource = new Uri(framePath);
 					bitmapImage.EndInit();
 					// Frozen so the bitmap can be bound from any thread and is never changed after
 					// this.
@@ -1324,7 +1324,7 @@ namespace Odak.ViewModels
 					{
 						// The temporary frame is always deleted once decoding has been tried,
 						// whether or not it succeeded.
-						File.Delete(text);
+						File.Delete(framePath);
 					}
 					catch
 					{
@@ -1358,17 +1358,17 @@ namespace Odak.ViewModels
 			{
 				return "-";
 			}
-			string[] array = new string[4] { "B", "KB", "MB", "GB" };
-			double num = bytes;
-			int num2 = 0;
-			while (num >= 1024.0 && num2 < array.Length - 1)
+			string[] units = new string[4] { "B", "KB", "MB", "GB" };
+			double size = bytes;
+			int unitIndex = 0;
+			while (size >= 1024.0 && unitIndex < units.Length - 1)
 			{
-				num /= 1024.0;
-				num2++;
+				size /= 1024.0;
+				unitIndex++;
 			}
 			// Divides by 1024 until under 1024 or at GB. For example, 1536 bytes gives "1.5 KB".
 			// Zero or negative sizes give "-".
-			return $"{num:0.#} {array[num2]}";
+			return $"{size:0.#} {units[unitIndex]}";
 		}
 
 		public void SaveSettings()
@@ -1467,8 +1467,8 @@ namespace Odak.ViewModels
 						{
 							// The final argument marks this as an interim pass. The commit path
 							// below passes false.
-							List<AsrSegment> list = await _asrService.TranscribeSamplesAsync(item.Samples, settings, cts.Token, true);
-							string interimText = string.Join(" ", list.Select((AsrSegment s) => s.Text)).Trim();
+							List<AsrSegment> interimSegments = await _asrService.TranscribeSamplesAsync(item.Samples, settings, cts.Token, true);
+							string interimText = string.Join(" ", interimSegments.Select((AsrSegment s) => s.Text)).Trim();
 							if (interimText.Length > 0)
 							{
 								EditorInterimRequested?.Invoke(interimText);
@@ -1477,9 +1477,9 @@ namespace Odak.ViewModels
 						continue;
 					}
 					StatusMessage = Loc.T("Asr_DictationTranscribing");
-					List<AsrSegment> list2 = await _asrService.TranscribeSamplesAsync(item.Samples, settings, cts.Token, false);
-					string text = string.Join(" ", list2.Select((AsrSegment s) => s.Text)).Trim();
-					Log.Debug("Dikte sonucu: {Count} segment, \"{Text}\"", list2.Count, text);
+					List<AsrSegment> segments = await _asrService.TranscribeSamplesAsync(item.Samples, settings, cts.Token, false);
+					string text = string.Join(" ", segments.Select((AsrSegment s) => s.Text)).Trim();
+					Log.Debug("Dikte sonucu: {Count} segment, \"{Text}\"", segments.Count, text);
 					EditorCommitRequested?.Invoke(text);
 					StatusMessage = Loc.T("Asr_DictationListening");
 				}
@@ -1488,10 +1488,10 @@ namespace Odak.ViewModels
 			catch (OperationCanceledException)
 			{
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Log.Warning(ex2, "Dikte hatası");
-				StatusMessage = Loc.F("Asr_DictationErrorFormat", ex2.Message);
+				Log.Warning(ex, "Dikte hatası");
+				StatusMessage = Loc.F("Asr_DictationErrorFormat", ex.Message);
 			}
 			finally
 			{
