@@ -839,15 +839,13 @@ namespace Odak
             services.AddSingleton<MainWindow>(provider =>
             {
                 var vm = provider.GetRequiredService<MainViewModel>();
-                var wnd = new MainWindow { DataContext = vm };
-                return wnd;
+                return new MainWindow { DataContext = vm };
             });
 
             services.AddTransient<IndexManagementWindow>(provider =>
             {
                 var vm = provider.GetRequiredService<IndexManagementViewModel>();
-                var wnd = new IndexManagementWindow { DataContext = vm };
-                return wnd;
+                return new IndexManagementWindow { DataContext = vm };
             });
 
             services.AddTransient<SettingsWindow>(provider =>

@@ -175,8 +175,6 @@ namespace Odak.FileAnalysis
 
             private void DrawHeaderFooter()
             {
-                var c = _canvas;
-
                 // Üstte marka şeridi, rapor başlığı ve kök klasör.
                 float headTop = Margin;
                 Rect(Margin, headTop, ContentW, 2.5f, Brand);
@@ -185,7 +183,7 @@ namespace Odak.FileAnalysis
 
                 // Alt ayırıcı + altbilgi (solda üretici ve tarih, sağda sayfa numarası).
                 float footTop = PageH - Margin - 18;
-                c.DrawLine(Margin, footTop, PageW - Margin, footTop, StrokePaint(Line));
+                _canvas.DrawLine(Margin, footTop, PageW - Margin, footTop, StrokePaint(Line));
                 DrawText($"{Odak.Localization.Loc.T("FileAnalysis_ReportGeneratedBy")} · {_result.AnalyzedAt:dd.MM.yyyy HH:mm}",
                          Margin, footTop + 12, 8, false, Gray);
                 // The footer shows the total from the counting pass. Math.Max keeps "page N of M"

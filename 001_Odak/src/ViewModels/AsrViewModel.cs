@@ -1135,8 +1135,7 @@ namespace Odak.ViewModels
 				string[] lines = FullText.Split(new string[3] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 				DocumentFormat.OpenXml.Wordprocessing.Paragraph paragraph = null;
 				int linesInParagraph = 0;
-				string[] array2 = lines;
-				foreach (string line in array2)
+				foreach (string line in lines)
 				{
 					// Header lines become their own bold paragraph. FontSize is in half-points (26
 					// = 13 pt), and spacing is in twentieths of a point (240 = 12 pt before, 120 =

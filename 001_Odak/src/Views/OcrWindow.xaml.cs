@@ -332,8 +332,7 @@ namespace Odak.Views
             {
                 await System.Threading.Tasks.Task.Run(() =>
                 {
-                    var sp = App.ServiceProvider;
-                    sp?.GetRequiredService<OcrService>().Shutdown();
+                    App.ServiceProvider?.GetRequiredService<OcrService>().Shutdown();
                 });
             }
             catch (System.Exception ex) { Serilog.Log.Warning(ex, "OCR motoru kapatılırken hata."); }
