@@ -208,15 +208,15 @@ namespace Odak.ViewModels
 			// "2 KB".
 			if (bytes >= 1048576)
 			{
-				if ((double)bytes >= 1073741824.0)
+				if (bytes >= 1073741824.0)
 				{
-					return $"{(double)bytes / 1073741824.0:0.00} GB";
+					return $"{bytes / 1073741824.0:0.00} GB";
 				}
-				return $"{(double)bytes / 1048576.0:0.0} MB";
+				return $"{bytes / 1048576.0:0.0} MB";
 			}
 			if (bytes >= 1024)
 			{
-				return $"{(double)bytes / 1024.0:0} KB";
+				return $"{bytes / 1024.0:0} KB";
 			}
 			return $"{bytes} B";
 		}
@@ -1038,7 +1038,7 @@ namespace Odak.ViewModels
 			}
 			// Overall fraction counts finished files plus the share of the current one. For
 			// example, 2 of 4 done with the current file at 0.5 gives (2 + 0.5) / 4 = 0.625.
-			double fraction = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
+			double fraction = (_completedFiles + _currentFileRatio) / _totalFiles;
 			// No estimate is shown before 1.5 s or 0.1%, because early ratios give wildly swinging
 			// figures.
 			if (fraction <= 0.001 || _progressStopwatch.Elapsed.TotalSeconds < 1.5)
@@ -1073,7 +1073,7 @@ namespace Odak.ViewModels
 				ProgressValue = 0;
 				return;
 			}
-			double fraction = ((double)_completedFiles + _currentFileRatio) / (double)_totalFiles;
+			double fraction = (_completedFiles + _currentFileRatio) / _totalFiles;
 			if (fraction < 0.0)
 			{
 				fraction = 0.0;
