@@ -136,9 +136,9 @@ namespace Odak.UI.Converters
             /// Character count of the paragraph being built, counting both the Runs already added
             /// and the buffer.
             /// </summary>
-            private int _len;
+            private int _paragraphLength;
             private readonly StringBuilder _buf = new();
-            private Paragraph _p = new();
+            private Paragraph _paragraph = new();
             /// <summary>
             /// Page 1 gets no divider, so the first \f produces the divider numbered 2.
             /// </summary>
@@ -164,13 +164,13 @@ namespace Odak.UI.Converters
                 int i = 0;
                 while (i < text.Length)
                 {
-                    int p = text.IndexOf('\f', i);
-                    int end = p < 0 ? text.Length : p;
+                    int formFeed = text.IndexOf('\f', i);
+                    int end = formFeed < 0 ? text.Length : formFeed;
                     AppendBody(text, i, end);
-                    if (p < 0)
+                    if (formFeed < 0)
                         break;
                     PageBreak();
-                    i = p + 1;
+                    i = formFeed + 1;
                 }
             }
 
@@ -188,13 +188,13 @@ namespace Odak.UI.Converters
                 {
                     // Two or more consecutive newlines form one paragraph break, and the extra
                     // newlines are dropped. Example: "a\n\n\n\nb" gives two paragraphs.
-                    int b = text.IndexOf("\n\n", i, end - i, StringComparison.Ordinal);
-                    int lineEnd = b < 0 ? end : b;
+                    int paragraphBreak = text.IndexOf("\n\n", i, end - i, StringComparison.Ordinal);
+                    int lineEnd = paragraphBreak < 0 ? end : paragraphBreak;
                     AppendLines(text, i, lineEnd);
-                    if (b < 0)
+                    if (paragraphBreak < 0)
                         break;
 
-                    int next = b;
+                    int next = paragraphBreak;
                     while (next < end && text[next] == '\n')
                         next++;
                     Finish(ParagraphSpacing);
@@ -238,23 +238,23 @@ namespace Odak.UI.Converters
             // w miarę możliwości na spacji.
             private void AddPlain(string text, int start, int end)
             {
-                // The 8000-char cap applies to the whole paragraph. Example: with _len at 7,990
+                // The 8000-char cap applies to the whole paragraph. Example: with _paragraphLength at 7,990
                 // and 30 chars to add, room is 10. The cut falls after the last space among those
                 // 10 characters, or after all 10 if there is no space.
                 int i = start;
                 while (i < end)
                 {
                     int len = end - i;
-                    int room = 8000 - _len;
+                    int room = 8000 - _paragraphLength;
                     if (len <= room)
                     {
                         _buf.Append(text, i, len);
-                        _len += len;
+                        _paragraphLength += len;
                         _atLineStart = false;
                         return;
                     }
 
-                    // Room can already be zero or negative when hits or timestamps pushed _len to
+                    // Room can already be zero or negative when hits or timestamps pushed _paragraphLength to
                     // 8000. A fresh paragraph resets it.
                     if (room <= 0)
                     {
@@ -262,10 +262,10 @@ namespace Odak.UI.Converters
                         continue;
                     }
 
-                    int end2 = i + room;
-                    int space = text.LastIndexOf(' ', end2 - 1, room);
+                    int cutEnd = i + room;
+                    int space = text.LastIndexOf(' ', cutEnd - 1, room);
                     if (space < i)
-                        space = end2 - 1;
+                        space = cutEnd - 1;
                     _buf.Append(text, i, space + 1 - i);
                     _atLineStart = false;
                     Finish(0);
@@ -277,16 +277,16 @@ namespace Odak.UI.Converters
             {
                 // A newline is recorded only when the paragraph already has content, so leading
                 // empty lines produce nothing.
-                if (_buf.Length > 0 || _p.Inlines.Count > 0)
+                if (_buf.Length > 0 || _paragraph.Inlines.Count > 0)
                 {
                     _buf.Append('\n');
-                    _len++;
+                    _paragraphLength++;
                 }
                 _atLineStart = true;
 
                 // Checked only at line ends, so normal paragraphs close on a line boundary. Single
                 // lines longer than the 8000 cap are cut in AddPlain instead.
-                if (_len >= ParagraphChunkChars)
+                if (_paragraphLength >= ParagraphChunkChars)
                     Finish(0);
             }
 
@@ -301,8 +301,8 @@ namespace Odak.UI.Converters
                 };
                 run.SetResourceReference(TextElement.BackgroundProperty, HighlightBrushKey);
                 run.SetResourceReference(TextElement.ForegroundProperty, HighlightTextBrushKey);
-                _p.Inlines.Add(run);
-                _len += text.Length;
+                _paragraph.Inlines.Add(run);
+                _paragraphLength += text.Length;
                 _atLineStart = false;
             }
 
@@ -319,10 +319,10 @@ namespace Odak.UI.Converters
                     FontSize = 12
                 };
                 run.SetResourceReference(TextElement.ForegroundProperty, TimestampBrushKey);
-                _p.Inlines.Add(run);
-                _p.Inlines.Add(new Run("  "));
+                _paragraph.Inlines.Add(run);
+                _paragraph.Inlines.Add(new Run("  "));
                 // The two-space separator Run counts toward the paragraph length.
-                _len += range.Length + 2;
+                _paragraphLength += range.Length + 2;
             }
 
             private void PageBreak()
@@ -361,7 +361,7 @@ namespace Odak.UI.Converters
 
                 if (_buf.Length == 0)
                     return;
-                _p.Inlines.Add(new Run(_buf.ToString()));
+                _paragraph.Inlines.Add(new Run(_buf.ToString()));
                 _buf.Clear();
             }
 
@@ -370,13 +370,13 @@ namespace Odak.UI.Converters
                 FlushBuffer(trimEnd: true);
                 // An empty paragraph is never added, but the length always resets and a new
                 // paragraph always starts.
-                if (_p.Inlines.Count > 0)
+                if (_paragraph.Inlines.Count > 0)
                 {
-                    _p.Margin = new Thickness(0, 0, 0, spacing);
-                    _doc.Blocks.Add(_p);
+                    _paragraph.Margin = new Thickness(0, 0, 0, spacing);
+                    _doc.Blocks.Add(_paragraph);
                 }
-                _p = new Paragraph();
-                _len = 0;
+                _paragraph = new Paragraph();
+                _paragraphLength = 0;
             }
         }
     }
