@@ -348,8 +348,8 @@ namespace Odak.Views
             if (root is ScrollViewer sv) return sv;
             for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++)
             {
-                var sv2 = FindScrollViewer(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
-                if (sv2 != null) return sv2;
+                var nested = FindScrollViewer(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
+                if (nested != null) return nested;
             }
             return null;
         }

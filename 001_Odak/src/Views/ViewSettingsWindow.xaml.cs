@@ -96,8 +96,8 @@ namespace Odak.Views
             var (target, after) = GetDropTarget(ShownList, e);
             // With no target the column is appended at the end; otherwise the insert index is the
             // target's index, plus one when dropping in its lower half.
-            int from = target == null ? ShownList.Items.Count : ShownList.ItemContainerGenerator.IndexFromContainer(target) + (after ? 1 : 0);
-            Vm?.DropToShown(column, from);
+            int insertIndex = target == null ? ShownList.Items.Count : ShownList.ItemContainerGenerator.IndexFromContainer(target) + (after ? 1 : 0);
+            Vm?.DropToShown(column, insertIndex);
             e.Handled = true;
         }
 
