@@ -105,7 +105,7 @@ namespace Odak.Views
         {
             // FileName is grid-only and never appears in the menu
             bool ok = e.Data.GetData(typeof(ResultColumnChoice)) is ResultColumnChoice column
-                && column.Key != "FileName"
+                && column.Key != ResultColumnChoice.FileNameKey
                 && (Vm?.ShownColumns.Any(s => s.Key == column.Key) ?? false);
             e.Effects = ok ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
