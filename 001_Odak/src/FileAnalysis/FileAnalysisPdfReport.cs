@@ -120,7 +120,7 @@ namespace Odak.FileAnalysis
 
             private bool Drawing => _doc != null;
 
-            private static string N(long v) => v.ToString("N0", Odak.Localization.Loc.Instance.Culture);
+            private static string FormatNumber(long v) => v.ToString("N0", Odak.Localization.Loc.Instance.Culture);
             private static string Size(long b) => FileAnalysisExportService.FormatSize(b);
 
             private void NewPage()
@@ -222,7 +222,7 @@ namespace Odak.FileAnalysis
                 {
                     Ensure(26);
                     RoundRect(Margin, _y, ContentW, 22, SKColor.Parse("#FFF4E3"), Orange);
-                    DrawText(Odak.Localization.Loc.F("FileAnalysis_TrialBannerFormat", N(_result.FileLimit)),
+                    DrawText(Odak.Localization.Loc.F("FileAnalysis_TrialBannerFormat", FormatNumber(_result.FileLimit)),
                              46, _y + 15, 9, true, Orange);
                     _y += 30;
                 }
@@ -233,11 +233,11 @@ namespace Odak.FileAnalysis
                 SectionTitle(Odak.Localization.Loc.T("FileAnalysis_ReportSummary"));
                 var cards = new[]
                 {
-                    (Label: Odak.Localization.Loc.T("FileAnalysis_TotalFiles"), Value: N(_result.TotalFiles), Sub: Size(_result.TotalBytes),
+                    (Label: Odak.Localization.Loc.T("FileAnalysis_TotalFiles"), Value: FormatNumber(_result.TotalFiles), Sub: Size(_result.TotalBytes),
                      CatColors[FileAnalysisCategory.Document]),
-                    (Odak.Localization.Loc.T("FileAnalysis_FolderCount"), N(_result.FolderCount), "", CatColors[FileAnalysisCategory.Other]),
-                    (Odak.Localization.Loc.T("FileAnalysis_DuplicateGroups"), N(_result.DuplicateGroups.Count),
-                     Odak.Localization.Loc.F("FileAnalysis_DuplicateSummaryFormat", N(_result.DuplicateFileCount), N(_result.RedundantCopyCount)),
+                    (Odak.Localization.Loc.T("FileAnalysis_FolderCount"), FormatNumber(_result.FolderCount), "", CatColors[FileAnalysisCategory.Other]),
+                    (Odak.Localization.Loc.T("FileAnalysis_DuplicateGroups"), FormatNumber(_result.DuplicateGroups.Count),
+                     Odak.Localization.Loc.F("FileAnalysis_DuplicateSummaryFormat", FormatNumber(_result.DuplicateFileCount), FormatNumber(_result.RedundantCopyCount)),
                      Orange),
                     (Odak.Localization.Loc.T("FileAnalysis_Reclaimable"), Size(_result.ReclaimableBytes),
                      _result.TotalBytes > 0
@@ -269,7 +269,7 @@ namespace Odak.FileAnalysis
                 {
                     (Odak.Localization.Loc.T("FileAnalysis_ExportDate"), _result.AnalyzedAt.ToString("dd.MM.yyyy HH:mm")),
                     (Odak.Localization.Loc.T("FileAnalysis_ReportDuration"), Odak.Common.TimeFormat.Short(_result.Duration)),
-                    (Odak.Localization.Loc.T("FileAnalysis_ReportInaccessible"), N(_result.InaccessibleCount))
+                    (Odak.Localization.Loc.T("FileAnalysis_ReportInaccessible"), FormatNumber(_result.InaccessibleCount))
                 };
                 Ensure(18);
                 float tokenX = Margin;
@@ -370,10 +370,10 @@ namespace Odak.FileAnalysis
                     TableRow(cols, new[]
                     {
                         FileAnalysisExportService.CategoryTitle(cat),
-                        N(stat.Count),
+                        FormatNumber(stat.Count),
                         Size(stat.Size),
                         "%" + stat.SharePercent.ToString("0.#", Odak.Localization.Loc.Instance.Culture),
-                        N(stat.DuplicateCount),
+                        FormatNumber(stat.DuplicateCount),
                         Size(stat.DuplicateWastedBytes)
                     }, row++ % 2 == 1, CatColors[cat]);
                 }
@@ -381,10 +381,10 @@ namespace Odak.FileAnalysis
                 TableRow(cols, new[]
                 {
                     Odak.Localization.Loc.T("FileAnalysis_TotalFiles"),
-                    N(_result.TotalFiles),
+                    FormatNumber(_result.TotalFiles),
                     Size(_result.TotalBytes),
                     "%100",
-                    N(_result.RedundantCopyCount),
+                    FormatNumber(_result.RedundantCopyCount),
                     Size(_result.ReclaimableBytes)
                 }, false, null, bold: true);
                 _y += 14;
@@ -423,7 +423,7 @@ namespace Odak.FileAnalysis
                             FileAnalysisExportService.CategoryTitle(cat),
                             stat.Display,
                             typeName,
-                            N(stat.Count),
+                            FormatNumber(stat.Count),
                             Size(stat.Size)
                         }, row++ % 2 == 1, CatColors[cat]);
                     }
@@ -476,7 +476,7 @@ namespace Odak.FileAnalysis
                         TableHeader(cols);
                     }
                     string header = Odak.Localization.Loc.F("FileAnalysis_GroupHeaderFormat",
-                        N(g.Number), N(g.Count), Size(g.FileSize), Size(g.WastedBytes));
+                        FormatNumber(g.Number), FormatNumber(g.Count), Size(g.FileSize), Size(g.WastedBytes));
                     Rect(Margin, _y, ContentW, 20, GroupBg);
                     Rect(Margin, _y, 3, 20, Orange);
                     DrawText(header, Margin + 9, _y + 13.5f, 9, true, Text);

@@ -305,22 +305,22 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
     public bool LimitReached => Result?.LimitReached == true;
 
     public string TrialLimitText => Result?.LimitReached == true
-        ? Loc.F("FileAnalysis_TrialBannerFormat", N(Result.FileLimit))
+        ? Loc.F("FileAnalysis_TrialBannerFormat", FormatNumber(Result.FileLimit))
         : string.Empty;
 
     public bool IsTrialMode => App.CurrentLimits.IsTrialMode;
 
-    public string TrialHintText => Loc.F("FileAnalysis_TrialHintFormat", N(App.CurrentLimits.FileAnalysisMaxFiles));
+    public string TrialHintText => Loc.F("FileAnalysis_TrialHintFormat", FormatNumber(App.CurrentLimits.FileAnalysisMaxFiles));
 
     public bool HasDuplicates => Result?.DuplicateGroups.Count > 0;
 
-    private static string N(long v) => v.ToString("N0", Loc.Instance.Culture);
+    private static string FormatNumber(long v) => v.ToString("N0", Loc.Instance.Culture);
 
-    public string TotalFilesText => Result != null ? N(Result.TotalFiles) : "—";
+    public string TotalFilesText => Result != null ? FormatNumber(Result.TotalFiles) : "—";
     public string TotalSizeText => Result != null ? FileAnalysisExportService.FormatSize(Result.TotalBytes) : string.Empty;
-    public string FolderCountText => Result != null ? Loc.F("FileAnalysis_FolderCountFormat", N(Result.FolderCount)) : string.Empty;
-    public string DuplicateGroupCountText => Result != null ? N(Result.DuplicateGroups.Count) : "—";
-    public string DuplicateSummaryText => Result != null ? Loc.F("FileAnalysis_DuplicateSummaryFormat", N(Result.DuplicateFileCount), N(Result.RedundantCopyCount)) : string.Empty;
+    public string FolderCountText => Result != null ? Loc.F("FileAnalysis_FolderCountFormat", FormatNumber(Result.FolderCount)) : string.Empty;
+    public string DuplicateGroupCountText => Result != null ? FormatNumber(Result.DuplicateGroups.Count) : "—";
+    public string DuplicateSummaryText => Result != null ? Loc.F("FileAnalysis_DuplicateSummaryFormat", FormatNumber(Result.DuplicateFileCount), FormatNumber(Result.RedundantCopyCount)) : string.Empty;
     public string ReclaimableText => Result != null ? FileAnalysisExportService.FormatSize(Result.ReclaimableBytes) : "—";
     /// <summary>
     /// The result is 0 when the total size is 0, which avoids dividing by zero. For example, 250
@@ -342,7 +342,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
                 Result.AnalyzedAt.ToString("dd.MM.yyyy HH:mm"),
                 Result.Duration.TotalSeconds.ToString("0.#", Loc.Instance.Culture));
             if (Result.InaccessibleCount > 0)
-                info += " · " + Loc.F("FileAnalysis_InaccessibleFormat", N(Result.InaccessibleCount));
+                info += " · " + Loc.F("FileAnalysis_InaccessibleFormat", FormatNumber(Result.InaccessibleCount));
             return info;
         }
     }
@@ -455,7 +455,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
             if (result.LimitReached)
             {
                 ThemedMessageBox.Show(
-                    Loc.F("FileAnalysis_TrialLimitMessageFormat", N(result.FileLimit)),
+                    Loc.F("FileAnalysis_TrialLimitMessageFormat", FormatNumber(result.FileLimit)),
                     Loc.T("FileAnalysis_TrialTitle"),
                     MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -505,7 +505,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
         if (p.Phase == FileAnalysisPhase.Scan)
         {
             ProgressIndeterminate = true;
-            ProgressText = Loc.F("FileAnalysis_ProgressScanFormat", N(p.FilesFound), FileAnalysisExportService.FormatSize(p.BytesFound));
+            ProgressText = Loc.F("FileAnalysis_ProgressScanFormat", FormatNumber(p.FilesFound), FileAnalysisExportService.FormatSize(p.BytesFound));
             ProgressPercentText = string.Empty;
             EtaText = Loc.F("FileAnalysis_ElapsedFormat", elapsed);
         }
@@ -538,7 +538,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
             }
 
             ProgressText = Loc.F("FileAnalysis_ProgressHashFormat",
-                N(p.Processed), N(p.Total),
+                FormatNumber(p.Processed), FormatNumber(p.Total),
                 FileAnalysisExportService.FormatSize(p.DoneBytes), FileAnalysisExportService.FormatSize(p.TotalBytes));
         }
 
@@ -655,7 +655,7 @@ public sealed class FileAnalysisViewModel : INotifyPropertyChanged
         DuplicatesView.Refresh();
         // A null set means no filter is active, so every group counts as shown.
         int shown = _visibleGroups?.Count ?? result.DuplicateGroups.Count;
-        VisibleDuplicateText = Loc.F("FileAnalysis_VisibleGroupsFormat", N(shown), N(result.DuplicateGroups.Count));
+        VisibleDuplicateText = Loc.F("FileAnalysis_VisibleGroupsFormat", FormatNumber(shown), FormatNumber(result.DuplicateGroups.Count));
     }
 
     // --- Dışa aktarma ---

@@ -122,18 +122,18 @@ public sealed class IndexSettingsViewModel : INotifyPropertyChanged
 
     public bool HasLoadError => _loadError.Length > 0;
 
-    private static string N(long v) => v.ToString("N0", Loc.Instance.Culture);
+    private static string FormatNumber(long v) => v.ToString("N0", Loc.Instance.Culture);
     private static string Date(DateTime? d) => d?.ToString("dd.MM.yyyy HH:mm", Loc.Instance.Culture) ?? "—";
 
-    public string FileCountText => _overview is { } o ? N(o.FileCount) : "—";
-    public string ArchiveEntryText => _overview is { } o ? N(o.ArchiveEntryCount) : "—";
+    public string FileCountText => _overview is { } o ? FormatNumber(o.FileCount) : "—";
+    public string ArchiveEntryText => _overview is { } o ? FormatNumber(o.ArchiveEntryCount) : "—";
     public string SourceSizeText => _overview is { } o ? FileAnalysisExportService.FormatSize(o.SourceBytes) : "—";
     public string IndexSizeText => _overview is { } o ? FileAnalysisExportService.FormatSize(o.IndexBytes) : "—";
-    public string PartCountText => _overview is { } o ? N(o.PartCount) : "—";
+    public string PartCountText => _overview is { } o ? FormatNumber(o.PartCount) : "—";
     public string CreatedText => Date(_overview?.CreatedLocal);
     public string LastUpdateText => Date(_overview?.LastUpdateLocal);
-    public string SourceCountText => _overview is { } o ? N(o.SourcePaths.Count) : "—";
-    public string TypeCountText => _overview is { } o ? N(o.Extensions.Count) : "—";
+    public string SourceCountText => _overview is { } o ? FormatNumber(o.SourcePaths.Count) : "—";
+    public string TypeCountText => _overview is { } o ? FormatNumber(o.Extensions.Count) : "—";
 
     /// <summary>İndekste OCR ayarı açıksa true.</summary>
     public bool OcrAvailable => _overview?.OcrSettings.IsEnabled ?? false;
@@ -857,7 +857,7 @@ public sealed class IndexSettingsViewModel : INotifyPropertyChanged
         }
         else if (result is not null)
         {
-            ThemedMessageBox.Show(Owner, Loc.F("IndexSettings_DoneFormat", N(result.DeletedRecords), N(result.StrippedRecords)),
+            ThemedMessageBox.Show(Owner, Loc.F("IndexSettings_DoneFormat", FormatNumber(result.DeletedRecords), FormatNumber(result.StrippedRecords)),
                 Loc.T("IndexSettings_ConfirmTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
