@@ -139,19 +139,19 @@ public static class FileAnalysisExportService
 
         // Uzantılar
         IXLWorksheet ws2 = wb.Worksheets.Add(SafeSheetName(Loc.T("FileAnalysis_SheetTypes")));
-        string[] h2 = [
+        string[] typeHeaders = [
             Loc.T("FileAnalysis_ColCategory"),
             Loc.T("FileAnalysis_ColExtension"),
             Loc.T("FileAnalysis_ColCount"),
             Loc.T("FileAnalysis_ColSize"),
             Loc.T("FileAnalysis_ColSizeBytes")
         ];
-        for (int i = 0; i < h2.Length; i++)
+        for (int i = 0; i < typeHeaders.Length; i++)
         {
-            ws2.Cell(1, i + 1).Value = h2[i];
+            ws2.Cell(1, i + 1).Value = typeHeaders[i];
         }
 
-        StyleHeader(ws2.Range(1, 1, 1, h2.Length));
+        StyleHeader(ws2.Range(1, 1, 1, typeHeaders.Length));
         row = 2;
         foreach (FileAnalysisCategory c in Order)
         {
@@ -170,7 +170,7 @@ public static class FileAnalysisExportService
         // The auto filter is set only when there is at least one data row below the header.
         if (row > 2)
         {
-            ws2.Range(1, 1, row - 1, h2.Length).SetAutoFilter();
+            ws2.Range(1, 1, row - 1, typeHeaders.Length).SetAutoFilter();
         }
 
         // Width measurement stops at row 2000 to limit the cost on large reports.
@@ -178,7 +178,7 @@ public static class FileAnalysisExportService
 
         // Mükerrerler
         IXLWorksheet ws3 = wb.Worksheets.Add(SafeSheetName(Loc.T("FileAnalysis_SheetDuplicates")));
-        string[] h3 = [
+        string[] duplicateHeaders = [
             Loc.T("FileAnalysis_ColGroup"),
             Loc.T("FileAnalysis_ColFileName"),
             Loc.T("FileAnalysis_ColType"),
@@ -189,12 +189,12 @@ public static class FileAnalysisExportService
             Loc.T("FileAnalysis_ColModified"),
             Loc.T("FileAnalysis_ColHash")
         ];
-        for (int i = 0; i < h3.Length; i++)
+        for (int i = 0; i < duplicateHeaders.Length; i++)
         {
-            ws3.Cell(1, i + 1).Value = h3[i];
+            ws3.Cell(1, i + 1).Value = duplicateHeaders[i];
         }
 
-        StyleHeader(ws3.Range(1, 1, 1, h3.Length));
+        StyleHeader(ws3.Range(1, 1, 1, duplicateHeaders.Length));
         row = 2;
         // Groups are shaded alternately, starting with the first group unshaded, so adjacent
         // groups with the same hash stay visually apart.
@@ -223,7 +223,7 @@ public static class FileAnalysisExportService
 
             if (shade)
             {
-                ws3.Range(groupFirstRow, 1, row - 1, h3.Length).Style.Fill.BackgroundColor = XLColor.FromHtml("#F2F6FC");
+                ws3.Range(groupFirstRow, 1, row - 1, duplicateHeaders.Length).Style.Fill.BackgroundColor = XLColor.FromHtml("#F2F6FC");
             }
 
             shade = !shade;
@@ -232,7 +232,7 @@ public static class FileAnalysisExportService
         ws3.SheetView.FreezeRows(1);
         if (row > 2)
         {
-            ws3.Range(1, 1, row - 1, h3.Length).SetAutoFilter();
+            ws3.Range(1, 1, row - 1, duplicateHeaders.Length).SetAutoFilter();
         }
 
         ws3.Columns().AdjustToContents(1, Math.Min(row, 2000), 8, 80);
@@ -348,9 +348,9 @@ public static class FileAnalysisExportService
 
         // Quotes are doubled before deciding whether to wrap the field. This keeps a field with
         // both ';' and '"' valid: a;"b becomes "a;""b".
-        string f = field.Replace("\"", "\"\"");
+        string escaped = field.Replace("\"", "\"\"");
         // Fields are wrapped only when they contain the separator, a quote or a line break. All
         // other fields stay bare.
-        return f.Contains(';') || f.Contains('"') || f.Contains('\n') || f.Contains('\r') ? "\"" + f + "\"" : f;
+        return escaped.Contains(';') || escaped.Contains('"') || escaped.Contains('\n') || escaped.Contains('\r') ? "\"" + escaped + "\"" : escaped;
     }
 }
