@@ -113,19 +113,19 @@ internal class Program
         // from disk.
         using (var sr = new StreamReader(new MemoryStream(manifestBytes), Encoding.UTF8))
             json = sr.ReadToEnd();
-        UpdateManifest m = JsonSerializer.Deserialize<UpdateManifest>(json, opts)!;
+        UpdateManifest manifest = JsonSerializer.Deserialize<UpdateManifest>(json, opts)!;
 
         // Kurulu sürümden eski bir güncelleme uygulanmaz.
-        if (!IsNotOlderThanInstalled(m.Version, installDir))
+        if (!IsNotOlderThanInstalled(manifest.Version, installDir))
         {
             File.WriteAllText(errorLog, "Güvenlik: güncelleme sürümü kurulu sürümden eski, güncelleme iptal edildi.");
             return 7;
         }
 
         // 2 — Yapılacak işlemler: ortak + sürüme (Standart/Pro) özel.
-        List<UpdateOperation> ops = new List<UpdateOperation>(m.Common);
+        List<UpdateOperation> ops = new List<UpdateOperation>(manifest.Common);
         // Any edition other than "standard", including an empty one, gets the Pro list.
-        ops.AddRange(string.Equals(plan.Edition, "standard", StringComparison.OrdinalIgnoreCase) ? m.Standard : m.Pro);
+        ops.AddRange(string.Equals(plan.Edition, "standard", StringComparison.OrdinalIgnoreCase) ? manifest.Standard : manifest.Pro);
 
         // 2.5 Güvenlik: her ADD/CHANGE yolu kurulum ve hazırlık klasörünün içinde mi, hash'i var mı,
         // hazırlanan dosya mevcut mu? Değilse hiçbir dosyaya dokunulmadan çıkılır.
