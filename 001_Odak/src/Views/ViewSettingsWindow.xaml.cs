@@ -96,8 +96,8 @@ namespace Odak.Views
             var (target, after) = GetDropTarget(ShownList, e);
             // With no target the column is appended at the end; otherwise the insert index is the
             // target's index, plus one when dropping in its lower half.
-            int from = target == null ? ShownList.Items.Count : ShownList.ItemContainerGenerator.IndexFromContainer(target) + (after ? 1 : 0);
-            Vm?.DropToShown(column, from);
+            int insertIndex = target == null ? ShownList.Items.Count : ShownList.ItemContainerGenerator.IndexFromContainer(target) + (after ? 1 : 0);
+            Vm?.DropToShown(column, insertIndex);
             e.Handled = true;
         }
 
@@ -105,7 +105,7 @@ namespace Odak.Views
         {
             // FileName is grid-only and never appears in the menu
             bool ok = e.Data.GetData(typeof(ResultColumnChoice)) is ResultColumnChoice column
-                && column.Key != "FileName"
+                && column.Key != ResultColumnChoice.FileNameKey
                 && (Vm?.ShownColumns.Any(s => s.Key == column.Key) ?? false);
             e.Effects = ok ? DragDropEffects.Move : DragDropEffects.None;
             e.Handled = true;
