@@ -14,7 +14,7 @@ namespace Odak.Indexing
 {
     public partial class LuceneIndexService
     {
-        private sealed partial class xv
+        private sealed partial class ShardedIndexJob
         {
             public async Task RunShardedUpdateAsync()
             {

@@ -213,8 +213,8 @@ namespace Odak.Indexing
                 // Rebuilt unconditionally because the split branch may already have set it before
                 // the split.
                 ctx.CommitUserData = BuildCommitData(roots, extList, null, ocrSettings, null, 0);
-                // The plan, build and update body runs in xv, which takes these locals as its fields.
-                var run = new xv
+                // The plan, build and update body runs in ShardedIndexJob, which takes these locals as its fields.
+                var run = new ShardedIndexJob
                 {
                     service = this, indexPath = indexPath, roots = roots, extList = extList, rebuild = rebuild, ctx = ctx,
                     ocrSettings = ocrSettings, asrSettings = asrSettings, updateResult = updateResult, changeScope = changeScope,

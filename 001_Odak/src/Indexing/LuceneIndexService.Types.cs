@@ -60,11 +60,11 @@ public partial class LuceneIndexService
     }
 
     // ============================================================================
-    // PARÇALI İNDEKS İŞİ (xv) VE TEK İNDEKS GÜNCELLEME İŞİ (IndexingJob)
+    // PARÇALI İNDEKS İŞİ (ShardedIndexJob) VE TEK İNDEKS GÜNCELLEME İŞİ (IndexingJob)
     // ============================================================================
 
     /// <summary>ShardedIndexAsync'in yerelleri; plan, parça oluşturma ve güncelleme gövdesi RunShardedUpdateAsync'tedir.</summary>
-    private sealed partial class xv
+    private sealed partial class ShardedIndexJob
     {
         public LuceneIndexService service = null!;
         public IndexingContext ctx = null!;
