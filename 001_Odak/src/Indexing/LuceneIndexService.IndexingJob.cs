@@ -35,33 +35,33 @@ namespace Odak.Indexing
             /// </summary>
             public async Task RunAsync()
             {
-                ReportScanPhase(_ls.ctx, Loc.T("Lucene_ReadingIndex"), true, null);
+                ReportScanPhase(locals.ctx, Loc.T("Lucene_ReadingIndex"), true, null);
                 var docRevisions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                var oldIndexState = _ls.Service.GetIndexState(_ls.indexPath,
+                var oldIndexState = locals.Service.GetIndexState(locals.indexPath,
                     reanalyzeLegacy ? docRevisions : null);
                 // Only top-level files count toward the scan hint; archive entries are excluded so
                 // the hint matches what the filesystem scan will visit.
-                _ls.ctx.ScanTotalHint = oldIndexState.Keys.Count(k => !k.Contains("||"));
-                _ls.ctx.KnownIndexState = oldIndexState;
+                locals.ctx.ScanTotalHint = oldIndexState.Keys.Count(k => !k.Contains("||"));
+                locals.ctx.KnownIndexState = oldIndexState;
                 // Known archive entries are reused only when the extension set and OCR archive key
                 // both match the stored metadata; otherwise every archive is rescanned from
                 // scratch.
-                if (SameExtensions(existingMetadata?.Extensions, _ls.extensionsToInclude)
-                    && _ls.Service.ArchiveKey(existingMetadata?.OcrSettings) == _ls.Service.ArchiveKey(_ls.ocrSettings))
-                    _ls.ctx.KnownArchiveEntries = GroupArchiveEntries(oldIndexState);
+                if (SameExtensions(existingMetadata?.Extensions, locals.extensionsToInclude)
+                    && locals.Service.ArchiveKey(existingMetadata?.OcrSettings) == locals.Service.ArchiveKey(locals.ocrSettings))
+                    locals.ctx.KnownArchiveEntries = GroupArchiveEntries(oldIndexState);
 
-                ReportScanPhase(_ls.ctx, Loc.T("Lucene_ScanningFiles"), true, null);
-                foreach (var scanRoot in availableRoots) { _ls.token.ThrowIfCancellationRequested(); await _ls.Service.ScanFileSystemIterativeAsync(scanRoot, _ls.ctx, _ls.token).ConfigureAwait(false); }
-                _ls.Service.ScanPendingArchives(_ls.ctx, _ls.token);
+                ReportScanPhase(locals.ctx, Loc.T("Lucene_ScanningFiles"), true, null);
+                foreach (var scanRoot in availableRoots) { locals.token.ThrowIfCancellationRequested(); await locals.Service.ScanFileSystemIterativeAsync(scanRoot, locals.ctx, locals.token).ConfigureAwait(false); }
+                locals.Service.ScanPendingArchives(locals.ctx, locals.token);
 
-                ReportScanPhase(_ls.ctx, Loc.T("Lucene_DetectingChanges"), true, null);
+                ReportScanPhase(locals.ctx, Loc.T("Lucene_DetectingChanges"), true, null);
                 var filesToAdd = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var updateList = new List<string>(); // güncellenecekler
                 var filesToRemove = new List<string>();
 
                 // A file counts as changed when either its length or its last-write ticks differ;
                 // an unchanged size with a new timestamp still triggers an update.
-                foreach (var kv in _ls.ctx.SystemFiles)
+                foreach (var kv in locals.ctx.SystemFiles)
                     if (!oldIndexState.ContainsKey(kv.Key))
                         filesToAdd.Add(kv.Key);
                     else if (kv.Value.Size != oldIndexState[kv.Key].Size
@@ -74,8 +74,8 @@ namespace Odak.Indexing
 
                 // Güncelleme: OCR/ASR bu turda açıldıysa ya da ayarları değiştiyse değişmemiş dosyalar da yeniden işlenir.
                 int newOcrReprocess = 0;
-                var ocrFeatureNew = _ls.Service.RecoveredFeatureNew(_ls.ocrSettings, _ls.previousOcr, _ls.previousAsr);
-                foreach (var kv in _ls.ctx.SystemFiles)
+                var ocrFeatureNew = locals.Service.RecoveredFeatureNew(locals.ocrSettings, locals.previousOcr, locals.previousAsr);
+                foreach (var kv in locals.ctx.SystemFiles)
                 {
                     // Only unchanged top-level files already in the index are considered here;
                     // new, already-updated and archive-entry keys are handled elsewhere, so
@@ -87,22 +87,22 @@ namespace Odak.Indexing
                     // OCR reprocessing applies only when OCR is currently allowed for this
                     // extension and size, and was previously off, excluded this extension, or used
                     // different parameters.
-                    bool reqOcr = IsOcrCandidateExtension(extOcr) && _ls.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && FeatureExtAllowed(_ls.ocrSettings.Extensions, extOcr) && SizeOcr >= OcrMinFileBytes && SizeOcr <= OcrMaxFileBytes && (!(_ls.previousOcr?.IsEnabled ?? false) || !FeatureExtAllowed(_ls.previousOcr.Extensions, extOcr) || OcrParamsChanged(_ls.previousOcr, _ls.ocrSettings));
+                    bool reqOcr = IsOcrCandidateExtension(extOcr) && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && FeatureExtAllowed(locals.ocrSettings.Extensions, extOcr) && SizeOcr >= OcrMinFileBytes && SizeOcr <= OcrMaxFileBytes && (!(locals.previousOcr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousOcr.Extensions, extOcr) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
                     // The ASR size cap is 0x80000000 bytes, which is 2 GiB; larger audio or video
                     // files are never queued for speech reprocessing.
-                    bool reqAsr = IsAsrCandidateExtension(extOcr) && _ls.Service._currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex && FeatureExtAllowed(_ls.Service._currentAsrSettings.Extensions, extOcr) && SizeOcr <= 0x80000000L && (!(_ls.previousAsr?.IsEnabled ?? false) || !FeatureExtAllowed(_ls.previousAsr.Extensions, extOcr) || AsrParamsChanged(_ls.previousAsr, _ls.Service._currentAsrSettings));
+                    bool reqAsr = IsAsrCandidateExtension(extOcr) && locals.Service._currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex && FeatureExtAllowed(locals.Service._currentAsrSettings.Extensions, extOcr) && SizeOcr <= 0x80000000L && (!(locals.previousAsr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousAsr.Extensions, extOcr) || AsrParamsChanged(locals.previousAsr, locals.Service._currentAsrSettings));
                     // OCR'ın içerik indeksleme ayarı değiştiyse yeniden işle.
-                    bool reqExifNew = _ls.previousOcr != null && _ls.previousOcr.IndexContent != _ls.ocrSettings.IndexContent;
-                    bool reqGitLink = extOcr == ".eyp" && _ls.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && (!(_ls.previousOcr?.IsEnabled ?? false) || OcrParamsChanged(_ls.previousOcr, _ls.ocrSettings));
+                    bool reqExifNew = locals.previousOcr != null && locals.previousOcr.IndexContent != locals.ocrSettings.IndexContent;
+                    bool reqGitLink = extOcr == ".eyp" && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && (!(locals.previousOcr?.IsEnabled ?? false) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
                     bool reqWhtMono = ocrFeatureNew && FileProcessor.IsRecoveredExtension(extOcr);
                     // Any single reason is enough; the key goes into both updateList and updateSet
                     // so later loops see it as already scheduled.
                     if (reqOcr || reqAsr || reqExifNew || reqGitLink || reqWhtMono) { updateList.Add(curKeyOcr); updateSet.Add(curKeyOcr); newOcrReprocess++; }
                 }
-                if (newOcrReprocess > 0) _ls.Service._logger.LogInformation("Güncelleme: OCR/ASR yeni açıldığı için {Count} mevcut dosya yeniden işlenecek.", newOcrReprocess);
+                if (newOcrReprocess > 0) locals.Service._logger.LogInformation("Güncelleme: OCR/ASR yeni açıldığı için {Count} mevcut dosya yeniden işlenecek.", newOcrReprocess);
 
                 // Kökü veya alt klasörü taranamayan kök/arşiv içindeki kayıtları silme: taranamadı diye kayıt silinmiş gibi davranmak bir dosyayı eklemeden silen, geri alınamaz bir sonuç verirdi.
-                var failedScanPrefixes = _ls.ctx.FailedScanPrefixes.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                var failedScanPrefixes = locals.ctx.FailedScanPrefixes.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 int skipped = 0;
                 // Küçük/büyük harf yeniden adlandırmaları ayrıca not edilir.
                 var caseRenames = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -112,11 +112,11 @@ namespace Odak.Indexing
                 {
                     // The key matched case-insensitively, so it may differ in case from the
                     // scanned path; NoteCaseRename records that pair.
-                    if (_ls.ctx.SystemFiles.ContainsKey(kv.Key)) { NoteCaseRename(updateSet, kv.Key, caseRenames); continue; }
+                    if (locals.ctx.SystemFiles.ContainsKey(kv.Key)) { NoteCaseRename(updateSet, kv.Key, caseRenames); continue; }
                     if (failedScanPrefixes.Length > 0 && IsUnderFailedPrefix(kv.Key, failedScanPrefixes)) { skipped++; continue; }
                     filesToRemove.Add(kv.Key);
                 }
-                if (skipped > 0) _ls.Service._logger.LogWarning("Güncelleme: {Count} dosya taranamayan klasör/arşiv altında olduğu için silinmedi. Taranamayan konum sayısı: {Prefixes}", skipped, failedScanPrefixes.Length);
+                if (skipped > 0) locals.Service._logger.LogWarning("Güncelleme: {Count} dosya taranamayan klasör/arşiv altında olduğu için silinmedi. Taranamayan konum sayısı: {Prefixes}", skipped, failedScanPrefixes.Length);
 
                 // Hızlı tespit: aynı ad, boyut ve zaman damgasına sahip silinen/eklenen dosya çiftleri taşınma sayılır.
                 var movedPairs = new List<(string oldPath, string newPath, long ticks, long size)>();
@@ -142,7 +142,7 @@ namespace Odak.Indexing
                         foreach (var newKey in filesToAdd.ToList())
                         {
                             if (newKey.Contains("||")) continue;
-                            var fi = _ls.ctx.SystemFiles[newKey];
+                            var fi = locals.ctx.SystemFiles[newKey];
                             var sig = $"{Path.GetFileName(newKey)}|{fi.Size}|{fi.ModifiedTicks}";
                             if (removeBySig.TryGetValue(sig, out var q) && q.Count > 0)
                             {
@@ -164,7 +164,7 @@ namespace Odak.Indexing
                     // replacement has been decided.
                     if (movedOldPaths.Contains(f)) continue;
                     finalRemove.Add(new Term("path_exact", f));
-                    lock (_ls.updateResult) _ls.updateResult.Deleted.Add(f);
+                    lock (locals.updateResult) locals.updateResult.Deleted.Add(f);
                 }
 
                 // Deneme sürümü: mevcut kayıtlarla birlikte dosya sınırını aşmasın.
@@ -182,59 +182,59 @@ namespace Odak.Indexing
                         var keep = filesToAdd.Take(remainingBudget).ToList();
                         filesToAdd.Clear();
                         foreach (var k in keep) filesToAdd.Add(k);
-                        _ls.Service._logger.LogInformation("Kısıtlı mod: {Skipped} yeni dosya {Max} dosya sınırı nedeniyle eklenmedi.", skippedCount, max);
-                        _ls.progress.Report(new ProgressReportModel { Message = Loc.F("Lucene_TrialSkippedFormat", skippedCount, max), IsIndeterminate = true });
+                        locals.Service._logger.LogInformation("Kısıtlı mod: {Skipped} yeni dosya {Max} dosya sınırı nedeniyle eklenmedi.", skippedCount, max);
+                        locals.progress.Report(new ProgressReportModel { Message = Loc.F("Lucene_TrialSkippedFormat", skippedCount, max), IsIndeterminate = true });
                     }
                 }
 
                 // Yeniden çözümleme modunda eski kayıtlar saklanan içerikten yeniden çözümlenir.
-                var deniramisIsmi = reanalyzeLegacy ? oldIndexState.Keys.Where(k => NeedsRevisionUpgrade(k, _ls.ctx, filesToAdd, updateSet, docRevisions) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
+                var deniramisIsmi = reanalyzeLegacy ? oldIndexState.Keys.Where(k => NeedsRevisionUpgrade(k, locals.ctx, filesToAdd, updateSet, docRevisions) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
 
                 // Archive entries count individually here, although they are later processed per
                 // archive group.
-                _ls.ctx.TotalCount = filesToAdd.Count + updateList.Count + finalRemove.Count + movedPairs.Count + deniramisIsmi.Count;
+                locals.ctx.TotalCount = filesToAdd.Count + updateList.Count + finalRemove.Count + movedPairs.Count + deniramisIsmi.Count;
                 // İlerleme için iş ağırlıklı sayılır.
-                _ls.ctx.WorkOcr = _ls.ocrSettings;
+                locals.ctx.WorkOcr = locals.ocrSettings;
                 // Removals, moves and reanalysis weigh 1 each; adds and updates use a per-file
                 // weight so OCR or ASR-heavy files move the progress bar more.
-                _ls.ctx.WorkTotal = finalRemove.Count + movedPairs.Count + deniramisIsmi.Count
-                    + filesToAdd.Concat(updateList).Sum(_ls.WorkWeightOf);
+                locals.ctx.WorkTotal = finalRemove.Count + movedPairs.Count + deniramisIsmi.Count
+                    + filesToAdd.Concat(updateList).Sum(locals.WorkWeightOf);
 
                 // With nothing to do, a commit still happens so the stored metadata records the
                 // current extensions, OCR settings and analyzer.
-                if (_ls.ctx.TotalCount == 0)
+                if (locals.ctx.TotalCount == 0)
                 {
-                    using var d = OpenIndexDirectory(_ls.indexPath);
+                    using var d = OpenIndexDirectory(locals.indexPath);
                     using var a = new TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
                     using var w = new IndexWriter(d, BuildIndexWriterConfig(a));
-                    _ls.Service.CommitWithMetadata(w, _ls.sourcePaths, _ls.extensionsToInclude, existingMetadata, _ls.ocrSettings, finalAnalyzer);
-                    _ls.Service.InvalidateSearcherCache(_ls.indexPath);
+                    locals.Service.CommitWithMetadata(w, locals.sourcePaths, locals.extensionsToInclude, existingMetadata, locals.ocrSettings, finalAnalyzer);
+                    locals.Service.InvalidateSearcherCache(locals.indexPath);
                 }
                 else
                 {
-                    if (movedPairs.Count > 0) _ls.Service._logger.LogInformation("Taşınma tespiti: {Count} dosya taşınmış/yeniden adlandırılmış görünüyor.", movedPairs.Count);
-                    using (var d = OpenIndexDirectory(_ls.indexPath))
+                    if (movedPairs.Count > 0) locals.Service._logger.LogInformation("Taşınma tespiti: {Count} dosya taşınmış/yeniden adlandırılmış görünüyor.", movedPairs.Count);
+                    using (var d = OpenIndexDirectory(locals.indexPath))
                     {
-                        _ls.ctx.Analyzer = new TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
-                        var cfg = BuildIndexWriterConfig(_ls.ctx.Analyzer);
-                        using var writer = _ls.ctx.Writer = new IndexWriter(d, cfg);
+                        locals.ctx.Analyzer = new TurkishAnalyzer(LuceneVersion.LUCENE_48, true);
+                        var cfg = BuildIndexWriterConfig(locals.ctx.Analyzer);
+                        using var writer = locals.ctx.Writer = new IndexWriter(d, cfg);
 
                         try
                         {
                             if (finalRemove.Any())
                             {
-                                _ls.ctx.Writer.DeleteDocuments(finalRemove.ToArray());
-                                Interlocked.Add(ref _ls.ctx.FileCount, finalRemove.Count);
-                                AddWork(_ls.ctx, finalRemove.Count);
+                                locals.ctx.Writer.DeleteDocuments(finalRemove.ToArray());
+                                Interlocked.Add(ref locals.ctx.FileCount, finalRemove.Count);
+                                AddWork(locals.ctx, finalRemove.Count);
                             }
 
                             // Taşınanlar: saklanan içerik varsa belge yeniden ayrıştırılmadan kopyalanır.
                             int cheapMoved = 0;
                             foreach (var m in movedPairs)
                             {
-                                _ls.token.ThrowIfCancellationRequested();
+                                locals.token.ThrowIfCancellationRequested();
                                 FeatureCoverage mcov;
-                                var storedText = _ls.Service.TryGetStoredContentForMove(_ls.indexPath, m.oldPath, out mcov);
+                                var storedText = locals.Service.TryGetStoredContentForMove(locals.indexPath, m.oldPath, out mcov);
                                 if (storedText != null)
                                 {
                                     // Reusing stored text skips parsing, OCR and ASR; feature
@@ -242,43 +242,43 @@ namespace Odak.Indexing
                                     // flags.
                                     var doc = BuildLuceneDocument(m.newPath, Path.GetExtension(m.newPath), m.ticks, m.size, storedText);
                                     mcov.ApplyTo(doc, true, true);
-                                    _ls.ctx.Writer.AddDocument(doc);
+                                    locals.ctx.Writer.AddDocument(doc);
                                     // The add comes before deleting the old path; both land in the
                                     // same commit, so a successful commit never shows the file as
                                     // missing.
-                                    _ls.ctx.Writer.DeleteDocuments(new Term("path_exact", m.oldPath));
-                                    lock (_ls.updateResult) { _ls.updateResult.Added.Add(m.newPath); _ls.updateResult.Deleted.Add(m.oldPath); }
+                                    locals.ctx.Writer.DeleteDocuments(new Term("path_exact", m.oldPath));
+                                    lock (locals.updateResult) { locals.updateResult.Added.Add(m.newPath); locals.updateResult.Deleted.Add(m.oldPath); }
                                     cheapMoved++;
-                                    var mc = Interlocked.Increment(ref _ls.ctx.FileCount);
-                                    AddWork(_ls.ctx, 1);
-                                    ReportProgressThrottled(_ls.ctx, Loc.F("Lucene_MovedFormat", Path.GetFileName(m.newPath)), m.newPath, mc);
+                                    var mc = Interlocked.Increment(ref locals.ctx.FileCount);
+                                    AddWork(locals.ctx, 1);
+                                    ReportProgressThrottled(locals.ctx, Loc.F("Lucene_MovedFormat", Path.GetFileName(m.newPath)), m.newPath, mc);
                                 }
                                 else
                                 {
                                     // Without stored content the new path is queued for full
                                     // processing while the old document is still removed.
                                     filesToAdd.Add(m.newPath);
-                                    _ls.ctx.Writer.DeleteDocuments(new Term("path_exact", m.oldPath));
-                                    lock (_ls.updateResult) _ls.updateResult.Deleted.Add(m.oldPath);
+                                    locals.ctx.Writer.DeleteDocuments(new Term("path_exact", m.oldPath));
+                                    lock (locals.updateResult) locals.updateResult.Deleted.Add(m.oldPath);
                                 }
                             }
-                            if (movedPairs.Count > 0) _ls.Service._logger.LogInformation("Taşınma: {Cheap} dosya kopyalandı (parse/OCR yapılmadan), {Re} dosya yeniden işlenecek.", cheapMoved, movedPairs.Count - cheapMoved);
+                            if (movedPairs.Count > 0) locals.Service._logger.LogInformation("Taşınma: {Cheap} dosya kopyalandı (parse/OCR yapılmadan), {Re} dosya yeniden işlenecek.", cheapMoved, movedPairs.Count - cheapMoved);
 
                             // Saklanan içerikten yeniden çözümleme; dönen yollar yeniden işlenir.
                             if (deniramisIsmi.Count > 0)
                             {
-                                foreach (var path in _ls.Service.ReanalyzeFromStored(_ls.indexPath, _ls.ctx, deniramisIsmi, _ls.token))
+                                foreach (var path in locals.Service.ReanalyzeFromStored(locals.indexPath, locals.ctx, deniramisIsmi, locals.token))
                                 {
                                     // Each returned path was counted with weight 1 during setup;
                                     // only the extra weight beyond that is added, so the work
                                     // total is not double counted.
-                                    long extra = _ls.ctx.SystemFiles.TryGetValue(path, out var fi0) ? _ls.Service.WorkWeight(path, fi0.Size, _ls.ocrSettings) - 1 : 0;
-                                    if (extra > 0) Interlocked.Add(ref _ls.ctx.WorkTotal, extra);
+                                    long extra = locals.ctx.SystemFiles.TryGetValue(path, out var fi0) ? locals.Service.WorkWeight(path, fi0.Size, locals.ocrSettings) - 1 : 0;
+                                    if (extra > 0) Interlocked.Add(ref locals.ctx.WorkTotal, extra);
                                     updateList.Add(path);
                                 }
                             }
 
-                            var maxDegree = _ls.Service.GetMaxDegreeOfParallelism(_ls.ocrSettings);
+                            var maxDegree = locals.Service.GetMaxDegreeOfParallelism(locals.ocrSettings);
                             using var sem = new SemaphoreSlim(maxDegree);
 
                             var allFilesToProcess = filesToAdd.Concat(updateList).Where(p => !p.Contains("||")).ToList();
@@ -296,31 +296,31 @@ namespace Odak.Indexing
                                 // Arşiv dışı dosyalar: RAM kritikse beklenir, eşzamanlılık semaphore ile sınırlanır.
                                 foreach (var path in allFilesToProcess)
                                 {
-                                    _ls.token.ThrowIfCancellationRequested();
-                                    await ThrottleIfRamCriticalAsync(_ls.token).ConfigureAwait(false);
+                                    locals.token.ThrowIfCancellationRequested();
+                                    await ThrottleIfRamCriticalAsync(locals.token).ConfigureAwait(false);
                                     // Each task releases the semaphore in finally, so a failed
                                     // file never permanently lowers the concurrency.
-                                    await sem.WaitAsync(_ls.token).ConfigureAwait(false);
-                                    tasks.Add(Task.Run(() => _ls.Service.UpdateFileAsync(path, _ls.ctx, filesToAdd, caseRenames, _ls.ocrSettings, _ls.updateResult, sem, _ls.token), CancellationToken.None));
+                                    await sem.WaitAsync(locals.token).ConfigureAwait(false);
+                                    tasks.Add(Task.Run(() => locals.Service.UpdateFileAsync(path, locals.ctx, filesToAdd, caseRenames, locals.ocrSettings, locals.updateResult, sem, locals.token), CancellationToken.None));
                                 }
 
                                 // Arşivler: her arşiv grubu tek görevde işlenir; önce arşiv kilidi alınır.
                                 foreach (var archive in grouped)
                                 {
-                                    _ls.token.ThrowIfCancellationRequested();
-                                    await ThrottleIfRamCriticalAsync(_ls.token).ConfigureAwait(false);
+                                    locals.token.ThrowIfCancellationRequested();
+                                    await ThrottleIfRamCriticalAsync(locals.token).ConfigureAwait(false);
                                     // The archive lock is taken before a semaphore slot; if
                                     // waiting for the slot is cancelled the lock is released at
                                     // once so it cannot stay held.
-                                    await _archiveLock.WaitAsync(_ls.token).ConfigureAwait(false);
+                                    await _archiveLock.WaitAsync(locals.token).ConfigureAwait(false);
                                     try
                                     {
-                                        await sem.WaitAsync(_ls.token).ConfigureAwait(false);
+                                        await sem.WaitAsync(locals.token).ConfigureAwait(false);
                                     }
                                     catch { _archiveLock.Release(); throw; }
                                     var archivePath = archive.Key;
                                     var keys = archive.ToList();
-                                    tasks.Add(Task.Run(() => _ls.Service.UpdateArchiveGroupAsync(archivePath, keys, updateKeySet, _ls.ocrSettings, _ls.ctx, _ls.updateResult, sem, _ls.token), CancellationToken.None));
+                                    tasks.Add(Task.Run(() => locals.Service.UpdateArchiveGroupAsync(archivePath, keys, updateKeySet, locals.ocrSettings, locals.ctx, locals.updateResult, sem, locals.token), CancellationToken.None));
                                 }
                             }
                             finally
@@ -332,19 +332,19 @@ namespace Odak.Indexing
                             // Because task errors are swallowed, cancellation is rechecked here so
                             // a cancelled run takes the partial-commit path instead of the normal
                             // commit.
-                            _ls.token.ThrowIfCancellationRequested();
-                            _ls.Service.CommitWithMetadata(_ls.ctx.Writer!, _ls.sourcePaths, _ls.extensionsToInclude, existingMetadata, _ls.ocrSettings, finalAnalyzer);
-                            _ls.Service.InvalidateSearcherCache(_ls.indexPath);
+                            locals.token.ThrowIfCancellationRequested();
+                            locals.Service.CommitWithMetadata(locals.ctx.Writer!, locals.sourcePaths, locals.extensionsToInclude, existingMetadata, locals.ocrSettings, finalAnalyzer);
+                            locals.Service.InvalidateSearcherCache(locals.indexPath);
                         }
                         catch (OperationCanceledException)
                         {
                             // İptal: o ana kadarki değişiklikler kaydedilir.
-                            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_ls.Service._logger, "Güncelleme iptal edildi → Partial Commit.");
+                            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(locals.Service._logger, "Güncelleme iptal edildi → Partial Commit.");
                             // On cancellation, work already written is committed, using
                             // keepAnalyzer instead of finalAnalyzer, before the exception is
                             // rethrown to the caller.
-                            _ls.Service.CommitWithMetadata(_ls.ctx.Writer!, _ls.sourcePaths, _ls.extensionsToInclude, existingMetadata, _ls.ocrSettings, keepAnalyzer);
-                            _ls.Service.InvalidateSearcherCache(_ls.indexPath);
+                            locals.Service.CommitWithMetadata(locals.ctx.Writer!, locals.sourcePaths, locals.extensionsToInclude, existingMetadata, locals.ocrSettings, keepAnalyzer);
+                            locals.Service.InvalidateSearcherCache(locals.indexPath);
                             throw;
                         }
                     }

@@ -111,7 +111,7 @@ public partial class LuceneIndexService
 
     private sealed partial class IndexingJob
     {
-        public UpdateLocals _ls = null!;
+        public UpdateLocals locals = null!;
         public bool reanalyzeLegacy;
         public StoredIndexMetadata? existingMetadata;
         public List<string> availableRoots = new();

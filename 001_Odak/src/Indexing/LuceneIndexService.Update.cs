@@ -289,7 +289,7 @@ namespace Odak.Indexing
                 // rescans the roots and applies adds, updates, moves and deletions in one writer.
                 var job = new IndexingJob
                 {
-                    _ls = new UpdateLocals
+                    locals = new UpdateLocals
                     {
                         Service = this, ctx = ctx, indexPath = indexPath, sourcePaths = sourcePaths,
                         extensionsToInclude = extensionsToInclude.ToList(), ocrSettings = ocrSettings,
