@@ -74,30 +74,30 @@ namespace Odak.Indexing
 
                 // Güncelleme: OCR/ASR bu turda açıldıysa ya da ayarları değiştiyse değişmemiş dosyalar da yeniden işlenir.
                 int newOcrReprocess = 0;
-                var ocrFeatureNew = locals.Service.RecoveredFeatureNew(locals.ocrSettings, locals.previousOcr, locals.previousAsr);
+                var recoveredFeatureNew = locals.Service.RecoveredFeatureNew(locals.ocrSettings, locals.previousOcr, locals.previousAsr);
                 foreach (var kv in locals.ctx.SystemFiles)
                 {
                     // Only unchanged top-level files already in the index are considered here;
                     // new, already-updated and archive-entry keys are handled elsewhere, so
                     // nothing is queued twice.
                     if (kv.Key.Contains("||") || !oldIndexState.ContainsKey(kv.Key) || updateSet.Contains(kv.Key)) continue;
-                    string curKeyOcr = kv.Key;
-                    string extOcr = Path.GetExtension(curKeyOcr).ToLowerInvariant();
-                    long SizeOcr = kv.Value.Size;
+                    string key = kv.Key;
+                    string ext = Path.GetExtension(key).ToLowerInvariant();
+                    long size = kv.Value.Size;
                     // OCR reprocessing applies only when OCR is currently allowed for this
                     // extension and size, and was previously off, excluded this extension, or used
                     // different parameters.
-                    bool reqOcr = IsOcrCandidateExtension(extOcr) && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && FeatureExtAllowed(locals.ocrSettings.Extensions, extOcr) && SizeOcr >= OcrMinFileBytes && SizeOcr <= OcrMaxFileBytes && (!(locals.previousOcr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousOcr.Extensions, extOcr) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
+                    bool reqOcr = IsOcrCandidateExtension(ext) && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && FeatureExtAllowed(locals.ocrSettings.Extensions, ext) && size >= OcrMinFileBytes && size <= OcrMaxFileBytes && (!(locals.previousOcr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousOcr.Extensions, ext) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
                     // The ASR size cap is 0x80000000 bytes, which is 2 GiB; larger audio or video
                     // files are never queued for speech reprocessing.
-                    bool reqAsr = IsAsrCandidateExtension(extOcr) && locals.Service._currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex && FeatureExtAllowed(locals.Service._currentAsrSettings.Extensions, extOcr) && SizeOcr <= 0x80000000L && (!(locals.previousAsr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousAsr.Extensions, extOcr) || AsrParamsChanged(locals.previousAsr, locals.Service._currentAsrSettings));
+                    bool reqAsr = IsAsrCandidateExtension(ext) && locals.Service._currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex && FeatureExtAllowed(locals.Service._currentAsrSettings.Extensions, ext) && size <= 0x80000000L && (!(locals.previousAsr?.IsEnabled ?? false) || !FeatureExtAllowed(locals.previousAsr.Extensions, ext) || AsrParamsChanged(locals.previousAsr, locals.Service._currentAsrSettings));
                     // OCR'ın içerik indeksleme ayarı değiştiyse yeniden işle.
-                    bool reqExifNew = locals.previousOcr != null && locals.previousOcr.IndexContent != locals.ocrSettings.IndexContent;
-                    bool reqGitLink = extOcr == ".eyp" && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && (!(locals.previousOcr?.IsEnabled ?? false) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
-                    bool reqWhtMono = ocrFeatureNew && FileProcessor.IsRecoveredExtension(extOcr);
+                    bool reqContentChanged = locals.previousOcr != null && locals.previousOcr.IndexContent != locals.ocrSettings.IndexContent;
+                    bool reqEypOcr = ext == ".eyp" && locals.ocrSettings.IsEnabled && App.CurrentLimits.OcrAllowedInIndex && (!(locals.previousOcr?.IsEnabled ?? false) || OcrParamsChanged(locals.previousOcr, locals.ocrSettings));
+                    bool reqRecovered = recoveredFeatureNew && FileProcessor.IsRecoveredExtension(ext);
                     // Any single reason is enough; the key goes into both updateList and updateSet
                     // so later loops see it as already scheduled.
-                    if (reqOcr || reqAsr || reqExifNew || reqGitLink || reqWhtMono) { updateList.Add(curKeyOcr); updateSet.Add(curKeyOcr); newOcrReprocess++; }
+                    if (reqOcr || reqAsr || reqContentChanged || reqEypOcr || reqRecovered) { updateList.Add(key); updateSet.Add(key); newOcrReprocess++; }
                 }
                 if (newOcrReprocess > 0) locals.Service._logger.LogInformation("Güncelleme: OCR/ASR yeni açıldığı için {Count} mevcut dosya yeniden işlenecek.", newOcrReprocess);
 
@@ -188,16 +188,16 @@ namespace Odak.Indexing
                 }
 
                 // Yeniden çözümleme modunda eski kayıtlar saklanan içerikten yeniden çözümlenir.
-                var deniramisIsmi = reanalyzeLegacy ? oldIndexState.Keys.Where(k => NeedsRevisionUpgrade(k, locals.ctx, filesToAdd, updateSet, docRevisions) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
+                var reanalyzePaths = reanalyzeLegacy ? oldIndexState.Keys.Where(k => NeedsRevisionUpgrade(k, locals.ctx, filesToAdd, updateSet, docRevisions) && LooksRecoveredDocExt(Path.GetExtension(k))).ToList() : new List<string>();
 
                 // Archive entries count individually here, although they are later processed per
                 // archive group.
-                locals.ctx.TotalCount = filesToAdd.Count + updateList.Count + finalRemove.Count + movedPairs.Count + deniramisIsmi.Count;
+                locals.ctx.TotalCount = filesToAdd.Count + updateList.Count + finalRemove.Count + movedPairs.Count + reanalyzePaths.Count;
                 // İlerleme için iş ağırlıklı sayılır.
                 locals.ctx.WorkOcr = locals.ocrSettings;
                 // Removals, moves and reanalysis weigh 1 each; adds and updates use a per-file
                 // weight so OCR or ASR-heavy files move the progress bar more.
-                locals.ctx.WorkTotal = finalRemove.Count + movedPairs.Count + deniramisIsmi.Count
+                locals.ctx.WorkTotal = finalRemove.Count + movedPairs.Count + reanalyzePaths.Count
                     + filesToAdd.Concat(updateList).Sum(locals.WorkWeightOf);
 
                 // With nothing to do, a commit still happens so the stored metadata records the
@@ -265,14 +265,14 @@ namespace Odak.Indexing
                             if (movedPairs.Count > 0) locals.Service._logger.LogInformation("Taşınma: {Cheap} dosya kopyalandı (parse/OCR yapılmadan), {Re} dosya yeniden işlenecek.", cheapMoved, movedPairs.Count - cheapMoved);
 
                             // Saklanan içerikten yeniden çözümleme; dönen yollar yeniden işlenir.
-                            if (deniramisIsmi.Count > 0)
+                            if (reanalyzePaths.Count > 0)
                             {
-                                foreach (var path in locals.Service.ReanalyzeFromStored(locals.indexPath, locals.ctx, deniramisIsmi, locals.token))
+                                foreach (var path in locals.Service.ReanalyzeFromStored(locals.indexPath, locals.ctx, reanalyzePaths, locals.token))
                                 {
                                     // Each returned path was counted with weight 1 during setup;
                                     // only the extra weight beyond that is added, so the work
                                     // total is not double counted.
-                                    long extra = locals.ctx.SystemFiles.TryGetValue(path, out var fi0) ? locals.Service.WorkWeight(path, fi0.Size, locals.ocrSettings) - 1 : 0;
+                                    long extra = locals.ctx.SystemFiles.TryGetValue(path, out var scanned) ? locals.Service.WorkWeight(path, scanned.Size, locals.ocrSettings) - 1 : 0;
                                     if (extra > 0) Interlocked.Add(ref locals.ctx.WorkTotal, extra);
                                     updateList.Add(path);
                                 }
