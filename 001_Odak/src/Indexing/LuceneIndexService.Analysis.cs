@@ -121,7 +121,7 @@ public partial class LuceneIndexService : IIndexService, IDisposable
         BufferSize = 64 * 1024
     };
 
-    internal static long? DocVmTicks(AtomicReader r, string f, int id)
+    internal static long? ReadNumericDocValue(AtomicReader r, string f, int id)
     {
         IBits? present = r.GetDocsWithField(f);
         // Values are returned only for documents that actually have the field. Without this check

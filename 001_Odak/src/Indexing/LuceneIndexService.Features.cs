@@ -60,8 +60,8 @@ namespace Odak.Indexing
                         // stop early once the set is empty.
                         if (path == null || !remaining.Remove(path)) continue;
 
-                        long? ticks = ReadStoredInt64(d, "modified_date") ?? DocVmTicks(ar, "modified_date", doc);
-                        long? size = ReadStoredInt64(d, "size") ?? DocVmTicks(ar, "size", doc);
+                        long? ticks = ReadStoredInt64(d, "modified_date") ?? ReadNumericDocValue(ar, "modified_date", doc);
+                        long? size = ReadStoredInt64(d, "size") ?? ReadNumericDocValue(ar, "size", doc);
                         bool hasContent = d.GetBinaryValue("content") != null;
                         string content = hasContent ? ReadStoredContent(d) : string.Empty;
                         // Gövde tam değilse veya eski sarmasız (kırpılmış) formatsa taban satırları
@@ -354,15 +354,15 @@ namespace Odak.Indexing
 
         private static FeatureCoverage ReadCoverage(AtomicReader ar, int docId)
         {
-            long? ocrDone = DocVmTicks(ar, "ocr_pages_done", docId);
-            long? asrDone = DocVmTicks(ar, "asr_secs_done", docId);
+            long? ocrDone = ReadNumericDocValue(ar, "ocr_pages_done", docId);
+            long? asrDone = ReadNumericDocValue(ar, "asr_secs_done", docId);
             // Done counts are read as nullable so that "never recorded" stays distinct from zero;
             // missing totals read as 0.
             return new FeatureCoverage(
                 ocrDone.HasValue, (int)ocrDone.GetValueOrDefault(),
-                (int)DocVmTicks(ar, "ocr_pages_total", docId).GetValueOrDefault(),
+                (int)ReadNumericDocValue(ar, "ocr_pages_total", docId).GetValueOrDefault(),
                 asrDone.HasValue, (int)asrDone.GetValueOrDefault(),
-                (int)DocVmTicks(ar, "asr_secs_total", docId).GetValueOrDefault());
+                (int)ReadNumericDocValue(ar, "asr_secs_total", docId).GetValueOrDefault());
         }
 
         private static void CopyCoverage(AtomicReader ar, int docId, Document target, bool ocr = true, bool asr = true)

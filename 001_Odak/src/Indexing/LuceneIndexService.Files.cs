@@ -322,7 +322,7 @@ public partial class LuceneIndexService
             for (int i = 0; i < ar.MaxDoc; i++)
             {
                 if (live != null && !live.Get(i)) continue;
-                var rev = (int)(DocVmTicks(ar, "settings_rev", i) ?? 1);
+                var rev = (int)(ReadNumericDocValue(ar, "settings_rev", i) ?? 1);
                 if (rev < min) min = rev;
             }
         }

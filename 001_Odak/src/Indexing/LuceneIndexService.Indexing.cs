@@ -564,8 +564,8 @@ namespace Odak.Indexing
                     if (path == null || !pending.Remove(path))
                         continue;
 
-                    var modified = ReadStoredInt64(doc, "modified_date") ?? DocVmTicks(ar, "modified_date", i);
-                    var size = ReadStoredInt64(doc, "size") ?? DocVmTicks(ar, "size", i);
+                    var modified = ReadStoredInt64(doc, "modified_date") ?? ReadNumericDocValue(ar, "modified_date", i);
+                    var size = ReadStoredInt64(doc, "size") ?? ReadNumericDocValue(ar, "size", i);
                     bool hasContent = doc.GetBinaryValue("content") != null;
                     var content = hasContent ? ReadStoredContent(doc) : string.Empty;
                     // Same truncation test as in TryGetStoredContentForMove: a full-length head
@@ -587,7 +587,7 @@ namespace Odak.Indexing
 
                     // Kapsam meta verisi ve yeniden deneme sayacı korunur.
                     CopyCoverage(ar, i, newDoc, true, true);
-                    var retryStr = DocVmTicks(ar, "feature_retry", i)?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    var retryStr = ReadNumericDocValue(ar, "feature_retry", i)?.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     if (!string.IsNullOrEmpty(retryStr) && int.TryParse(retryStr, System.Globalization.NumberStyles.Integer,
                             System.Globalization.CultureInfo.InvariantCulture, out int retryVal) && retryVal > 0)
                     {
