@@ -215,12 +215,12 @@ namespace Odak.Indexing
                     {
                         var ar = leaf.AtomicReader;
                         var bvs = ar.LiveDocs;
-                        var bdv = ar.GetBinaryDocValues("path_exact") as BinaryDocValues;
+                        var bdv = ar.GetBinaryDocValues("path_exact");
                         var docsWithField = ar.GetDocsWithField("path_exact");
-                        var ndvModified = ar.GetNumericDocValues("modified_date") as NumericDocValues;
-                        var ndvSize = ar.GetNumericDocValues("size") as NumericDocValues;
-                        var ndvRetry = ar.GetNumericDocValues("feature_retry") as NumericDocValues;
-                        var ndvRev = revisions != null ? ar.GetNumericDocValues("settings_rev") as NumericDocValues : null;
+                        var ndvModified = ar.GetNumericDocValues("modified_date");
+                        var ndvSize = ar.GetNumericDocValues("size");
+                        var ndvRetry = ar.GetNumericDocValues("feature_retry");
+                        var ndvRev = revisions != null ? ar.GetNumericDocValues("settings_rev") : null;
                         bool hasDV = bdv != null && docsWithField != null && ndvModified != null && ndvSize != null;
 
                         for (int i = 0; i < ar.MaxDoc; i++)

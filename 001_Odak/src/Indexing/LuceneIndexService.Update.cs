@@ -624,13 +624,13 @@ namespace Odak.Indexing
                 catch (Exception ex) { _logger.LogWarning(ex, "Klasör kataloğu oluşturulamadı: {Path}", group.Key); continue; }
                 // A catalog whose reader is already closed fails TryIncRef and is skipped. The
                 // matching DecRef in finally keeps a rebuild from closing it mid-search.
-                if (catalog == null || !((IndexReader)catalog.Reader).TryIncRef()) continue;
+                if (catalog == null || !catalog.Reader.TryIncRef()) continue;
                 try
                 {
                     var fileName = new DirectoryInfo(group.Key).Name;
                     // The hit count is at least 1, because Lucene rejects n=0 even on an empty
                     // catalog, and at most the number of documents.
-                    var n = Math.Max(1, Math.Min(((IndexReader)catalog.Reader).MaxDoc, limit));
+                    var n = Math.Max(1, Math.Min(catalog.Reader.MaxDoc, limit));
                     var hits = catalog.Searcher.Search(nameQuery, n).ScoreDocs;
                     foreach (var sd in hits)
                     {
@@ -659,7 +659,7 @@ namespace Odak.Indexing
                     }
                 }
                 catch (Exception ex) { _logger.LogDebug(ex, "Klasör kataloğunda arama yapılamadı: {Path}", group.Key); }
-                finally { ((IndexReader)catalog.Reader).DecRef(); }
+                finally { catalog.Reader.DecRef(); }
             }
             return results.OrderBy(r => r.FileName, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
@@ -704,7 +704,7 @@ namespace Odak.Indexing
                         _folderCatalogs[indexPath] = catalog;
                     }
                     // Eski kataloğu kullanan aramalar sürüyor olabilir; son DecRef okuyucuyu kapatır.
-                    try { if (old != null) ((IndexReader)old.Reader).DecRef(); } catch { }
+                    try { if (old != null) old.Reader.DecRef(); } catch { }
                 }
                 catch (Exception ex) { _logger.LogWarning(ex, "Klasör kataloğu yenilenemedi: {Path}", indexPath); }
                 finally
