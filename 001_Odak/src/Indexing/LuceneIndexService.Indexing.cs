@@ -195,9 +195,9 @@ namespace Odak.Indexing
                     // Work units are only charged when a total has been set; otherwise progress is
                     // reported as a percentage alone.
                     long asrUnits = Interlocked.Read(in ctx.WorkTotal) > 0 ? AsrWorkUnits(typeExt, size) : 0;
-                    var asrFraction = new SyncProgress<double>(four =>
+                    var asrFraction = new SyncProgress<double>(fraction =>
                     {
-                        double r = Math.Clamp(four, 0, 1);
+                        double r = Math.Clamp(fraction, 0, 1);
                         int pct = (int)Math.Round(r * 100);
                         SetActivity(ctx, asr: true, path, Odak.Localization.Loc.F("Lucene_AsrPercentFormat", pct), force: false);
                         if (asrUnits > 0)
@@ -644,7 +644,7 @@ namespace Odak.Indexing
                     return coverage;
 
                 using var reader = DirectoryReader.Open(dir);
-                var sb = new BytesRef();
+                var bytes = new BytesRef();
                 foreach (var leafCtx in reader.Leaves)
                 {
                     var ar = leafCtx.AtomicReader;
@@ -662,8 +662,8 @@ namespace Odak.Indexing
                         // them fall back to stored state.
                         if (pathDv != null && pathDocsWithField != null && pathDocsWithField.Get(i))
                         {
-                            pathDv.Get(i, sb);
-                            fPath = sb.Utf8ToString();
+                            pathDv.Get(i, bytes);
+                            fPath = bytes.Utf8ToString();
                         }
                         else if (!TryReadStoredState(ar, i, out fPath, out _, out _, out _))
                         {
@@ -714,13 +714,13 @@ namespace Odak.Indexing
                     ? (EffectiveLimit(ocr.MaxPageLimit) > cov.OcrDone && (cov.OcrTotal <= 0 || cov.OcrTotal > cov.OcrDone))
                     : (prevOcr.MaxPageLimit > 0 && FeatureExtAllowed(prevOcr.Extensions, typeExt)));
 
-            var eAsr = _currentAsrSettings;
-            bool extendAsr = AsrLimitRaised(prevAsr, eAsr)
+            var currentAsr = _currentAsrSettings;
+            bool extendAsr = AsrLimitRaised(prevAsr, currentAsr)
                 && App.CurrentLimits.AsrAllowedInIndex
                 && IsAsrCandidateExtension(typeExt)
-                && FeatureExtAllowed(eAsr.Extensions, typeExt)
+                && FeatureExtAllowed(currentAsr.Extensions, typeExt)
                 && size <= 2_147_483_648L
-                && cov.HasAsr && EffectiveLimit(eAsr.MaxDurationSeconds) > cov.AsrDone
+                && cov.HasAsr && EffectiveLimit(currentAsr.MaxDurationSeconds) > cov.AsrDone
                 && (cov.AsrTotal <= 0 || cov.AsrTotal > cov.AsrDone);
 
             if (!extendOcr && !extendAsr)

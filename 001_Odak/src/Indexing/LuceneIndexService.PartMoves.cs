@@ -269,7 +269,7 @@ namespace Odak.Indexing
         {
             if (moves.Count == 0) return;
             // The published parts are looked up once, before any move runs.
-            var include = ShardLayout.FindPublishedParts(indexPath);
+            var published = ShardLayout.FindPublishedParts(indexPath);
             foreach (var move in moves)
             {
                 var sourceName = ShardLayout.PartName(move.Source.Id);
@@ -288,7 +288,7 @@ namespace Odak.Indexing
                     TouchChangeStamp(indexPath);
                     if (move.SourceLease == null || !move.SourceLease.VerifyOwnership())
                         throw new IOException("Kaynak parça kirası kaybedildi: " + sourceName);
-                    if (!include.TryGetValue(move.Source.Id, out var current))
+                    if (!published.TryGetValue(move.Source.Id, out var current))
                         throw new IOException("Kaynak parça bulunamadı: " + sourceName);
                     using (var analyzer = new TurkishAnalyzer(LuceneVersion.LUCENE_48, false))
                     using (var sourceDir = OpenIndexDirectory(current.Path))
@@ -405,7 +405,7 @@ namespace Odak.Indexing
                     // split, the moved tail takes the next id after the chunks.
                     int id = manifest.Shards.Max(s => s.Id) + 1;
                     foreach (var chunk in chunks) chunk.Id = id++;
-                    PlannedPartMove headMove = null;
+                    PlannedPartMove tailMove = null;
                     if (middle)
                     {
                         token.ThrowIfCancellationRequested();
@@ -413,8 +413,8 @@ namespace Odak.Indexing
                         // new part covering high to the old end. The old part is then cut to end
                         // at low. If the copy cannot be prepared, the folder is added to the
                         // existing part.
-                        headMove = PrepareTailMove(indexPath, manifest, part, partPath, high, id, network, ctx);
-                        if (headMove == null) continue;
+                        tailMove = PrepareTailMove(indexPath, manifest, part, partPath, high, id, network, ctx);
+                        if (tailMove == null) continue;
                     }
                     var oldStart = part.StartKey;
                     var oldEnd = part.EndKey;
@@ -438,31 +438,31 @@ namespace Odak.Indexing
                         part.EndKey = low;
                         // The moved tail's document count is taken off the old part's planned
                         // count. It never goes below zero.
-                        part.PlannedCount = Math.Max(0, oldPlanned - headMove.MovedKeys.Count);
+                        part.PlannedCount = Math.Max(0, oldPlanned - tailMove.MovedKeys.Count);
                     }
                     manifest.Shards.AddRange(chunks);
-                    if (headMove != null) manifest.Shards.Add(headMove.Target);
+                    if (tailMove != null) manifest.Shards.Add(tailMove.Target);
                     // On an invalid plan, every change to the manifest is undone and the prepared
                     // move is disposed, so the manifest matches its state before this folder.
                     if (!ShardPlanner.ValidatePlan(manifest.Shards, out var error))
                     {
                         foreach (var chunk in chunks) manifest.Shards.Remove(chunk);
-                        if (headMove != null)
+                        if (tailMove != null)
                         {
-                            manifest.Shards.Remove(headMove.Target);
-                            headMove.Dispose();
+                            manifest.Shards.Remove(tailMove.Target);
+                            tailMove.Dispose();
                         }
                         part.StartKey = oldStart; part.EndKey = oldEnd; part.PlannedCount = oldPlanned;
                         _logger.LogWarning("Yeni klasör için parça planı geçersiz, mevcut parçaya eklenecek: {Root} {Error}", trimmed, error);
                     }
                     else
                     {
-                        if (headMove != null) moves.Add(headMove);
+                        if (tailMove != null) moves.Add(tailMove);
                         // PlanRevision is bumped once for each folder that was accepted.
                         manifest.PlanRevision++;
                         handled.Add(root);
                         Odak.Common.AppLog.Audit("Yeni klasör {Count} dosya ile {Parts} yeni parçaya ayrıldı ({First}-{Last}); {Part} daraltıldı{Tail}. {Root}",
-                            files.Count, chunks.Count, chunks[0].Id, chunks[^1].Id, ShardLayout.PartName(part.Id), headMove != null ? ", kuyruk " + ShardLayout.PartName(headMove.Target.Id) + " parçasına taşınacak" : string.Empty, trimmed);
+                            files.Count, chunks.Count, chunks[0].Id, chunks[^1].Id, ShardLayout.PartName(part.Id), tailMove != null ? ", kuyruk " + ShardLayout.PartName(tailMove.Target.Id) + " parçasına taşınacak" : string.Empty, trimmed);
                     }
                 }
             }
@@ -482,19 +482,19 @@ namespace Odak.Indexing
         /// </summary>
         private async Task RunIndexingLoopAsync(IndexingContext ctx, OcrSettings ocrSettings, CancellationToken token)
         {
-            int nullSections = GetMaxDegreeOfParallelism(ocrSettings);
-            using var sem = new SemaphoreSlim(nullSections);
+            int maxDegree = GetMaxDegreeOfParallelism(ocrSettings);
+            using var sem = new SemaphoreSlim(maxDegree);
             // At most two ASR candidates run at the same time, whatever the general parallelism
             // is.
             using var asrGate = new SemaphoreSlim(2);
 
-            _logger.LogInformation("Paralellik: {Workers} eşzamanlı dosya, {Cores} mantıksal çekirdek.", nullSections, Environment.ProcessorCount);
+            _logger.LogInformation("Paralellik: {Workers} eşzamanlı dosya, {Cores} mantıksal çekirdek.", maxDegree, Environment.ProcessorCount);
             var tasks = new List<Task>();
             try
             {
             var plainFiltered = new List<KeyValuePair<string, (long ModifiedDate, long Size)>>();
             var asrCandidates = new List<KeyValuePair<string, (long ModifiedDate, long Size)>>();
-            var asrEnabledE = _currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex;
+            var asrEnabled = _currentAsrSettings.IsEnabled && App.CurrentLimits.AsrAllowedInIndex;
             foreach (var kvp in ctx.SystemFiles)
             {
                 // Keys containing "||" are archive entries. They are handled after plain files,
@@ -504,7 +504,7 @@ namespace Odak.Indexing
                 var ext = Path.GetExtension(kvp.Key).ToLowerInvariant();
                 // Files larger than 2 GiB (2 * 1024 * 1024 * 1024 = 2147483648 bytes) are never
                 // ASR candidates and go through the plain path instead.
-                if (asrEnabledE
+                if (asrEnabled
                     && IsAsrCandidateExtension(ext) && FeatureExtAllowed(_currentAsrSettings.Extensions, ext) && kvp.Value.Size <= 2L * 1024 * 1024 * 1024)
                     asrCandidates.Add(kvp);
                 else

@@ -284,15 +284,15 @@ public partial class LuceneIndexService : IIndexService, IDisposable
     {
         var ids = new HashSet<int>();
         if (ordered.Count == 0) return ids;
-        foreach (string conn in scopePaths)
+        foreach (string scopePath in scopePaths)
         {
             // The path's own shard is always included, even for a file.
-            ids.Add(ShardPlanner.FindShard(ordered, conn).Id);
+            ids.Add(ShardPlanner.FindShard(ordered, scopePath).Id);
             // Paths that are not existing files are treated as directories, including deleted
             // paths, so every shard that may hold entries beneath them is added.
-            if (!File.Exists(conn))
+            if (!File.Exists(scopePath))
             {
-                string dirPrefix = conn + Path.DirectorySeparatorChar;
+                string dirPrefix = scopePath + Path.DirectorySeparatorChar;
                 foreach (ShardRange shard in ordered)
                     if (ShardMayContainDir(shard, dirPrefix)) ids.Add(shard.Id);
             }

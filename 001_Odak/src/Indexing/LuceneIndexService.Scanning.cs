@@ -69,8 +69,8 @@ namespace Odak.Indexing
 
             // The last value is the time elapsed since the part phase started, not a
             // remaining-time estimate. It is zero until the phase has started.
-            var ref_t = ctx.ShardPhaseStartUtc == default ? TimeSpan.Zero : DateTime.UtcNow - ctx.ShardPhaseStartUtc;
-            return (done, ctx.ShardsTotal, Math.Clamp(fraction, 0.0, 1.0), ref_t);
+            var phaseElapsed = ctx.ShardPhaseStartUtc == default ? TimeSpan.Zero : DateTime.UtcNow - ctx.ShardPhaseStartUtc;
+            return (done, ctx.ShardsTotal, Math.Clamp(fraction, 0.0, 1.0), phaseElapsed);
         }
 
         private static void AddDoneCount(IndexingContext ctx, int n)
@@ -214,7 +214,7 @@ namespace Odak.Indexing
                     foreach (var leaf in reader.Leaves)
                     {
                         var ar = leaf.AtomicReader;
-                        var bvs = ar.LiveDocs;
+                        var liveDocs = ar.LiveDocs;
                         var bdv = ar.GetBinaryDocValues("path_exact");
                         var docsWithField = ar.GetDocsWithField("path_exact");
                         var ndvModified = ar.GetNumericDocValues("modified_date");
@@ -225,7 +225,7 @@ namespace Odak.Indexing
 
                         for (int i = 0; i < ar.MaxDoc; i++)
                         {
-                            if (bvs != null && !bvs.Get(i)) continue;
+                            if (liveDocs != null && !liveDocs.Get(i)) continue;
 
                             string path;
                             long ticks, size;
