@@ -449,15 +449,15 @@ public partial class LuceneIndexService : IIndexService, IDisposable
         }
 
         // Alan niteleyicisini çıkar: title:rapor → rapor
-        int _colon = token.IndexOf(':');
-        if (_colon >= 0)
+        int colon = token.IndexOf(':');
+        if (colon >= 0)
         {
             // The field name is read without any leading '(' or '+'. In "+size:[1", the field is
             // "size" and "[1" then opens a range.
-            string _field = token.Substring(0, _colon).TrimStart('(', '+');
-            token = token.Substring(_colon + 1);
+            string fieldName = token.Substring(0, colon).TrimStart('(', '+');
+            token = token.Substring(colon + 1);
             // Metin dışı alanlar (boyut, tarih vb.) atlanır.
-            if (NonTextFields.Contains(_field))
+            if (NonTextFields.Contains(fieldName))
             {
                 if (OpensRange(token))
                     rangeOpen = true;
@@ -571,13 +571,13 @@ private string ReadStoredContentCached(SearcherLease lease, string physicalPath,
         try
         {
             Monitor.Enter(obj, ref lockTaken);
-            for (LinkedListNode<StoredContentEntry> node2 = _storedContentCache.First; node2 != null; node2 = node2.Next)
+            for (LinkedListNode<StoredContentEntry> node = _storedContentCache.First; node != null; node = node.Next)
             {
                 // Any entry with the same key is removed first, whatever its reader. Concurrent
                 // misses and reopened readers therefore never leave duplicate keys.
-                if (node2.Value.Key == key)
+                if (node.Value.Key == key)
                 {
-                    _storedContentCache.Remove(node2);
+                    _storedContentCache.Remove(node);
                     break;
                 }
             }

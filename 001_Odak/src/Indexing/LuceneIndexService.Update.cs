@@ -627,7 +627,7 @@ namespace Odak.Indexing
                 if (catalog == null || !catalog.Reader.TryIncRef()) continue;
                 try
                 {
-                    var fileName = new DirectoryInfo(group.Key).Name;
+                    var indexName = new DirectoryInfo(group.Key).Name;
                     // The hit count is at least 1, because Lucene rejects n=0 even on an empty
                     // catalog, and at most the number of documents.
                     var n = Math.Max(1, Math.Min(catalog.Reader.MaxDoc, limit));
@@ -644,7 +644,7 @@ namespace Odak.Indexing
                             Path = path,
                             FileName = IWPath.GetFileName(path),
                             Extension = string.Empty,
-                            IndexName = fileName,
+                            IndexName = indexName,
                             IndexPath = group.Key,
                             Size = doc.GetField(FolderSizeField)?.GetInt64Value() ?? 0L,
                             ModificationDate = ticks > 0 ? new DateTime(ticks, DateTimeKind.Utc).ToLocalTime() : DateTime.MinValue,
