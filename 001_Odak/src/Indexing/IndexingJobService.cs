@@ -70,7 +70,7 @@ public sealed class IndexingJobService
             return -1d;
         }
 
-        var (_, total, dist, _) = lucene.GetShardProgress();
+        var (_, total, fraction, _) = lucene.GetShardProgress();
         if (lucene.IsShardBuildPhase())
         {
             var cluster = lucene.GetClusterProgress();
@@ -84,13 +84,13 @@ public sealed class IndexingJobService
                 return -1d;
             }
 
-            return Math.Clamp(dist, 0, 1);
+            return Math.Clamp(fraction, 0, 1);
         }
 
-        var doc = lucene.GetOverallWorkFraction();
-        if (doc >= 0)
+        var workFraction = lucene.GetOverallWorkFraction();
+        if (workFraction >= 0)
         {
-            return doc;
+            return workFraction;
         }
 
         if (total <= 0)
@@ -98,7 +98,7 @@ public sealed class IndexingJobService
             return -1d;
         }
 
-        return Math.Clamp(dist, 0, 1);
+        return Math.Clamp(fraction, 0, 1);
     }
 
     /// <summary>0.0–1.0 ilerlemeyi yüzde tam sayıya çevirir (-1 → -1).</summary>

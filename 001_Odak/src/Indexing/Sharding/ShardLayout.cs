@@ -207,10 +207,10 @@ namespace Odak.Indexing.Sharding;
 
                     // The first ".v" splits id from version, for example "part-00003.v12" gives
                     // part 3, version 12; names that do not parse are skipped.
-                    var dash = name.IndexOf(".v", StringComparison.OrdinalIgnoreCase);
-                    if (!name.StartsWith("part-", StringComparison.OrdinalIgnoreCase) || dash < 0) continue;
-                    if (!int.TryParse(name.AsSpan(5, dash - 5), out var partId)) continue;
-                    if (!int.TryParse(name.AsSpan(dash + 2), out var version)) continue;
+                    var versionIdx = name.IndexOf(".v", StringComparison.OrdinalIgnoreCase);
+                    if (!name.StartsWith("part-", StringComparison.OrdinalIgnoreCase) || versionIdx < 0) continue;
+                    if (!int.TryParse(name.AsSpan(5, versionIdx - 5), out var partId)) continue;
+                    if (!int.TryParse(name.AsSpan(versionIdx + 2), out var version)) continue;
 
                     if (!parts.TryGetValue(partId, out var current) || version > current.Version)
                     {
