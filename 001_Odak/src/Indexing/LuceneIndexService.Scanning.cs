@@ -521,9 +521,8 @@ namespace Odak.Indexing
         private void ScanIsoEntries(string isoPath, FileInfo isoFi, List<(string, long, long)> entries, IndexingContext ctx, CancellationToken token)
         {
             using var iso = new IsoImage(isoPath);
-            foreach (var obj in iso.EnumerateFiles())
+            foreach (var (key, size, date) in iso.EnumerateFiles())
             {
-                var (key, size, date) = obj;
                 token.ThrowIfCancellationRequested();
                 if (entries.Count >= 10000)
                 {

@@ -531,11 +531,10 @@ private string ReadStoredContentCached(SearcherLease lease, string physicalPath,
         // An entry matches only when both the key and the exact reader instance match. An entry
         // cached under a reader that has since been reopened is not reused.
         string key = physicalPath + "|" + filePath;
-        LinkedList<StoredContentEntry> obj = _storedContentCache;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(_storedContentCache, ref lockTaken);
             for (LinkedListNode<StoredContentEntry> node = _storedContentCache.First; node != null; node = node.Next)
             {
                 if (!(node.Value.Key == key) || !(node.Value.Reader == lease.Reader))
@@ -549,7 +548,7 @@ private string ReadStoredContentCached(SearcherLease lease, string physicalPath,
         finally
         {
             if (lockTaken)
-                Monitor.Exit(obj);
+                Monitor.Exit(_storedContentCache);
         }
 
         // The lookup runs outside the lock so a slow search doesn't block other readers. As a
@@ -566,11 +565,10 @@ private string ReadStoredContentCached(SearcherLease lease, string physicalPath,
                 content = ReadStoredContent(storedDoc);
         }
 
-        obj = _storedContentCache;
         lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(_storedContentCache, ref lockTaken);
             for (LinkedListNode<StoredContentEntry> node = _storedContentCache.First; node != null; node = node.Next)
             {
                 // Any entry with the same key is removed first, whatever its reader. Concurrent
@@ -591,7 +589,7 @@ private string ReadStoredContentCached(SearcherLease lease, string physicalPath,
         finally
         {
             if (lockTaken)
-                Monitor.Exit(obj);
+                Monitor.Exit(_storedContentCache);
         }
 
         return content;

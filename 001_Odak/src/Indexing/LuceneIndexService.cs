@@ -80,7 +80,7 @@ namespace Odak.Indexing
                         var writeUtc = Directory.GetLastWriteTime(partDir);
                         if (lastUpdateUtc == null || writeUtc > lastUpdateUtc) lastUpdateUtc = writeUtc;
                     }
-                    var meta = new StoredIndexMetadata
+                    return new StoredIndexMetadata
                     {
                         SourcePaths = new List<string>(m.SourcePaths),
                         SourcePath = m.SourcePaths.FirstOrDefault(),
@@ -92,7 +92,6 @@ namespace Odak.Indexing
                         LastUpdateDate = lastUpdateUtc,
                         AnalyzerVersion = m.AnalyzerVersion,
                     };
-                    return meta;
                 }
 
                 using var directory = OpenIndexDirectory(indexPath);
@@ -159,8 +158,7 @@ namespace Odak.Indexing
                 // Extensions
                 if (userData.TryGetValue("Extensions", out var extStr) && !string.IsNullOrEmpty(extStr))
                 {
-                    var split = extStr.Split(';', StringSplitOptions.RemoveEmptyEntries);
-                    metadata.Extensions = split.ToList();
+                    metadata.Extensions = extStr.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
                 }
                 
                 // CreationDate & LastUpdateDate — saklanan UTC zamanları yerel saatte gösterilir.
