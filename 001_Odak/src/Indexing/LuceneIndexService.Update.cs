@@ -35,9 +35,6 @@ using Whisper.net.Ggml;
 using LuceneDirectory = Lucene.Net.Store.Directory;
 using System.Linq;
 using System.Net.Http;
-using IWPath = System.IO.Path;
-using IWDirectory = System.IO.Directory;
-using IWFile = System.IO.File;
 
 namespace Odak.Indexing
 {
@@ -165,7 +162,7 @@ namespace Odak.Indexing
             foreach (var root in roots)
             {
                 token.ThrowIfCancellationRequested();
-                if (!IWDirectory.Exists(root) && !IWFile.Exists(root))
+                if (!System.IO.Directory.Exists(root) && !File.Exists(root))
                 {
                     // Kaynak konumu şu an erişilemiyor: bu konumdaki kayıtlar silinmez.
                     rangeCtx.FailedScanPrefixes.Add(ToDirPrefix(root));
@@ -224,10 +221,10 @@ namespace Odak.Indexing
             AsrSettings? previousAsr = null,
             IReadOnlyList<string>? changeScope = null)
         {
-            if (!IWDirectory.Exists(indexPath))
+            if (!System.IO.Directory.Exists(indexPath))
                 throw new IOException(Localization.Loc.F("Lucene_IndexUnreachableFormat", indexPath));
             // parts/ klasörü var ama manifest okunamıyorsa parçalı indeks tek indeks gibi güncellenmez.
-            if (!ShardLayout.IsShardedIndex(indexPath) && IWDirectory.Exists(ShardLayout.PartsDir(indexPath)))
+            if (!ShardLayout.IsShardedIndex(indexPath) && System.IO.Directory.Exists(ShardLayout.PartsDir(indexPath)))
                 throw new IOException(Localization.Loc.F("Lucene_ManifestUnreadableFormat", indexPath));
             // Parçalı indeks parça akışıyla güncellenir.
             if (ShardLayout.IsShardedIndex(indexPath))
@@ -248,7 +245,7 @@ namespace Odak.Indexing
                 ExtHashSet = new HashSet<string>(extensionsToInclude, StringComparer.OrdinalIgnoreCase),
                 ArchiveExts = BuildArchiveExtSet(ocrSettings),
                 StartTime = DateTime.UtcNow,
-                IndexDirPrefix = ToDirPrefix(IWPath.GetFullPath(indexPath))
+                IndexDirPrefix = ToDirPrefix(Path.GetFullPath(indexPath))
             };
             var updateResult = new UpdateResult();
             _activeCtx = ctx;
@@ -260,11 +257,11 @@ namespace Odak.Indexing
             {
                 // At least one source must be reachable. If none is, the run fails rather than
                 // treating every entry as deleted.
-                var availableRoots = sourcePaths.Where(p => IWDirectory.Exists(p) || IWFile.Exists(p)).ToList();
+                var availableRoots = sourcePaths.Where(p => System.IO.Directory.Exists(p) || File.Exists(p)).ToList();
                 if (availableRoots.Count == 0)
                     throw new DirectoryNotFoundException(Localization.Loc.F("Lucene_NoSourceAccessibleFormat", string.Join("\n", sourcePaths)));
                 // Ulaşılamayan kaynakların altındaki kayıtlar silinmiş sayılmaz, indekste kalır.
-                foreach (var missing in sourcePaths.Where(p => !IWDirectory.Exists(p) && !IWFile.Exists(p)))
+                foreach (var missing in sourcePaths.Where(p => !System.IO.Directory.Exists(p) && !File.Exists(p)))
                 {
                     ctx.FailedScanPrefixes.Add(ToDirPrefix(missing));
                     _logger.LogWarning("Güncelleme: Kaynak erişilemiyor, bu konumdaki kayıtlar korunuyor: {Path}", missing);
@@ -389,7 +386,7 @@ namespace Odak.Indexing
                                 // differ from the stored state are considered for re-adding.
                                 if (!ctx.ExistingPaths.Contains(key) || !(ctx.SystemFiles.TryGetValue(key, out var newer) && state.TryGetValue(key, out var stored) && (newer.Size != stored.Size || newer.ModifiedTicks != stored.ModifiedTicks)))
                                     continue;
-                                var ext = IWPath.GetExtension(key);
+                                var ext = Path.GetExtension(key);
                                 if (BaseCollectionDocument.IsBaseProgram(key)) ctx.ToAdd.Add(key);
                                 else if (dormant
                                          || lockedExts.Contains(ext)
@@ -448,7 +445,7 @@ namespace Odak.Indexing
 
                             var spreadsheetsMissingSize = ctx.ExistingPaths.Where(key =>
                                 !ctx.SystemFiles.ContainsKey(key) &&
-                                spreadsheetSet.Contains(IWPath.GetExtension(key).ToLowerInvariant()) &&
+                                spreadsheetSet.Contains(Path.GetExtension(key).ToLowerInvariant()) &&
                                 reader != null)
                                 .ToList();
                             foreach (var path in spreadsheetsMissingSize)
@@ -457,7 +454,7 @@ namespace Odak.Indexing
                             var requiredNow = ctx.SystemFiles
                                 .Where(kv => !ctx.ArchiveCoreSet.Contains(kv.Key)
                                              && (BaseCollectionDocument.IsBaseProgram(kv.Key)
-                                                 || ShouldUpgradeIndexedOnUpdate(IWPath.GetExtension(kv.Key), spreadsheetSet, AppConstants.AllCollectionExtensions, kv.Value.Size,
+                                                 || ShouldUpgradeIndexedOnUpdate(Path.GetExtension(kv.Key), spreadsheetSet, AppConstants.AllCollectionExtensions, kv.Value.Size,
                                                      finalAnalyzer, ocrSettings, asrSettings)))
                                 .Select(kv => kv.Key)
                                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -506,7 +503,7 @@ namespace Odak.Indexing
                                     token.ThrowIfCancellationRequested();
                                     ctx.Progress?.Report(new ProgressReportModel
                                     {
-                                        CurrentFile = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
+                                        CurrentFile = item.EntryName ?? Path.GetFileName(item.Key) ?? item.Key,
                                         Message = Localization.Loc.T("Lucene_PhaseDeleting") + ": " + Localization.Loc.F("Lucene_SpreadsheetDeletionDetailFormat", item.Key),
                                         Current = total,
                                         Total = total
@@ -528,7 +525,7 @@ namespace Odak.Indexing
                                             {
                                                 ctx.Progress?.Report(new ProgressReportModel
                                                 {
-                                                    CurrentFile = item.EntryName ?? IWPath.GetFileName(item.Key) ?? item.Key,
+                                                    CurrentFile = item.EntryName ?? Path.GetFileName(item.Key) ?? item.Key,
                                                     Message = Localization.Loc.T("Lucene_PhaseDeleting") + ": " + Localization.Loc.F("Lucene_DeferredCleanupChunksFormat", hits.TotalHits, item.Key)
                                                 });
                                             }
@@ -558,7 +555,7 @@ namespace Odak.Indexing
                                 // Required files still missing mark the run as having pending
                                 // work, which a later run picks up.
                                 ctx.HasPendingDeletions = true;
-                                var sample = string.Join(", ", missingRequired.Take(5).Select(k => IWPath.GetFileName(k) ?? k));
+                                var sample = string.Join(", ", missingRequired.Take(5).Select(k => Path.GetFileName(k) ?? k));
                                 ctx.Progress?.Report(new ProgressReportModel
                                 {
                                     Message = Localization.Loc.T("Lucene_PhaseDone") + ": " + Localization.Loc.F("Lucene_ReviewFilesFormat", missingRequired.Count, sample)
@@ -642,13 +639,13 @@ namespace Odak.Indexing
                         results.Add(new SearchResult
                         {
                             Path = path,
-                            FileName = IWPath.GetFileName(path),
+                            FileName = Path.GetFileName(path),
                             Extension = string.Empty,
                             IndexName = indexName,
                             IndexPath = group.Key,
                             Size = doc.GetField(FolderSizeField)?.GetInt64Value() ?? 0L,
                             ModificationDate = ticks > 0 ? new DateTime(ticks, DateTimeKind.Utc).ToLocalTime() : DateTime.MinValue,
-                            DirectoryPath = IWPath.GetDirectoryName(path) ?? path,
+                            DirectoryPath = Path.GetDirectoryName(path) ?? path,
                             FileType = string.Empty,
                             FileIcon = null,
                             IsFolder = true,
@@ -751,7 +748,7 @@ namespace Odak.Indexing
                     // file that contains it.
                     int pipe = path.IndexOf("||", StringComparison.Ordinal);
                     if (pipe >= 0) path = path.Substring(0, pipe);
-                    var dir = IWPath.GetDirectoryName(path);
+                    var dir = Path.GetDirectoryName(path);
                     if (string.IsNullOrEmpty(dir)) continue;
                     if (!localDirs.TryGetValue(dir, out var f))
                     {
