@@ -69,8 +69,8 @@ namespace Odak.Indexing
 
             // The last value is the time elapsed since the part phase started, not a
             // remaining-time estimate. It is zero until the phase has started.
-            var ref_t = ctx.ShardPhaseStartUtc == default ? TimeSpan.Zero : DateTime.UtcNow - ctx.ShardPhaseStartUtc;
-            return (done, ctx.ShardsTotal, Math.Clamp(fraction, 0.0, 1.0), ref_t);
+            var phaseElapsed = ctx.ShardPhaseStartUtc == default ? TimeSpan.Zero : DateTime.UtcNow - ctx.ShardPhaseStartUtc;
+            return (done, ctx.ShardsTotal, Math.Clamp(fraction, 0.0, 1.0), phaseElapsed);
         }
 
         private static void AddDoneCount(IndexingContext ctx, int n)
@@ -214,18 +214,18 @@ namespace Odak.Indexing
                     foreach (var leaf in reader.Leaves)
                     {
                         var ar = leaf.AtomicReader;
-                        var bvs = ar.LiveDocs;
-                        var bdv = ar.GetBinaryDocValues("path_exact") as BinaryDocValues;
+                        var liveDocs = ar.LiveDocs;
+                        var bdv = ar.GetBinaryDocValues("path_exact");
                         var docsWithField = ar.GetDocsWithField("path_exact");
-                        var ndvModified = ar.GetNumericDocValues("modified_date") as NumericDocValues;
-                        var ndvSize = ar.GetNumericDocValues("size") as NumericDocValues;
-                        var ndvRetry = ar.GetNumericDocValues("feature_retry") as NumericDocValues;
-                        var ndvRev = revisions != null ? ar.GetNumericDocValues("settings_rev") as NumericDocValues : null;
+                        var ndvModified = ar.GetNumericDocValues("modified_date");
+                        var ndvSize = ar.GetNumericDocValues("size");
+                        var ndvRetry = ar.GetNumericDocValues("feature_retry");
+                        var ndvRev = revisions != null ? ar.GetNumericDocValues("settings_rev") : null;
                         bool hasDV = bdv != null && docsWithField != null && ndvModified != null && ndvSize != null;
 
                         for (int i = 0; i < ar.MaxDoc; i++)
                         {
-                            if (bvs != null && !bvs.Get(i)) continue;
+                            if (liveDocs != null && !liveDocs.Get(i)) continue;
 
                             string path;
                             long ticks, size;
@@ -521,9 +521,8 @@ namespace Odak.Indexing
         private void ScanIsoEntries(string isoPath, FileInfo isoFi, List<(string, long, long)> entries, IndexingContext ctx, CancellationToken token)
         {
             using var iso = new IsoImage(isoPath);
-            foreach (var obj in iso.EnumerateFiles())
+            foreach (var (key, size, date) in iso.EnumerateFiles())
             {
-                var (key, size, date) = obj;
                 token.ThrowIfCancellationRequested();
                 if (entries.Count >= 10000)
                 {
