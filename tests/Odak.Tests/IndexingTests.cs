@@ -230,10 +230,16 @@ public sealed class IndexingTests : IDisposable
     internal sealed class StubIndexService : IIndexService
     {
         public readonly TaskCompletionSource<IndexingJob> Updated = new();
+        /// <summary>Holds a creation until the test has enqueued what it needs beside the running job.</summary>
+        public readonly TaskCompletionSource CreationMayFail = new();
         public StoredIndexMetadata? GetIndexMetadata(string indexPath) => null;
-        public Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
+        public async Task<int> CreateIndex(string indexPath, IReadOnlyList<string> sourcePaths, OcrSettings ocrSettings, AsrSettings asrSettings,
             IEnumerable<string> extensions, CancellationToken token, IProgress<ProgressReportModel> progress, bool resume = false,
-            IReadOnlyList<string>? excludedPaths = null) => throw new IndexBusyException("meşgul");
+            IReadOnlyList<string>? excludedPaths = null)
+        {
+            await CreationMayFail.Task;
+            throw new IndexBusyException("meşgul");
+        }
         public Task<UpdateResult> IncrementalUpdate(IndexingJob job, CancellationToken token, IProgress<ProgressReportModel>? progress)
         {
             Updated.TrySetResult(job);
@@ -256,11 +262,13 @@ public sealed class IndexingTests : IDisposable
     [Fact]
     public async Task A_failed_job_records_its_start_and_error_for_the_window()
     {
-        var jobs = NewJobService(new StubIndexService());
+        var stub = new StubIndexService();
+        var jobs = NewJobService(stub);
         var finished = FinishedAsync(jobs);
 
         var job = jobs.Enqueue(new IndexingJob { Kind = IndexingJobKind.Create, IndexName = "a", IndexPath = Idx });
         Assert.Same(job, jobs.Enqueue(new IndexingJob { Kind = IndexingJobKind.Create, IndexName = "b", IndexPath = Idx + Path.DirectorySeparatorChar, IsAutomatic = true }));
+        stub.CreationMayFail.SetResult();
 
         var done = await finished;
         Assert.Equal(IndexingJobState.Failed, done.State);
