@@ -371,7 +371,7 @@ namespace Odak.Indexing
                                     // Ownership of the leases and the MultiReader passes to the
                                     // background task. Clearing the list and nulling multi keeps
                                     // the finally blocks below from disposing readers that
-                                    // DeliverRemainingResults still uses.
+                                    // StreamRemainingResults still uses.
                                     var bgLeases = leases.ToList();
                                     var bgMulti = multi;
                                     var bgSearcher = searcher;
