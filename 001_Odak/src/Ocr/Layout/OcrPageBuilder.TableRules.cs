@@ -14,13 +14,13 @@ internal static partial class OcrPageBuilder
     {
         // The margin is 0.8 line heights, at least 10 px, so that border rules just outside the
         // region are included.
-        int mx = Math.Max(10, (int)(lineH * 0.8f));
-        int ox = Math.Clamp((int)Math.Floor(r.Left) - mx, 0, pv.W - 1);
-        int oy = Math.Clamp((int)Math.Floor(r.Top) - mx, 0, pv.H - 1);
+        int margin = Math.Max(10, (int)(lineH * 0.8f));
+        int ox = Math.Clamp((int)Math.Floor(r.Left) - margin, 0, pv.W - 1);
+        int oy = Math.Clamp((int)Math.Floor(r.Top) - margin, 0, pv.H - 1);
         // Clamping the far edge to at least ox+1 keeps the width positive even when the region
         // lies at the page edge.
-        int ox2 = Math.Clamp((int)Math.Ceiling(r.Right) + mx, ox + 1, pv.W);
-        int oy2 = Math.Clamp((int)Math.Ceiling(r.Bottom) + mx, oy + 1, pv.H);
+        int ox2 = Math.Clamp((int)Math.Ceiling(r.Right) + margin, ox + 1, pv.W);
+        int oy2 = Math.Clamp((int)Math.Ceiling(r.Bottom) + margin, oy + 1, pv.H);
         int mw = ox2 - ox, mh = oy2 - oy;
         // Windows under 20 px in either direction are too small for the 8 px probes and minimum
         // run lengths.
@@ -30,11 +30,11 @@ internal static partial class OcrPageBuilder
         var rgb = new SKColor[mw * mh];
         for (int my = 0; my < mh; my++)
         {
-            for (int mxx = 0; mxx < mw; mxx++)
+            for (int mx = 0; mx < mw; mx++)
             {
-                var c = pv.Get(ox + mxx, oy + my);
-                rgb[my * mw + mxx] = c;
-                lum[my * mw + mxx] = Luma(c);
+                var c = pv.Get(ox + mx, oy + my);
+                rgb[my * mw + mx] = c;
+                lum[my * mw + mx] = Luma(c);
             }
         }
 
@@ -45,12 +45,12 @@ internal static partial class OcrPageBuilder
         for (int my = 0; my < mh; my++)
         {
             int row = my * mw;
-            for (int mxx = 0; mxx < mw; mxx++)
+            for (int mx = 0; mx < mw; mx++)
             {
-                int i = row + mxx;
-                hline[i] = IsLinePixel(lum, rgb, i, 1, mxx, mw);
+                int i = row + mx;
+                hline[i] = IsLinePixel(lum, rgb, i, 1, mx, mw);
                 vline[i] = IsLinePixel(lum, rgb, i, mw, my, mh);
-                hedge[i] = IsEdgePixel(rgb, i, 1, mxx, mw);
+                hedge[i] = IsEdgePixel(rgb, i, 1, mx, mw);
                 vedge[i] = IsEdgePixel(rgb, i, mw, my, mh);
             }
         }
@@ -72,18 +72,18 @@ internal static partial class OcrPageBuilder
             int iy = (int)cb.Top - 3 - oy, iy2 = (int)cb.Bottom + 2 - oy;
             int ix = (int)cb.Left - 3 - ox, ix2 = (int)cb.Right + 2 - ox;
             var edgeH = new bool[bx1 - bx0];
-            for (int mx3 = bx0; mx3 < bx1; mx3++)
-                edgeH[mx3 - bx0] = iy >= 0 && iy2 < mh && hline[iy * mw + mx3] && hline[iy2 * mw + mx3];
+            for (int mx = bx0; mx < bx1; mx++)
+                edgeH[mx - bx0] = iy >= 0 && iy2 < mh && hline[iy * mw + mx] && hline[iy2 * mw + mx];
             for (int my = by0; my < by1; my++)
             {
                 int row = my * mw;
                 bool edgeV = ix >= 0 && ix2 < mw && vline[row + ix] && vline[row + ix2];
-                for (int mx3 = bx0; mx3 < bx1; mx3++)
+                for (int mx = bx0; mx < bx1; mx++)
                 {
-                    if (!edgeH[mx3 - bx0]) // keep straddled horizontal lines
-                        hline[row + mx3] = false;
+                    if (!edgeH[mx - bx0]) // keep straddled horizontal lines
+                        hline[row + mx] = false;
                     if (!edgeV) // keep straddled vertical lines
-                        vline[row + mx3] = false;
+                        vline[row + mx] = false;
                 }
                 // Edge ink inside the band is always cleared. Only line ink gets the straddle
                 // exemption, because text glyphs produce tonal edges.
@@ -98,12 +98,12 @@ internal static partial class OcrPageBuilder
 
         var hLenW = new int[mw];
         var hSegW = new List<(int, int)>[mw];
-        for (int mx3 = 0; mx3 < mw; mx3++)
+        for (int mx = 0; mx < mw; mx++)
         {
             int segStart = -1, segEnd = -1;
             for (int my = 0; my <= mh; my++)
             {
-                bool isLine = my < mh && hline[my * mw + mx3];
+                bool isLine = my < mh && hline[my * mw + mx];
                 if (isLine) { if (segStart < 0) segStart = my; segEnd = my; }
                 else if (segStart >= 0)
                 {
@@ -114,7 +114,7 @@ internal static partial class OcrPageBuilder
                         int len = segEnd - segStart + 1;
                         // Only runs of at least minH add to the total for that position and record
                         // their extent.
-                        if (len >= minH) { hLenW[mx3] += len; (hSegW[mx3] ??= new List<(int, int)>()).Add((segStart, segEnd)); }
+                        if (len >= minH) { hLenW[mx] += len; (hSegW[mx] ??= new List<(int, int)>()).Add((segStart, segEnd)); }
                         segStart = -1;
                     }
                 }
@@ -130,13 +130,13 @@ internal static partial class OcrPageBuilder
         {
             int row = my * mw;
             int segStart = -1, segEnd = -1;
-            for (int mx3 = 0; mx3 <= mw; mx3++)
+            for (int mx = 0; mx <= mw; mx++)
             {
-                bool isLine = mx3 < mw && vline[row + mx3];
-                if (isLine) { if (segStart < 0) segStart = mx3; segEnd = mx3; }
+                bool isLine = mx < mw && vline[row + mx];
+                if (isLine) { if (segStart < 0) segStart = mx; segEnd = mx; }
                 else if (segStart >= 0)
                 {
-                    if (mx3 == mw || mx3 - segEnd > gapTol)
+                    if (mx == mw || mx - segEnd > gapTol)
                     {
                         int len = segEnd - segStart + 1;
                         if (len >= minV) { vLenW[my] += len; (vSegW[my] ??= new List<(int, int)>()).Add((segStart, segEnd)); }
@@ -285,8 +285,8 @@ internal static partial class OcrPageBuilder
             int end = k - 1;
             if (end - start + 1 > ColoredInkChroma) continue;
             int best = start;
-            for (int mxx = start; mxx <= end; mxx++)
-                if (longLen[mxx] > longLen[best]) best = mxx;
+            for (int pos = start; pos <= end; pos++)
+                if (longLen[pos] > longLen[best]) best = pos;
             // The rule counts for the grid only when its strongest position covers the given share
             // of the window. Its segments are drawn either way.
             if (longLen[best] >= minCoverage)
