@@ -225,8 +225,8 @@ internal static partial class OcrPageBuilder
                 // closes a run that touches the edge of the box.
                 for (int x = x0; x <= x1; x++)
                 {
-                    bool is_ink = x < x1 && ColorDistance(pv.Get(x, y), ink) <= limit;
-                    if (is_ink) { run++; }
+                    bool isInk = x < x1 && ColorDistance(pv.Get(x, y), ink) <= limit;
+                    if (isInk) { run++; }
                     else if (run > 0) { samples.Add(run); run = 0; }
                 }
             }
@@ -239,8 +239,8 @@ internal static partial class OcrPageBuilder
                 int run = 0;
                 for (int y = y0; y <= y1; y++)
                 {
-                    bool is_ink = y < y1 && ColorDistance(pv.Get(x, y), ink) <= limit;
-                    if (is_ink) { run++; }
+                    bool isInk = y < y1 && ColorDistance(pv.Get(x, y), ink) <= limit;
+                    if (isInk) { run++; }
                     else if (run > 0) { samples.Add(run); run = 0; }
                 }
             }
@@ -264,16 +264,16 @@ internal static partial class OcrPageBuilder
         if (width < 4)
             return null;
 
-        var lab = new int[width];
+        var votes = new int[width];
         foreach (var t in strong)
         {
             var col = t.X - x0;
             if (col >= 0 && col < width)
-                lab[col] += ColorDistance(t.C, primary) <= ColorDistance(t.C, secondary) ? 1 : -1;
+                votes[col] += ColorDistance(t.C, primary) <= ColorDistance(t.C, secondary) ? 1 : -1;
         }
         var labels = new int[width];
         for (int i = 0; i < width; i++)
-            labels[i] = lab[i] > 0 ? 1 : lab[i] < 0 ? 2 : 0;
+            labels[i] = votes[i] > 0 ? 1 : votes[i] < 0 ? 2 : 0;
         // Columns without votes inherit the label to their left, then the label to their right, so
         // leading gaps are filled from the first labelled column.
         for (int i = 1; i < width; i++)
@@ -337,12 +337,12 @@ internal static partial class OcrPageBuilder
 
         // Label every column by the run it belongs to, then split the strong
         // ink by those labels.
-        var finalLab = new int[width];
+        var runLabels = new int[width];
         foreach (var r in runs)
             for (int i = r.A; i < r.B; i++)
-                finalLab[i] = r.Color;
-        var itemsPrimary = strong.Where(t => t.X - x0 >= 0 && t.X - x0 < width && finalLab[t.X - x0] == 1).ToList();
-        var itemsSecondary = strong.Where(t => t.X - x0 >= 0 && t.X - x0 < width && finalLab[t.X - x0] == 2).ToList();
+                runLabels[i] = r.Color;
+        var itemsPrimary = strong.Where(t => t.X - x0 >= 0 && t.X - x0 < width && runLabels[t.X - x0] == 1).ToList();
+        var itemsSecondary = strong.Where(t => t.X - x0 >= 0 && t.X - x0 < width && runLabels[t.X - x0] == 2).ToList();
         if (itemsPrimary.Count < 10 || itemsSecondary.Count < 10)
             return null;
         // Both halves are compared against the same background. A difference under 110 is too
