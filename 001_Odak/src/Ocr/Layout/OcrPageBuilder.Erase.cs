@@ -131,13 +131,13 @@ internal static partial class OcrPageBuilder {
         SKColor l = MeanColor(left), r = MeanColor(right);
         // The distances are sums over R, G and B, so 150 means clearly unlike the ink and rules
         // out a stem caught at the box edge.
-        bool lok = ColorDistance(l, ink) > 150, rok = ColorDistance(r, ink) > 150;
+        bool leftOk = ColorDistance(l, ink) > 150, rightOk = ColorDistance(r, ink) > 150;
         // Both ends agree, so their average is used, even when it drifts from the OCR back color.
-        if (lok && rok && ColorDistance(l, r) < 30) {
+        if (leftOk && rightOk && ColorDistance(l, r) < 30) {
             return new SKColor((byte)((l.Red + r.Red) / 2), (byte)((l.Green + r.Green) / 2), (byte)((l.Blue + r.Blue) / 2));
         }
-        if (lok && ColorDistance(l, back) < 60) return l;
-        if (rok && ColorDistance(r, back) < 60) return r;
+        if (leftOk && ColorDistance(l, back) < 60) return l;
+        if (rightOk && ColorDistance(r, back) < 60) return r;
         return back;
     }
 
