@@ -246,14 +246,14 @@ internal static partial class OcrPageBuilder
         }
         if (!any) return null;
 
-        int px_, py, qx, qy;
-        px_ = Period(true, ring.OutT, ring.InT, ring.OutL, ring.OutR);
-        py = Period(true, ring.InB, ring.OutB, ring.OutL, ring.OutR);
-        qx = Period(false, ring.OutL, ring.InL, ring.OutT, ring.OutB);
-        qy = Period(false, ring.InR, ring.OutR, ring.OutT, ring.OutB);
+        int topPeriod, bottomPeriod, leftPeriod, rightPeriod;
+        topPeriod = Period(true, ring.OutT, ring.InT, ring.OutL, ring.OutR);
+        bottomPeriod = Period(true, ring.InB, ring.OutB, ring.OutL, ring.OutR);
+        leftPeriod = Period(false, ring.OutL, ring.InL, ring.OutT, ring.OutB);
+        rightPeriod = Period(false, ring.InR, ring.OutR, ring.OutT, ring.OutB);
 
-        var o2 = new SKColor[px.Length];
-        Array.Copy(px, o2, px.Length);
+        var repaired = new SKColor[px.Length];
+        Array.Copy(px, repaired, px.Length);
         // Each pixel is taken a whole number of periods along its own side of the ring, the
         // nearest offset first; in a corner the closer side decides.
         int[] signs = [+1, -1];
@@ -267,7 +267,7 @@ internal static partial class OcrPageBuilder
                 // is nearer. Outside the corners, top and bottom strips are always horizontal.
                 bool horizontal = (onTop || onBot) && (!onLeft && !onRight
                     || Math.Min(y - ring.OutT, ring.OutB - 1 - y) <= Math.Min(x - ring.OutL, ring.OutR - 1 - x));
-                int period = horizontal ? (onTop ? px_ : py) : (onLeft ? qx : qy);
+                int period = horizontal ? (onTop ? topPeriod : bottomPeriod) : (onLeft ? leftPeriod : rightPeriod);
                 if (period <= 0) continue;
                 bool found = false;
                 // Sources are tried at k = 1..63 periods, forward before backward at each k. A
@@ -280,15 +280,15 @@ internal static partial class OcrPageBuilder
                         int sy = horizontal ? y : y + sign * k * period;
                         if (sx < 0 || sy < 0 || sx >= w || sy >= h) continue;
                         if (!InRing(sx, sy) || hole[sy * w + sx]) continue;
-                        // Sources are read from the unmodified px, never from o2, so filled pixels
+                        // Sources are read from the unmodified px, never from repaired, so filled pixels
                         // do not feed later fills and scan order does not matter.
-                        o2[i] = px[sy * w + sx];
+                        repaired[i] = px[sy * w + sx];
                         found = true;
                         break;
                     }
                 }
             }
-        return o2;
+        return repaired;
     }
 
     private readonly struct PixelView(SKBitmap bmp)
@@ -409,10 +409,10 @@ internal static partial class OcrPageBuilder
             // Lone tints are tested only for pieces judged subpixel-rendered and for pixels with
             // enough colour.
             if (!_subpixel[k] || Chroma(c) < RuleThreshold) return false;
-            bool lessThanGround = ColorDistance(c, back) < ColorDistance(ink, back) / 2;
+            bool nearGround = ColorDistance(c, back) < ColorDistance(ink, back) / 2;
             // Pixels nearer the ground than halfway to the ink use the looser setting 5, and the
             // rest use 3.
-            return IsLoneTint(x, y, c, lessThanGround ? 5 : 3);
+            return IsLoneTint(x, y, c, nearGround ? 5 : 3);
         }
 
         /// <summary>True when the piece's coloured pixels spread their hues around the colour
