@@ -85,34 +85,34 @@ internal static partial class OcrPageBuilder
             while (stack.Count > 0)
             {
                 var idx = stack.Pop();
-                var bxx = idx % bw;
-                var byy = idx / bw;
-                if (bxx < minX)
-                    minX = bxx;
-                if (bxx > maxX)
-                    maxX = bxx;
-                if (byy < minY)
-                    minY = byy;
-                if (byy > maxY)
-                    maxY = byy;
+                var bx = idx % bw;
+                var by = idx / bw;
+                if (bx < minX)
+                    minX = bx;
+                if (bx > maxX)
+                    maxX = bx;
+                if (by < minY)
+                    minY = by;
+                if (by > maxY)
+                    maxY = by;
                 // This is a 4-connected flood. The edge checks stop the index from wrapping into
                 // the neighbouring row.
-                if (bxx > 0 && ink[idx - 1] && !seen[idx - 1])
+                if (bx > 0 && ink[idx - 1] && !seen[idx - 1])
                 {
                     seen[idx - 1] = true;
                     stack.Push(idx - 1);
                 }
-                if (bxx < bw - 1 && ink[idx + 1] && !seen[idx + 1])
+                if (bx < bw - 1 && ink[idx + 1] && !seen[idx + 1])
                 {
                     seen[idx + 1] = true;
                     stack.Push(idx + 1);
                 }
-                if (byy > 0 && ink[idx - bw] && !seen[idx - bw])
+                if (by > 0 && ink[idx - bw] && !seen[idx - bw])
                 {
                     seen[idx - bw] = true;
                     stack.Push(idx - bw);
                 }
-                if (byy < bh - 1 && ink[idx + bw] && !seen[idx + bw])
+                if (by < bh - 1 && ink[idx + bw] && !seen[idx + bw])
                 {
                     seen[idx + bw] = true;
                     stack.Push(idx + bw);
@@ -429,12 +429,12 @@ internal static partial class OcrPageBuilder
         if (added.Count == 0)
             return regions;
         // Порядок для новых областей вычисляется, только если он задан у всех областей
-        var picoOrder = regions.Count > 0 && regions.All(r => r.Order >= 0);
+        var allOrdered = regions.Count > 0 && regions.All(r => r.Order >= 0);
         var result = new List<LayoutRegion>(regions);
         foreach (var t in added)
         {
             var order = -1f;
-            if (picoOrder)
+            if (allOrdered)
             {
                 // A region counts as above when its centre is higher than the new region's top.
                 var above = regions.Where(r => (r.Top + r.Bottom) / 2 < t.Top).ToList();
