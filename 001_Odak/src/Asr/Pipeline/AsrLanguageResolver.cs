@@ -46,8 +46,8 @@ internal sealed partial class AsrLanguageResolver
 	private readonly Func<AsrChunk, float[]> _samples;
 	private readonly Action<string> _log;
 	private readonly Action<double> _progress;
-	private IAsrLanguageDetector _kmr;
-	private bool _kmrResolved;
+	private IAsrLanguageDetector _kurmanjiDetector;
+	private bool _kurmanjiResolved;
 
 	/// <summary>
 	/// Below this, too short to commit to a language: no head start, and no switching on a guess.
@@ -268,11 +268,11 @@ internal sealed partial class AsrLanguageResolver
 	{
 		// The factory runs once. A failure or null result is remembered, so Kurmancî checks stay
 		// off for the rest of this resolver's life.
-		if (_kmrResolved) return _kmr;
-		_kmrResolved = true;
-		try { _kmr = _kurmanji?.Invoke(); }
-		catch (Exception error) { _log?.Invoke("Kurmancî dedektörü yüklenemedi: " + error.Message); _kmr = null; }
-		return _kmr;
+		if (_kurmanjiResolved) return _kurmanjiDetector;
+		_kurmanjiResolved = true;
+		try { _kurmanjiDetector = _kurmanji?.Invoke(); }
+		catch (Exception error) { _log?.Invoke("Kurmancî dedektörü yüklenemedi: " + error.Message); _kurmanjiDetector = null; }
+		return _kurmanjiDetector;
 	}
 
 	private bool IsKurmanji(AsrChunk c)
@@ -463,11 +463,11 @@ internal sealed partial class AsrLanguageResolver
 			// A single remaining language is assigned without running the model.
 			if (others.Length >= 2)
 			{
-				(string Language, float Probability) of = _main.Detect(SamplesOf(c), others);
+				(string Language, float Probability) detected = _main.Detect(SamplesOf(c), others);
 				// A null detection falls back to the first remaining language, and its probability
 				// is used as it stands.
-				c.Language = of.Language ?? others[0];
-				c.LanguageProbability = of.Probability;
+				c.Language = detected.Language ?? others[0];
+				c.LanguageProbability = detected.Probability;
 			}
 			else
 			{
