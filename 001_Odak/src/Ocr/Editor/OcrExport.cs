@@ -25,10 +25,10 @@ public static class OcrExport
             int min = Math.Min(color.Red, Math.Min(color.Green, color.Blue));
             // Luma uses the 299/587/114 weights with integer arithmetic, giving a range of 0–255.
             int gray = (color.Red * 299 + color.Green * 587 + color.Blue * 114) / 1000;
-            bool imparted = includeColored
+            bool whiten = includeColored
                 ? gray >= 170
                 : gray >= 150 && max - min <= 40;
-            if (imparted) pixels[i] = SKColors.White;
+            if (whiten) pixels[i] = SKColors.White;
         }
         // Pixels returns a copy, so the edited array has to be assigned back or the changes are
         // lost.
