@@ -538,7 +538,7 @@ public static class OcrFlowBuilder
         var floats = AssignFloats(ordered, floated);
         // Images with data that share rows with text but found no host are left out of the flow;
         // the page objects still draw them.
-        var driven = new HashSet<OcrBlock>(ordered.Where(i =>
+        var unhosted = new HashSet<OcrBlock>(ordered.Where(i =>
             i.Kind == OcrBlockKind.Image
             && i.ImagePng is { Length: > 0 }
             && !floated.Contains(i)
@@ -546,7 +546,7 @@ public static class OcrFlowBuilder
                 && Math.Min(i.Bottom, t.Bottom) - Math.Max(i.Top, t.Top) > Math.Min(4f, (t.Bottom - t.Top) * 0.3f))));
         foreach (var item in ordered)
         {
-            if (floated.Contains(item) || driven.Contains(item))
+            if (floated.Contains(item) || unhosted.Contains(item))
             {
                 continue;
             }
@@ -855,12 +855,12 @@ public static class OcrFlowBuilder
             var first = b.Pieces!.Where(x => x.Row == b.Pieces!.Min(y => y.Row)).ToList();
             if (first.Count > 0)
             {
-                double first2 = (first.Min(x => x.Left) - b.Left) * k;
+                double indent = (first.Min(x => x.Left) - b.Left) * k;
                 // A first line set in by more than half the font size becomes the indent, up to
                 // 40% of the width.
-                if (first2 > p.FontSize * 0.5)
+                if (indent > p.FontSize * 0.5)
                 {
-                    p.TextIndent = Math.Min(first2, colWidth * 0.4);
+                    p.TextIndent = Math.Min(indent, colWidth * 0.4);
                 }
             }
 
