@@ -97,18 +97,18 @@ public static partial class SearchQueryRewriter
         // Day-month + optional year + relation: the year and the relation ride along
         // with the day-month anchor.
         match = DayMonthRelativeRegex.Match(text);
-        if (match.Success && Months.TryGetValue(match.Groups[2].Value, out var drMm))
+        if (match.Success && Months.TryGetValue(match.Groups[2].Value, out var drMonth))
         {
             var drDay = int.Parse(match.Groups[1].Value);
             var drAnchored = match.Groups[3].Success;
             var drYear = drAnchored ? int.Parse(match.Groups[3].Value) : now.Year;
 
-            var drValue = SafeDate(drYear, drMm, drDay);
+            var drValue = SafeDate(drYear, drMonth, drDay);
             // With no year given, a day-month that would land after today is taken from last year.
             // On 10 March, "20 May" means 20 May of the previous year.
             if (drValue is not null && !drAnchored && drValue.Value.Date > now.Date)
             {
-                drValue = SafeDate(drYear - 1, drMm, drDay);
+                drValue = SafeDate(drYear - 1, drMonth, drDay);
             }
 
             if (drValue is not null)
