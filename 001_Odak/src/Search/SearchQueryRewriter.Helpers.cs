@@ -26,7 +26,7 @@ namespace Odak.Search
                 var kept = new List<string>();
                 bool changed = false;
 
-                int markerIdx = Array.LastIndexOf(tokens, "\u0001");
+                int markerIdx = Array.LastIndexOf(tokens, GapMarker);
                 if (markerIdx >= 0)
                 {
                     kept.AddRange(tokens.Take(markerIdx + 1));

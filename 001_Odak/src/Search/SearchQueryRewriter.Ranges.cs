@@ -207,7 +207,7 @@ public static partial class SearchQueryRewriter
         _lastDatePhrase = Regex.Replace(m.Value.Trim(), "\\s+", " ");
         // The phrase is swapped for a spaced marker instead of deleted, so the words either side
         // of it stay apart and other regexes cannot match across the gap.
-        text = text.Remove(m.Index, m.Length).Insert(m.Index, " \u0001 ");
+        text = text.Remove(m.Index, m.Length).Insert(m.Index, " " + GapMarker + " ");
         transformed = true;
         return RangeClause(startLocal, endLocal);
     }
@@ -223,7 +223,7 @@ public static partial class SearchQueryRewriter
     {
         // Same marker as date consumption, so a size phrase cannot join with neighbouring tokens
         // into a new match.
-        text = text.Remove(m.Index, m.Length).Insert(m.Index, " \u0001 ");
+        text = text.Remove(m.Index, m.Length).Insert(m.Index, " " + GapMarker + " ");
         transformed = true;
         return clause;
     }
