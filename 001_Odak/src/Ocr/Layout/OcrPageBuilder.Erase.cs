@@ -437,7 +437,7 @@ internal static partial class OcrPageBuilder {
             float chroma = InkChroma(pv, pieces);
             if (dbg) Console.Error.WriteLine($"PROMOTE? '{b.Text.Replace('\n', ' ')}' chroma={chroma:0} score={pieces.Average(p => p.Score):0.00}");
             // Below 16 the ink is treated as neutral and the block stays text.
-            if (chroma < 16) continue; // gray/black ink = text, never a wordmark
+            if (chroma < ColoredInkChroma) continue; // gray/black ink = text, never a wordmark
             // line height = median single piece
             float ph = pieces.Select(p => p.Bottom - p.Top).OrderBy(v => v).ElementAt(pieces.Count / 2);
             OcrBlock? logo = images.FirstOrDefault(img => IsLogoText(b, img, ph, pageLineH));
