@@ -172,7 +172,7 @@ public static class FontSubsetter
         // constant minus that sum.
         if (headOffset >= 0)
             BinaryPrimitives.WriteUInt32BigEndian(s[(headOffset + 8)..],
-                (uint)0xB1B0AFBA - Checksum(result));
+                0xB1B0AFBA - Checksum(result));
         return result;
     }
 
