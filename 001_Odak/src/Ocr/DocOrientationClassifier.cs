@@ -85,10 +85,9 @@ public sealed class DocOrientationClassifier : IDisposable
         int top = (newH - Crop) / 2;
 
         var pixels = resized.Pixels;
-        int total = Crop * Crop;
         var tensor = new DenseTensor<float>(new[] { 1, 3, Crop, Crop });
         var span = tensor.Buffer.Span;
-        int planeSize = total;
+        int planeSize = Crop * Crop;
 
         for (int y = 0; y < Crop; y++)
         {

@@ -161,7 +161,6 @@ namespace Odak.Ocr
                 // keeps page order even though pages finish out of order. Skipped or failed pages
                 // leave null entries, and the merge ignores them.
                 var pageResults = new List<OcrLine>[limit];
-                var gate = _pageGate;
                 var running = new List<Task>();
                 try
                 {
@@ -173,7 +172,7 @@ namespace Odak.Ocr
                         // then rendered or in recognition at once, which bounds memory. Example:
                         // with 3 slots, the fourth rendered page waits ready while three are
                         // recognized.
-                        await gate.WaitAsync(token).ConfigureAwait(false);
+                        await _pageGate.WaitAsync(token).ConfigureAwait(false);
                         int pageIndexCaptured = pageIndex;
 
                         byte[]? pagePng = null;
@@ -199,7 +198,7 @@ namespace Odak.Ocr
                         {
                             // A page that could not be read never starts a task, so the gate must
                             // be released here or one permit would be lost for good.
-                            gate.Release();
+                            _pageGate.Release();
                             continue;
                         }
 
@@ -223,7 +222,7 @@ namespace Odak.Ocr
                                 _logger.LogWarning(ex, "RunOcrAsync: Sayfa {P} atlandı. {F}",
                                     (pageIndexCaptured + 1), filePath);
                             }
-                            finally { gate.Release(); }
+                            finally { _pageGate.Release(); }
                         }, CancellationToken.None));
                     }
                 }
