@@ -21,7 +21,7 @@ internal static partial class OcrPageBuilder {
         }
     }
 
-    // stage 6: a "gray-ish" ink snapped to pure black/white when its chroma is tiny (screen
+    // A "gray-ish" ink snapped to pure black/white when its chroma is tiny (screen
     // antialiasing) but a real brand color stays exact.
     private static SKColor SnapNeutral(SKColor c) {
         int mx = Math.Max(c.Red, Math.Max(c.Green, c.Blue));
