@@ -522,13 +522,13 @@ public static class EditorExport
                     {
                         if (itemBlock is Paragraph p)
                         {
-                            var dx = ConvertParagraph(p, ctx, first ? marker : null);
-                            var ind = dx.GetFirstChild<ParagraphProperties>() ?? dx.PrependChild(new ParagraphProperties());
+                            var docxParagraph = ConvertParagraph(p, ctx, first ? marker : null);
+                            var props = docxParagraph.GetFirstChild<ParagraphProperties>() ?? docxParagraph.PrependChild(new ParagraphProperties());
                             // The left indent adds the list's margin and padding and the
                             // paragraph's margin. A hanging indent of 360 twips (a quarter inch)
                             // leaves room for the marker and its tab.
-                            ind.Indentation = new Indentation { Left = ((int)Math.Round((list.Margin.Left + list.Padding.Left + p.Margin.Left) * TwipsPerDip)).ToString(), Hanging = "360" };
-                            target.AppendChild(dx);
+                            props.Indentation = new Indentation { Left = ((int)Math.Round((list.Margin.Left + list.Padding.Left + p.Margin.Left) * TwipsPerDip)).ToString(), Hanging = "360" };
+                            target.AppendChild(docxParagraph);
                         }
                         else AppendBlock(target, itemBlock, ctx, width);
                         // Only the first paragraph of an item gets the marker.
