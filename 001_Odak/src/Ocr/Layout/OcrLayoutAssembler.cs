@@ -92,12 +92,12 @@ public static class OcrLayoutAssembler
                 if (region.Background || MapKind(region.Label) == OcrBlockKind.Image || IsShape(region))
                     continue;
 
-                var inter = Math.Min(segment.Right, region.Right) - Math.Max(segment.Left, region.Left);
-                var bottom = Math.Min(segment.Bottom, region.Bottom) - Math.Max(segment.Top, region.Top);
-                if (inter <= 0 || bottom <= 0)
+                var w = Math.Min(segment.Right, region.Right) - Math.Max(segment.Left, region.Left);
+                var h = Math.Min(segment.Bottom, region.Bottom) - Math.Max(segment.Top, region.Top);
+                if (w <= 0 || h <= 0)
                     continue;
 
-                var ratio = inter * bottom / segArea;
+                var ratio = w * h / segArea;
                 // Overlap ratios within 0.05 count as ties, and a tie goes to the smaller region,
                 // so nested regions hand text to the innermost one.
                 if (ratio > ownerRatio + 0.05f || (Math.Abs(ratio - ownerRatio) <= 0.05f && region.Area < ownerArea))
@@ -1041,8 +1041,8 @@ public static class OcrLayoutAssembler
         // A row that spans several columns always fits. A single-column row must start near that
         // column's median start.
         var col = ColumnOf(row[0], cuts);
-        var tail = row.Any(s => ColumnOf(s, cuts) != col);
-        if (tail)
+        var spansColumns = row.Any(s => ColumnOf(s, cuts) != col);
+        if (spansColumns)
             return true;
 
         var starts = band.Select(r => r.Where(s => ColumnOf(s, cuts) == col)
@@ -2003,17 +2003,17 @@ public static class OcrLayoutAssembler
         var clusters = new List<List<OcrSegment>>();
         var boxes = new List<(float Left, float Top, float Right, float Bottom)>();
         var lineH = MedianHeight(orphans);
-        var wide = new List<bool>();
+        var tallClusters = new List<bool>();
         foreach (var segment in orphans.OrderBy(x => x.Top).ThenBy(x => x.Left))
         {
             var margin = Math.Max(4, segment.Height);
             // A segment more than five median heights tall never clusters with anything and stays
             // a block of its own.
-            var ownedWide = segment.Height > lineH * 5;
+            var tooTall = segment.Height > lineH * 5;
             var owner = -1;
             for (var i = 0; i < clusters.Count; i++)
             {
-                if (ownedWide || wide[i])
+                if (tooTall || tallClusters[i])
                     continue;
                 var box = boxes[i];
                 var vertical = segment.Top <= box.Bottom + margin * 0.8f && segment.Bottom >= box.Top - margin * 0.8f;
@@ -2031,7 +2031,7 @@ public static class OcrLayoutAssembler
             if (owner < 0)
             {
                 clusters.Add(new List<OcrSegment> { segment });
-                wide.Add(ownedWide);
+                tallClusters.Add(tooTall);
                 boxes.Add((segment.Left, segment.Top, segment.Right, segment.Bottom));
                 continue;
             }
