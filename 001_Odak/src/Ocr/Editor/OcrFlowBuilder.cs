@@ -78,14 +78,14 @@ public static class OcrFlowBuilder
     {
         setup ??= p.Setup ?? PageSetup.Default;
         // The source orientation is the shape of the layout, or the page's own flag without one.
-        bool source = p.Layout != null
+        bool sourceLandscape = p.Layout != null
             ? A4Layout.IsLandscape(p.Layout.Width, p.Layout.Height)
             : p.Landscape;
         var page = p.Layout != null
             ? FromLayout(p.Layout, p.PageNumber, setup)
-            : FromText(p.Text, p.PageNumber, setup.ResolveLandscape(source), setup);
+            : FromText(p.Text, p.PageNumber, setup.ResolveLandscape(sourceLandscape), setup);
         page.SourceFileName = p.SourceFileName;
-        page.SourceLandscape = source;
+        page.SourceLandscape = sourceLandscape;
         MarkBase(page);
         if (setup.HasExplicitMargins)
         {
@@ -123,13 +123,13 @@ public static class OcrFlowBuilder
         }
         else
         {
-            var left = page.BasePadding;
+            var basePadding = page.BasePadding;
             double extra = (width - page.BaseWidth) / 2;
             margin = new Thickness(
-                Math.Max(18, left.Left + extra),
-                left.Top,
-                Math.Max(18, left.Right + extra),
-                left.Bottom);
+                Math.Max(18, basePadding.Left + extra),
+                basePadding.Top,
+                Math.Max(18, basePadding.Right + extra),
+                basePadding.Bottom);
         }
 
         page.Width = width;
@@ -362,7 +362,7 @@ public static class OcrFlowBuilder
             : items.OrderBy(b => b.Left).ThenBy(b => b.Top).ToList();
         var groups = new List<List<OcrBlock>>();
         List<OcrBlock>? current = null;
-        float currentStart = 0, currentExtent = 0;
+        float currentEnd = 0, currentExtent = 0;
         foreach (var b in sorted)
         {
             float start = vertical ? b.Top : b.Left;
@@ -376,14 +376,14 @@ public static class OcrFlowBuilder
                     Math.Min(extent, currentExtent) * 0.3f);
                 // The items are sorted by start, so a block that starts before the strip's
                 // furthest end, less the slack, overlaps it and joins it.
-                if (start < currentStart - slack)
+                if (start < currentEnd - slack)
                 {
                     current.Add(b);
                     // The strip's end only grows; its extent follows the block that set the new
                     // end and so drives the next slack.
-                    if (end > currentStart)
+                    if (end > currentEnd)
                     {
-                        currentStart = end;
+                        currentEnd = end;
                         currentExtent = extent;
                     }
 
@@ -393,7 +393,7 @@ public static class OcrFlowBuilder
 
             current = new List<OcrBlock> { b };
             groups.Add(current);
-            currentStart = end;
+            currentEnd = end;
             currentExtent = extent;
         }
 
@@ -849,8 +849,8 @@ public static class OcrFlowBuilder
             // into one flow; a first line set in from the rest becomes the indent.
             double colWidth = Math.Max(10, (b.Right - b.Left) * k);
             // Inside a column, the right margin is at least 0.8 of the font size.
-            double used = columnLeft != null ? p.FontSize * 0.8 : 0;
-            p.Margin = new Thickness(start, 0, Math.Max(used, avail - start - colWidth), 0);
+            double minRight = columnLeft != null ? p.FontSize * 0.8 : 0;
+            p.Margin = new Thickness(start, 0, Math.Max(minRight, avail - start - colWidth), 0);
             // The first line is the lowest row number among the pieces.
             var first = b.Pieces!.Where(x => x.Row == b.Pieces!.Min(y => y.Row)).ToList();
             if (first.Count > 0)
@@ -1215,15 +1215,15 @@ public static class OcrFlowBuilder
             var inCell = pieces.Where(p => p.Row == spec.Row && p.Col == spec.Col).ToList();
             var line = inCell.Where(x => x.Rotation == 0).ToList();
             var writing = inCell.Where(x => x.Rotation != 0).ToList();
-            double indent = 0;
+            double contentHeight = 0;
             if (line.Count > 0)
             {
                 float lineH = MedianPieceHeight(line);
                 AddCellPieces(cell.Blocks, line, lineH, (float)xs[c0], (float)ys[r0],
                     (float)(xs[c0 + cs] - xs[c0]), localK, CellFontSize(lineH, localK, fontSize));
-                // The indent is the height the content already takes, measured from the cell's
+                // The content height is the height the content already takes, measured from the cell's
                 // top.
-                indent = (line.Max(p => p.Bottom) - ys[r0]) * localK;
+                contentHeight = (line.Max(p => p.Bottom) - ys[r0]) * localK;
             }
 
             if (writing.Count > 0)
@@ -1233,7 +1233,7 @@ public static class OcrFlowBuilder
                 if (block != null)
                 {
                     cell.Blocks.Add(block);
-                    indent = Math.Max(indent, (writing.Max(p => p.Bottom) - ys[r0]) * localK);
+                    contentHeight = Math.Max(contentHeight, (writing.Max(p => p.Bottom) - ys[r0]) * localK);
                 }
             }
 
@@ -1246,7 +1246,7 @@ public static class OcrFlowBuilder
                 {
                     p.FontSize = fontSize;
                     AddText(p.Inlines, text);
-                    indent = fontSize * 1.2; // no piece positions: count one line
+                    contentHeight = fontSize * 1.2; // no piece positions: count one line
                 }
                 else
                 {
@@ -1254,7 +1254,7 @@ public static class OcrFlowBuilder
                     p.FontSize = 1;
                     p.LineHeight = 1;
                     p.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
-                    indent = 1;
+                    contentHeight = 1;
                 }
 
                 cell.Blocks.Add(p);
@@ -1264,7 +1264,7 @@ public static class OcrFlowBuilder
             {
                 // The bottom padding makes up the rest of the row's height; cells that span rows
                 // get none.
-                cell.Padding = new Thickness(0, 0, 0, Math.Max(0, cellHeight - indent));
+                cell.Padding = new Thickness(0, 0, 0, Math.Max(0, cellHeight - contentHeight));
             }
 
             if (spec.BackgroundColor is { } fill)
@@ -1590,11 +1590,11 @@ public static class OcrFlowBuilder
 
         // The thickness of a rule is its short side; the median of all is scaled and held between
         // 0.75 and 3.
-        var grids = horizontal.Select(l => (double)(l.Y2 - l.Y1)).Concat(vertical.Select(l => (double)(l.X2 - l.X1)))
+        var thicknesses = horizontal.Select(l => (double)(l.Y2 - l.Y1)).Concat(vertical.Select(l => (double)(l.X2 - l.X1)))
             .Where(t => t > 0).OrderBy(t => t).ToList();
-        if (grids.Count > 0)
+        if (thicknesses.Count > 0)
         {
-            result.Width = Math.Clamp(grids[grids.Count / 2] * k, 0.75, 3.0);
+            result.Width = Math.Clamp(thicknesses[thicknesses.Count / 2] * k, 0.75, 3.0);
         }
 
         // Colors are ordered by luma weights 299, 587 and 114, so the median is the middle
