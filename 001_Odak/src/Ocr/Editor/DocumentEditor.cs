@@ -171,7 +171,7 @@ namespace Odak.Ocr.Editor
             {
                 // Vertical boxes are recognised only by this tag. Their children are not searched
                 // further.
-                if (child is TextBlock tb && Equals(tb.Tag, "odak-vertical-text"))
+                if (child is TextBlock tb && Equals(tb.Tag, OcrFlowBuilder.VerticalTextTag))
                 {
                     if (!string.IsNullOrWhiteSpace(tb.Text))
                         sb.Append(Environment.NewLine).Append(tb.Text.Replace("\n", Environment.NewLine));

@@ -815,7 +815,7 @@ public static class EditorExport
     {
         byte[]? png; double w, h;
         // A slot keeps the place of a floating object that is exported separately; a transparent pixel keeps its size.
-        if (element is FrameworkElement { Tag: "odak-object-slot" } slot)
+        if (element is FrameworkElement { Tag: OcrFlowBuilder.ObjectSlotTag } slot)
         {
             // A slot keeps its laid-out size when no explicit size is set.
             w = !double.IsNaN(slot.Width) ? slot.Width : slot.ActualWidth;
