@@ -1186,7 +1186,7 @@ namespace Odak.Ocr.Editor
         {
             // Headers are never narrower than 240 px, even in a very small viewport.
             var width = Math.Max(240, _scroll.ViewportWidth - 2);
-            var margin = ((Control)_scroll).Padding.Left + 1;
+            var margin = _scroll.Padding.Left + 1;
             foreach (var view in _pages)
             {
                 var header = view.Header;
