@@ -385,9 +385,9 @@ public static class EditorExport
             else body.AppendChild(first);
         }
 
-        var mainPart = ctx.Main.AddImagePart(ImagePartType.Png);
-        using (var stream = new MemoryStream(page.FramePng!)) mainPart.FeedData(stream);
-        var rel = ctx.Main.GetIdOfPart(mainPart);
+        var imagePart = ctx.Main.AddImagePart(ImagePartType.Png);
+        using (var stream = new MemoryStream(page.FramePng!)) imagePart.FeedData(stream);
+        var rel = ctx.Main.GetIdOfPart(imagePart);
         uint id = ctx.DrawingId++;
         var fr = page.FrameRect;
         long cx = (long)Math.Round(fr.Width * EmuPerDip), cy = (long)Math.Round(fr.Height * EmuPerDip);
@@ -433,9 +433,9 @@ public static class EditorExport
         {
             // Objects with no image data or no area are skipped and get no image part.
             if (obj.Png.Length == 0 || obj.Width <= 0 || obj.Height <= 0) continue;
-            var mainPart = ctx.Main.AddImagePart(ImagePartType.Png);
-            using (var stream = new MemoryStream(obj.Png)) mainPart.FeedData(stream);
-            var rel = ctx.Main.GetIdOfPart(mainPart);
+            var imagePart = ctx.Main.AddImagePart(ImagePartType.Png);
+            using (var stream = new MemoryStream(obj.Png)) imagePart.FeedData(stream);
+            var rel = ctx.Main.GetIdOfPart(imagePart);
             uint id = ctx.DrawingId++;
             // Both extents are at least 1 EMU, so a very small object never gets a zero size.
             long cx = Math.Max(1, (long)Math.Round(obj.Width * EmuPerDip)), cy = Math.Max(1, (long)Math.Round(obj.Height * EmuPerDip));
