@@ -647,8 +647,8 @@ public static class EditorExport
         if (style.Color != 0 && (style.Color & 0xFFFFFF) != 0) props.AppendChild(new Color { Val = Hex(style.Color) });
         // For example, a 16 dip font at a fit of 1 gives 16 × 0.75 × 2 = 24 half-points, which is
         // 12 pt.
-        string px = Math.Max(2, (int)Math.Round(style.Size * Fit * 0.75 * 2)).ToString(CultureInfo.InvariantCulture); // sz is in half-points; a dip is 0.75 pt.
-        props.AppendChild(new FontSize { Val = px }); props.AppendChild(new FontSizeComplexScript { Val = px });
+        string halfPoints = Math.Max(2, (int)Math.Round(style.Size * Fit * 0.75 * 2)).ToString(CultureInfo.InvariantCulture); // sz is in half-points; a dip is 0.75 pt.
+        props.AppendChild(new FontSize { Val = halfPoints }); props.AppendChild(new FontSizeComplexScript { Val = halfPoints });
         if (style.Underline) props.AppendChild(new Underline { Val = UnderlineValues.Single });
         if (style.Highlight != 0) props.AppendChild(new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = Hex(style.Highlight) });
         var docxRun = new WordRun(props);
