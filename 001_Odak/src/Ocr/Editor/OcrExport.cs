@@ -58,7 +58,7 @@ public static class OcrExport
             // Subsetting runs over every page's texts before any drawing, so that each later Get
             // call returns the subset face.
             fonts.Subset(pages.SelectMany(p => p.Texts));
-            using var debugPaint = new SKPaint { Style = SKPaintStyle.Fill, IsAntialias = false };
+            using var fillPaint = new SKPaint { Style = SKPaintStyle.Fill, IsAntialias = false };
             foreach (var page in pages)
             {
                 // Pixels are converted to PDF points. Example: a page 2480 px wide at 300 dpi
@@ -78,7 +78,7 @@ public static class OcrExport
                         canvas.DrawImage(compressed, target);
                     }
                 }
-                foreach (var fill in page.Fills) DrawFill(canvas, fill, debugPaint);
+                foreach (var fill in page.Fills) DrawFill(canvas, fill, fillPaint);
                 foreach (var text in page.Texts) DrawText(canvas, text, fonts);
                 foreach (var image in page.Objects) DrawObject(canvas, image);
                 document.EndPage();
