@@ -14,7 +14,7 @@ using Odak.Models;
 using SkiaSharp;
 using A = DocumentFormat.OpenXml.Drawing;
 using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
-using Pt = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
+using WordParagraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 using Paragraph = System.Windows.Documents.Paragraph;
 using Run = System.Windows.Documents.Run;
 using Inline = System.Windows.Documents.Inline;
@@ -303,10 +303,10 @@ public static class EditorExport
                 AppendFrame(body, start, page, ctx);
                 AppendObjects(body, start, page, ctx);
                 // The page's last paragraph carries its section properties, which close the page.
-                Pt last;
+                WordParagraph last;
                 // Section properties must sit in a paragraph. If the page added nothing, or ended
                 // with a table, a tiny paragraph is added to carry them.
-                if (body.ChildElements.Count > start && body.LastChild is Pt lastParagraph) last = lastParagraph;
+                if (body.ChildElements.Count > start && body.LastChild is WordParagraph lastParagraph) last = lastParagraph;
                 else { last = TinyParagraph(); body.AppendChild(last); }
                 var sectPr = SectionFor(page);
                 if (p < pages.Count - 1)
@@ -321,7 +321,7 @@ public static class EditorExport
                 else body.AppendChild(sectPr);
             }
             // A body with no pages still needs one paragraph.
-            if (pages.Count == 0) body.AppendChild(new Pt());
+            if (pages.Count == 0) body.AppendChild(new WordParagraph());
         }
         finally { _fit = 0; }
         main.Document.Save();
@@ -346,7 +346,7 @@ public static class EditorExport
     }
 
     /// <summary>A paragraph of almost no height that only carries anchors or section properties.</summary>
-    private static Pt TinyParagraph() => new(new ParagraphProperties(
+    private static WordParagraph TinyParagraph() => new(new ParagraphProperties(
         new SpacingBetweenLines { Before = "0", After = "0", Line = "20", LineRule = LineSpacingRuleValues.Exact },
         new ParagraphMarkRunProperties(new FontSize { Val = "2" }, new FontSizeComplexScript { Val = "2" })));
 
@@ -374,8 +374,8 @@ public static class EditorExport
     private static void AppendFrame(Body body, int firstIndex, DocPage page, DocxContext ctx)
     {
         if (!page.FrameFits) return;
-        Pt first;
-        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is Pt fp) first = fp;
+        WordParagraph first;
+        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is WordParagraph fp) first = fp;
         else
         {
             first = TinyParagraph();
@@ -416,8 +416,8 @@ public static class EditorExport
     private static void AppendObjects(Body body, int firstIndex, DocPage page, DocxContext ctx)
     {
         if (page.Objects.Count == 0) return;
-        Pt first;
-        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is Pt fp) first = fp;
+        WordParagraph first;
+        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is WordParagraph fp) first = fp;
         else
         {
             first = TinyParagraph();
@@ -541,7 +541,7 @@ public static class EditorExport
                 break;
             case BlockUIContainer { Child: { } } container:
                 var run = ElementPicture(container.Child, ctx, width);
-                var cp = new Pt(new ParagraphProperties { SpacingBetweenLines = Spacing(container.Margin.Top, container.Margin.Bottom), Indentation = new Indentation { Left = ((int)Math.Round(container.Margin.Left * TwipsPerDip)).ToString() } });
+                var cp = new WordParagraph(new ParagraphProperties { SpacingBetweenLines = Spacing(container.Margin.Top, container.Margin.Bottom), Indentation = new Indentation { Left = ((int)Math.Round(container.Margin.Left * TwipsPerDip)).ToString() } });
                 if (run is not null) cp.AppendChild(run);
                 target.AppendChild(cp);
                 break;
@@ -551,11 +551,11 @@ public static class EditorExport
     /// <summary>
     /// The spacer is an exact line of the scaled height, at least 20 twips (1 pt).
     /// </summary>
-    private static Pt Spacer(double heightDip) => new(new ParagraphProperties(new SpacingBetweenLines { Before = "0", After = "0", Line = Math.Max(20, (int)Math.Round(heightDip * Fit * TwipsPerDip)).ToString(), LineRule = LineSpacingRuleValues.Exact }));
+    private static WordParagraph Spacer(double heightDip) => new(new ParagraphProperties(new SpacingBetweenLines { Before = "0", After = "0", Line = Math.Max(20, (int)Math.Round(heightDip * Fit * TwipsPerDip)).ToString(), LineRule = LineSpacingRuleValues.Exact }));
 
     private static SpacingBetweenLines Spacing(double before, double after) => new() { Before = Math.Max(0, (int)Math.Round(before * Fit * TwipsPerDip)).ToString(), After = Math.Max(0, (int)Math.Round(after * Fit * TwipsPerDip)).ToString() };
 
-    private static Pt ConvertParagraph(Paragraph p, DocxContext ctx, string? marker)
+    private static WordParagraph ConvertParagraph(Paragraph p, DocxContext ctx, string? marker)
     {
         var spacing = Spacing(p.Margin.Top, p.Margin.Bottom);
         // BlockLineHeight forces every line to the given height, so it maps to exact. Other
@@ -580,7 +580,7 @@ public static class EditorExport
             _ => JustificationValues.Left
         } };
 
-        var para = new Pt(props);
+        var para = new WordParagraph(props);
         if (!string.IsNullOrEmpty(marker))
         {
             WordRun markerRun;
@@ -606,7 +606,7 @@ public static class EditorExport
         return null;
     }
 
-    private static void AppendInlines(Pt para, InlineCollection inlines, DocxContext ctx)
+    private static void AppendInlines(WordParagraph para, InlineCollection inlines, DocxContext ctx)
     {
         foreach (var inline in inlines)
         {
@@ -768,7 +768,7 @@ public static class EditorExport
 
     private static TableCell EmptyCell(double width) => new(
         new TableCellProperties(new TableCellWidth { Width = ((int)Math.Round(width * TwipsPerDip)).ToString(), Type = TableWidthUnitValues.Dxa }),
-        new Pt());
+        new WordParagraph());
 
     private static TableCellProperties CellProperties(System.Windows.Documents.TableCell cell, double width, int span, MergedCellValues? merge, bool rowHasHeight)
     {
