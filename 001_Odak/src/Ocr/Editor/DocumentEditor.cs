@@ -171,7 +171,7 @@ namespace Odak.Ocr.Editor
             {
                 // Vertical boxes are recognised only by this tag. Their children are not searched
                 // further.
-                if (child is TextBlock tb && Equals(tb.Tag, "odak-vertical-text"))
+                if (child is TextBlock tb && Equals(tb.Tag, OcrFlowBuilder.VerticalTextTag))
                 {
                     if (!string.IsNullOrWhiteSpace(tb.Text))
                         sb.Append(Environment.NewLine).Append(tb.Text.Replace("\n", Environment.NewLine));
@@ -1186,7 +1186,7 @@ namespace Odak.Ocr.Editor
         {
             // Headers are never narrower than 240 px, even in a very small viewport.
             var width = Math.Max(240, _scroll.ViewportWidth - 2);
-            var margin = ((Control)_scroll).Padding.Left + 1;
+            var margin = _scroll.Padding.Left + 1;
             foreach (var view in _pages)
             {
                 var header = view.Header;

@@ -14,7 +14,7 @@ using Odak.Models;
 using SkiaSharp;
 using A = DocumentFormat.OpenXml.Drawing;
 using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
-using Pt = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
+using WordParagraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 using Paragraph = System.Windows.Documents.Paragraph;
 using Run = System.Windows.Documents.Run;
 using Inline = System.Windows.Documents.Inline;
@@ -303,10 +303,10 @@ public static class EditorExport
                 AppendFrame(body, start, page, ctx);
                 AppendObjects(body, start, page, ctx);
                 // The page's last paragraph carries its section properties, which close the page.
-                Pt last;
+                WordParagraph last;
                 // Section properties must sit in a paragraph. If the page added nothing, or ended
                 // with a table, a tiny paragraph is added to carry them.
-                if (body.ChildElements.Count > start && body.LastChild is Pt lastParagraph) last = lastParagraph;
+                if (body.ChildElements.Count > start && body.LastChild is WordParagraph lastParagraph) last = lastParagraph;
                 else { last = TinyParagraph(); body.AppendChild(last); }
                 var sectPr = SectionFor(page);
                 if (p < pages.Count - 1)
@@ -321,7 +321,7 @@ public static class EditorExport
                 else body.AppendChild(sectPr);
             }
             // A body with no pages still needs one paragraph.
-            if (pages.Count == 0) body.AppendChild(new Pt());
+            if (pages.Count == 0) body.AppendChild(new WordParagraph());
         }
         finally { _fit = 0; }
         main.Document.Save();
@@ -346,7 +346,7 @@ public static class EditorExport
     }
 
     /// <summary>A paragraph of almost no height that only carries anchors or section properties.</summary>
-    private static Pt TinyParagraph() => new(new ParagraphProperties(
+    private static WordParagraph TinyParagraph() => new(new ParagraphProperties(
         new SpacingBetweenLines { Before = "0", After = "0", Line = "20", LineRule = LineSpacingRuleValues.Exact },
         new ParagraphMarkRunProperties(new FontSize { Val = "2" }, new FontSizeComplexScript { Val = "2" })));
 
@@ -374,8 +374,8 @@ public static class EditorExport
     private static void AppendFrame(Body body, int firstIndex, DocPage page, DocxContext ctx)
     {
         if (!page.FrameFits) return;
-        Pt first;
-        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is Pt fp) first = fp;
+        WordParagraph first;
+        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is WordParagraph fp) first = fp;
         else
         {
             first = TinyParagraph();
@@ -385,9 +385,9 @@ public static class EditorExport
             else body.AppendChild(first);
         }
 
-        var mainPart = ctx.Main.AddImagePart(ImagePartType.Png);
-        using (var stream = new MemoryStream(page.FramePng!)) mainPart.FeedData(stream);
-        var rel = ctx.Main.GetIdOfPart(mainPart);
+        var imagePart = ctx.Main.AddImagePart(ImagePartType.Png);
+        using (var stream = new MemoryStream(page.FramePng!)) imagePart.FeedData(stream);
+        var rel = ctx.Main.GetIdOfPart(imagePart);
         uint id = ctx.DrawingId++;
         var fr = page.FrameRect;
         long cx = (long)Math.Round(fr.Width * EmuPerDip), cy = (long)Math.Round(fr.Height * EmuPerDip);
@@ -416,8 +416,8 @@ public static class EditorExport
     private static void AppendObjects(Body body, int firstIndex, DocPage page, DocxContext ctx)
     {
         if (page.Objects.Count == 0) return;
-        Pt first;
-        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is Pt fp) first = fp;
+        WordParagraph first;
+        if (body.ChildElements.Count > firstIndex && body.ChildElements[firstIndex] is WordParagraph fp) first = fp;
         else
         {
             first = TinyParagraph();
@@ -433,9 +433,9 @@ public static class EditorExport
         {
             // Objects with no image data or no area are skipped and get no image part.
             if (obj.Png.Length == 0 || obj.Width <= 0 || obj.Height <= 0) continue;
-            var mainPart = ctx.Main.AddImagePart(ImagePartType.Png);
-            using (var stream = new MemoryStream(obj.Png)) mainPart.FeedData(stream);
-            var rel = ctx.Main.GetIdOfPart(mainPart);
+            var imagePart = ctx.Main.AddImagePart(ImagePartType.Png);
+            using (var stream = new MemoryStream(obj.Png)) imagePart.FeedData(stream);
+            var rel = ctx.Main.GetIdOfPart(imagePart);
             uint id = ctx.DrawingId++;
             // Both extents are at least 1 EMU, so a very small object never gets a zero size.
             long cx = Math.Max(1, (long)Math.Round(obj.Width * EmuPerDip)), cy = Math.Max(1, (long)Math.Round(obj.Height * EmuPerDip));
@@ -522,13 +522,13 @@ public static class EditorExport
                     {
                         if (itemBlock is Paragraph p)
                         {
-                            var dx = ConvertParagraph(p, ctx, first ? marker : null);
-                            var ind = dx.GetFirstChild<ParagraphProperties>() ?? dx.PrependChild(new ParagraphProperties());
+                            var docxParagraph = ConvertParagraph(p, ctx, first ? marker : null);
+                            var props = docxParagraph.GetFirstChild<ParagraphProperties>() ?? docxParagraph.PrependChild(new ParagraphProperties());
                             // The left indent adds the list's margin and padding and the
                             // paragraph's margin. A hanging indent of 360 twips (a quarter inch)
                             // leaves room for the marker and its tab.
-                            ind.Indentation = new Indentation { Left = ((int)Math.Round((list.Margin.Left + list.Padding.Left + p.Margin.Left) * TwipsPerDip)).ToString(), Hanging = "360" };
-                            target.AppendChild(dx);
+                            props.Indentation = new Indentation { Left = ((int)Math.Round((list.Margin.Left + list.Padding.Left + p.Margin.Left) * TwipsPerDip)).ToString(), Hanging = "360" };
+                            target.AppendChild(docxParagraph);
                         }
                         else AppendBlock(target, itemBlock, ctx, width);
                         // Only the first paragraph of an item gets the marker.
@@ -541,7 +541,7 @@ public static class EditorExport
                 break;
             case BlockUIContainer { Child: { } } container:
                 var run = ElementPicture(container.Child, ctx, width);
-                var cp = new Pt(new ParagraphProperties { SpacingBetweenLines = Spacing(container.Margin.Top, container.Margin.Bottom), Indentation = new Indentation { Left = ((int)Math.Round(container.Margin.Left * TwipsPerDip)).ToString() } });
+                var cp = new WordParagraph(new ParagraphProperties { SpacingBetweenLines = Spacing(container.Margin.Top, container.Margin.Bottom), Indentation = new Indentation { Left = ((int)Math.Round(container.Margin.Left * TwipsPerDip)).ToString() } });
                 if (run is not null) cp.AppendChild(run);
                 target.AppendChild(cp);
                 break;
@@ -551,11 +551,11 @@ public static class EditorExport
     /// <summary>
     /// The spacer is an exact line of the scaled height, at least 20 twips (1 pt).
     /// </summary>
-    private static Pt Spacer(double heightDip) => new(new ParagraphProperties(new SpacingBetweenLines { Before = "0", After = "0", Line = Math.Max(20, (int)Math.Round(heightDip * Fit * TwipsPerDip)).ToString(), LineRule = LineSpacingRuleValues.Exact }));
+    private static WordParagraph Spacer(double heightDip) => new(new ParagraphProperties(new SpacingBetweenLines { Before = "0", After = "0", Line = Math.Max(20, (int)Math.Round(heightDip * Fit * TwipsPerDip)).ToString(), LineRule = LineSpacingRuleValues.Exact }));
 
     private static SpacingBetweenLines Spacing(double before, double after) => new() { Before = Math.Max(0, (int)Math.Round(before * Fit * TwipsPerDip)).ToString(), After = Math.Max(0, (int)Math.Round(after * Fit * TwipsPerDip)).ToString() };
 
-    private static Pt ConvertParagraph(Paragraph p, DocxContext ctx, string? marker)
+    private static WordParagraph ConvertParagraph(Paragraph p, DocxContext ctx, string? marker)
     {
         var spacing = Spacing(p.Margin.Top, p.Margin.Bottom);
         // BlockLineHeight forces every line to the given height, so it maps to exact. Other
@@ -580,7 +580,7 @@ public static class EditorExport
             _ => JustificationValues.Left
         } };
 
-        var para = new Pt(props);
+        var para = new WordParagraph(props);
         if (!string.IsNullOrEmpty(marker))
         {
             WordRun markerRun;
@@ -606,7 +606,7 @@ public static class EditorExport
         return null;
     }
 
-    private static void AppendInlines(Pt para, InlineCollection inlines, DocxContext ctx)
+    private static void AppendInlines(WordParagraph para, InlineCollection inlines, DocxContext ctx)
     {
         foreach (var inline in inlines)
         {
@@ -647,8 +647,8 @@ public static class EditorExport
         if (style.Color != 0 && (style.Color & 0xFFFFFF) != 0) props.AppendChild(new Color { Val = Hex(style.Color) });
         // For example, a 16 dip font at a fit of 1 gives 16 × 0.75 × 2 = 24 half-points, which is
         // 12 pt.
-        string px = Math.Max(2, (int)Math.Round(style.Size * Fit * 0.75 * 2)).ToString(CultureInfo.InvariantCulture); // sz is in half-points; a dip is 0.75 pt.
-        props.AppendChild(new FontSize { Val = px }); props.AppendChild(new FontSizeComplexScript { Val = px });
+        string halfPoints = Math.Max(2, (int)Math.Round(style.Size * Fit * 0.75 * 2)).ToString(CultureInfo.InvariantCulture); // sz is in half-points; a dip is 0.75 pt.
+        props.AppendChild(new FontSize { Val = halfPoints }); props.AppendChild(new FontSizeComplexScript { Val = halfPoints });
         if (style.Underline) props.AppendChild(new Underline { Val = UnderlineValues.Single });
         if (style.Highlight != 0) props.AppendChild(new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = Hex(style.Highlight) });
         var docxRun = new WordRun(props);
@@ -768,7 +768,7 @@ public static class EditorExport
 
     private static TableCell EmptyCell(double width) => new(
         new TableCellProperties(new TableCellWidth { Width = ((int)Math.Round(width * TwipsPerDip)).ToString(), Type = TableWidthUnitValues.Dxa }),
-        new Pt());
+        new WordParagraph());
 
     private static TableCellProperties CellProperties(System.Windows.Documents.TableCell cell, double width, int span, MergedCellValues? merge, bool rowHasHeight)
     {
@@ -815,7 +815,7 @@ public static class EditorExport
     {
         byte[]? png; double w, h;
         // A slot keeps the place of a floating object that is exported separately; a transparent pixel keeps its size.
-        if (element is FrameworkElement { Tag: "odak-object-slot" } slot)
+        if (element is FrameworkElement { Tag: OcrFlowBuilder.ObjectSlotTag } slot)
         {
             // A slot keeps its laid-out size when no explicit size is set.
             w = !double.IsNaN(slot.Width) ? slot.Width : slot.ActualWidth;

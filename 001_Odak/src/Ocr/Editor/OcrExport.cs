@@ -25,10 +25,10 @@ public static class OcrExport
             int min = Math.Min(color.Red, Math.Min(color.Green, color.Blue));
             // Luma uses the 299/587/114 weights with integer arithmetic, giving a range of 0–255.
             int gray = (color.Red * 299 + color.Green * 587 + color.Blue * 114) / 1000;
-            bool imparted = includeColored
+            bool whiten = includeColored
                 ? gray >= 170
                 : gray >= 150 && max - min <= 40;
-            if (imparted) pixels[i] = SKColors.White;
+            if (whiten) pixels[i] = SKColors.White;
         }
         // Pixels returns a copy, so the edited array has to be assigned back or the changes are
         // lost.
@@ -58,7 +58,7 @@ public static class OcrExport
             // Subsetting runs over every page's texts before any drawing, so that each later Get
             // call returns the subset face.
             fonts.Subset(pages.SelectMany(p => p.Texts));
-            using var debugPaint = new SKPaint { Style = SKPaintStyle.Fill, IsAntialias = false };
+            using var fillPaint = new SKPaint { Style = SKPaintStyle.Fill, IsAntialias = false };
             foreach (var page in pages)
             {
                 // Pixels are converted to PDF points. Example: a page 2480 px wide at 300 dpi
@@ -78,7 +78,7 @@ public static class OcrExport
                         canvas.DrawImage(compressed, target);
                     }
                 }
-                foreach (var fill in page.Fills) DrawFill(canvas, fill, debugPaint);
+                foreach (var fill in page.Fills) DrawFill(canvas, fill, fillPaint);
                 foreach (var text in page.Texts) DrawText(canvas, text, fonts);
                 foreach (var image in page.Objects) DrawObject(canvas, image);
                 document.EndPage();

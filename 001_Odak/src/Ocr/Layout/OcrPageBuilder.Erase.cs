@@ -21,7 +21,7 @@ internal static partial class OcrPageBuilder {
         }
     }
 
-    // stage 6: a "gray-ish" ink snapped to pure black/white when its chroma is tiny (screen
+    // A "gray-ish" ink snapped to pure black/white when its chroma is tiny (screen
     // antialiasing) but a real brand color stays exact.
     private static SKColor SnapNeutral(SKColor c) {
         int mx = Math.Max(c.Red, Math.Max(c.Green, c.Blue));
@@ -131,13 +131,13 @@ internal static partial class OcrPageBuilder {
         SKColor l = MeanColor(left), r = MeanColor(right);
         // The distances are sums over R, G and B, so 150 means clearly unlike the ink and rules
         // out a stem caught at the box edge.
-        bool lok = ColorDistance(l, ink) > 150, rok = ColorDistance(r, ink) > 150;
+        bool leftOk = ColorDistance(l, ink) > 150, rightOk = ColorDistance(r, ink) > 150;
         // Both ends agree, so their average is used, even when it drifts from the OCR back color.
-        if (lok && rok && ColorDistance(l, r) < 30) {
+        if (leftOk && rightOk && ColorDistance(l, r) < 30) {
             return new SKColor((byte)((l.Red + r.Red) / 2), (byte)((l.Green + r.Green) / 2), (byte)((l.Blue + r.Blue) / 2));
         }
-        if (lok && ColorDistance(l, back) < 60) return l;
-        if (rok && ColorDistance(r, back) < 60) return r;
+        if (leftOk && ColorDistance(l, back) < 60) return l;
+        if (rightOk && ColorDistance(r, back) < 60) return r;
         return back;
     }
 
@@ -437,7 +437,7 @@ internal static partial class OcrPageBuilder {
             float chroma = InkChroma(pv, pieces);
             if (dbg) Console.Error.WriteLine($"PROMOTE? '{b.Text.Replace('\n', ' ')}' chroma={chroma:0} score={pieces.Average(p => p.Score):0.00}");
             // Below 16 the ink is treated as neutral and the block stays text.
-            if (chroma < 16) continue; // gray/black ink = text, never a wordmark
+            if (chroma < ColoredInkChroma) continue; // gray/black ink = text, never a wordmark
             // line height = median single piece
             float ph = pieces.Select(p => p.Bottom - p.Top).OrderBy(v => v).ElementAt(pieces.Count / 2);
             OcrBlock? logo = images.FirstOrDefault(img => IsLogoText(b, img, ph, pageLineH));
