@@ -66,9 +66,7 @@ namespace Odak.Indexing
                         string content = hasContent ? ReadStoredContent(d) : string.Empty;
                         // Gövde tam değilse veya eski sarmasız (kırpılmış) formatsa taban satırları
                         // eksiksiz yeniden oluşturulamaz → bu dosyayı baştan işlet.
-                        bool bodyTruncated = hasContent && (d.GetBinaryValue("content_rest") == null
-                            ? content.Length >= SnippetStoredMaxBytes
-                            : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2);
+                        bool bodyTruncated = hasContent && IsStoredContentCut(d, content);
                         // Without stored modification time and size the item cannot be checked
                         // against the file on disk, so it goes to full reprocessing instead of
                         // extension.

@@ -355,11 +355,7 @@ namespace Odak.Indexing
                 // A head at full SnippetStoredMaxBytes length with no "content_rest" means the
                 // text was cut at storage time and cannot be rebuilt from the index, so the caller
                 // must go back to the file.
-                // A stored rest at its full MaxContentRestChars length (less up to two chars for
-                // split surrogate pairs) means the tail was cut in the same way.
-                if (doc.GetBinaryValue("content_rest") == null
-                    ? content.Length >= SnippetStoredMaxBytes
-                    : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2)
+                if (IsStoredContentCut(doc, content))
                     return null;
 
                 var leaves = searcher.IndexReader.Leaves;
@@ -493,6 +489,16 @@ namespace Odak.Indexing
             return text;
         }
 
+        /// <summary>
+        /// The stored text was cut at storage time: a head at its full SnippetStoredMaxBytes length
+        /// with no "content_rest", or a rest at its full MaxContentRestChars length (less up to two
+        /// chars for split surrogate pairs).
+        /// </summary>
+        private static bool IsStoredContentCut(Document doc, string content) =>
+            doc.GetBinaryValue("content_rest") == null
+                ? content.Length >= SnippetStoredMaxBytes
+                : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2;
+
         private static byte[] Compress(string text)
         {
             // Empty text is stored as zero bytes, and Decompress returns an empty string for a
@@ -571,9 +577,7 @@ namespace Odak.Indexing
                     // Same truncation test as in TryGetStoredContentForMove: a full-length head
                     // with no rest, or a full-length rest, means the stored text is incomplete and
                     // the document is re-read from the source instead.
-                    bool truncated = hasContent && (doc.GetBinaryValue("content_rest") == null
-                        ? content.Length >= SnippetStoredMaxBytes
-                        : content.Length >= SnippetStoredMaxBytes + MaxContentRestChars - 2);
+                    bool truncated = hasContent && IsStoredContentCut(doc, content);
 
                     if (modified == null || size == null || !hasContent || truncated)
                     {
